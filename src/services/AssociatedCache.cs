@@ -1,0 +1,133 @@
+using com.sap.nw.nwbc.model.api.runtime;
+using System.Collections.Generic;
+
+using com.sap.nw.nwbc.httpruntime.services;
+using com.sap.nw.nwbc.model.api;
+using com.sap.nw.nwbc.util;
+using com.sap.nw.nwbc.util.trace;
+using com.sap.nw.nwbc.httpruntime.core;
+using com.sap.nw.nwbc.httpruntime.util;
+
+namespace com.sap.nw.nwbc.httpruntime.services
+{
+    /// <summary>
+    /// Struct is for creating structured query data for calling AssociatedCanvas web service
+    /// </summary>
+    public struct SearchParams
+    {        
+        public string Service;
+
+        public string Role;
+
+        public string NodeId;
+
+        public string Wda;
+
+        public string Transaction;
+
+        public string Url;
+
+        public bool Expand;
+
+        public Connection Connection;
+
+        //Is any condition defined and fill correctly
+        public bool IsSet
+        {
+            get
+            {
+                // Service and Expand are not counted here; at least one of Role, NodeId, Wda,
+                // Transaction or Url must be set.
+                if (Role.IsSet() == false && NodeId.IsSet() == false && Wda.IsSet() == false && Transaction.IsSet() == false && Url.IsSet() == false)
+                {                    
+                    return false;
+                }
+
+                return true;
+            }
+        }
+
+        public override bool Equals(object obj)
+        {
+            // Throws when obj is null or of another type; Expand and Connection are not compared.
+            SearchParams searchParams=(SearchParams)obj; 
+            if(searchParams.Wda == Wda && searchParams.Url == Url && searchParams.Transaction == Transaction && searchParams.Role == Role && searchParams.NodeId == NodeId && searchParams.Service == Service)
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Generates key based on search params(Url may be different between two calls, but actually it is the same;        
+        /// </summary>
+        /// <returns></returns>
+        public string GenerateKey()
+        {
+            // Empty parts are left out, so "S" with Role "R" and Wda "W" gives "S-R-W"; different
+            // fields with the same values can give the same key.
+            string key = this.Service +  
+                (this.Role.IsSet() ? "-" + this.Role : "") +
+                (this.NodeId.IsSet() ? "-" + this.NodeId : "") +
+                (this.Wda.IsSet() ? "-" + this.Wda : "") +
+                (this.Transaction.IsSet() ? "-" + this.Transaction : "") +
+                (this.Url.IsSet() ? "-" + this.Url : "");
+
+            return key;
+        }
+    }
+
+    /// <summary>
+    /// Class for caching information for associated canvases for interal life time of runtime only
+    /// </summary>
+    public static class AssociatedCache
+    {
+        private static Dictionary<string, List<Node>> _cache = new Dictionary<string, List<Node>>(); 
+        
+        /// <summary>
+        /// Add given nodes for given search query to cache;
+        /// </summary>
+        /// <param name="query"></param>
+        /// <param name="nodes"></param>
+        public static void AddToCache(SearchParams query, List<Node> nodes)
+        {
+            var queryKey = query.GenerateKey();
+            // Only adding takes the lock; reads and Clear do not, so they can overlap a write made
+            // from another thread.
+            lock(_cache)
+            {
+                if (!_cache.ContainsKey(queryKey))
+                    _cache.Add(queryKey, nodes);
+                else
+                    _cache[queryKey] = nodes;
+            }
+        }
+
+        /// <summary>
+        /// Get nodes from cache for given query
+        /// </summary>
+        /// <param name="query"></param>
+        /// <returns></returns>
+        public static List<Node> GetFromCache(SearchParams query)
+        {
+            List<Node> nodes;
+            // Gives null when the key is not in the cache.
+            _cache.TryGetValue(query.GenerateKey(), out nodes);
+            return nodes;
+        }
+
+        /// <summary>
+        /// Delete all cache;
+        /// </summary>
+        public static void DeleteCache()
+        {
+            _cache.Clear();
+        }
+
+        public static bool IsQueryInCache(SearchParams query)
+        {
+            return _cache.ContainsKey(query.GenerateKey());
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.model.api.windowexternal;
+using com.sap.nw.nwbc.model.api.windowexternal.chrome;
+using System;
+using System.Reflection;
+
+namespace com.sap.nw.nwbc.httpruntime.windowexternal.chrome.proxies
+{
+    internal class JsProxyLocalizationInfo : IJsProxyApi
+    {
+        private readonly IShellApi _shellApi;
+        public JsProxyLocalizationInfo(Object wndExt)
+        {
+            var windowExternal = wndExt as IWindowExternal;
+            if (windowExternal != null)
+            {
+                _shellApi = windowExternal.getPrivateShellApi();
+            }
+        }
+
+        public Object Invoke(string functionName, string parameters)
+        {
+            Object result = null;
+            Object[] methodParams = JsonConverter.ParseParamsFromJson(parameters);
+            if (_shellApi != null)
+            {
+                Object localizationInfoObject = _shellApi.getLocalizationInfo();
+                var configurationType = localizationInfoObject.GetType();
+                result = configurationType.InvokeMember(functionName,
+                                    BindingFlags.InvokeMethod | BindingFlags.GetProperty,
+                                    null,
+                                    localizationInfoObject,
+                                    methodParams);
+            }
+            return JsonConverter.ConvertObjectToJson(result);
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using System.Web;
+using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.model.api.windowexternal.implementation;
+using com.sap.nw.nwbc.util;
+
+namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
+{
+  internal static class FlpApiHelper
+  {
+    internal static string GetResolveIntentScript(EpcmNavMode mode, string intent, FlpVersion flpVersion, SessionId id)
+    {
+      string modeIntent = EnrichIntent(mode, intent);
+
+      string params_part = string.Empty;
+
+      string resolveIntentScript = "";
+
+      string jsIntent = HttpUtility.JavaScriptStringEncode(intent);
+
+      // Launchpads from 1.64 on use structured target resolution; older ones resolve the raw hash.
+      // The minor check applies to every 1.x, so 1.70 qualifies but 2.0 qualifies only through the
+      // major check.
+      if ((flpVersion.Major >= 1 && flpVersion.Minor >= 64) || flpVersion.Major >= 2)
+      {
+        // An intent without a dash has no semantic object and action pair, so the page is told at
+        // once that it cannot be resolved.
+        if (!intent.Contains("-"))
+        {
+          return "window.external.getPrivateEpcm().CannotResolveIbn(\"" + jsIntent + "\");";
+        }
+
+        int dasIdx = intent.IndexOf("-", System.StringComparison.InvariantCulture);
+
+        // Skips the first character, so "#Obj-act?x=1" gives semantic object "Obj" and action
+        // "act".
+        string semObj = intent.Substring(1, dasIdx - 1);
+
+        int qstIdx = intent.IndexOf("?", System.StringComparison.InvariantCulture);
+
+        string ibnAction = qstIdx >= 0 ? intent.Substring(dasIdx + 1, intent.IndexOf("?", System.StringComparison.InvariantCulture) - dasIdx - 1) : intent.Substring(dasIdx + 1);
+
+        if (qstIdx >= 0)
+        {
+          string paramSubStr = intent.Substring(intent.IndexOf("?", System.StringComparison.InvariantCulture) + 1);
+
+          string[] paramArray = paramSubStr.Split('&');
+
+          foreach (string param in paramArray)
+          {
+            string[] keyvalue = param.Split('=');
+            string key = keyvalue[0];
+            // Each parameter needs an '='; a parameter without one throws when index 1 is read.
+            string value = ConvertUtils.UrlDecode(keyvalue[1]);
+            if (key.ToLower().Equals("sap-system-data"))
+            {
+              // The system-data value is passed as the "sap-system" key and parsed as JSON by the
+              // page rather than used as a string.
+              params_part += "\"sap-system\":JSON.parse(\"" + HttpUtility.JavaScriptStringEncode(value) + "\"),";
+            }
+            else
+            {
+              params_part += "\"" + HttpUtility.JavaScriptStringEncode(key) + "\":\"" + HttpUtility.JavaScriptStringEncode(value) + "\",";
+            }
+          }
+          // Removes the trailing comma left by the loop.
+          params_part = params_part.Substring(0, params_part.Length - 1);
+          params_part = paramArray.Length > 0 ? ",\"params\": {" + params_part + "}" : "";
+        }
+
+        resolveIntentScript =
+          "sap.ushell.Container.getService(\"NavTargetResolution\")" +
+          ".resolveTarget( {\"target\": {\"semanticObject\": \"" + HttpUtility.JavaScriptStringEncode(semObj) + "\",\"action\": \"" + HttpUtility.JavaScriptStringEncode(ibnAction) + "\"}" + params_part + "})" +
+          ".done(function (oResult){" +
+          "window.external.getPrivateEpcm().doNavigate(oResult.url+\"" + jsIntent + "#sapNwbcCallingSession" + id + "\",oResult.externalNavigationMode,null,null,null,oResult.text);" +
+          "}).fail(function(){window.external.getPrivateEpcm().CannotResolveIbn(\"" + jsIntent + "\");})";
+      }
+      else
+      {
+          resolveIntentScript =
+          "sap.ushell.Container.getService(\"NavTargetResolution\")" +
+          ".resolveHashFragment(\"" + HttpUtility.JavaScriptStringEncode(modeIntent) + "\")" +
+          ".done(function (oResult){window.external.getPrivateEpcm().doNavigate(oResult.url+\"" + jsIntent + "#sapNwbcCallingSession" + id + "\",oResult.externalNavigationMode,null,null,null,oResult.text);}" +
+          ").fail(function(){window.external.getPrivateEpcm().CannotResolveIbn(\"" + jsIntent + "\");})";
+      }
+      // Focus then blur moves focus away from the page after the script is queued.
+      resolveIntentScript += ";window.focus();window.blur();";
+      return resolveIntentScript;
+    }
+
+    private static string EnrichIntent(EpcmNavMode mode, string intent)
+    {
+      string modeIntent = intent;
+      // Replace mode keeps the intent unchanged; every other mode adds explace, joining with '?'
+      // or '&' depending on whether a query exists.
+      if (mode != EpcmNavMode.Replace)
+      {
+        if (!intent.Contains("?"))
+          modeIntent += "?";
+        else
+          modeIntent += "&";
+
+        modeIntent += "sap-ushell-navmode=explace";
+      }
+      return modeIntent;
+    }
+
+    internal static string GetFlpVersionScript()
+    {
+      string getVersionScript = "sap.ui.require([\"sap/ui/VersionInfo\"], function(VersionInfo) {" +
+                                "VersionInfo.load().then(function(oVersionInfo) {" +
+                                "  window.external.getPrivateEpcm().doSetFlpVersion(oVersionInfo.version);});});";
+      return getVersionScript;
+    }
+  }
+}
