@@ -1,6 +1,6 @@
 namespace com.sap.nw.nwbc.httpruntime.core {
     using com.sap.nw.nwbc.model.api.runtime;
-    using systeminfo = com.sap.nw.nwbc.model.api.runtime.systeminfo;
+    using systeminfo = com.sap.nw.nwbc.httpruntime.systeminfo;
 
     /// <summary>
     /// Keeps the connection it was built for; SystemInfo is set by callers.

@@ -20,16 +20,11 @@ using com.sap.nw.nwbc.httpruntime.ticketissuer;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.model.api.runtime.search;
-using com.sap.nw.nwbc.model.api.runtime.systeminfo;
-using com.sap.nw.nwbc.remoting.implementation;
 using com.sap.nw.nwbc.sapgui_com.api;
-using com.sap.nw.nwbc.settings;
-using com.sap.nw.nwbc.translation.api;
 using com.sap.nw.nwbc.uiutil.api;
-using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.util.cookiestore;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
 using System.Runtime.CompilerServices;
@@ -1501,7 +1496,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
             }
         }
 
-        public override async Task<bool> ResolveAndNavigate(NavigationResolvingRequest resolvingRequestData)
+        public async Task<bool> ResolveAndNavigate(NavigationResolvingRequest resolvingRequestData)
         {
             NavTargetResolvingRequest request = resolvingRequestData as NavTargetResolvingRequest;
             // Only NavTargetResolvingRequest is checked for an empty target. Other request types

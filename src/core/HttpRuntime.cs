@@ -6,7 +6,6 @@ using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.remoting.implementation;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;

@@ -2,28 +2,15 @@ using System.Security;
 using System.Security.Authentication;
 using System.Security.Principal;
 using System.Windows.Forms;
-using com.sap.nw.nwbc.model.api.connection;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.httpruntime.interfaces;
-using com.sap.nw.sapgui.com;
-using com.sap.nw.nwbc.util.ui;
-using com.sap.nw.nwbc.util.diagnose;
-using com.sap.nw.nwbc.csruntime.implementation.navigation.services.impl;
-using com.sap.nw.nwbc.htmlcontainer.impl;
-using com.sap.nw.nwbc.util.connectionsetting.impl;
-using com.sap.nw.nwbc.httpruntime.components;
-using com.sap.nw.nwbc.ui.util;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.httpruntime.interfaces.components;
 using com.sap.nw.nwbc.httpruntime.simulator;
 using com.sap.nw.nwbc.browser;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.httpruntime.windowexternal.api;
 using com.sap.nw.nwbc.httpruntime.windowexternal;
 
-using com.sap.nw.nwbc.httpruntime.controller.impl;
 
-using com.sap.nw.nwbc.httpruntime.controller;
 
 namespace com.sap.nw.nwbc.httpruntime.simulator
 {

@@ -10,14 +10,14 @@ namespace com.sap.nw.nwbc.httpruntime.login.backend {
 
         connection() {
             _backTypes = new Hashtable();
-            _backTypes.Add(model.ConnectionType.AbapSys, new AbapBackendSpecifics());
-            _backTypes.Add(model.ConnectionType.PortalSys, new PortalSuiteBackendSpecifics());
+            _backTypes.Add(model::ConnectionType.AbapSys, new AbapBackendSpecifics());
+            _backTypes.Add(model::ConnectionType.PortalSys, new PortalSuiteBackendSpecifics());
         }
         private static readonly connection instance = new connection();
 
         public static connection Instance { get { return instance; } }
 
-        public BackendSpecifics Backend(model.ConnectionType type) {
+        public BackendSpecifics Backend(model::ConnectionType type) {
             // Unknown types give null, so callers must check the result.
             if (_backTypes.ContainsKey(type))
                 return (BackendSpecifics)_backTypes[type];

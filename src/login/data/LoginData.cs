@@ -8,7 +8,6 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
     using com.sap.nw.nwbc.model.api.runtime;
     using com.sap.nw.nwbc.util;
     using util = util;
-    using com.sap.nw.nwbc.remoting.implementation;
     using System.Threading;
     using login = com.sap.nw.nwbc.httpruntime.login;
     using com.sap.nw.nwbc.httpruntime.login.api;

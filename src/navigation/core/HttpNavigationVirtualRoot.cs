@@ -11,12 +11,9 @@ using com.sap.nw.nwbc.httpruntime.navigation.abap;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.model.api.runtime.simulator;
-using com.sap.nw.nwbc.model.api.runtime.systeminfo;
-using com.sap.nw.nwbc.translation.api;
+using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.cache;
-using com.sap.nw.nwbc.util.cookiestore;
 
 namespace com.sap.nw.nwbc.httpruntime.navigation.core {
    /// <summary>
@@ -145,9 +142,9 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
       /// </summary>
       public virtual async Task<bool> ResolveAndNavigate(NavigationResolvingRequest requestData) {
          switch (requestData.RequestType) {
-            case NavigationRequestType.OBN:
+            case NavigationRequestType.OBJECT_NAVIGATION:
                return await ResolveAndNavigateOBN(requestData as OBNResolvingRequest);
-            case NavigationRequestType.NavTarget:
+            case NavigationRequestType.NAVIGATION:
                return await ResolveAndNavigateToTarget(requestData as NavTargetResolvingRequest);
          }
 

@@ -371,7 +371,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             get { return com.sap.nw.nwbc.util.trace.Scope.Current(1); }
         }
 
-        public string getNwbcFeatureBits()
+        public virtual string getNwbcFeatureBits()
         {
             FeatureBits feat = new FeatureBits();
             return feat.ToString();
@@ -788,7 +788,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
 
         /// <see cref="IEpcmApi.doNavigate"/>
-        public bool doNavigate(string target, object mode0 = null, object winFeatures = null, object winName = null, object history = null, object targetTitle = null, object context = null, object postBodyObj = null)
+        public virtual bool doNavigate(string target, object mode0 = null, object winFeatures = null, object winName = null, object history = null, object targetTitle = null, object context = null, object postBodyObj = null)
         {
             using (new Footprint())
             {

@@ -6,14 +6,9 @@ using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.model.windowexternal.implementation;
-using com.sap.nw.nwbc.remoting.implementation;
 using com.sap.nw.nwbc.sapgui_com.api;
-using com.sap.nw.nwbc.ui.util;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.sapgui.com;
-using LShapeApi = com.sap.nw.nwbc.model.windowexternal.implementation.LShapeApi;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 {

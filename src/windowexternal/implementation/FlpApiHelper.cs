@@ -1,6 +1,5 @@
 using System.Web;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.model.api.windowexternal.implementation;
 using com.sap.nw.nwbc.util;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation

@@ -2,14 +2,11 @@ using System;
 using System.Runtime.InteropServices;
 using com.sap.nw.nwbc.extension_api.datacontext;
 using com.sap.nw.nwbc.httpruntime.core;
-using com.sap.nw.nwbc.httpruntime.extension_api.utils;
 using com.sap.nw.nwbc.httpruntime.session;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.httpruntime.windowexternal.api;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.model.api.utils;
 using com.sap.nw.nwbc.model.api.windowexternal;
-using com.sap.nw.nwbc.model.api.windowexternal.implementation;
 using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation

@@ -4,7 +4,6 @@ using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.windowexternal;
-using com.sap.nw.nwbc.util.codecs;
 using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation

@@ -1,5 +1,4 @@
 using com.sap.nw.nwbc.httpruntime.core;
-using com.sap.nw.nwbc.httpruntime.windowexternal.events;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -8,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using com.sap.nw.nwbc.httpruntime.router;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
@@ -885,7 +883,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
             CheckNavigationAllowed();
 
-            Postbody postbody = JsHelper.GetJsPostBodyForDoNavigate(postBodyObj, HttpRuntimeUtil.ActivePrimaryConnection.Type == ConnectionType.Remote, null);
+            Postbody postbody = JsHelper.GetJsPostBodyForDoNavigate(postBodyObj, HttpRuntimeUtil.ActivePrimaryConnection.Type == ConnectionType.Remote);
             // The mode is converted as an integer to EpcmNavMode; a non-numeric value throws
             // before any navigation.
             EpcmNavMode epcmNavMode = mode != null ? (EpcmNavMode)Convert.ToInt32(mode) : EpcmNavMode.New;
@@ -1042,7 +1040,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             bool _history = false;
             if (history != null) bool.TryParse(history.ToString(), out _history);
 
-            Postbody postBodyParams = JsHelper.GetJsPostBodyForDoNavigate(postBody, HttpRuntimeUtil.ActivePrimaryConnection.Type == ConnectionType.Remote, null);
+            Postbody postBodyParams = JsHelper.GetJsPostBodyForDoNavigate(postBody, HttpRuntimeUtil.ActivePrimaryConnection.Type == ConnectionType.Remote);
 
             if (theNode != null)
             {

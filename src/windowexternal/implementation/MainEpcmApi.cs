@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using sapextensions = com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.model.api.windowexternal.implementation;
 using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation 
@@ -165,10 +164,20 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
         #endregion
 
+        public override void receiveOpenerEvent(string nameSpace, string name, object parameters, object sourceId = null)
+        {
+            throw new NotImplementedException(); // TODO issue 7
+        }
+
+        internal override void RaiseHistoricalEvent(string nameSpace, string name)
+        {
+            throw new NotImplementedException(); // TODO issue 7
+        }
+
         #region InternalRaiseEvent
 
         [ComVisible(false)]
-        public override void InternalRaiseEvent(
+        protected internal override void InternalRaiseEvent(
             string nameSpace,
             string name,
             object parameters,

@@ -5,9 +5,7 @@ using com.sap.nw.nwbc.httpruntime.windowexternal.chrome;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.windowexternal;
-using com.sap.nw.nwbc.translation.api;
 using com.sap.nw.nwbc.uiutil.api;
-using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
@@ -22,7 +20,7 @@ using System.Threading.Tasks;
 
 using JsObj=System.Object;
 
-using static com.sap.nw.nwbc.model.api.JsHelper;
+using static com.sap.nw.nwbc.httpruntime.windowexternal.JsHelper;
 
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
@@ -231,7 +229,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         HttpConnection primaryC = HttpRuntimeUtil.ActivePrimaryConnection;
         // The post body is prepared differently depending on whether the active primary connection
         // is plain HTTP.
-        Postbody pb = GetJsPostBodyForDoNavigate(jsPostbodyObject, primaryC.Type == ConnectionType.HTTP, _scriptExecutor);
+        Postbody pb = GetJsPostBodyForDoNavigate(jsPostbodyObject, primaryC.Type == ConnectionType.HTTP);
         LsapiNavMode navMode = windowMode.ToLsapiNavMode();
         // On the index page session, an external navigation is turned into one in the current
         // window.

@@ -2,31 +2,14 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using com.sap.nw.nwbc.csruntime.implementation.navigation;
-using com.sap.nw.nwbc.csruntime.implementation.navigation.services;
-using com.sap.nw.nwbc.csruntime.implementation.navigation.services.impl;
 using com.sap.nw.nwbc.httpruntime;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
-using com.sap.nw.nwbc.model.api.connection;
-using com.sap.nw.nwbc.model.api.navigation;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.model.application;
-using com.sap.nw.nwbc.setting.api;
 using com.sap.nw.nwbc.translation;
-using com.sap.nw.nwbc.util.basic;
-using com.sap.nw.nwbc.util.history;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.ui.panel.sapguiframe;
-using com.sap.nw.nwbc.uiutil.decoration;
-using com.sap.nw.sapgui.com;
-using com.sap.nw.nwbc.util.connectionsetting.impl;
-using com.sap.nw.nwbc.httpruntime.credentialCache;
-using com.sap.nw.nwbc.httpruntime.credentials;
-using com.sap.nw.nwbc.httpruntime.linktopage.impl;
 using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.httpruntime.windowexternal.api;
-using com.sap.nw.nwbc.httpruntime.controller.impl;
-using com.sap.nw.nwbc.httpruntime.controller;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 {

@@ -1,18 +1,13 @@
 using System.Collections.Concurrent;
 using System.Windows.Forms;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.csruntime.implementation.navigation.services.impl;
 
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.util.connectionsetting.impl;
-using com.sap.nw.nwbc.httpruntime.components;
 using com.sap.nw.nwbc.httpruntime.windowexternal.api;
 using com.sap.nw.nwbc.httpruntime.windowexternal;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.httpruntime.services;
-using com.sap.nw.nwbc.httpruntime.controller.impl;
 
-using com.sap.nw.nwbc.httpruntime.controller;
 
 namespace com.sap.nw.nwbc.csruntime.implementation.simulator
 {

@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using System.Text;
+
+namespace com.sap.nw.nwbc.httpruntime.navigation.portal
+{
+    /// <summary>
+    /// One key/value pair of a portal web service request or answer.
+    /// </summary>
+    public class PortalKeyValueEntry
+    {
+        public PortalKeyValueEntry(string key, string value)
+        {
+            Key = key;
+            Value = value;
+        }
+
+        public string Key { get; private set; }
+        public string Value { get; private set; }
+    }
+
+    /// <summary>
+    /// The environment entries sent with a portal web service request.
+    /// </summary>
+    public class PortalKeyValueEntryOut
+    {
+        private readonly List<PortalKeyValueEntry> _entries = new List<PortalKeyValueEntry>();
+
+        public void Add(string key, string value)
+        {
+            _entries.Add(new PortalKeyValueEntry(key, value));
+        }
+
+        public void ToString(StringBuilder sb, string prefix)
+        {
+            // TODO portal issue: element format
+            foreach (PortalKeyValueEntry entry in _entries)
+                sb.Append(entry.Key).Append(prefix).Append(entry.Value);
+        }
+    }
+
+    /// <summary>
+    /// Keys of the environment entries that the portal understands.
+    /// </summary>
+    public static class PortalKeyValueEntryIn
+    {
+        public const string ResolvingScope = "ResolvingScope";
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the host program's API (namespace com.sap.nw.nwbc.model.api.windowexternal.chrome): only what src/ uses.
+using System;
+
+namespace com.sap.nw.nwbc.model.api.windowexternal.chrome
+{
+    public interface IJsProxyApi {}
+    public interface IExternalJsProxy {}
+}
