@@ -75,8 +75,9 @@ namespace BackendStandIn
 
         // ---------- system info ----------
 
-        /// <summary>SYSTEM_INFO with CONFIGURATION (from system.xml), USER_INFO (user + defaults),
-        /// GENERAL_BUFFER_INFO (computed) and WHITE_LIST.</summary>
+        /// <summary>~api/GetSystemInfo: SYSTEM_INFO with CONFIGURATION (system.xml, filled), USER_INFO
+        /// (session user: computed keys, then system.xml defaults, then the user's upper-case
+        /// attributes), GENERAL_BUFFER_INFO (file time stamps, tag count) and WHITE_LIST.</summary>
         static void SystemInfo(Ctx x)
         {
             var sys = Data("system.xml");
@@ -88,7 +89,7 @@ namespace BackendStandIn
             var u = FindUser(x.S.User);
             var menu = Data("menu.xml");
             Put("USER", x.S.User);
-            Put("FIRST_NAME", v["FIRST_NAME"]); Put("SURNAME", v["LAST_NAME"]); Put("FULL_NAME", v["FULL_NAME"]);
+            Put("FIRST_NAME", v["FIRST_NAME"]); Put("LAST_NAME", v["LAST_NAME"]); Put("FULL_NAME", v["FULL_NAME"]);
             Put("EMAIL", v["EMAIL"]); Put("THEME", v["THEME"]);
             Put("ROLES_KEY", "R" + Hash(A(u, "roles")));
             Put("ROLES_TIMESTAMP", Stamp("menu.xml"));

@@ -16,10 +16,12 @@
 // status code 401 and success by 200 plus the session cookie.
 // Session: a request is logged on when it carries a valid SAP_SESSIONID_*, JSESSIONID or
 // MYSAPSSO2 cookie (or a header sap-mysapsso: <MYSAPSSO2 value>); if sap-client is in the query,
-// the session's client must equal it. Anything without a session gets 401 (pages: with the logon
+// the session's client must equal it (query or form). Anything without a session gets 401 (pages: with the logon
 // form), except the public parts: theme CSS, logoff, TicketIssuer (answers without Ticket).
 // ~api services answer under any path prefix, e.g. /nwbc/~api/getSystemInfo as well.
 // /sap/public/bc/icf/logoff ends the sessions of the cookies sent; their cookies stop working.
+// Pages: /sap/bc/ui2/flp = launchpad start page; any other path of a logged-on user = a small
+// application page (web GUI, Web Dynpro, portal). GET /__shutdown stops the server.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -352,7 +354,7 @@ namespace BackendStandIn
         static void Launchpad(Ctx x)
         {
             var v = Vars(x);
-            var tiles = MenuEntries(x).Where(e => e.Leaf.Name == "leaf" && A(e.Leaf, "hidden") != "X")
+            var tiles = Tree(x, "USER_MENU").Concat(Tree(x, "FAVORITES")).Where(e => e.Leaf.Name == "leaf" && A(e.Leaf, "hidden") != "X")
                 .Select(e => "<li><a href=\"" + WebUtility.HtmlEncode(LeafUrl(e.Leaf, v)) + "\">" + WebUtility.HtmlEncode(A(e.Leaf, "text")) + "</a></li>");
             Send(x, 200, "text/html", Html("Launchpad " + v["SID"], "<h1 id=\"flp\">Welcome " + WebUtility.HtmlEncode(v["FULL_NAME"]) + "</h1><ul>" + string.Concat(tiles) + "</ul>"));
         }
