@@ -1,10 +1,14 @@
 using System;
 using Microsoft.Win32;
+using com.sap.nw.nwbc.browser.ie.util;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.sapgui_com.api;
+using com.sap.nw.nwbc.settings;
+using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.util;
+using com.sap.nw.nwbc.util.config;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.httpruntime.util;
 using RuntimeUtil = com.sap.nw.nwbc.model.api.runtime.RuntimeUtil;

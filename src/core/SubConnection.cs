@@ -6,6 +6,7 @@ using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.util;
+using com.sap.nw.nwbc.util.cookiestore;
 using com.sap.nw.nwbc.util.trace;
 using System;
 using System.Collections.Generic;

@@ -3,6 +3,8 @@ using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.runtime.search;
+using com.sap.nw.nwbc.translation.api;
+using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.util;
 
 namespace com.sap.nw.nwbc.httpruntime.search

@@ -4,6 +4,7 @@ using System.Net;
 using System.Xml;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.translation.api;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 using System.Net.Http;

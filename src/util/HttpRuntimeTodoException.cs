@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using com.sap.nw.nwbc.util;
+using com.sap.nw.nwbc.util.info;
 using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.util

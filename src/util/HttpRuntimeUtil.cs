@@ -11,10 +11,12 @@ using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.translation;
+using com.sap.nw.nwbc.settings;
 using com.sap.nw.nwbc.uiutil.api;
+using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
+using com.sap.nw.nwbc.translation.api;
 
 namespace com.sap.nw.nwbc.httpruntime.util {
   /// <summary>

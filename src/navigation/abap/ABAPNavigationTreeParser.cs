@@ -3,6 +3,7 @@ using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.translation.api;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 using System;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.settings;
 using com.sap.nw.nwbc.util;
 using Log = com.sap.nw.nwbc.util.trace.Log;
 

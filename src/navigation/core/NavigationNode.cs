@@ -7,8 +7,8 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
     using com.sap.nw.nwbc.model.api;
     using com.sap.nw.nwbc.model.api.runtime;
     using com.sap.nw.nwbc.sapgui_com.api;
-    using com.sap.nw.nwbc.translation;
     using com.sap.nw.nwbc.util;
+    using com.sap.nw.nwbc.util.config;
     using com.sap.nw.nwbc.util.trace;
     using System.Text;
     using System.Collections.Generic;

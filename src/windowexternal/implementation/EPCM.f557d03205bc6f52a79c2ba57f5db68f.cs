@@ -8,7 +8,6 @@ using com.sap.nw.nwbc.httpruntime.windowexternal.api;
 using com.sap.nw.nwbc.httpruntime.windowexternal;
 using com.sap.nw.nwbc.httpruntime;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.translation;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util;
 

@@ -5,7 +5,6 @@ using com.sap.nw.nwbc.csruntime.implementation.navigation;
 using com.sap.nw.nwbc.httpruntime;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.translation;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.httpruntime.systeminfo;

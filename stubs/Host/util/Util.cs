@@ -74,10 +74,11 @@ namespace com.sap.nw.nwbc.util
     public static class EnumExtensionMethods
     {
         /// <summary>The enum member named by <paramref name="value"/> (case-insensitive), else <paramref name="defaultValue"/>.</summary>
-        public static T Parse<T>(T defaultValue, string value) where T : struct
+        public static T Parse<T>(T defaultValue, object value) where T : struct
         {
             T result;
-            return value.IsSet() && Enum.TryParse(value.Trim(), true, out result) && Enum.IsDefined(typeof(T), result) ? result : defaultValue;
+            string text = value == null ? null : value.ToString().Trim();
+            return text.IsSet() && Enum.TryParse(text, true, out result) && Enum.IsDefined(typeof(T), result) ? result : defaultValue;
         }
 
         /// <summary>The L-shape mode of an EPCM mode: the member of the same name, else the default mode.</summary>

@@ -106,4 +106,10 @@ namespace com.sap.nw.nwbc.util.trace
             Log.Write("VERBOSE", "ShellApi", null, scope + (details != null ? " " + details : ""), null);
         }
     }
+
+    public static class LogInfrastructure
+    {
+        /// <summary>The trace level in force: Verbose when HTTPRUNTIME_TRACE=1, else Warning.</summary>
+        public static TraceLevel TraceLevel { get { return Log.TraceAll ? TraceLevel.Verbose : TraceLevel.Warning; } }
+    }
 }
