@@ -13,6 +13,11 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         public string ResolvingMode;
 
         public string DecodedNwbcContext;
+
+        /// <summary>
+        /// The resolving mode that resolves in the scope of the calling node (portal ResolvingScope).
+        /// </summary>
+        public const string ResolvingModeSource = "source";
         #endregion
 
         #region init

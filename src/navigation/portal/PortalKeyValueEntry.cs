@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Security;
 using System.Text;
 
 namespace com.sap.nw.nwbc.httpruntime.navigation.portal
@@ -32,9 +33,14 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal
 
         public void ToString(StringBuilder sb, string prefix)
         {
-            // TODO portal issue: element format
+            // <prefix:KeyValueEntry><prefix:name>key</prefix:name><prefix:value>value</prefix:value></prefix:KeyValueEntry>
             foreach (PortalKeyValueEntry entry in _entries)
-                sb.Append(entry.Key).Append(prefix).Append(entry.Value);
+            {
+                sb.Append('<').Append(prefix).Append(":KeyValueEntry>");
+                sb.Append('<').Append(prefix).Append(":name>").Append(SecurityElement.Escape(entry.Key)).Append("</").Append(prefix).Append(":name>");
+                sb.Append('<').Append(prefix).Append(":value>").Append(SecurityElement.Escape(entry.Value)).Append("</").Append(prefix).Append(":value>");
+                sb.Append("</").Append(prefix).Append(":KeyValueEntry>");
+            }
         }
     }
 

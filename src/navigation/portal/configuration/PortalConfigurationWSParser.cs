@@ -41,16 +41,17 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal.configuration
 		///    <userPortalRecord xmlns="">
 		///     <mimeType xsi:type="xsd:string">text/html; charset=UTF-8</mimeType>
 		///    </userPortalRecord>
-		///    <versionData xsi:type="ns2:Map" xmlns:ns2="http://xml.apache.org/xml-soap">
-		///    <item>
-		///      <key xsi:type="xsd:string">config.appname</key>
-		///      <value xsi:type="xsd:string">QCIC_TABSTRIP</value>
-		///    </item>
-		///    <item>
-		///      <key xsi:type="xsd:string">lang</key>
-		///      <value xsi:type="xsd:string">en</value>
-		///    </item>
-		///    
+		///    <versionData>
+		///     <entries>
+		///      <EnvEntry>
+		///       <key>config.appname</key>
+		///       <value>QCIC_TABSTRIP</value>
+		///      </EnvEntry>
+		///      <EnvEntry>
+		///       <key>lang</key>
+		///       <value>en</value>
+		///      </EnvEntry>
+		///     </entries>
 		///   </versionData>
 		///   <welcomeMsg xsi:type="xsd:string">Welcome</welcomeMsg>
 		///   <lang xsi:type="xsd:string">en</lang>

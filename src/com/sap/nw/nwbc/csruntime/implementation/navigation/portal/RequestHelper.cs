@@ -248,7 +248,7 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
         /**
          * Returns SOAP request for default TFO navigation
          */
-        public static String GetDefaultTfoRequest(String systemAlias, String objectName, String obnParms, String methodName, String navSourceId)
+        public static String GetDefaultTfoRequest(String systemAlias, String objectName, String obnParms, String methodName, String navSourceId, String userLocale)
         {
             StringBuilder sb = new StringBuilder();
 
@@ -265,7 +265,7 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
                 sb.Append("<ns2:Operation xmlns:ns2=\"http://obnwebservice.portal.sap.com\">").Append(methodName).Append("</ns2:Operation>");
                 sb.Append("<ns3:ObjectName xmlns:ns3=\"http://obnwebservice.portal.sap.com\">").Append(objectName).Append("</ns3:ObjectName>");
                 sb.Append("<ns4:SystemAlias xmlns:ns4=\"http://obnwebservice.portal.sap.com\">").Append(systemAlias).Append("</ns4:SystemAlias>");
-                sb.Append("<ns5:UserLocale xmlns:ns5=\"http://obnwebservice.portal.sap.com\">").Append(navSourceId).Append("</ns5:UserLocale>");
+                sb.Append("<ns5:UserLocale xmlns:ns5=\"http://obnwebservice.portal.sap.com\">").Append(userLocale).Append("</ns5:UserLocale>");
                 sb.Append("</ns1:getDefaultTFO_1_param6>");
                 sb.Append("</getDefaultTFO>");
                 sb.Append("</soapenv:Body>" +
@@ -280,7 +280,7 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
                 sb.Append("                <ns1:getDefaultTarget_1_param7 xmlns:ns1=\"http://obnwebservice.portal.sap.com\">" +
                     "                     <ns3:ObjectName xmlns:ns3=\"http://obnwebservice.portal.sap.com\">").Append(objectName).Append("</ns3:ObjectName>" +
                     "                     <ns4:SystemAlias xmlns:ns4=\"http://obnwebservice.portal.sap.com\">").Append(systemAlias).Append("</ns4:SystemAlias>" +
-                    "                    <ns5:UserLocale xmlns:ns5=\"http://obnwebservice.portal.sap.com\">").Append(navSourceId).Append("</ns5:UserLocale>");
+                    "                    <ns5:UserLocale xmlns:ns5=\"http://obnwebservice.portal.sap.com\">").Append(userLocale).Append("</ns5:UserLocale>");
                 sb.Append("                </ns1:getDefaultTarget_1_param7>");
                 sb.Append("          </getDefaultTarget>");
                 sb.Append("    </soapenv:Body>");
