@@ -52,6 +52,26 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     }
 
     /// <summary>
+    /// True for null, DBNull and a value whose text is empty (e.g. an empty string from a page).
+    /// </summary>
+    public static bool IsObjectNullOrEmpty(this object value) {
+      return value == null || value is DBNull || String.IsNullOrEmpty(value.ToString());
+    }
+
+    /// <summary>
+    /// The URL-decoded value of the URL's sap-nwbc-context parameter, or null when it has none.
+    /// </summary>
+    public static string DecodedNwbcContextValueFromUrl(string url) {
+      const string name = "sap-nwbc-context=";
+      int index = url != null ? url.IndexOf(name, StringComparison.Ordinal) : -1;
+      if (index < 0 || (index > 0 && url[index - 1] != '?' && url[index - 1] != '&'))
+        return null;
+      string value = url.Substring(index + name.Length);
+      int end = value.IndexOfAny(new[] { '&', '#' });
+      return Uri.UnescapeDataString((end >= 0 ? value.Substring(0, end) : value).Replace('+', ' '));
+    }
+
+    /// <summary>
     /// Shows the error dialog.
     /// </summary>
     /// <param name="popupTitle">string - popup title</param>
