@@ -106,9 +106,8 @@ namespace com.sap.nw.nwbc.httpruntime.util
                 var ms = Landscape.Instance.GetMessageServerByName(targetUrl.SystemId);
                 if (targetUrl.SystemId.IsSet() && ms != null)
                 {
-                    // Either host or port matching is enough; a match on the port alone also sends
-                    // the check to the configured message server first.
-                    hostPortEquals = ms.Host.Equals(host) || ms.Port.Equals(port);
+                    // Only the configured message server with the same host and port counts.
+                    hostPortEquals = ms.Host.Equals(host) && ms.Port.Equals(port);
                 }
 
                 // Try that connection exist for configured message server

@@ -113,10 +113,10 @@ namespace com.sap.nw.nwbc.httpruntime.util
                     String _tempString = url.IsSet() ? url.ToLower() : url;
                     if (_tempString.IsSet() && _tempString.Contains("sap-client="))
                     {
-                        // Takes 14 characters, which is "sap-client=" plus a three-digit client.
-                        // Fewer than 14 remaining characters make Substring throw. Without a
-                        // client, "000" is used for the key.
-                        sap_client = _tempString.Substring(_tempString.IndexOf("sap-client=", StringComparison.Ordinal), 14);
+                        // The (at most three-digit) client after "sap-client="; without a client,
+                        // "000" is used for the key.
+                        String clientPart = _tempString.Substring(_tempString.IndexOf("sap-client=", StringComparison.Ordinal) + "sap-client=".Length).Split('&', '#')[0];
+                        if (clientPart.Length > 0) sap_client = clientPart.Substring(0, Math.Min(3, clientPart.Length));
                     }
 
                     Uri uri = arguments.CurrentDocumentUri;

@@ -176,7 +176,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
                         {
                             // Saves the response under the key without the query and returns the
                             // name of the cached file.
-                            var fileName = connection.Root.UpdateCache(response, cacheKey, "", CacheManagerType.Theme, CacheLocation.CompanyFolder);
+                            var fileName = connection.Root.UpdateCache(response, cacheKey, "", CacheManagerType.Theme, 1);
                             return fileName;
                         }
                     }
