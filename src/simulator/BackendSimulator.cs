@@ -65,8 +65,8 @@ namespace com.sap.nw.nwbc.httpruntime.simulator
             // matched by case-insensitive substring.
             responseData = "";
 
-            // Disabled turns simulation off even when UseBackendSimulator is true.
-            if (!UseBackendSimulator || (int)SimulationType == (int)SimulationType.Disabled)
+            // None turns simulation off even when UseBackendSimulator is true.
+            if (!UseBackendSimulator || SimulationType == SimulationType.None)
             {
                return false;
             }

@@ -1,17 +1,3 @@
-using System.Security;
-using System.Security.Authentication;
-using System.Security.Principal;
-using System.Windows.Forms;
-using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.httpruntime.simulator;
-using com.sap.nw.nwbc.browser;
-using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
-using com.sap.nw.nwbc.httpruntime.windowexternal.api;
-using com.sap.nw.nwbc.httpruntime.windowexternal;
-
-
-
 namespace com.sap.nw.nwbc.httpruntime.simulator
 {
     /// <summary>

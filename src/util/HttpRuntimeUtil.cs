@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
+using com.sap.nw.nwbc.httpruntime.simulator;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.translation;
@@ -49,6 +50,20 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     public static String SystemInfoPath
     {
       get { return "~api/GetSystemInfo"; }
+    }
+
+    /// <summary>
+    /// Sends a GET for a backend API (system info, navigation trees, system alias, object-based
+    /// navigation) and gives success and body. With the backend simulator on for that request,
+    /// the simulated answer comes back instead and nothing is sent.
+    /// </summary>
+    internal static async Task<KeyValuePair<bool, string>> SendBackendRequestAsync( string url, HttpConnection httpConnection, int timeout = 120000 ) {
+      string simulated;
+      if( BackendSimulator.Instance.HandleRequest( url, null, out simulated, false ) )
+        return new KeyValuePair<bool, string>( true, simulated );
+      using( var responseData = await WebUtil.SendHttpRequestAsync( url, httpConnection, "GET", true, null, false, timeout, true, false, true, true, null, true, false ) ) {
+        return new KeyValuePair<bool, string>( responseData.IsSuccessful, responseData.ContentString );
+      }
     }
 
     /// <summary>
@@ -149,10 +164,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       String sResponse;
       bool isOk;
 
-      using( var responseData = await WebUtil.SendHttpRequestAsync( url, httpConnection, "GET", true, null, false, 3000, true, false, true, true, null, true, false ) ) {
-        isOk = responseData.IsSuccessful;
-        sResponse = responseData.ContentString;
-      }
+      var answer = await SendBackendRequestAsync( url, httpConnection, 3000 );
+      isOk = answer.Key;
+      sResponse = answer.Value;
 
       Log.Debug( " The ResolveSystemAlias information is loaded from SERVER with state=" + isOk );
       Log.Debug( " ResolveSystemAlias Response:" );
