@@ -232,11 +232,16 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal
             nodeId = node?.Id;
         }
 
-        private PortalNode ParseTarget(string response)
+        /// <summary>
+        /// The path holds one node a level down to the target, which comes with its own children:
+        /// the walk stops at the node named targetNodeId, else at the end of the path.
+        /// </summary>
+        private PortalNode ParseTarget(string response, string targetNodeId = null)
         {
             PortalNavigationTree tree = response != null ? PortalNavigationWSParser.ParseNavigationTree(response) : null;
             PortalNavigationNode target = tree?.RootNodes?.FirstOrDefault();
-            while (target?.ChildNodes != null && target.ChildNodes.Count > 0)
+            while (target?.ChildNodes != null && target.ChildNodes.Count > 0 &&
+                   !(targetNodeId != null && target.Id != null && target.Id.Replace("pcd:", "") == targetNodeId.Replace("pcd:", "")))
                 target = target.ChildNodes[0];
             if (target == null)
                 return null;
@@ -247,7 +252,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal
         {
             string sourceNodeId = requestData.Session?.Node?.Id;
             string response = await PostSoap(NavigationService, RequestHelper.GetSelectedPathTreeRequest(requestData, sourceNodeId, targetNodeId, PortalRelease));
-            return ParseTarget(response);
+            return ParseTarget(response, targetNodeId);
         }
 
         private NavigationResolvingResult ToResult(PortalNode node, NavigationResolvingRequest requestData)
