@@ -260,6 +260,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         private EventRegistrations _subscibedEvents = new EventRegistrations();
         [ComVisible(false)]
         private IDSM _dsm = null;
+        /// <summary>Other EPCM instances (side panels) that also receive the events raised here.</summary>
+        [ComVisible(false)]
+        protected List<EpcmApi> _outerEventTargets = null;
+        /// <summary>Last parameters raised per namespace::name, replayed by RaiseHistoricalEvent.</summary>
+        [ComVisible(false)]
+        private readonly Dictionary<string, object> _lastEvents = new Dictionary<string, object>();
 
         #endregion
 
@@ -825,7 +831,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                         }
                     }
 
-                    HttpConnection _HttpConnection = HttpRuntimeUtil.CurrentConnection;
+                    HttpConnection _HttpConnection = URLTools.CurrentConnection;
                     // SMP backend connections build the post body differently, so the connection
                     // type must be known before the request is created.
                     Postbody jsPostBodyForDoNavigate = JsHelper.GetJsPostBodyForDoNavigate(postBodyObj, _HttpConnection.Type == ConnectionType.SMP_BACKEND);
@@ -1050,6 +1056,42 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         #endregion
 
         #region non scripting properties
+
+        [ComVisible(false)]
+        public void RegisterEventTarget(EpcmApi target)
+        {
+            lock (_lastEvents)
+            {
+                // A new list is built on each change, so a dispatch running over the old list is not disturbed.
+                List<EpcmApi> targets = _outerEventTargets == null ? new List<EpcmApi>() : new List<EpcmApi>(_outerEventTargets);
+                if (!targets.Contains(target)) targets.Add(target);
+                _outerEventTargets = targets;
+            }
+        }
+
+        [ComVisible(false)]
+        public void UnregisterEventTarget(EpcmApi target)
+        {
+            lock (_lastEvents)
+            {
+                if (_outerEventTargets == null) return;
+                List<EpcmApi> targets = new List<EpcmApi>(_outerEventTargets);
+                targets.Remove(target);
+                _outerEventTargets = targets;
+            }
+        }
+
+        [ComVisible(false)]
+        protected void RememberEvent(string nameSpace, string name, object parameters)
+        {
+            lock (_lastEvents) _lastEvents[nameSpace + "$$" + name] = parameters;
+        }
+
+        [ComVisible(false)]
+        protected bool TryGetRememberedEvent(string nameSpace, string name, out object parameters)
+        {
+            lock (_lastEvents) return _lastEvents.TryGetValue(nameSpace + "$$" + name, out parameters);
+        }
 
         [ComVisible(false)]
         public bool IsSubscribed(string nameSpace, string name)

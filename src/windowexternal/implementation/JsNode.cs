@@ -127,7 +127,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
                             if (toJson) jsArray = JsonConverter.ConvertObjectToJson(children);
                             else jsArray = JsHelper.CreateJsArray(children, _scriptHandler);
-                            AsyncHelper.InvokeCallback(success, jsArray, _scriptHandler, _scriptExecutor);
+                            AsyncHelper.InvokeCallback(success, new object[] { jsArray }, _scriptHandler, _scriptExecutor);
                         }
                     }
                     catch (Exception e)

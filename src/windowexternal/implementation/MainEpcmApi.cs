@@ -164,14 +164,28 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
         #endregion
 
+        /// <summary>
+        /// The opener event is raised in this window the same way as an event received from outside.
+        /// </summary>
         public override void receiveOpenerEvent(string nameSpace, string name, object parameters, object sourceId = null)
         {
-            throw new NotImplementedException(); // TODO issue 7
+            receiveEvent(nameSpace, name, parameters);
         }
 
+        /// <summary>
+        /// Replays the last event raised here with this namespace and name, if any, to the
+        /// subscribers here and in the side panels, without bubbling to openers again.
+        /// </summary>
+        [ComVisible(false)]
         internal override void RaiseHistoricalEvent(string nameSpace, string name)
         {
-            throw new NotImplementedException(); // TODO issue 7
+            using (new Footprint(this, "RaiseHistoricalEvent", nameSpace, "::", name))
+            {
+                object parameters;
+                if (!TryGetRememberedEvent(nameSpace, name, out parameters)) return;
+                object pReturnResult = null;
+                InternalRaiseEvent(nameSpace, name, parameters, null, ref pReturnResult, true, false);
+            }
         }
 
         #region InternalRaiseEvent
@@ -199,7 +213,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
                 // Only the child-to-parents namespace bubbles to openers, and only when the caller
                 // asks for the check; outer targets pass false, so they do not bubble again.
-                if ((true == bChildToParentsNamespaceCheck) && (nameSpace == "urn:com.ralvalor.portal:childToParents"))
+                if ((true == bChildToParentsNamespaceCheck) && (nameSpace == "urn:com.sapportals.portal:childToParents"))
                 {
                     raiseOpenerEvent(nameSpace, name, parameters, sourceId);
                 }

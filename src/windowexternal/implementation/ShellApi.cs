@@ -790,8 +790,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       List<JsNode> list = new List<JsNode>();
       foreach (IBaseLink link in recents)
       {
-        // Every recent entry is exposed as a standard page, whatever node it refers to.
-        list.Add(new JsNode(link.NodeId, link.DisplayName, link.Url, NodeType.STANDARD_PAGE, _scriptHandler, _scriptExecutor));
+        // Every recent entry is exposed as a top-level node (level 0), whatever node it refers to.
+        list.Add(new JsNode(link.NodeId, link.DisplayName, link.Url, 0, _scriptHandler, _scriptExecutor));
       }
       // For JSON the list is serialized directly, so no script array is created.
       if (toJson)
@@ -821,7 +821,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       List<JsNode> list = new List<JsNode>();
       foreach (IFavorite fav in favorites)
       {
-        list.Add(new JsNode(fav.NodeId, fav.Name, fav.Url, NodeType.STANDARD_PAGE, _scriptHandler, _scriptExecutor));
+        list.Add(new JsNode(fav.NodeId, fav.Name, fav.Url, 0, _scriptHandler, _scriptExecutor));
       }
       using (new Footprint(null, "[", list.Count, "]")) {
         JsObj[] l = new JsObj[list.Count];

@@ -72,7 +72,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 _lsapi.Dispose();
                 _lsapi = null;
 
-                _dataContext.Dispose();
+                _dataContext?.Dispose();
                 _dataContext = null;
 
                 _correspondingSession = null;

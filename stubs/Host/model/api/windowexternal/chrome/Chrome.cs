@@ -3,6 +3,9 @@ using System;
 
 namespace com.sap.nw.nwbc.model.api.windowexternal.chrome
 {
-    public interface IJsProxyApi {}
+    public interface IJsProxyApi
+    {
+        object Invoke(string functionName, string parameters);
+    }
     public interface IExternalJsProxy {}
 }
