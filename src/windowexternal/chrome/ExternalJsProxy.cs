@@ -6,7 +6,7 @@ using com.sap.nw.nwbc.model.api.windowexternal.chrome;
 using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.util.trace.ambit;
+using Ambits = com.sap.nw.nwbc.httpruntime.util.Ambits;
 using System.Collections.Generic;
 using System;
 using System.Web.Script.Serialization;

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using com.sap.nw.nwbc.httpruntime.core;
+using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.session;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api;

@@ -322,7 +322,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
                 // The help page always opens in a new headerless window and is never put in
                 // history.
-                var data = new NavTargetResolvingRequest(_helpPage, LsapiNavMode.NewHeaderless, null, toHistory, null, null, WindowExternal.Session, context, postdata, null, null, null, null);
+                var data = new NavTargetResolvingRequest(_helpPage, LsapiNavMode.NewHeaderless, context, toHistory, postdata, null, WindowExternal.Session, null, null, null, null, null, null);
 
                 HttpRuntimeUtil.ActivePrimaryConnection.ResolveAndNavigate(data);
             }
@@ -492,7 +492,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                     Session session = WindowExternal == null ? null : WindowExternal.Session;
 
                     NavTargetResolvingRequest data = new NavTargetResolvingRequest(location, mode, null, toHistory, postBodyObj,
-                                                     getParamsObj, session, title, windowAttributes, windowId, workProtect);
+                                                     getParamsObj, session, title, windowAttributes, windowId, workProtect, null, null);
 
                     HttpRuntimeUtil.ActivePrimaryConnection.ResolveAndNavigate(data);
                 }
@@ -952,7 +952,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                                                                context, history,
                                                                postBodyObj, null,
                                                                WindowExternal.Session, targetTitle, winFeatures,
-                                                               winName);
+                                                               winName, null, null, null);
             }
         }
 

@@ -1,4 +1,5 @@
 using com.sap.nw.nwbc.httpruntime.core;
+using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.session;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.httpruntime.windowexternal.chrome;
@@ -8,7 +9,6 @@ using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.uiutil.api;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.util.trace.ambit;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

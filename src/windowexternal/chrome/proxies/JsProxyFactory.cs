@@ -1,6 +1,6 @@
 using com.sap.nw.nwbc.model.api.windowexternal.chrome;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.util.trace.ambit;
+using Ambits = com.sap.nw.nwbc.httpruntime.util.Ambits;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
