@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
+using com.sap.nw.nwbc.httpruntime.simulator;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.settings;
@@ -51,6 +52,40 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     public static String SystemInfoPath
     {
       get { return "~api/GetSystemInfo"; }
+    }
+
+    /// <summary>
+    /// Sends a GET for a backend API (system info, navigation trees, system alias, object-based
+    /// navigation) and gives success and body. With the backend simulator on for that request,
+    /// the simulated answer comes back instead and nothing is sent.
+    /// </summary>
+    internal static async Task<KeyValuePair<bool, string>> SendBackendRequestAsync( string url, HttpConnection httpConnection, int timeout = 120000 ) {
+      string simulated;
+      if( BackendSimulator.Instance.HandleRequest( url, null, out simulated, false ) )
+        return new KeyValuePair<bool, string>( true, simulated );
+      using( var responseData = await WebUtil.SendHttpRequestAsync( url, httpConnection, "GET", true, null, false, timeout, true, false, true, true, null, true, false ) ) {
+        return new KeyValuePair<bool, string>( responseData.IsSuccessful, responseData.ContentString );
+      }
+    }
+
+    /// <summary>
+    /// True for null, DBNull and a value whose text is empty (e.g. an empty string from a page).
+    /// </summary>
+    public static bool IsObjectNullOrEmpty(this object value) {
+      return value == null || value is DBNull || String.IsNullOrEmpty(value.ToString());
+    }
+
+    /// <summary>
+    /// The URL-decoded value of the URL's sap-nwbc-context parameter, or null when it has none.
+    /// </summary>
+    public static string DecodedNwbcContextValueFromUrl(string url) {
+      const string name = "sap-nwbc-context=";
+      int index = url != null ? url.IndexOf(name, StringComparison.Ordinal) : -1;
+      if (index < 0 || (index > 0 && url[index - 1] != '?' && url[index - 1] != '&'))
+        return null;
+      string value = url.Substring(index + name.Length);
+      int end = value.IndexOfAny(new[] { '&', '#' });
+      return Uri.UnescapeDataString((end >= 0 ? value.Substring(0, end) : value).Replace('+', ' '));
     }
 
     /// <summary>
@@ -131,10 +166,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       String sResponse;
       bool isOk;
 
-      using( var responseData = await WebUtil.SendHttpRequestAsync( url, httpConnection, "GET", true, null, false, 3000, true, false, true, true, null, true, false ) ) {
-        isOk = responseData.IsSuccessful;
-        sResponse = responseData.ContentString;
-      }
+      var answer = await SendBackendRequestAsync( url, httpConnection, 3000 );
+      isOk = answer.Key;
+      sResponse = answer.Value;
 
       Log.Debug( " The ResolveSystemAlias information is loaded from SERVER with state=" + isOk );
       Log.Debug( " ResolveSystemAlias Response:" );

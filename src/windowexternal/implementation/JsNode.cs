@@ -9,7 +9,7 @@ using com.sap.nw.nwbc.uiutil.api;
 using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.httpruntime.util;
+using Ambits = com.sap.nw.nwbc.httpruntime.util.Ambits;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -129,7 +129,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
                             if (toJson) jsArray = JsonConverter.ConvertObjectToJson(children);
                             else jsArray = JsHelper.CreateJsArray(children, _scriptHandler);
-                            AsyncHelper.InvokeCallback(success, jsArray, _scriptHandler, _scriptExecutor);
+                            AsyncHelper.InvokeCallback(success, new object[] { jsArray }, _scriptHandler, _scriptExecutor);
                         }
                     }
                     catch (Exception e)
