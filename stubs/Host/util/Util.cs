@@ -177,10 +177,4 @@ namespace com.sap.nw.nwbc.util
             }
         }
     }
-
-    public class NwbcException : Exception
-    {
-        public NwbcException(string message) : base(message) { }
-        public NwbcException(string message, Exception inner) : base(message, inner) { }
-    }
 }
