@@ -1,6 +1,5 @@
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.util.trace.ambit;
 using com.sap.nw.nwbc.sapgui_com.api;
 using System.IO;
 using com.sap.nw.nwbc.model.api.runtime;
