@@ -53,7 +53,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
             if (__lastAbapQuery.HasMoreItems) return false;
             // The new query must extend the cached one and target the same connection; a cached
             // result with a null connection throws here.
-            bool startsWith = newQuery.StartsWith(__lastAbapQuery.Query) && __lastAbapQuery.Connection.Equals(connection);
+            bool startsWith = newQuery.StartsWith(__lastAbapQuery.Query, StringComparison.Ordinal) && __lastAbapQuery.Connection.Equals(connection);
             bool reusable = false;
             // case ignored as long as ABAP-WS does not ignore case as well, unfortunately this is SAP's decision and no configuration
             foreach (Node node in __lastAbapQuery)

@@ -80,6 +80,12 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo {
         public String ResolveSystemAlias { get; protected set; }
         public String SystemAliasLastModified { get; protected set; }
 
+        //  <Themes and search services>
+        public String UseThemes { get; protected set; }
+        public String GetThemes { get; protected set; }
+        public String GetQueriedApplications { get; protected set; }
+        public String MaxAltModes { get; protected set; }
+
         /// <summary>
         /// Constructor is private. Instances are created by the
         /// Initialize factory method.
@@ -201,6 +207,23 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo {
                         break; 
                     case "EXPAND_HOST":
                         config.ExpandHost = pair.Value;
+                        break;
+                    case "USE_THEMES":
+                        config.UseThemes = pair.Value;
+                        break;
+                    case "GET_THEMES":
+                    case "ABAP_WS_GET_THEMES":
+                        config.GetThemes = pair.Value;
+                        break;
+                    case "GET_QUERIED_APPLICATIONS":
+                    case "NWBC_SEARCH_SERVICE_PATH":
+                        config.GetQueriedApplications = pair.Value;
+                        break;
+                    case "MAX_ALT_MODES":
+                        config.MaxAltModes = pair.Value;
+                        break;
+                    case "SYSTEM_INSTANCE_NAME":
+                        config.System.instance_name = pair.Value;
                         break;
                     
                     // Keys that are known but not used here are skipped without a warning.

@@ -13,6 +13,7 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo {
         public String host { get; set; }
         public String id { get; set; }
         public String instance { get; set; }
+        public String instance_name { get; set; }
         public String service { get; set; }
         public String release { get; set; }
         public String release_basis { get; set; }

@@ -51,7 +51,7 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo
         public string DefaultContext { get { return Get("DEFAULT_CONTEXT"); } }
         public string DefaultContextOrigin { get { return Get("DEFAULT_CONTEXT_ORIGIN"); } }
         public string WelcomeMessage { get { return Get("WELCOME_MESSAGE"); } }
-        public string RolesKey { get { return Get("ROLES_KEY"); } }
+        public string RolesKey { get { return Get("ROLES_KEY"); } set { _values["ROLES_KEY"] = value; } }
         public string RolesTimeStamp { get { return Get("ROLES_TIMESTAMP"); } }
         public string SapMenuKey { get { return Get("SAP_MENU_KEY"); } }
         public string SapMenuName { get { return Get("SAP_MENU_NAME"); } }

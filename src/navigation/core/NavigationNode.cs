@@ -322,6 +322,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
 
         internal void SetLinkCollectionIDs(List<string> listOfUniqueNodeIds)
         {
+            // The constructor logs the unfinished path; it is not thrown, so tree parsing goes on.
             if (listOfUniqueNodeIds != null && listOfUniqueNodeIds.Count > 0)
                 new HttpRuntimeTodoException();
 

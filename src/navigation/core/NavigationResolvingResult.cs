@@ -14,6 +14,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
 
         public bool SuspendCurrentSession { get; internal set; }
         public bool ResumeLastSession { get; internal set; }
+        public bool Unresolved { get; internal set; }
         public LsapiNavMode NavigationMode { get; internal set; }
 
         internal Node TargetNode { get; set; }
