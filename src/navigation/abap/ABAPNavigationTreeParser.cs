@@ -51,6 +51,12 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 				NavigationNodeType type = NavigationNodeType.Unknown;
 				while (reader.Read())
 				{
+					// As in the XmlReader overload: an empty element such as <SIDE_PANELS/> has no
+					// end tag, so reading its content would swallow the following items.
+					if (reader.IsEmptyElement)
+					{
+						continue;
+					}
 					switch (reader.NodeType)
 					{
 						case XmlNodeType.SignificantWhitespace:

@@ -157,14 +157,9 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
       /// </summary>
       internal virtual async Task<bool> NavigateToTarget(NavigationResolvingRequest requestData,
           NavigationResolvingResult resolvedNavData) {
-         // A null result means resolution failed. The cast below assumes an OBN request and throws
-         // for any other request type.
+         // A null result means resolution failed.
          if (resolvedNavData == null) {
-            var title = Translation.Get(NwbcTextID.SH_NO_CONTENT_TEXT);
-            var message = Translation.Get(NwbcTextID.TXTID_FND_NAVIGATION_FAILED);
-            var obnRequestData = (OBNResolvingRequest) requestData;
-            message = message.Replace("%0", obnRequestData.SystemAlias + "." + obnRequestData.ObjectName + "." + obnRequestData.MethodName);
-            HttpRuntimeUtil.ShowErrorDialog(title, message);
+            ShowError(requestData);
             // With the simulator set not to navigate, the failure counts as handled and returns
             // true.
             if (TestContentSimulator.Instance.DoNotNavigate) return true;
@@ -174,7 +169,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
          bool keepHighlighting = false;
          // GetTargetNode may change the highlighting flag, so its returned value replaces the
          // local one.
-         var result = await GetTargetNode(resolvedNavData, requestData.Session.Id, keepHighlighting, null);
+         var result = await GetTargetNode(resolvedNavData, requestData.Session?.Id, keepHighlighting, null);
          keepHighlighting = result.Key;
          Node targetNode = result.Value;
 
@@ -439,8 +434,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
       protected void ShowError(NavigationResolvingRequest requestData) {
          var title = Translation.Get(NwbcTextID.SH_NO_CONTENT_TEXT);
          var message = Translation.Get(NwbcTextID.TXTID_FND_NAVIGATION_FAILED);
-         var obnRequestData = (OBNResolvingRequest) requestData;
-         message = message.Replace("%0", obnRequestData.SystemAlias + "." + obnRequestData.ObjectName + "." + obnRequestData.MethodName);
+         var obnRequestData = requestData as OBNResolvingRequest;
+         message = message.Replace("%0", obnRequestData != null
+             ? obnRequestData.SystemAlias + "." + obnRequestData.ObjectName + "." + obnRequestData.MethodName
+             : (requestData as NavTargetResolvingRequest)?.NavigationTarget);
          HttpRuntimeUtil.ShowErrorDialog(title, message);
       }
    }
