@@ -58,9 +58,11 @@ namespace com.sap.nw.nwbc.httpruntime.services
                     }
                 }
 
-                // Runs on every uncancelled call, cache hits included, and can store null or an
-                // empty list for the query.
-                AssociatedCache.AddToCache(query, foundNodes);
+                // Runs on every call not cancelled by now, cache hits included, and can store null
+                // or an empty list for the query; the empty list of a request cancelled while it
+                // ran is not stored, so the query is fetched again next time.
+                if (!ct.IsCancellationRequested)
+                    AssociatedCache.AddToCache(query, foundNodes);
             }
 
             return foundNodes;

@@ -41,9 +41,8 @@ namespace com.sap.nw.nwbc.httpruntime.services
                 connectionUrl += servicepath;
                 // Special context parameter for history in start menu
                 String defaultNWBCContext = connection.GetSysParamValue(SystemInfoParamT.NWBC_CONTEXT);
-                // Appended with "&", so this relies on the service path already containing a "?"
-                // query.
-                connectionUrl += defaultNWBCContext.IsSet() ? "&" + defaultNWBCContext : "";
+                // Appended with "&" after a query the service path already has, else with "?".
+                connectionUrl += defaultNWBCContext.IsSet() ? (connectionUrl.Contains("?") ? "&" : "?") + defaultNWBCContext : "";
 
 
 #pragma warning disable SYSLIB0014

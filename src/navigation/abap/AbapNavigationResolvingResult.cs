@@ -239,7 +239,8 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
                             }
                             break;
                         case XmlNodeType.Text: //Display the text in each element.
-                            if (currentElementName != null)
+                            // As in the tree parser, the first text of a repeated tag is kept.
+                            if (currentElementName != null && !map.ContainsKey(currentElementName))
                                 map.Add(currentElementName, reader.Value);
                             break;
                     }
