@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.model.api;
@@ -114,8 +115,8 @@ public class URLTools
 
                     var hashIndex = url.IndexOf("#", StringComparison.CurrentCultureIgnoreCase);
 
-                    // Setting value '0' if hash not found.
-                    int urlSubStringIndex = hashIndex > 0 ? hashIndex : 0;
+                    // Setting the URL length if hash not found, so a parameter at the end counts as last.
+                    int urlSubStringIndex = hashIndex > 0 ? hashIndex : url.Length;
 
                     // Comparing indexItemToReplace length with url length after skipping url part.
                     bool isHashExist = indexItemToReplace + itemToReplace.Length == url.Length - (url.Length - urlSubStringIndex);
@@ -125,9 +126,9 @@ public class URLTools
                     // The first parameter after "?" is removed together with its trailing "&" so
                     // "?" stays; otherwise its leading separator ("&" or "?") is removed with it.
                     if (preceedingCharBeforeParam == '?' && !isHashExist)
-                        url = url.Replace(itemToReplace + "&", string.Empty, StringComparison.CurrentCultureIgnoreCase);
+                        url = Regex.Replace(url, Regex.Escape(itemToReplace + "&"), string.Empty, RegexOptions.IgnoreCase);
                     else
-                        url = url.Replace((preceedingCharBeforeParam + itemToReplace), string.Empty, StringComparison.CurrentCultureIgnoreCase);
+                        url = Regex.Replace(url, Regex.Escape(preceedingCharBeforeParam + itemToReplace), string.Empty, RegexOptions.IgnoreCase);
                 }
             }
         }
