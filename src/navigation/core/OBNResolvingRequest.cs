@@ -11,6 +11,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         public string ObjectName;
         public string MethodName;
         public string ResolvingMode;
+        /// <summary>
+        /// ResolvingMode value that asks to resolve in the source system (compared without case).
+        /// </summary>
+        public const string ResolvingModeSource = "source";
 
         public string DecodedNwbcContext;
         #endregion
