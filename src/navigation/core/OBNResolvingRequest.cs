@@ -17,11 +17,6 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         public const string ResolvingModeSource = "source";
 
         public string DecodedNwbcContext;
-
-        /// <summary>
-        /// The resolving mode that resolves in the scope of the calling node (portal ResolvingScope).
-        /// </summary>
-        public const string ResolvingModeSource = "source";
         #endregion
 
         #region init
