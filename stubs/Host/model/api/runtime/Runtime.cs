@@ -31,6 +31,12 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public virtual String Name { get { return LandscapeService != null ? LandscapeService.Name : null; } }
         public virtual ConnectionType Type { get; set; }
         public virtual LandscapeService LandscapeService { get; protected set; }
+        /// <summary>The runtime that made this connection.</summary>
+        public Runtime Runtime { get; protected set; }
+        /// <summary>For a sub-connection: the GUID of its parent's landscape entry.</summary>
+        public String ParentLandscapeServiceGuid { get; set; }
+        public bool IsTemporaryConnection { get; set; }
+        public bool IsLoggedIn { get { return Status != null && Status.State == ConnectionState.Online; } }
         public virtual ConnectionStatus Status { get { return _status; } protected internal set { _status = value; } }
         public virtual String Url { get; set; }
         public virtual String StartupUrl { get; set; }
@@ -53,6 +59,8 @@ namespace com.sap.nw.nwbc.model.api.runtime
         }
         public virtual Task Connect(SncSsoLogonMode sncssoMode, CanvasWindowId windowId) { return Connect(windowId); }
         public virtual void Disconnect() { Status = ConnectionStatus.Default(ConnectionState.Unset); }
+        /// <summary>Disconnects and keeps the reason in Status.Details.</summary>
+        public virtual void Disconnect(String details) { Status = new ConnectionStatus(ConnectionState.Offline, details); }
         public virtual void Deactivate() { Status = ConnectionStatus.Default(ConnectionState.Unset); }
         public virtual void Shutdown() { Disconnect(); }
         public virtual void ClearAll() { }
@@ -88,7 +96,33 @@ namespace com.sap.nw.nwbc.model.api.runtime
                 foreach (Cookie c in response.Cookies) _cookies.Add(c);
         }
     }
-    public abstract class PrimaryConnection : Connection {}
+    /// <summary>A connection of a landscape entry: name, runtime, entry, logon window, SNC mode.</summary>
+    public abstract class PrimaryConnection : Connection
+    {
+        /// <summary>Raised when a connection tells the host that its logon finished (the host shows its window).</summary>
+        public static event Action<PrimaryConnection, CanvasWindowId, Task<bool>> LogonFinished;
+
+        protected CanvasWindowId _windowId;
+        private readonly String _name;
+
+        protected PrimaryConnection(String name, Runtime runtime, ILandscapeItem landscapeService)
+        {
+            _name = name;
+            Runtime = runtime;
+            LandscapeService = landscapeService as LandscapeService;
+        }
+
+        public override String Name { get { return LandscapeService != null ? LandscapeService.Name : _name; } }
+        protected SncSsoLogonMode SncSsoMode { get; set; }
+
+        protected void SetStatus(ConnectionState state) { Status = ConnectionStatus.Default(state); }
+
+        protected void FireUICallBackLogonFinished(CanvasWindowId windowId, Task<bool> loading)
+        {
+            var handler = LogonFinished;
+            if (handler != null) handler(this, windowId, loading);
+        }
+    }
     public abstract class Node
     {
         protected Node(Connection connection, string id)
@@ -197,35 +231,126 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public virtual void Dispose() { }
     }
     public interface IWindowExternal {}
-    public interface IRuntimeEvents {}
-    public interface ISessionContextEvents {}
+    /// <summary>What the runtime tells the host (and asks it); the host implements it.</summary>
+    public interface IRuntimeEvents
+    {
+        void OnNavigate(NavigationContext context);
+        void OnCannotResolveIntent(string intent);
+        void LoadRecents();
+        void EvContentChanged();
+        void EvAddRemoteSearchProviders();
+        void EvDynamicSearchProviderAdded(Session session, string url);
+        void EvTitleChanged(SessionId sessionId, string title);
+        void EvRefreshLShape(SessionId sessionId);
+        void EvCloseSession(SessionId sessionId);
+        void EvRefreshSession(SessionId sessionId);
+        void EvResumeLastSuspendedURL(Connection connection, SessionId sessionId);
+        void EvResumeSuspendedURL(Connection connection, SessionId sessionId, string url, bool useSuspendedUrlForResume, Postbody postBody);
+        bool SuspendedUrlExists(SessionId sessionId);
+        void EvFlpReadyToUse(bool ready, string tabId);
+        void EvFlpThemeChanged();
+        void EvGetFlpTheme(string theme);
+        void EvGetFlpVersion(string version);
+        void EvSetFlpLanguage(string language, string tabId);
+        void EvResolveStartupIntent(string intent);
+        void EvDemandLogOff(string logOffUrl);
+        /// <summary>Key: prevent a history entry; Value: the host's own node with this id, or null.</summary>
+        Task<KeyValuePair<bool, Node>> FindClientNode(string uniqueId);
+        Task<Node> FindNodeById(string id);
+        Node GetIndexPageNode();
+        Node GetEasyAccessPageNode();
+        string GetClientVersion();
+        string GetPatchLevel();
+    }
+
+    /// <summary>What the runtime tells the host about its browser sessions; the host implements it.</summary>
+    public interface ISessionContextEvents
+    {
+        void EvReceiveEvent(string nameSpace, string name, string parameter);
+        void EvUnsubscribedReceiveEvent(string nameSpace, string name, string parameter);
+        void EvEPCMSetPopupSize(object width, object height);
+        void EvGetOpenerWindowExternal(SessionId sessionId, ref IWindowExternal openerExternal);
+    }
     public interface IBackend {}
     public class ConnectionStatus
     {
-        public ConnectionStatus(ConnectionState state, string message)
+        public ConnectionStatus(ConnectionState state, string details)
         {
             State = state;
-            Message = message;
+            Details = details;
         }
 
         public ConnectionState State { get; private set; }
-        public string Message { get; private set; }
+        /// <summary>Why the connection is in this state (e.g. the logon error), or null.</summary>
+        public string Details { get; set; }
 
         public static ConnectionStatus Default(ConnectionState state) { return new ConnectionStatus(state, null); }
 
         public override bool Equals(object obj)
         {
             ConnectionStatus other = obj as ConnectionStatus;
-            return other != null && other.State == State && other.Message == Message;
+            return other != null && other.State == State && other.Details == Details;
         }
 
         public override int GetHashCode() { return State.GetHashCode(); }
-        public override string ToString() { return State + (Message != null ? " (" + Message + ")" : ""); }
+        public override string ToString() { return State + (Details != null ? " (" + Details + ")" : ""); }
     }
     public class CanvasWindowId {}
-    public class NavigationContext {}
-    public class Postbody {}
-    public class UrlQueryString : Postbody {}
+    /// <summary>A navigation the runtime asks the host to perform (IRuntimeEvents.OnNavigate).</summary>
+    public class NavigationContext
+    {
+        public NavigationContext(Node node) { Node = node; }
+
+        public Node Node { get; private set; }
+        public string Title { get; set; }
+        public LsapiNavMode NavigationMode { get; set; }
+        public SessionId CallingSessionId { get; set; }
+        public WindowOpenAttributes WindowAttributes { get; set; }
+        public bool ProtectedWork { get; set; }
+        public bool PutToHistory { get; set; }
+        public Postbody Postbody { get; set; }
+        public bool SuspendCurrentSession { get; set; }
+        public string TerminationAttrKey { get; set; }
+
+        public override string ToString()
+        {
+            return "Navigate " + (Node != null ? Node.Url : null) + " mode=" + NavigationMode + (Title != null ? " title=" + Title : "");
+        }
+    }
+
+    /// <summary>window.open features ("width=100,height=200,..."), as name/value pairs.</summary>
+    public class WindowOpenAttributes : Dictionary<string, string>
+    {
+        public static WindowOpenAttributes Parse(string features)
+        {
+            var result = new WindowOpenAttributes();
+            foreach (string part in (features ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] pair = part.Split(new[] { '=' }, 2);
+                result[pair[0].Trim()] = pair.Length > 1 ? pair[1].Trim() : "";
+            }
+            return result;
+        }
+    }
+
+    /// <summary>A URL query string ("a=1&amp;b=2") that parameters are appended to.</summary>
+    public class UrlQueryString
+    {
+        protected string _query;
+        public UrlQueryString(string query) { _query = query; }
+        public string AsStringQuery { get { return _query; } }
+        public void Append(string parameter)
+        {
+            _query = String.IsNullOrEmpty(_query) ? parameter : _query + "&" + parameter;
+        }
+        public override string ToString() { return _query; }
+    }
+
+    /// <summary>The body posted with a navigation, in query-string form.</summary>
+    public class Postbody : UrlQueryString
+    {
+        public Postbody(string query) : base(query) { }
+    }
     public class SessionId
     {
         public SessionId(string id) { Id = id; }
@@ -234,11 +359,192 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public override int GetHashCode() { return Id.GetHashCode(); }
         public override string ToString() { return Id; }
     }
-    public class Link {}
-    public class Icons {}
-    public static class RuntimeUtil {}
+    /// <summary>An entry of a node's link collection (a tree of links).</summary>
+    public class Link
+    {
+        public Link(string id, string displayName, string url, CanvasAppType canvasAppType, Node node, Link parent)
+        {
+            Id = id; DisplayName = displayName; Url = url; CanvAppType = canvasAppType; Node = node; Parent = parent;
+        }
+
+        public string Id { get; private set; }
+        public string DisplayName { get; private set; }
+        public string Url { get; private set; }
+        public CanvasAppType CanvAppType { get; private set; }
+        public Node Node { get; private set; }
+        public Link Parent { get; private set; }
+        public IList<Link> Children { get; set; }
+    }
+
+    public enum NodeIconType
+    {
+        UNSPECIFIED = 0,
+        SAPEVENTQUEUE = 1,
+        SERVER_PROVIDED = 2,
+        THEMED_ICON = 3,
+        CLIENT = 4,
+        USER = 5,
+    }
+
+    public class NodeIconUri
+    {
+        public NodeIconUri(string url, NodeIconType type) { Url = url; Type = type; }
+        public string Url { get; private set; }
+        public NodeIconType Type { get; private set; }
+        public override string ToString() { return Type + ":" + Url; }
+    }
+
+    /// <summary>A node's icons by kind; the best is the one of the highest kind (USER first).</summary>
+    public class Icons : Dictionary<NodeIconType, NodeIconUri>
+    {
+        public NodeIconUri BestValidIconUri
+        {
+            get { return Keys.Count == 0 ? null : this[Keys.Max()]; }
+        }
+
+        public string BestValidIconUrl { get { return BestValidIconUri != null ? BestValidIconUri.Url : null; } }
+
+        public void AddOrReplaceIconUri(NodeIconUri uri) { this[uri.Type] = uri; }
+
+        public bool ContainsIconUrisThisUrl(NodeIconType type, string url)
+        {
+            NodeIconUri uri;
+            return TryGetValue(type, out uri) && uri.Url == url;
+        }
+
+        public ResIcons ToResIcons() { return new ResIcons(BestValidIconUrl); }
+    }
+
+    /// <summary>The icon URLs by size.</summary>
+    public class ResIcons
+    {
+        public ResIcons(string url) { BestValidIconUrl48X48 = url; }
+        public string BestValidIconUrl48X48 { get; private set; }
+    }
+
+    /// <summary>Helpers of the host for URLs and connections.</summary>
+    public static class RuntimeUtil
+    {
+        /// <summary>Marks a launchpad target that starts a GUI transaction.</summary>
+        public const string EpFlpTransactionViewPrefix = "Shell-startGUI";
+
+        private static readonly List<Connection> _subConnections = new List<Connection>();
+        public static List<Connection> SubConnections { get { return _subConnections; } }
+
+        /// <summary>Set by the host when it stopped waiting for the launchpad to report ready.</summary>
+        public static bool FlpPollingTimeoutRaised { get; set; }
+
+        /// <summary>Whether the desktop GUI client is installed in the version needed (SapguiEnvironment).</summary>
+        public static bool IsRequiredSapguiVersionInstalled
+        {
+            get { return com.sap.nw.nwbc.sapgui_com.api.SapguiEnvironment.IsRequiredSapguiVersionInstalled; }
+        }
+
+        public static string GetUrlParameterValue(string url, string name)
+        {
+            if (url == null) return null;
+            int q = url.IndexOf('?');
+            if (q < 0) return null;
+            string query = url.Substring(q + 1);
+            int hash = query.IndexOf('#');
+            if (hash >= 0) query = query.Substring(0, hash);
+            foreach (string part in query.Split('&'))
+            {
+                string[] pair = part.Split(new[] { '=' }, 2);
+                if (pair[0].Equals(name, StringComparison.OrdinalIgnoreCase))
+                    return pair.Length > 1 ? Uri.UnescapeDataString(pair[1]) : "";
+            }
+            return null;
+        }
+
+        /// <summary>Appends "name=value" (escaped), or replaces the value when the parameter is there.</summary>
+        public static void AddOrReplaceUrlParameter(ref string url, string name, string value)
+        {
+            if (url == null) return;
+            string fragment = "";
+            int hash = url.IndexOf('#');
+            if (hash >= 0) { fragment = url.Substring(hash); url = url.Substring(0, hash); }
+            string pair = name + "=" + Uri.EscapeDataString(value ?? "");
+            int q = url.IndexOf('?');
+            if (q < 0)
+                url = url + "?" + pair;
+            else
+            {
+                List<string> parts = url.Substring(q + 1).Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                int i = parts.FindIndex(p => p.Split('=')[0].Equals(name, StringComparison.OrdinalIgnoreCase));
+                if (i >= 0) parts[i] = pair; else parts.Add(pair);
+                url = url.Substring(0, q) + "?" + String.Join("&", parts);
+            }
+            url += fragment;
+        }
+
+        /// <summary>Appends parameters given as "a=1&amp;b=2" as they are.</summary>
+        public static void AddUrlParameter(ref string url, string parameters)
+        {
+            if (url == null || String.IsNullOrEmpty(parameters)) return;
+            url += (url.Contains("?") ? "&" : "?") + parameters.TrimStart('&', '?');
+        }
+
+        public static Connection FindConnectionByUrl(string url, IEnumerable<Connection> connections, bool ignoreCase)
+        {
+            if (url == null) return null;
+            StringComparison cmp = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            return connections.FirstOrDefault(c => c.Url != null && (url.StartsWith(c.Url, cmp)
+                || (Uri.IsWellFormedUriString(url, UriKind.Absolute) && Uri.IsWellFormedUriString(c.Url, UriKind.Absolute)
+                    && String.Equals(new Uri(url).GetLeftPart(UriPartial.Authority), new Uri(c.Url).GetLeftPart(UriPartial.Authority), cmp))));
+        }
+
+        public static string GetConnectionUrl(Connection connection)
+        {
+            return connection != null ? connection.Url : null;
+        }
+
+        /// <summary>"&amp;sap-nwbc-connection-type=..&amp;sap-nwbc-connection-url=.." of a connection, or "".</summary>
+        public static string GetConnectionTypeAndUrl(Connection connection)
+        {
+            if (connection == null) return "";
+            return "&sap-nwbc-connection-type=" + connection.Type + "&sap-nwbc-connection-url=" + Uri.EscapeDataString(connection.Url ?? "");
+        }
+
+        /// <summary>The host opens a launchpad GUI target; the stand-in hands it to OnNavigate.</summary>
+        public static void ResolvePortalSapGuiTarget(Node node, Connection connection, IRuntimeEvents events, bool newWindow)
+        {
+            events.OnNavigate(new NavigationContext(node) { NavigationMode = newWindow ? LsapiNavMode.NEW_WINDOW : LsapiNavMode.DEFAULT });
+        }
+    }
     public class SapGuiTagData {}
-    public class SapNwbcUrl {}
+    /// <summary>A sap-nwbc:// start URL handed to the host (its parts, as the host parsed them).</summary>
+    public class SapNwbcUrl
+    {
+        public string CompleteUrl { get; set; }
+        public string User { get; set; }
+        public string Language { get; set; }
+        public string AbapClient { get; set; }
+        public string Intent { get; set; }
+        public string ReentranceTicket { get; set; }
+        public string SsoParameter { get; set; }
+    }
+
+    public class LogonUnsuccessfulException : Exception
+    {
+        public LogonUnsuccessfulException(Connection connection, LogonState state, string message) : base(message)
+        {
+            Connection = connection;
+            LogonState = state;
+        }
+        public Connection Connection { get; private set; }
+        public LogonState LogonState { get; private set; }
+    }
+
+    public class SystemInfoUnsuccessfulException : LogonUnsuccessfulException
+    {
+        public SystemInfoUnsuccessfulException(Connection connection, LogonState state, string message) : base(connection, state, message) { }
+    }
+
+    public class NwbcException : Exception
+    {
+        public NwbcException(string message) : base(message) { }
+    }
     public delegate void LoginEventHandler(object sender, EventArgs e);
     public delegate object ScriptExecutor(object a, object b, string script);
     public delegate object ScriptHandler();
@@ -366,142 +672,156 @@ namespace com.sap.nw.nwbc.model.api.runtime
         NewSession = 8,
         REPLACE = 9,
     }
+    /// <summary>System values a connection gives (HttpConnection.GetSysParamValue). Names that src/ spells
+    /// several ways for one value share that value (the first block is the one HttpConnection switches on).</summary>
     public enum SystemInfoParamT
     {
-        ABAP_WS_GET_THEMES,
-        ACCESSIBILITY_MODE,
-        AssociatedAppsService,
-        AssosiatedLinksService,
-        BRANDING_IMAGE,
-        BRANDING_LINK,
-        BaseURL,
-        CLIENT,
-        CSSUrl,
-        CU_CLIENT,
-        CU_EMAIL,
-        CU_FAVORITEMENUKEY,
-        CU_FAVORITESTIMESTAMP,
-        CU_FULLNAME,
-        CU_LANGUAGE,
-        CU_LASTNAME,
-        CU_MESSAGE,
-        CU_NAME,
-        CU_ROLESKEY,
-        CU_ROLESTIMESTAMP,
-        CU_SAPMENUKEY,
-        CU_SAPMENUNAME,
-        CU_SAPMENUTIMESTAMP,
-        Charset,
-        Client,
-        CockpitTitle,
-        CurrentTheme,
-        DEFAULT_NWBC_CONTEXT,
-        DateFormat,
-        DecimalNotation,
-        DefaultContext,
-        DefaultContextOrigin,
-        EMAIL,
-        ES_END_POINT,
-        Email,
-        FULL_HOST_URL,
-        FULL_NAME,
-        FavoritesMenuKey,
-        FavoritesTimestamp,
-        FullName,
-        GetQueriedApplications,
-        GetThemes,
-        HOST_HTTP,
-        Host,
-        HostName,
-        LANG,
-        LANGUAGE_BCP,
-        LAST_NAME,
-        LOCALIZATION_DATEFORMAT,
-        LOCALIZATION_DECIMALSEP,
-        LOCALIZATION_TIMEFORMAT,
-        LOCALIZATION_TIMEZONE,
-        Language,
-        LanguageBcp,
-        LastModified,
-        LogOffUrl,
-        LogonUser,
-        MANDT,
-        MaxAltModes,
-        NWBCUrl,
-        NWBC_CONTEXT,
-        NWBC_SEARCH_SERVICE_PATH,
-        Port,
-        PortalNavigationPath,
-        PortalUrl,
-        RelativeBaseURLPath,
-        ResolveSystemAlias,
-        RolesKey,
-        RolesTimestamp,
-        SCRIPT_ISRTL,
-        SERVER_CANONICAL_URL,
-        SERVER_URL,
-        SIP_BC_TARGET,
-        SIP_CLIENT_LANGUAGE,
-        SIP_DEFAULT_THEME,
-        SIP_HTTP_PORT,
-        SIP_INSTANCE_NO,
-        SIP_NWBC_CONTEXT,
-        SIP_SAP_HOST,
-        SIP_SAP_PROTOCOL,
-        SIP_WGUI_PATH,
-        SYSTEM,
-        SYSTEM_CAPTION,
-        SYSTEM_CHARSET_STR,
-        SYSTEM_COMPONENT_NAME,
-        SYSTEM_INSTALL_DIR,
-        SYSTEM_LOGOFF_URL,
-        SYSTEM_THEME,
-        SYSTEM_URL_PATH_PREFIX,
-        SYS_CLIENT,
-        SYS_LANGUAGE,
-        SYS_LANGUAGE_ISO,
-        SYS_PREFIX,
-        SYS_RESOLVE_SYSTEM_ALIAS_URL,
-        SYS_SYSID,
-        SYS_SYSTEM_URL,
-        SYS_USERID,
-        SapMenuId,
-        SapMenuKey,
-        SapMenuTimeStamp,
-        Scheme,
-        ShowTransactionCodes,
-        Surname,
-        SysDefaultNwbcContext,
-        SysThemeId,
-        SystemID,
-        System_Branding_Image,
-        System_Branding_URL,
-        System_Business_Line,
-        System_Host,
-        System_Install_Dir,
-        System_Instance,
-        System_InstanceName,
-        System_Release,
-        System_ReleaseBasis,
-        System_Repository,
-        System_Runtime_Version,
-        System_Service,
-        System_Trouble_Shooting_URL,
-        System_Type,
-        System_WebGUIPath,
-        Theme,
-        TimeFormat,
-        TimeZone,
-        URL,
-        URLPrefix,
-        Url,
-        UseThemes,
-        UserInfo_IsAccessibilityMode,
-        UserInfo_IsRTL,
-        WEBGUI_ABAP_VERSION,
-        WEBGUI_SHOW_TCODE,
-        WelcomeMessage,
-        http_scheme,
+        SystemID = 0,
+        System_Host = 1,
+        System_Type = 2,
+        System_Repository = 3,
+        System_Instance = 4,
+        System_InstanceName = 5,
+        System_Service = 6,
+        System_Release = 7,
+        System_ReleaseBasis = 8,
+        System_Runtime_Version = 9,
+        System_Business_Line = 10,
+        System_Install_Dir = 11,
+        System_Branding_Image = 12,
+        System_Branding_URL = 13,
+        System_Trouble_Shooting_URL = 14,
+        System_WebGUIPath = 15,
+        BaseURL = 16,
+        RelativeBaseURLPath = 17,
+        Host = 18,
+        HostName = 19,
+        Theme = 20,
+        CurrentTheme = 21,
+        UseThemes = 22,
+        CSSUrl = 23,
+        Port = 24,
+        Scheme = 25,
+        LastModified = 26,
+        UserInfo_IsAccessibilityMode = 27,
+        UserInfo_IsRTL = 28,
+        Language = 29,
+        Client = 30,
+        LogonUser = 31,
+        Surname = 32,
+        FullName = 33,
+        Email = 34,
+        AssociatedAppsService = 35,
+        GetThemes = 36,
+        ResolveSystemAlias = 37,
+        LogOffUrl = 38,
+        URLPrefix = 39,
+        CockpitTitle = 40,
+        AssosiatedLinksService = 41,
+        GetQueriedApplications = 42,
+        DefaultContext = 43,
+        DefaultContextOrigin = 44,
+        WelcomeMessage = 45,
+        RolesTimestamp = 46,
+        RolesKey = 47,
+        Charset = 48,
+        TimeZone = 49,
+        DateFormat = 50,
+        TimeFormat = 51,
+        DecimalNotation = 52,
+        SapMenuKey = 53,
+        SapMenuId = 54,
+        SapMenuTimeStamp = 55,
+        FavoritesMenuKey = 56,
+        FavoritesTimestamp = 57,
+        ShowTransactionCodes = 58,
+        LanguageBcp = 59,
+        MaxAltModes = 60,
+        // other spellings of the values above
+        SYS_SYSID = SystemID,
+        SYSTEM = SystemID,
+        SIP_SAP_HOST = System_Host,
+        SIP_INSTANCE_NO = System_Instance,
+        WEBGUI_ABAP_VERSION = System_Runtime_Version,
+        SYSTEM_COMPONENT_NAME = System_Business_Line,
+        SYSTEM_INSTALL_DIR = System_Install_Dir,
+        BRANDING_IMAGE = System_Branding_Image,
+        BRANDING_LINK = System_Branding_URL,
+        SIP_WGUI_PATH = System_WebGUIPath,
+        SERVER_URL = BaseURL,
+        SYS_SYSTEM_URL = BaseURL,
+        NWBCUrl = BaseURL,
+        SYSTEM_URL_PATH_PREFIX = RelativeBaseURLPath,
+        HOST_HTTP = Host,
+        FULL_HOST_URL = Host,
+        URL = Host,
+        Url = Host,
+        SERVER_CANONICAL_URL = Host,
+        SYSTEM_THEME = CurrentTheme,
+        SIP_HTTP_PORT = Port,
+        http_scheme = Scheme,
+        SIP_SAP_PROTOCOL = Scheme,
+        ACCESSIBILITY_MODE = UserInfo_IsAccessibilityMode,
+        SCRIPT_ISRTL = UserInfo_IsRTL,
+        LANG = Language,
+        CU_LANGUAGE = Language,
+        SYS_LANGUAGE = Language,
+        SIP_CLIENT_LANGUAGE = Language,
+        CLIENT = Client,
+        CU_CLIENT = Client,
+        SYS_CLIENT = Client,
+        MANDT = Client,
+        SIP_BC_TARGET = Client,
+        CU_NAME = LogonUser,
+        SYS_USERID = LogonUser,
+        CU_LASTNAME = Surname,
+        LAST_NAME = Surname,
+        CU_FULLNAME = FullName,
+        FULL_NAME = FullName,
+        CU_EMAIL = Email,
+        EMAIL = Email,
+        ABAP_WS_GET_THEMES = GetThemes,
+        SYS_RESOLVE_SYSTEM_ALIAS_URL = ResolveSystemAlias,
+        SYSTEM_LOGOFF_URL = LogOffUrl,
+        SYS_PREFIX = URLPrefix,
+        SYSTEM_CAPTION = CockpitTitle,
+        DEFAULT_NWBC_CONTEXT = DefaultContext,
+        SysDefaultNwbcContext = DefaultContext,
+        NWBC_CONTEXT = DefaultContext,
+        SIP_NWBC_CONTEXT = DefaultContext,
+        CU_MESSAGE = WelcomeMessage,
+        CU_ROLESTIMESTAMP = RolesTimestamp,
+        CU_ROLESKEY = RolesKey,
+        SYSTEM_CHARSET_STR = Charset,
+        LOCALIZATION_TIMEZONE = TimeZone,
+        LOCALIZATION_DATEFORMAT = DateFormat,
+        LOCALIZATION_TIMEFORMAT = TimeFormat,
+        LOCALIZATION_DECIMALSEP = DecimalNotation,
+        CU_SAPMENUKEY = SapMenuKey,
+        CU_SAPMENUNAME = SapMenuId,
+        CU_SAPMENUTIMESTAMP = SapMenuTimeStamp,
+        CU_FAVORITEMENUKEY = FavoritesMenuKey,
+        CU_FAVORITESTIMESTAMP = FavoritesTimestamp,
+        WEBGUI_SHOW_TCODE = ShowTransactionCodes,
+        LANGUAGE_BCP = LanguageBcp,
+        // values no connection gives
+        ES_END_POINT = 61,
+        NWBC_SEARCH_SERVICE_PATH = 62,
+        PortalNavigationPath = 63,
+        PortalUrl = 64,
+        SIP_DEFAULT_THEME = 65,
+        SYS_LANGUAGE_ISO = 66,
+        SAP_CLIENT = 1000,
+        WD_SAPEVENTQUEUE_URL = 1001,
+        SysThemeId = 67,
+    }
+    /// <summary>More names of system values (other spellings of SystemInfoParamT members).</summary>
+    public static class SystemInfoParams
+    {
+        public const SystemInfoParamT WD_BASE_URL = SystemInfoParamT.Host;
+        public const SystemInfoParamT TCODE_AS_TECH_NAME = SystemInfoParamT.ShowTransactionCodes;
+        public const SystemInfoParamT SAP_CLIENT = SystemInfoParamT.SAP_CLIENT;
+        public const SystemInfoParamT WD_SAPEVENTQUEUE_URL = SystemInfoParamT.WD_SAPEVENTQUEUE_URL;
     }
     public enum FlpSapGuiTypeID
     {
