@@ -1079,9 +1079,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 }
 
                 SystemInfo systemInfo = SystemInfo;
-                if (systemInfo != null && systemInfo.WhiteList != null)
+                if (systemInfo != null && systemInfo.WhiteListEntries != null)
                 {
-                    foreach (WhiteList whitelistEntry in systemInfo.WhiteList)
+                    foreach (WhiteList whitelistEntry in systemInfo.WhiteListEntries)
                     {
                         String whiteListURL = FormatWhiteListPattern(whitelistEntry);
                         if (whiteListURL != null)

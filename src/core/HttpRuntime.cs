@@ -155,7 +155,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     connections.Add(c);
                 }
 
-                Log<Ambits.Runtime>.Verbose("It was loaded: " + connections.Count() + " connections");
+                Log<util.trace.ambit.Ambits.Runtime>.Verbose("It was loaded: " + connections.Count() + " connections");
 
                 return connections;
             }
@@ -250,9 +250,11 @@ namespace com.sap.nw.nwbc.httpruntime.core
             if (service is LandscapeServiceNwbc || service is LandscapeServiceFiori)
             {
                 // A null old name is treated as the first naming of a service. A new connection is
-                // created here without checking for an existing one, unlike EvServiceAdded.
+                // created here without checking for an existing one, unlike EvServiceAdded. The list
+                // is loaded first (while the service is still unnamed), so the add has a list.
                 if (oldName == null)
                 {
+                    InitializeConnectionsFromConfig();
                     CfgProperty connTypeProp = service.GetPropertyById(CfgEnums.CONNECTION_TYPE);
                     service.Name = newName;
                     // force a conenction creation, so the empty PH gets filled now
@@ -354,10 +356,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     // ABAP and WD temporary connections start as Connected. FIORI and all other
                     // types start as Authenticating.
                     ret = new HttpConnection(this, ConnectionState.Connected, type, ls);
-                    // For ABAP and WD, Connections already returns _connectionsFromConfig, so the
-                    // same connection is added here and again below; FIORI and other types are
-                    // added only below.
-                    INSTANCE.Connections.Add(ret);
                     break;
                 case ConnectionType.FIORI:
                     ret = new FioriConnection(this, ConnectionState.Authenticating, type, ls);
