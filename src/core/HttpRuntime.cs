@@ -155,7 +155,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     connections.Add(c);
                 }
 
-                Log<util.trace.ambit.Ambits.Runtime>.Verbose("It was loaded: " + connections.Count() + " connections");
+                Log<global::com.sap.nw.nwbc.util.trace.ambit.Ambits.Runtime>.Verbose("It was loaded: " + connections.Count() + " connections");
 
                 return connections;
             }

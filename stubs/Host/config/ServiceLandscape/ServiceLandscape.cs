@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security;
 using System.Xml.Linq;
+using com.sap.nw.nwbc.model.api.runtime;
 
 namespace com.sap.nw.nwbc.config.ServiceLandscape
 {
@@ -61,6 +62,11 @@ namespace com.sap.nw.nwbc.config.ServiceLandscape
     public class LandscapeServiceFiori : LandscapeService
     {
         public bool UsesWebDispatcher { get; set; }
+        public string SystemID { get; set; }
+        public string AppServer { get; set; }
+        public string SaplogonDescr { get; set; }
+        public bool? UseSecureLoginClient { get; set; }
+        public FlpSapGuiTypeID SapGuiType { get; set; }
 
         public override CfgProperty GetPropertyById(CfgEnums id)
         {
