@@ -64,7 +64,7 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo {
         /// <summary>
         /// provides the white list entries sent by the server.
         /// </summary>
-        public List<WhiteList> WhiteList {
+        public List<WhiteList> WhiteListEntries {
             get { return _whiteList; }
         }
 
@@ -129,7 +129,7 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo {
                             else if (kABAPXML_WHITELIST.Equals(key)) {
                                 // WhiteList.Parse consumes from the shared reader; where it leaves
                                 // the reader decides what the loop reads next.
-                                result._whiteList = systeminfo.WhiteList.Parse(reader);
+                                result._whiteList = WhiteList.Parse(reader);
                             }
                             break;
                         case XmlNodeType.EndElement:
