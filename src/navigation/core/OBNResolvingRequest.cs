@@ -11,13 +11,12 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         public string ObjectName;
         public string MethodName;
         public string ResolvingMode;
-
-        public string DecodedNwbcContext;
-
         /// <summary>
-        /// The resolving mode that resolves in the scope of the calling node (portal ResolvingScope).
+        /// ResolvingMode value that asks to resolve in the source system (compared without case).
         /// </summary>
         public const string ResolvingModeSource = "source";
+
+        public string DecodedNwbcContext;
         #endregion
 
         #region init
