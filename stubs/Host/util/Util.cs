@@ -27,6 +27,15 @@ namespace com.sap.nw.nwbc.util
             return secure;
         }
 
+        public static string AsString(this SecureString value)
+        {
+            if (value == null)
+                return null;
+            IntPtr ptr = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(value);
+            try { return System.Runtime.InteropServices.Marshal.PtrToStringUni(ptr); }
+            finally { System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(ptr); }
+        }
+
         public static T[] SubArray<T>(this T[] array, int index, int length)
         {
             T[] result = new T[length];
@@ -81,21 +90,10 @@ namespace com.sap.nw.nwbc.util
             return text.IsSet() && Enum.TryParse(text, true, out result) && Enum.IsDefined(typeof(T), result) ? result : defaultValue;
         }
 
-        /// <summary>The L-shape mode of an EPCM mode: the member of the same name, else the default mode.</summary>
-        public static LsapiNavMode ToLsapiNavMode(this EpcmNavMode mode)
+        /// <summary>The L-shape mode of an EPCM mode: the host's one mapping (model.api.runtime's ToLsapiNavMode extension).</summary>
+        public static LsapiNavMode ToLsapiNavMode(EpcmNavMode mode)
         {
-            switch (mode)
-            {
-                case EpcmNavMode.Inplace: return LsapiNavMode.CURRENT;
-                case EpcmNavMode.NEW_WINDOW: return LsapiNavMode.NEW_WINDOW;
-            }
-            foreach (string name in Enum.GetNames(typeof(EpcmNavMode)))
-            {
-                LsapiNavMode result;
-                if (Equals(Enum.Parse(typeof(EpcmNavMode), name), mode) && Enum.TryParse(name, true, out result))
-                    return result;
-            }
-            return LsapiNavMode.DEFAULT;
+            return mode.ToLsapiNavMode();
         }
     }
 
