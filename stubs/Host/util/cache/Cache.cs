@@ -25,11 +25,6 @@ namespace com.sap.nw.nwbc.util.cache
         GLOBAL = 1,
     }
 
-    public enum CacheLocation
-    {
-        CompanyFolder = 0,
-    }
-
     /// <summary>One cached item: its key, the full path of the file holding it, and when it expires (yyyyMMddHHmmss).</summary>
     public class NWBCCacheEntry
     {
