@@ -8,7 +8,7 @@ using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using Ambits = com.sap.nw.nwbc.util.trace.ambit.Ambits;
+using com.sap.nw.nwbc.util.trace.ambit;
 using com.sap.nw.nwbc.httpruntime.util;
 
 namespace com.sap.nw.nwbc.httpruntime.core
