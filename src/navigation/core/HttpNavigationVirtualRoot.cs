@@ -343,7 +343,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
          if (specialNode != null) {
             Node targetNode = specialNode;
             if (preventHistory) {
-               requestData.History = NavigationHistoryType.PreventHistoryEntry;
+               requestData.History = HistoryMode.DontTrack;
             }
             return targetNode;
          }
