@@ -9,6 +9,19 @@ using System.Threading.Tasks;
 using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
+using com.sap.nw.nwbc.httpruntime.search;
+using com.sap.nw.nwbc.httpruntime.services;
+using com.sap.nw.nwbc.httpruntime.session;
+using com.sap.nw.nwbc.httpruntime.simulator;
+using com.sap.nw.nwbc.httpruntime.util;
+using com.sap.nw.nwbc.httpruntime.windowexternal.chrome;
+using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
+using com.sap.nw.nwbc.model.api;
+using com.sap.nw.nwbc.model.api.runtime.search;
+using com.sap.nw.nwbc.sapgui_com.api;
+using com.sap.nw.nwbc.util.messageserver.dataobjects;
+using com.sap.nw.nwbc.util.cache;
+using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.standin.login;
 
@@ -67,6 +80,8 @@ namespace Example
         private readonly TextWriter _out;
         public HostEvents Events { get; }
         public Connection Current { get; private set; }
+        public ExternalJsProxy Proxy { get; } = new ExternalJsProxy();
+        public Dictionary<string, Session> Sessions { get; } = new Dictionary<string, Session>();
         public string User { get; set; }
         public string Password { get; set; }
 
@@ -141,10 +156,118 @@ namespace Example
                     Current.Shutdown();
                     _out.WriteLine("state=" + Current.Status.State);
                     break;
+                case "navigate":
+                    LsapiNavMode mode = args.Length > 1 ? (LsapiNavMode)Enum.Parse(typeof(LsapiNavMode), args[1], true) : LsapiNavMode.DEFAULT;
+                    _out.WriteLine("resolved=" + await Http.ResolveAndNavigate(new NavTargetResolvingRequest(args[0], mode, null, null, null, null, null, null, null, null, null, null, null)));
+                    break;
+                case "obn":
+                    _out.WriteLine("resolved=" + External(await NewSession(null)).epcm.doObjBasedNavigate(args[0], args[1], null, args[2]));
+                    break;
+                case "resolve":
+                    var resolution = await Http.ResolveNwbcUrl(new SapNwbcUrl { CompleteUrl = args[0] });
+                    _out.WriteLine("url=" + resolution.ResolvedUrl + " type=" + resolution.NodeType + " mode=" + resolution.Mode + " node=" + resolution.NodeId);
+                    break;
+                case "ext2int":
+                    _out.WriteLine(await Http.RequestExtIntConversion(args[0], null));
+                    break;
+                case "search":
+                    var provider = new TransactionSearchProvider(Current);
+                    var service = (TypeAheadSearchService)provider.Services[0];
+                    foreach (SearchItem item in await service.GetSearchItems(provider, args.Length > 0 ? args[0] : "", new SortedMatches(), default(System.Threading.CancellationToken)))
+                        _out.WriteLine("found " + item);
+                    break;
+                case "associated":
+                    var query = new SearchParams { Service = Current.GetSysParamValue(SystemInfoParamT.AssociatedAppsService), NodeId = args[0], Expand = true, Connection = Current };
+                    foreach (Node n in await AssociatedWebservice.GetAssociated(query, default(System.Threading.CancellationToken))) PrintNode(n, 0);
+                    break;
+                case "themes":
+                    _out.WriteLine("backend theme available=" + ThemeManager.CurrentInstance.IsCustomThemeAvailableAtBackend + " current=" + ThemeManager.CurrentInstance.CurrentTheme);
+                    break;
+                case "ticket":
+                    var sapgui = new SapguiUrl(args[0]);
+                    var ticket = await Http.GetSapguiLogonTicket(sapgui, Current.Client, sapgui.SystemId);
+                    _out.WriteLine("ticket type=" + ticket.Key + " length=" + (ticket.Value != null ? ticket.Value.Length : 0));
+                    break;
+                case "tags":
+                    _out.WriteLine(await Http.RequestTagInfo(args[0], args.Length > 1 ? args[1] : null));
+                    break;
+                case "alias":
+                    var rfc = await HttpRuntimeUtil.GetRfcDestinationDetails(Http, args[0]);
+                    _out.WriteLine(rfc == null ? "no destination" : "destination=" + rfc.RfcDestination + " server=" + rfc.ServerName + " system=" + rfc.SystemId + " client=" + rfc.Client);
+                    break;
+                case "niping":
+                    _out.WriteLine("reachable=" + NiPing.TryToConnect(args[0], args[1]));
+                    break;
+                case "session":
+                    var session = await NewSession(args.Length > 0 ? args[0] : null);
+                    _out.WriteLine("session " + session.Id);
+                    break;
+                case "js":
+                    string json = line.Split(new[] { ' ' }, 5, StringSplitOptions.RemoveEmptyEntries).Skip(4).FirstOrDefault() ?? "[]";
+                    _out.WriteLine("result " + Proxy.jsProxyHandler(args[0], args[1], args[2], json));
+                    break;
+                case "sidepanel":
+                    var main = (SapSession)Sessions[args[0]];
+                    var mainEpcm = (MainEpcmApi)External(main).getPrivateEpcm();
+                    var sideEpcm = new SidepanelEpcmApi(EpcmApi.Features.All, Print);
+                    sideEpcm.SetMainEpcm(mainEpcm);
+                    var side = new SidePanelSession(await Find(args[1]), sideEpcm, new SidepanelLShapeApi());
+                    side.ScriptExecutor = Print;
+                    Proxy.AddWindowExternal((WindowExternalAbstract)side.WindowExternal);
+                    Sessions[side.Id.ToString()] = side;
+                    _out.WriteLine("sidepanel " + side.Id);
+                    break;
+                case "flp":
+                    var flp = (FioriEpcmApi)External(Sessions[args[0]]).getPrivateEpcm();
+                    flp.doEventFlpReady();
+                    _out.WriteLine("flp ready=" + ((FioriConnection)Current).FlpReadyToUse);
+                    break;
+                case "identify":
+                    var done = new System.Threading.ManualResetEvent(false);
+                    RemoteSystemInfoWorker.AsyncProvideSystemInfo(data =>
+                    {
+                        _out.WriteLine(data == null ? "identified nothing" : "identified system=" + data.SystemId + " client=" + data.Client + " language=" + data.Language + " user=" + data.User);
+                        done.Set();
+                        return null;
+                    }, args[0], new Uri(args[0]), Current);
+                    done.WaitOne(10000);
+                    break;
+                case "simulate":
+                    BackendSimulator.Instance.UseBackendSimulator = true;
+                    BackendSimulator.Instance.SimulationType = (SimulationType)Enum.Parse(typeof(SimulationType), args[0], true);
+                    BackendSimulator.Instance.SetBackendResponsePath(BackendSimulator.Instance.SimulationType, Path.GetFullPath(args[1]));
+                    _out.WriteLine("simulating " + BackendSimulator.Instance.SimulationType);
+                    break;
                 default:
                     _out.WriteLine("unknown command: " + command);
                     break;
             }
+        }
+
+        /// <summary>The host's browser: prints what the page would be called with.</summary>
+        private object Print(object function, object arg, object args = null)
+        {
+            string text = args is object[] list ? string.Join(", ", list.Select(Describe)) : Describe(args);
+            _out.WriteLine("[page] " + Describe(function) + "(" + Describe(arg) + (text.Length > 0 ? ", " + text : "") + ")");
+            return null;
+        }
+
+        private static string Describe(object o)
+        {
+            if (o is EpcmEvent e) return "EpcmEvent " + e.eventNameSpace + "::" + e.eventName + " " + e.dataObject;
+            return o == null ? "" : o.ToString();
+        }
+
+        private static HttpRuntimeWindowExternal External(Session session) { return (HttpRuntimeWindowExternal)((SapSession)session).WindowExternal; }
+
+        private async Task<Session> NewSession(string nodeId)
+        {
+            Node node = nodeId != null ? await Find(nodeId) : (await Current.GetNavigationTree()).First();
+            var session = (SapSession)Current.CreateSession(node);
+            session.ScriptExecutor = Print;
+            Proxy.AddWindowExternal((WindowExternalAbstract)session.WindowExternal);
+            Sessions[session.Id.ToString()] = session;
+            return session;
         }
 
         private async Task<Node> Find(string id)
