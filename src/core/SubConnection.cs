@@ -4,6 +4,7 @@ using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.model.api.runtime.simulator;
 using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;

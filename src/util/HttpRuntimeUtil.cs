@@ -12,6 +12,7 @@ using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.simulator;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.model.api.runtime.simulator;
 using com.sap.nw.nwbc.translation;
 using com.sap.nw.nwbc.uiutil.api;
 using com.sap.nw.nwbc.util;

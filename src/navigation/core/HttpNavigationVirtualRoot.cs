@@ -11,6 +11,7 @@ using com.sap.nw.nwbc.httpruntime.navigation.abap;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.model.api.runtime.simulator;
 using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.cache;

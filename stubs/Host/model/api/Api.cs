@@ -1,12 +1,65 @@
 // Stand-in for the host program's API (namespace com.sap.nw.nwbc.model.api): only what src/ uses.
 using System;
+using System.Collections.Generic;
 
 namespace com.sap.nw.nwbc.model.api
 {
-    public class BackendTheme {}
+    /// <summary>A theme the backend offers: its id, name and theme root ("id@rootUrl"); the CSS URL is filled in later.</summary>
+    public class BackendTheme
+    {
+        public BackendTheme(string themeId, string name, string themeRootUrl)
+        {
+            ThemeId = themeId;
+            Name = name;
+            ThemeRootUrl = themeRootUrl;
+        }
+
+        public string ThemeId { get; private set; }
+        public string Name { get; private set; }
+        public string ThemeRootUrl { get; private set; }
+        public string CssUrl { get; set; }
+        public override string ToString() { return ThemeId + " (" + Name + ")"; }
+    }
+
+    /// <summary>Which values a performance measurement takes.</summary>
+    public class PerformanceKpiBits
+    {
+        public const int END_TO_END_RESPONSE_TIME = 1;
+        public const int CPU_MEMORY_CHANGES = 2;
+
+        public int Bits { get; private set; }
+        public void Set(int bit) { Bits |= bit; }
+    }
+
+    /// <summary>Measurements by scenario: start time, KPI bits and the lines logged to them.</summary>
     public static class PerformanceMeasurement
     {
         public enum MeasurementScenario { InitialStartTransactionTimeout }
+
+        private class Measurement
+        {
+            public DateTime Started { get; internal set; }
+            public PerformanceKpiBits KpiBits { get; internal set; }
+            public List<string> Log { get; } = new List<string>();
+        }
+
+        private static readonly Dictionary<MeasurementScenario, Measurement> _measurements = new Dictionary<MeasurementScenario, Measurement>();
+
+        public static void StartMeasurement(MeasurementScenario scenario, PerformanceKpiBits kpiBits)
+        {
+            lock (_measurements)
+                _measurements[scenario] = new Measurement { Started = DateTime.Now, KpiBits = kpiBits };
+        }
+
+        public static void LogToMeasurement(MeasurementScenario scenario, params object[] args)
+        {
+            lock (_measurements)
+            {
+                Measurement m;
+                if (_measurements.TryGetValue(scenario, out m))
+                    m.Log.Add(String.Concat(args ?? new object[0]));
+            }
+        }
     }
     /// <summary>System values a connection gives (HttpConnection.GetSysParamValue). Names that src/ spells
     /// several ways for one value share that value (the first block is the one HttpConnection switches on).</summary>

@@ -140,9 +140,12 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public virtual Node Parent { get { return null; } }
         public virtual CanvasAppType CanvAppType { get { return CanvasAppType.UNKNOWN; } }
         public virtual LsapiNavMode NavigationMode { get { return LsapiNavMode.DEFAULT; } }
-        public virtual Icons IconUris { get { return null; } }
+        protected Icons _iconUris = new Icons();
+        public virtual Icons IconUris { get { return _iconUris; } }
         public virtual string ServiceMapIconURL { get { return null; } }
-        public virtual bool HasRfcDestination { get { return false; } }
+        /// <summary>The RFC destination (SM59) the node's target is reached through.</summary>
+        public string RfcDestinationSystemName { get; set; }
+        public virtual bool HasRfcDestination { get { return !String.IsNullOrEmpty(RfcDestinationSystemName); } }
         public virtual bool ChildrenLoaded { get { return true; } }
         public virtual bool IsHidden { get { return false; } }
         public virtual bool IsDisabled { get { return false; } }
@@ -151,6 +154,13 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public virtual bool IsSingleTopLevel { get { return false; } }
         public virtual bool IsRarelyUsed { get { return false; } }
         public virtual Task<IList<Node>> GetChildren() { return Task.FromResult<IList<Node>>(new List<Node>()); }
+        /// <summary>The children that pass every given filter.</summary>
+        public async Task<IList<Node>> FilterChildren(FilterFlags flags)
+        {
+            return (await GetChildren()).Where(c => c != null
+                && ((flags & FilterFlags.URL) == 0 || !String.IsNullOrEmpty(c.Url))
+                && ((flags & FilterFlags.VISIBLE) == 0 || !c.IsHidden)).ToList();
+        }
         public virtual async Task<bool> HasChildren() { return (await GetChildren()).Count > 0; }
         public virtual Task<IList<Link>> GetLinks() { return Task.FromResult<IList<Link>>(new List<Link>()); }
         public virtual Task<IList<Node>> GetSidePanelApplications() { return Task.FromResult<IList<Node>>(new List<Node>()); }
@@ -158,14 +168,23 @@ namespace com.sap.nw.nwbc.model.api.runtime
 
         public override string ToString() { return GetType().Name + "(" + Id + ")"; }
     }
+    /// <summary>Filters of Node.FilterChildren: URL keeps children with a URL, VISIBLE the ones not hidden.</summary>
+    [Flags]
+    public enum FilterFlags
+    {
+        NONE = 0,
+        URL = 1,
+        VISIBLE = 2,
+    }
     public class MutableNode : Node
     {
         private string _displayName, _url, _description;
         private CanvasAppType _canvasAppType = CanvasAppType.UNKNOWN;
+        private LsapiNavMode _navigationMode = LsapiNavMode.DEFAULT;
         private Node _parent;
         private readonly List<Node> _children = new List<Node>();
 
-        public MutableNode(Connection connection, string id) : base(connection, id) { }
+        public MutableNode(Connection connection, string id) : base(connection, id) { Change = new Changer(this); }
 
         public MutableNode(Node node) : base(node.Connection, node.Id)
         {
@@ -173,7 +192,10 @@ namespace com.sap.nw.nwbc.model.api.runtime
             _url = node.Url;
             _description = node.Description;
             _canvasAppType = node.CanvAppType;
+            _navigationMode = node.NavigationMode;
             _parent = node.Parent;
+            RfcDestinationSystemName = node.RfcDestinationSystemName;
+            Change = new Changer(this);
         }
 
         public MutableNode(Connection connection, string displayName, string id, string url, CanvasAppType canvasAppType) : base(connection, id)
@@ -181,12 +203,26 @@ namespace com.sap.nw.nwbc.model.api.runtime
             _displayName = displayName;
             _url = url;
             _canvasAppType = canvasAppType;
+            Change = new Changer(this);
+        }
+
+        /// <summary>Writes the node's values: node.Change.Url = ...</summary>
+        public Changer Change { get; private set; }
+
+        public class Changer
+        {
+            private readonly MutableNode _node;
+            internal Changer(MutableNode node) { _node = node; }
+            public string Url { get { return _node._url; } set { _node._url = value; } }
+            public LsapiNavMode NavigationMode { get { return _node._navigationMode; } set { _node._navigationMode = value; } }
+            public CanvasAppType CanvAppType { get { return _node._canvasAppType; } set { _node._canvasAppType = value; } }
         }
 
         public override string DisplayName { get { return _displayName ?? Id; } }
         public override string Url { get { return _url; } }
         public override string Description { get { return _description; } }
         public override CanvasAppType CanvAppType { get { return _canvasAppType; } }
+        public override LsapiNavMode NavigationMode { get { return _navigationMode; } }
         public override Node Parent { get { return _parent; } }
         public void SetDisplayName(string displayName) { _displayName = displayName; }
         public void SetUrl(string url) { _url = url; }
@@ -230,6 +266,10 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public abstract IShellApi getPrivateShellApi();
         public abstract IEpcmApi getPrivateEpcm();
         public virtual void Dispose() { }
+
+        /// <summary>Whether the page may use this object (cleared e.g. once the shell API was handed out).</summary>
+        protected bool Enabled { get; set; }
+        public bool IsEnabled() { return Enabled; }
 
         /// <summary>Set by the host when the page objects may no longer be used (e.g. window closing).</summary>
         public static bool Unusable { get; set; }
@@ -325,6 +365,35 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public override string ToString() { return State + (Details != null ? " (" + Details + ")" : ""); }
     }
     public class CanvasWindowId {}
+    /// <summary>History modes of a navigation (the HistoryMode parameter).</summary>
+    public static class NavigationHistoryType
+    {
+        public const int PreventHistoryEntry = 2;
+    }
+    /// <summary>The push channel for system messages: the connections that asked for it, with their cookies.</summary>
+    public static class PushChannel
+    {
+        private static readonly Dictionary<Connection, CookieContainer> _connected = new Dictionary<Connection, CookieContainer>();
+
+        public static void ConnectToApc(CookieContainer container, Connection connection)
+        {
+            lock (_connected)
+                _connected[connection] = container;
+        }
+    }
+    /// <summary>Host helpers for a connection's browser state.</summary>
+    public static class BcUtility
+    {
+        /// <summary>Expires every cookie the connection holds for its URLs.</summary>
+        public static void InvalidateAllCookies(Connection connection)
+        {
+            var urls = new List<string>(connection.BaseUrlPrefixes ?? new string[0]);
+            if (connection.Url != null) urls.Add(connection.Url);
+            foreach (string url in urls.Where(u => Uri.IsWellFormedUriString(u, UriKind.Absolute)).Distinct())
+                foreach (Cookie cookie in connection.GetCookies(url) ?? new Cookie[0])
+                    cookie.Expired = true;
+        }
+    }
     /// <summary>A navigation the runtime asks the host to perform (IRuntimeEvents.OnNavigate).</summary>
     public class NavigationContext
     {
@@ -541,7 +610,22 @@ namespace com.sap.nw.nwbc.model.api.runtime
             events.OnNavigate(new NavigationContext(node) { NavigationMode = newWindow ? LsapiNavMode.NEW_WINDOW : LsapiNavMode.DEFAULT });
         }
     }
-    public class SapGuiTagData {}
+    /// <summary>A screen tag of the GUI client, as the backend's tag service gives it.</summary>
+    public class SapGuiTagData
+    {
+        public enum LifetimeT
+        {
+            Transient = 0,
+            Persistent = 1,
+        }
+        public string ProgramName { get; set; }
+        public string ScreenNumber { get; set; }
+        public string TagId { get; set; }
+        public string ScriptId { get; set; }
+        public bool CustomerTag { get; set; }
+        public LifetimeT Lifetime { get; set; }
+        public string DataElement { get; set; }
+    }
     /// <summary>A sap-nwbc:// start URL handed to the host (its parts, as the host parsed them).</summary>
     public class SapNwbcUrl
     {
@@ -575,7 +659,9 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public NwbcException(string message) : base(message) { }
     }
     public delegate void LoginEventHandler(object sender, EventArgs e);
-    public delegate object ScriptExecutor(object a, object b, string script);
+    /// <summary>The host browser's script call: a script function (or an object and a method name, or null and
+    /// a script text in <paramref name="args"/>) with its argument(s).</summary>
+    public delegate object ScriptExecutor(object function, object arg, object args = null);
     public delegate object ScriptHandler();
     public delegate void CallbackExecutor(Action action);
     public enum AppType
@@ -598,6 +684,28 @@ namespace com.sap.nw.nwbc.model.api.runtime
         URL = 12,
         WUI = 13,
         WebGui = 14,
+    }
+    /// <summary>Conversions between the runtime enums.</summary>
+    public static class Enums
+    {
+        /// <summary>The canvas type that shows a report type's targets.</summary>
+        public static CanvasAppType ToCanvasAppType(this AppType appType)
+        {
+            switch (appType)
+            {
+                case AppType.TR: return CanvasAppType.TCODE;
+                case AppType.BSP: return CanvasAppType.BSP;
+                case AppType.WDA: return CanvasAppType.WDA;
+                case AppType.URL: return CanvasAppType.URL;
+                case AppType.ES:
+                case AppType.SERVICE_FROM_ENTERPRISE_SEARCH: return CanvasAppType.ES;
+                case AppType.WUI: return CanvasAppType.WUI;
+                case AppType.FLP_APP: return CanvasAppType.FLP_APP;
+                case AppType.WebGui: return CanvasAppType.WebGui;
+                case AppType.Iview: return CanvasAppType.CANVAS_APP_TYPE_EP;
+                default: return CanvasAppType.UNKNOWN;
+            }
+        }
     }
     public enum CanvasAppType
     {
@@ -708,9 +816,19 @@ namespace com.sap.nw.nwbc.model.api.runtime
         WebGui = 1,
         Transactional = 2,
     }
-    public enum FlpVersion
+    /// <summary>The launchpad's version ("1.64.3"), as the page reports it (IRuntimeEvents.EvGetFlpVersion).</summary>
+    public class FlpVersion
     {
-        Unknown = 0,
+        public FlpVersion(string version)
+        {
+            string[] parts = (version ?? "").Split('.');
+            int major, minor;
+            Major = parts.Length > 0 && Int32.TryParse(parts[0], out major) ? major : 0;
+            Minor = parts.Length > 1 && Int32.TryParse(parts[1], out minor) ? minor : 0;
+        }
+        public int Major { get; private set; }
+        public int Minor { get; private set; }
+        public override string ToString() { return Major + "." + Minor; }
     }
     public enum LogonState
     {
