@@ -10,6 +10,7 @@ using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.standin.login;
 
 namespace Example
@@ -54,6 +55,12 @@ namespace Example
         public Node GetEasyAccessPageNode() { return null; }
         public string GetClientVersion() { return "7.70 example"; }
         public string GetPatchLevel() { return "Patch Level 1"; }
+        public void EvShowModalDialog(int messageType, string title, string message, int buttons, ref int result) { Say("EvShowModalDialog", messageType, title, message); }
+        public void EvRefreshSAPBrowserCanvas() { Say("EvRefreshSAPBrowserCanvas"); }
+        public Node GetFederatedVirtualRoot() { return null; }
+        public IRecent[] GetRecentsLru() { return new IRecent[0]; }
+        public IRecent[] GetRecentsMfu() { return new IRecent[0]; }
+        public Task<IFavorite[]> GetFavorites() { return Task.FromResult(new IFavorite[0]); }
 
         public void EvReceiveEvent(string nameSpace, string name, string parameter) { Say("EvReceiveEvent", nameSpace, name, parameter); }
         public void EvUnsubscribedReceiveEvent(string nameSpace, string name, string parameter) { Say("EvUnsubscribedReceiveEvent", nameSpace, name, parameter); }

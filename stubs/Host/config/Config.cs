@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.util.cache;
 
 namespace com.sap.nw.nwbc.config
 {
@@ -161,6 +162,34 @@ namespace com.sap.nw.nwbc.config
         public enum CustomAttributeID { Available, ReadOnly }
         /// <summary>Marks a launchpad target that starts a GUI transaction (as RuntimeUtil's).</summary>
         public const string EpFlpTransactionViewPrefix = RuntimeUtil.EpFlpTransactionViewPrefix;
+
+        /// <summary>Puts the content into the cache of the type under the key, expiring in <paramref name="month"/> months;
+        /// an entry with the same server time stamp and its file is kept. The cache file's name.</summary>
+        public static string UpdateCache(object content, string cacheKey, string timeStamp, CacheManagerType type, int month)
+        {
+            var cacheManager = CacheManagerFactory.GetCacheManager(type, true);
+            var cacheEntry = cacheManager.GetCacheEntry(cacheKey);
+            string expirationDate = DateTime.Now.AddMonths(month).ToString("yyyyMMddHHmmss");
+            string fileName;
+            if (cacheEntry == null || !cacheManager.IsCacheFileExistsForEntry(cacheEntry) || timeStamp != cacheEntry.serverTimeStamp)
+            {
+                cacheEntry = new NWBCCacheEntry
+                {
+                    id = cacheKey,
+                    serverTimeStamp = timeStamp,
+                    expirationDate = expirationDate,
+                    type = type == CacheManagerType.Authorization || type == CacheManagerType.Global ? NWBCCacheType.GLOBAL : NWBCCacheType.LOCAL
+                };
+                fileName = cacheManager.AddContent(cacheEntry, "", content);
+            }
+            else
+            {
+                cacheEntry.expirationDate = expirationDate;
+                fileName = cacheEntry.fileName;
+            }
+            cacheManager.SaveAll();
+            return fileName;
+        }
     }
 
     /// <summary>Connection type of a landscape entry.</summary>

@@ -5,13 +5,14 @@ using System.Collections.Generic;
 namespace com.sap.nw.nwbc.model.api
 {
     /// <summary>A theme the backend offers: its id, name and theme root ("id@rootUrl"); the CSS URL is filled in later.</summary>
-    public class BackendTheme
+    public class BackendTheme : com.sap.nw.nwbc.uiutil.implementation.Theme
     {
         public BackendTheme(string themeId, string name, string themeRootUrl)
         {
             ThemeId = themeId;
             Name = name;
             ThemeRootUrl = themeRootUrl;
+            SapThemeUrlParameterValue = themeRootUrl;
         }
 
         public string ThemeId { get; private set; }

@@ -11,6 +11,7 @@ using System.Security;
 using System.Threading.Tasks;
 using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.model.api;
+using com.sap.nw.nwbc.util.cookiestore;
 
 namespace com.sap.nw.nwbc.model.api.runtime
 {
@@ -85,6 +86,8 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public virtual void SetProxyCredentials(string user, SecureString password) { _proxyUser = user; _proxyPassword = password; }
         public virtual void GetProxyCredentials(out string user, out SecureString password) { user = _proxyUser; password = _proxyPassword; }
 
+        /// <summary>The host's cookie store the connection's requests and answers use.</summary>
+        public virtual CookieStore CookieStore { get { return CookieHandler.Instance.GetInternalCookieStore(); } }
         public virtual CookieContainer GetCookieContainer(Uri url) { return _cookies; }
         public virtual IEnumerable<Cookie> GetCookies(String url) { return _cookies.GetCookies(new Uri(url)).Cast<Cookie>().ToList(); }
         public virtual IEnumerable<Cookie> GetCookies(String url, String cookieName)
@@ -330,6 +333,14 @@ namespace com.sap.nw.nwbc.model.api.runtime
         Node GetEasyAccessPageNode();
         string GetClientVersion();
         string GetPatchLevel();
+        /// <summary>Shows a modal message box (type, title, text, buttons); <paramref name="result"/> gets the button pressed.</summary>
+        void EvShowModalDialog(int messageType, string title, string message, int buttons, ref int result);
+        void EvRefreshSAPBrowserCanvas();
+        /// <summary>The root of the host's tree over all connections.</summary>
+        Node GetFederatedVirtualRoot();
+        IRecent[] GetRecentsLru();
+        IRecent[] GetRecentsMfu();
+        Task<IFavorite[]> GetFavorites();
     }
 
     /// <summary>What the runtime tells the host about its browser sessions; the host implements it.</summary>
@@ -658,7 +669,8 @@ namespace com.sap.nw.nwbc.model.api.runtime
     {
         public NwbcException(string message) : base(message) { }
     }
-    public delegate void LoginEventHandler(object sender, EventArgs e);
+    public class LoginEventArgs : EventArgs {}
+    public delegate void LoginEventHandler(object sender, LoginEventArgs e);
     /// <summary>The host browser's script call: a script function (or an object and a method name, or null and
     /// a script text in <paramref name="args"/>) with its argument(s).</summary>
     public delegate object ScriptExecutor(object function, object arg, object args = null);
