@@ -376,11 +376,6 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public override string ToString() { return State + (Details != null ? " (" + Details + ")" : ""); }
     }
     public class CanvasWindowId {}
-    /// <summary>History modes of a navigation (the HistoryMode parameter).</summary>
-    public static class NavigationHistoryType
-    {
-        public const int PreventHistoryEntry = 2;
-    }
     /// <summary>The push channel for system messages: the connections that asked for it, with their cookies.</summary>
     public static class PushChannel
     {
