@@ -23,6 +23,7 @@ using com.sap.nw.nwbc.util.messageserver.dataobjects;
 using com.sap.nw.nwbc.util.cache;
 using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.standin.login;
 
 namespace Example
@@ -67,6 +68,12 @@ namespace Example
         public Node GetEasyAccessPageNode() { return null; }
         public string GetClientVersion() { return "7.70 example"; }
         public string GetPatchLevel() { return "Patch Level 1"; }
+        public void EvShowModalDialog(int messageType, string title, string message, int buttons, ref int result) { Say("EvShowModalDialog", messageType, title, message); }
+        public void EvRefreshSAPBrowserCanvas() { Say("EvRefreshSAPBrowserCanvas"); }
+        public Node GetFederatedVirtualRoot() { return null; }
+        public IRecent[] GetRecentsLru() { return new IRecent[0]; }
+        public IRecent[] GetRecentsMfu() { return new IRecent[0]; }
+        public Task<IFavorite[]> GetFavorites() { return Task.FromResult(new IFavorite[0]); }
 
         public void EvReceiveEvent(string nameSpace, string name, string parameter) { Say("EvReceiveEvent", nameSpace, name, parameter); }
         public void EvUnsubscribedReceiveEvent(string nameSpace, string name, string parameter) { Say("EvUnsubscribedReceiveEvent", nameSpace, name, parameter); }
