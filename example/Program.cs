@@ -134,10 +134,7 @@ namespace Example
                 case "logon":
                     if (args.Length >= 2) { User = args[0]; Password = args[1]; }
                     if (Current is HttpConnection)
-                    {
-                        Http.User = User;
-                        Http.GetLoginScreen = c => new LoginDialog(c, Password);
-                    }
+                        Http.GetLoginScreen = c => new LoginDialog(c, User, Password);
                     await Task.Run(() => Current.Connect(new CanvasWindowId()));
                     _out.WriteLine("state=" + Current.Status.State + " url=" + Current.Url);
                     break;
@@ -168,7 +165,7 @@ namespace Example
                     _out.WriteLine("resolved=" + await Http.ResolveAndNavigate(new NavTargetResolvingRequest(args[0], mode, null, null, null, null, null, null, null, null, null, null, null)));
                     break;
                 case "obn":
-                    _out.WriteLine("resolved=" + External(await NewSession(null)).epcm.doObjBasedNavigate(args[0], args[1], null, args[2]));
+                    _out.WriteLine("resolved=" + ((EpcmApi)External(await NewSession(null)).epcm).doObjBasedNavigate(args[0], args[1], null, args[2]));
                     break;
                 case "resolve":
                     var resolution = await Http.ResolveNwbcUrl(new SapNwbcUrl { CompleteUrl = args[0] });

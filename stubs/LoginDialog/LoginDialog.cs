@@ -16,11 +16,14 @@ namespace com.sap.nw.nwbc.standin.login
     public class LoginDialog : ILoginUi, ILoginControl
     {
         private readonly Connection _connection;
+        private readonly string _user;
         private readonly string _password;
 
-        public LoginDialog(Connection connection, string password)
+        /// <summary>The user and password stand for what a person would type into the logon page.</summary>
+        public LoginDialog(Connection connection, string user, string password)
         {
             _connection = connection;
+            _user = user;
             _password = password;
         }
 
@@ -59,7 +62,7 @@ namespace com.sap.nw.nwbc.standin.login
             BackendSpecifics backend = connection.Instance.Backend(_connection.Type) ?? connection.Instance.Backend(ConnectionType.AbapSys);
             var fields = new Dictionary<string, string>
             {
-                { backend.UserField, loginData.LoginUser },
+                { backend.UserField, string.IsNullOrEmpty(_user) ? loginData.LoginUser : _user },
                 { backend.PasswordField, _password },
                 { backend.ClientField, loginData.Client },
                 { backend.LanguageField, loginData.LoginLanguage },
