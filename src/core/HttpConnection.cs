@@ -807,6 +807,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 switch (Type)
                 {
                     case ConnectionType.ABAP:
+                    case ConnectionType.PortalSys:
                         return Url;
 
                     case ConnectionType.KERBEROS:

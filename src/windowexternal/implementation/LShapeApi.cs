@@ -1133,7 +1133,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                     {
                         // Get originId from naviagation report, in Portal case the navurl is already resoved, left the trace here to indentify whether the 
                         // entry has right origin id
-                        id = ((NavigationNode)currNode).OriginId ?? ((PortalNode)currNode).TargetId; // see CSN#1419
+                        id = (currNode as NavigationNode)?.OriginId ?? (currNode as PortalNode)?.TargetId; // see CSN#1419
                         // Ids already holding "ROLES:" or "pcd:" are left as they are, so the
                         // prefix is never doubled.
                         if (id != null && !id.Contains("ROLES:") && !id.Contains("pcd:"))
