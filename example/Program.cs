@@ -136,6 +136,8 @@ namespace Example
                     if (Current is HttpConnection)
                         Http.GetLoginScreen = c => new LoginDialog(c, User, Password);
                     await Task.Run(() => Current.Connect(new CanvasWindowId()));
+                    if (Current is FioriConnection && User != null) // the host's browser opens the start URL; the person logs on in the page
+                        new LoginDialog(Current, User, Password).Logon(new com.sap.nw.nwbc.httpruntime.login.data.LoginData { ConnectionUrl = Current.StartupUrl, Client = Current.Client, LoginLanguage = Current.Language });
                     _out.WriteLine("state=" + Current.Status.State + " url=" + Current.Url);
                     break;
                 case "info":
@@ -223,8 +225,15 @@ namespace Example
                     break;
                 case "flp":
                     var flp = (FioriEpcmApi)External(Sessions[args[0]]).getPrivateEpcm();
+                    if (args.Length > 1) // as if the host had been started with this launchpad intent on its command line
+                        com.sap.nw.nwbc.config.CommandLineOptions.SapNwbcUrl = new SapNwbcUrl { CompleteUrl = Current.StartupUrl + args[1], Intent = args[1] };
                     flp.doEventFlpReady();
+                    com.sap.nw.nwbc.config.CommandLineOptions.SapNwbcUrl = null;
                     _out.WriteLine("flp ready=" + ((FioriConnection)Current).FlpReadyToUse);
+                    var loaded = new System.Threading.ManualResetEvent(false); // the sub-connection is made and loads in the background
+                    for (int i = 0; i < 100 && ((FioriConnection)Current).SubConnection == null; i++) await Task.Delay(50);
+                    ((FioriConnection)Current).SubConnection?.ExecuteAfterSystemInfoIsLoaded(() => loaded.Set());
+                    _out.WriteLine("sub-connection system info loaded=" + loaded.WaitOne(5000));
                     break;
                 case "identify":
                     var done = new System.Threading.ManualResetEvent(false);
@@ -266,7 +275,8 @@ namespace Example
 
         private async Task<Session> NewSession(string nodeId)
         {
-            Node node = nodeId != null ? await Find(nodeId) : (await Current.GetNavigationTree()).First();
+            Node node = nodeId != null ? await Find(nodeId) : (await Current.GetNavigationTree()).FirstOrDefault()
+                ?? new MutableNode(Current, Current.Name, "startup", Current.StartupUrl, CanvasAppType.URL); // a launchpad's root is empty
             var session = (SapSession)Current.CreateSession(node);
             session.ScriptExecutor = Print;
             Proxy.AddWindowExternal((WindowExternalAbstract)session.WindowExternal);

@@ -182,7 +182,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
             return Connect(windowId);
         }
 
-        protected bool UseSecureLoginClient
+        protected override bool UseSecureLoginClient
         {
             get
             {

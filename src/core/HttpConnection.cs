@@ -115,7 +115,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 if (SystemInfo != null && SystemInfo.UserInfo != null && SystemInfo.UserInfo.User != null && SystemInfo.UserInfo.User.IsSet())
                     return SystemInfo.UserInfo.User;
 
-                return (LandscapeService is LandscapeServiceNwbc) ? ((LandscapeServiceNwbc)LandscapeService).User : null;
+                return LandscapeService?.User; // a launchpad entry (LandscapeServiceFiori) has its user too
             }
         }
 
@@ -253,7 +253,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
         /// <summary>
         /// Check if nwbc uses WebLogin Client or old LogonUi.
         /// </summary>
-        protected bool UseSecureLoginClient
+        protected virtual bool UseSecureLoginClient
         {
             get
             {

@@ -32,7 +32,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
             // moment; a task created this way does nothing when it runs.
             _executeAfterSystemInfoIsLoaded = new Task(() => { });
             _lock = new object();
-            _status = ConnectionStatus.Default(ConnectionState.Unset);
             _systemInfo = new SystemInfo();
 
             // Calculate default value of the parent
@@ -43,16 +42,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
 
 			// Set landscape service - after ParentConnectionGUID is assigned - in order to raise config change event correctly 
 			LandscapeService = landscapeService;
-
-		    // pepare url before requesting system info
-		    string url = Url;
-
-		    if (Client.IsSet())
-		        RuntimeUtil.AddOrReplaceUrlParameter(ref url, "sap-client", Client);
-		    if (User.IsSet())
-		        RuntimeUtil.AddOrReplaceUrlParameter(ref url, "sap-user", User);
-		    if (Language.IsSet())
-		        RuntimeUtil.AddOrReplaceUrlParameter(ref url, "sap-language", Language);
 
             // Load system info data asynchronously
             _loadSystemInfoTask = Task.Run(() => TryToGetSystemInfo());
@@ -180,7 +169,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
 				// service.
 				if (!string.IsNullOrEmpty(_client)) return _client;
 
-				return LandscapeService is LandscapeServiceNwbc ? (LandscapeService as LandscapeServiceNwbc).Client : null;
+				return LandscapeService?.Client; // a launchpad's sub-connection has a LandscapeServiceFiori
 			}
 			set
 			{
@@ -198,7 +187,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
 				{
 					return SystemInfo.UserInfo.Language;
 				}
-				return LandscapeService is LandscapeServiceNwbc ? (LandscapeService as LandscapeServiceNwbc).Language : null;
+				return LandscapeService?.Language;
 			}
 		}
 
@@ -209,7 +198,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
 			{
 				if (_systemInfo != null && _systemInfo.UserInfo != null && _systemInfo.UserInfo.User.IsSet())
 					return _systemInfo.UserInfo.User;
-				return LandscapeService is LandscapeServiceNwbc ? (LandscapeService as LandscapeServiceNwbc).User : null;
+				return LandscapeService?.User;
 			}
 		}
 
@@ -282,8 +271,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     DateTime startTime = DateTime.Now;
 
                     // The loop waits for pings until one with priority 1 has succeeded or none are
-                    // left.
-                    while(!(fastestSuccessfulPingPrio <= 1 || pings.Count <= 0) || (fastestSuccessfulPing!= null && DateTime.Now.Subtract(startTime).Milliseconds > 1000))
+                    // left, or, once one has succeeded, until a second has passed.
+                    while(!(fastestSuccessfulPingPrio <= 1 || pings.Count <= 0) && !(fastestSuccessfulPing!= null && DateTime.Now.Subtract(startTime).TotalMilliseconds > 1000))
                     {
                         var ping = await Task.WhenAny(pings);
                         // A lower priority number replaces the current pick, so a slower ping for
@@ -364,7 +353,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
         private Task _lastScheduledTasksAfterSystemInfoIsLoaded;
 
 		private object _lock;
-		private ConnectionStatus _status;
+		private ConnectionStatus _status = ConnectionStatus.Default(ConnectionState.Unset); // set before the base constructor sets Status
 		private SystemInfo _systemInfo;
 		private com.sap.nw.nwbc.httpruntime.session.SapSession _session;
 		string _client;

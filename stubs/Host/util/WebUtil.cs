@@ -135,7 +135,8 @@ namespace com.sap.nw.nwbc.util
                 using (HttpResponseMessage answer = await httpClient.GetAsync(url))
                 {
                     result.StatusCode = answer.StatusCode;
-                    result.Ok = answer.IsSuccessStatusCode;
+                    // reachable: the service answered, even if only with a logon demand (the ping sends no cookies)
+                    result.Ok = answer.IsSuccessStatusCode || answer.StatusCode == HttpStatusCode.Unauthorized;
                 }
             }
             catch (Exception e)

@@ -51,7 +51,8 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public virtual bool UsesWebDispatcher { get { return false; } }
         public virtual bool CreatedByAdmin { get { return false; } }
         public virtual IEnumerable<String> Whitelist { get { return new String[0]; } }
-        public virtual string[] BaseUrlPrefixes { get { return Url != null ? new[] { Url } : new string[0]; } }
+        /// <summary>The path prefixes of the connection's services (callers put them after the host): the path of its URL.</summary>
+        public virtual string[] BaseUrlPrefixes { get { return Uri.TryCreate(Url, UriKind.Absolute, out Uri uri) ? new[] { uri.AbsolutePath } : new string[0]; } }
         public virtual Session Session { get { return null; } }
 
         public virtual Task Connect(CanvasWindowId windowId)
@@ -749,8 +750,9 @@ namespace com.sap.nw.nwbc.model.api.runtime
         Offline = 1,
         NOT_CONNECTED = Offline,
         Authenticating = 2,
-        LOGIN_AND_LOAD_SERVER_DATA = Authenticating,
         Online = 3,
+        /// <summary>A launchpad once its start URL is built (it starts Authenticating); the runtime then finds it as an online connection.</summary>
+        LOGIN_AND_LOAD_SERVER_DATA = Online,
         ONLINE = Online,
         Connected = Online,
         CONNECTED = Online,
