@@ -34,6 +34,7 @@ namespace Example
         private readonly TextWriter _out;
         public HostEvents(TextWriter output) { _out = output; }
         public List<NavigationContext> Navigations { get; } = new List<NavigationContext>();
+        public List<string> Dialogs { get; } = new List<string>();
 
         private void Say(string what, params object[] args) { _out.WriteLine("[host] " + what + " " + string.Join(" ", args)); }
 
@@ -68,7 +69,7 @@ namespace Example
         public Node GetEasyAccessPageNode() { return null; }
         public string GetClientVersion() { return "7.70 example"; }
         public string GetPatchLevel() { return "Patch Level 1"; }
-        public void EvShowModalDialog(int messageType, string title, string message, int buttons, ref int result) { Say("EvShowModalDialog", messageType, title, message); }
+        public void EvShowModalDialog(int messageType, string title, string message, int buttons, ref int result) { Dialogs.Add(message); Say("EvShowModalDialog", messageType, title, message); }
         public void EvRefreshSAPBrowserCanvas() { Say("EvRefreshSAPBrowserCanvas"); }
         public Node GetFederatedVirtualRoot() { return null; }
         public IRecent[] GetRecentsLru() { return new IRecent[0]; }
@@ -97,6 +98,7 @@ namespace Example
             _out = output;
             Events = new HostEvents(output);
             Landscape.FilePath = landscapeFile;
+            ThemeManager.CurrentInstance.UseThemesMode = ThemeManager.UseThemes.Optional;
             HttpRuntime.INSTANCE.Init(Events, Events);
         }
 
@@ -113,6 +115,7 @@ namespace Example
             try
             {
                 await Run(a[0], a.Skip(1).ToArray(), line.Trim());
+                com.sap.nw.nwbc.uiutil.api.UI.Thread.Run((state, args) => { }); // what the command queued for the UI (e.g. an error dialog) shows first
             }
             catch (Exception e)
             {
@@ -165,7 +168,9 @@ namespace Example
                     _out.WriteLine("resolved=" + await Http.ResolveAndNavigate(new NavTargetResolvingRequest(args[0], mode, null, null, null, null, null, null, null, null, null, null, null)));
                     break;
                 case "obn":
+                    int told = Events.Navigations.Count + Events.Dialogs.Count;
                     _out.WriteLine("resolved=" + ((EpcmApi)External(await NewSession(null)).epcm).doObjBasedNavigate(args[0], args[1], null, args[2]));
+                    System.Threading.SpinWait.SpinUntil(() => Events.Navigations.Count + Events.Dialogs.Count > told, 10000); // the page's call returns before the navigation
                     break;
                 case "resolve":
                     var resolution = await Http.ResolveNwbcUrl(new SapNwbcUrl { CompleteUrl = args[0] });
@@ -178,14 +183,16 @@ namespace Example
                     var provider = new TransactionSearchProvider(Current);
                     var service = (TypeAheadSearchService)provider.Services[0];
                     foreach (SearchItem item in await service.GetSearchItems(provider, args.Length > 0 ? args[0] : "", new SortedMatches(), default(System.Threading.CancellationToken)))
-                        _out.WriteLine("found " + item);
+                        _out.WriteLine("found " + ((SearchItemWithNode)item).Node.Id + " '" + ((SearchItemWithNode)item).Node.DisplayName + "'");
                     break;
                 case "associated":
                     var query = new SearchParams { Service = Current.GetSysParamValue(SystemInfoParamT.AssociatedAppsService), NodeId = args[0], Expand = true, Connection = Current };
                     foreach (Node n in await AssociatedWebservice.GetAssociated(query, default(System.Threading.CancellationToken))) PrintNode(n, 0);
                     break;
                 case "themes":
-                    _out.WriteLine("backend theme available=" + ThemeManager.CurrentInstance.IsCustomThemeAvailableAtBackend + " current=" + ThemeManager.CurrentInstance.CurrentTheme);
+                    string themes = Path.Combine(CacheManagerFactory.CacheFolder, CacheManagerType.Theme.ToString()); // the host's theme cache
+                    string themeCss = Directory.Exists(themes) ? Directory.GetFiles(themes, "*.cache").OrderBy(File.GetLastWriteTime).LastOrDefault() : null;
+                    _out.WriteLine("backend theme available=" + ThemeManager.CurrentInstance.IsCustomThemeAvailableAtBackend + " css=" + (themeCss == null ? "" : File.ReadLines(themeCss).First()));
                     break;
                 case "ticket":
                     var sapgui = new SapguiUrl(args[0]);

@@ -15,6 +15,7 @@ using com.sap.nw.nwbc.httpruntime.login.data;
 using com.sap.nw.nwbc.httpruntime.login.nwsso;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.navigation.portal;
+using com.sap.nw.nwbc.httpruntime.services;
 using com.sap.nw.nwbc.httpruntime.session;
 using com.sap.nw.nwbc.httpruntime.ticketissuer;
 using com.sap.nw.nwbc.httpruntime.util;
@@ -313,6 +314,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     if (showSystemMessages)
                         if (container != null)
                             PushChannel.ConnectToApc(container, this);
+                    // The backend's themes are loaded once its system information says it uses them.
+                    if (GetSysParamValue(SystemInfoParamT.UseThemes).IsSet())
+                        await WebServiceUtil.LoadBackendThemeCss(await ThemesService.GetThemes(this));
                 }
 
                 var loadingSuccessAndErrorDetails = await _root.TryToLoadAndParseNavigationTree(SystemInfo);

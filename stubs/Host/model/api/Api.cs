@@ -148,6 +148,7 @@ namespace com.sap.nw.nwbc.model.api
         Url = Host,
         SERVER_CANONICAL_URL = Host,
         SYSTEM_THEME = CurrentTheme,
+        SysThemeId = CurrentTheme,
         SIP_HTTP_PORT = Port,
         http_scheme = Scheme,
         SIP_SAP_PROTOCOL = Scheme,
@@ -174,6 +175,7 @@ namespace com.sap.nw.nwbc.model.api
         SYS_RESOLVE_SYSTEM_ALIAS_URL = ResolveSystemAlias,
         SYSTEM_LOGOFF_URL = LogOffUrl,
         SYS_PREFIX = URLPrefix,
+        NWBC_SEARCH_SERVICE_PATH = GetQueriedApplications,
         SYSTEM_CAPTION = CockpitTitle,
         DEFAULT_NWBC_CONTEXT = DefaultContext,
         SysDefaultNwbcContext = DefaultContext,
@@ -196,14 +198,12 @@ namespace com.sap.nw.nwbc.model.api
         LANGUAGE_BCP = LanguageBcp,
         // values no connection gives
         ES_END_POINT = 61,
-        NWBC_SEARCH_SERVICE_PATH = 62,
         PortalNavigationPath = 63,
         PortalUrl = 64,
         SIP_DEFAULT_THEME = 65,
         SYS_LANGUAGE_ISO = 66,
         SAP_CLIENT = 1000,
         WD_SAPEVENTQUEUE_URL = 1001,
-        SysThemeId = 67,
     }
     /// <summary>More names of system values (other spellings of SystemInfoParamT members).</summary>
     public static class SystemInfoParams
