@@ -1,0 +1,65 @@
+using System.IO;
+using System.Linq;
+using Example;
+using Xunit;
+
+namespace HttpRuntime.Tests
+{
+    /// <summary>Issue 4: resolve targets and navigate.</summary>
+    [Collection("backend")]
+    public class Issue4Tests
+    {
+        private readonly BackendFixture _backend;
+        public Issue4Tests(BackendFixture backend) { _backend = backend; }
+
+        private Commands LoggedOn(out StringWriter output)
+        {
+            Commands host = _backend.Host(out output);
+            host.Execute("use ABAP Backend").GetAwaiter().GetResult();
+            host.Execute("logon ALICE welcome1").GetAwaiter().GetResult();
+            return host;
+        }
+
+        [Fact]
+        public void TargetIsResolvedAtTheBackendAndTheHostToldWhereToGo()
+        {
+            Commands host = LoggedOn(out StringWriter output);
+            host.Execute("navigate SalesOrder.display").GetAwaiter().GetResult();
+            var navigation = host.Events.Navigations.Single();
+            Assert.Equal("L_VA03", navigation.Node.Id);
+            Assert.Equal("http://127.0.0.1:" + _backend.Port + "/sap/bc/gui/sap/its/webgui?~transaction=VA03&sap-client=100", navigation.Node.Url);
+            Assert.Contains("resolved=True", output.ToString());
+        }
+
+        [Fact]
+        public void UnresolvableTargetsEndInTheErrorDialog()
+        {
+            Commands host = LoggedOn(out StringWriter output);
+            host.Execute("navigate NO_SUCH_TARGET").GetAwaiter().GetResult();
+            host.Execute("navigate ls-navigation://NO_SUCH_NODE").GetAwaiter().GetResult();
+            Assert.Empty(host.Events.Navigations);
+            Assert.Equal(2, host.Events.Dialogs.Count);
+            Assert.Contains("NO_SUCH_NODE", host.Events.Dialogs[1]);
+            Assert.DoesNotContain("error:", output.ToString());
+        }
+
+        [Fact]
+        public void ObnAnswerCarriesItsPostBodyToTheHost()
+        {
+            Commands host = LoggedOn(out StringWriter output);
+            host.Execute("obn SAP_ERP SalesOrder create").GetAwaiter().GetResult();
+            var navigation = host.Events.Navigations.Single();
+            Assert.Equal("L_VA01", navigation.Node.Id);
+            Assert.Equal("DOC_TYPE=OR", navigation.Postbody.ToString());
+        }
+
+        [Fact]
+        public void LsNavigationTargetIsFoundInTheLoadedTreeWithoutARequest()
+        {
+            Commands host = LoggedOn(out StringWriter output);
+            // The backend resolves menu leaves only: a folder is found in the local tree or not at all.
+            host.Execute("navigate ls-navigation://F_SALES").GetAwaiter().GetResult();
+            Assert.Equal("F_SALES", host.Events.Navigations.Single().Node.Id);
+        }
+    }
+}
