@@ -193,7 +193,7 @@ namespace Example
                     _out.WriteLine("ticket type=" + ticket.Key + " length=" + (ticket.Value != null ? ticket.Value.Length : 0));
                     break;
                 case "tags":
-                    _out.WriteLine(await Http.RequestTagInfo(args[0], args.Length > 1 ? args[1] : null));
+                    _out.WriteLine(await Http.RequestTagInfo(args[0], args.Length > 1 ? args[1] : null) ?? "no tags");
                     break;
                 case "alias":
                     var rfc = await HttpRuntimeUtil.GetRfcDestinationDetails(Http, args[0]);

@@ -1735,9 +1735,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
             // nwbc context is added to the same suffix.
             String suffix = "TicketIssuer?required_abap_runtime_version=3.1.0&sap-client=" + client;
             URLTools.AddNwbcContext(ref suffix, this);
-            // uriBase ends with "/", so the suffix is joined directly as
-            // "…/sap/bc/nwbc/TicketIssuer?…".
-            Uri uriTicket = new Uri(uriBase + suffix);
+            // Joined with exactly one "/", also when the system's full base URL has no trailing
+            // "/": "…/sap/bc/nwbc/TicketIssuer?…".
+            Uri uriTicket = new Uri(uriBase.ToString().TrimEnd('/') + "/" + suffix);
 
             string sResponse;
             using (var responseData = await WebUtil.SendHttpRequestAsync(uriTicket.ToString(), this, "GET", false))

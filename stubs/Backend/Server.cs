@@ -72,6 +72,7 @@ namespace BackendStandIn
             DataDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
             Listener = new HttpListener();
             Listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            Listener.Prefixes.Add("http://localhost:" + port + "/"); // a second host name (e.g. a GUI URL on another host)
             Listener.Start();
             Console.WriteLine("listening on " + port);
             Console.Out.Flush();
