@@ -1,0 +1,70 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using com.sap.nw.nwbc.httpruntime.navigation.portal;
+using com.sap.nw.nwbc.httpruntime.navigation.portal.parser;
+using com.sap.nw.nwbc.model.api.runtime;
+using Example;
+using Xunit;
+
+namespace HttpRuntime.Tests
+{
+    /// <summary>Issue 10: portal connections.</summary>
+    [Collection("backend")]
+    public class Issue10Tests
+    {
+        private readonly BackendFixture _backend;
+        public Issue10Tests(BackendFixture backend) { _backend = backend; }
+
+        private Commands LoggedOn(out StringWriter output)
+        {
+            Commands host = _backend.Host(out output);
+            host.Execute("use Portal").GetAwaiter().GetResult();
+            host.Execute("logon ALICE welcome1").GetAwaiter().GetResult();
+            return host;
+        }
+
+        private static Node Find(Commands host, string id) { return host.Current.FindNode("pcd:portal_content/roles/sales" + id).GetAwaiter().GetResult(); }
+
+        [Fact]
+        public void PortalLogonGivesItsTreeWithFolderLeafInvisibleNodeAndLinks()
+        {
+            Commands host = LoggedOn(out StringWriter output);
+            Assert.Equal(ConnectionState.Online, host.Current.Status.State);
+            Assert.Equal(new[] { "Sales" }, host.Current.GetNavigationTree().GetAwaiter().GetResult().Select(n => n.DisplayName));
+
+            Node folder = Find(host, "/orders"), leaf = Find(host, "/orders/create");
+            Assert.Equal(CanvasAppType.Category, folder.CanvAppType);
+            Assert.Equal(4, folder.GetChildren().GetAwaiter().GetResult().Count);
+            Assert.Equal(_backend.Base + "/irj/portal?NavigationTarget=ROLES%3A%2F%2Fportal_content%2Froles%2Fsales%2Forders%2Fcreate", leaf.Url);
+            Assert.True(Find(host, "/orders/hidden_admin").IsHidden);
+            Assert.False(leaf.IsHidden);
+
+            var links = leaf.GetLinks().GetAwaiter().GetResult();
+            Assert.Equal(new[] { "Display Sales Order", "Sales Help" }, links.Select(l => l.DisplayName));
+            Assert.EndsWith("NavigationTarget=ROLES%3A%2F%2Fportal_content%2Froles%2Fsales%2Forders%2Fdisplay", links[0].Url);
+            Assert.Equal("https://help.example.com/sales", links[1].Url);
+        }
+
+        [Fact]
+        public void UrlPrefixAnswerWithoutItsElementGivesEmptyPrefix()
+        {
+            const string answer = "<soap-env:Envelope xmlns:soap-env=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap-env:Body>" +
+                "<ns1:getNavigationURLPrefixResponse xmlns:ns1=\"urn:x\">{0}</ns1:getNavigationURLPrefixResponse></soap-env:Body></soap-env:Envelope>";
+            Assert.Equal("", PortalNavigationWSParser.ParseNavigationUrlPrefixResponse(string.Format(answer, "")));
+            Assert.Equal("/irj/portal?NavigationTarget=", PortalNavigationWSParser.ParseNavigationUrlPrefixResponse(
+                string.Format(answer, "<navigationPrefixMode0>/irj/portal?NavigationTarget=</navigationPrefixMode0>")));
+        }
+
+        [Fact]
+        public void ObjectBasedNavigationGoesToThePortalTarget()
+        {
+            Commands host = LoggedOn(out StringWriter output);
+            host.Execute("obn SAP_ERP SalesOrder display").GetAwaiter().GetResult();
+            for (int i = 0; i < 100 && host.Events.Navigations.Count == 0; i++) Thread.Sleep(50); // the page's call resolves in the background
+            NavigationContext navigation = host.Events.Navigations.Single();
+            Assert.Equal("pcd:portal_content/roles/sales/orders/display", navigation.Node.Id);
+            Assert.EndsWith("NavigationTarget=ROLES%3A%2F%2Fportal_content%2Froles%2Fsales%2Forders%2Fdisplay", navigation.Node.Url);
+        }
+    }
+}
