@@ -8,7 +8,6 @@ using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.util.trace.ambit;
 using com.sap.nw.nwbc.httpruntime.util;
 
 namespace com.sap.nw.nwbc.httpruntime.core
@@ -183,6 +182,10 @@ namespace com.sap.nw.nwbc.httpruntime.core
         {
             if (nwbcConfiguration != null)
             {
+                // A second Init must not subscribe twice (each edit would be handled twice).
+                nwbcConfiguration.ServiceRenamed -= EvServiceRenamed;
+                nwbcConfiguration.ServiceAdded -= EvServiceAdded;
+                nwbcConfiguration.ServiceDeleted -= EvServiceDeleted;
                 nwbcConfiguration.ServiceRenamed += EvServiceRenamed;
                 nwbcConfiguration.ServiceAdded += EvServiceAdded;
                 nwbcConfiguration.ServiceDeleted += EvServiceDeleted;
@@ -342,6 +345,10 @@ namespace com.sap.nw.nwbc.httpruntime.core
 
         public Connection CreateTemporaryConnection(Uri uri, String user, String language, String abapClient, ConnectionType type)
         {
+            // Reading Connections runs the lazy load and the post-reset reload, so
+            // _connectionsFromConfig is not null when the add below uses it; it runs before the
+            // service joins the landscape, else the load would list it a second time.
+            Connections.GetHashCode();
             LandscapeService ls = FindOrCreateTempLandscapeService(uri, user, language, abapClient, type);
             // The temporary service is added to the local landscape and saved there, not only kept
             // in memory.
@@ -367,9 +374,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
             ret.IsTemporaryConnection = true;
             // The type is set again here, after construction, from the requested type.
             ret.Type = type;
-            // Reading Connections runs the lazy load and the post-reset reload, so
-            // _connectionsFromConfig is not null when the next line adds to it.
-            Connections.GetHashCode();
             _connectionsFromConfig.Add(ret);
             return ret;
         }
