@@ -149,7 +149,10 @@ namespace Example
                     foreach (Node n in await (await Find(args[0])).GetChildren()) PrintNode(n, 0);
                     break;
                 case "find":
-                    PrintNode(await Find(args[0]), 0);
+                    Node found = await Find(args[0]);
+                    PrintNode(found, 0);
+                    foreach (Node n in await found.GetSidePanelApplications()) _out.WriteLine("  sidepanel " + n.Id + " '" + n.DisplayName + "'");
+                    foreach (Link l in await found.GetLinks()) _out.WriteLine("  link " + l.Id + " '" + l.DisplayName + "' " + (l.Children?.Count ?? 0) + " below");
                     break;
                 case "menus":
                     foreach (Node n in await Current.GetMenuTree()) _out.WriteLine("menu " + n.Id + " '" + n.DisplayName + "'");

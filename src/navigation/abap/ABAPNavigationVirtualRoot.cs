@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.abap;
+using com.sap.nw.nwbc.httpruntime.simulator;
 using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api.runtime;
@@ -43,8 +44,11 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
 
       /// <summary>
       /// GET through the host's request helper; null when the answer is not a success or empty.
+      /// With the backend simulator on for the request, its answer comes back and nothing is sent.
       /// </summary>
       private async Task<string> Get(string url, bool setContext) {
+         string simulated;
+         if (BackendSimulator.Instance.HandleRequest(url, null, out simulated, false)) return simulated;
          using (var responseData = await WebUtil.SendHttpRequestAsync(url, HttpConnection, "GET", setContext)) {
             string response = responseData.ContentString;
             if (responseData.IsSuccessful && !string.IsNullOrEmpty(response))

@@ -302,12 +302,13 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         }
 
         /// <summary>
-        /// Only non-FL nodes with a URL and no reference are added. Every node, added or not, is
+        /// Only non-FL nodes with a URL and no reference are added, each once (a node may be both
+        /// named in SIDE_PANELS and a side panel child). Every node, added or not, is
         /// searched further through its hidden or link collection children.
         /// </summary>
         static void CollectSidePanelAppsRecursive(NavigationNode currentNode, ICollection<Node> sidePanels)
         {
-            if (currentNode.AppType != AppType.FL && currentNode.Url.IsSet() && !currentNode.RefId.IsSet())
+            if (currentNode.AppType != AppType.FL && currentNode.Url.IsSet() && !currentNode.RefId.IsSet() && !sidePanels.Contains(currentNode))
                 sidePanels.Add(currentNode);
 
             IList<Node> children = currentNode.GetChildren(ChildrenFilterDelegate.onlySidepanelFolderChildren);

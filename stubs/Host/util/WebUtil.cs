@@ -64,7 +64,11 @@ namespace com.sap.nw.nwbc.util
             request.Method = postData != null && method == "GET" ? "POST" : method;
             request.Timeout = timeout;
             request.AllowAutoRedirect = followRedirects;
-            request.CookieContainer = (connection != null ? connection.GetCookieContainer(uri) : null) ?? new CookieContainer();
+            // The cookies are taken now, as the request is made (Mono writes the headers later, when
+            // the caller may already have expired them); the answer's cookies go back to the store.
+            CookieContainer store = connection != null ? connection.GetCookieContainer(uri) : null;
+            request.CookieContainer = new CookieContainer();
+            if (store != null) foreach (Cookie c in store.GetCookies(uri)) request.CookieContainer.Add(uri, new Cookie(c.Name, c.Value));
             if (acceptXml)
                 request.Accept = "application/xml, text/xml";
             if (loadFullyFromServer)
@@ -95,6 +99,8 @@ namespace com.sap.nw.nwbc.util
                 }
                 using (response)
                 {
+                    if (store != null)
+                        store.Add(response.Cookies);
                     if (connection != null)
                         connection.UpdateCookieStoreFromResponse(uri, response);
                     return await ReadResponse(response, handleHtmlResponses);
