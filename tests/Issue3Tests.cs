@@ -9,6 +9,7 @@ using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.abap;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.simulator;
+using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using Example;
@@ -42,6 +43,7 @@ namespace HttpRuntime.Tests
             Assert.Equal("NWA", host.Current.GetSysParamValue(SystemInfoParamT.SystemID));
             Assert.Equal("BOB", ((HttpConnection)host.Current).User);
             Assert.Equal("Bob Berger", host.Current.GetSysParamValue(SystemInfoParamT.FullName));
+            Assert.Equal("NWA/100 | BOB [EN]", HttpRuntimeUtil.GetSystemInfo(HttpRuntimeUtil.SystemInfoString.SystemClientAndUserLanguage, host.Current));
         }
 
         [Fact]
