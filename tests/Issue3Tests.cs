@@ -52,9 +52,9 @@ namespace HttpRuntime.Tests
             var host = await LoggedOn("ALICE", "welcome1");
             await host.Execute("tree");
             await host.Execute("menus");
-            var tree = (await host.Current.GetNavigationTree());
+            var tree = await host.Current.GetNavigationTree();
             Assert.Equal(new[] { "F_SALES", "F_CUSTOMERS", "F_REPORTS" }, tree.Select(n => n.Id));
-            var leaves = (await tree.First().GetChildren());
+            var leaves = await tree.First().GetChildren();
             // the hidden L_SU53 and the side panel L_FACTSHEET are not shown as children
             Assert.Equal(new[] { "L_VA01", "L_VA02", "L_VA03" }, leaves.Select(n => n.Id));
             Assert.Same(tree.First(), leaves.First().Parent);
