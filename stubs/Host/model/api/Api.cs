@@ -157,6 +157,7 @@ namespace com.sap.nw.nwbc.model.api
         LANG = Language,
         CU_LANGUAGE = Language,
         SYS_LANGUAGE = Language,
+        SYS_LANGUAGE_ISO = Language,
         SIP_CLIENT_LANGUAGE = Language,
         CLIENT = Client,
         CU_CLIENT = Client,
@@ -201,7 +202,6 @@ namespace com.sap.nw.nwbc.model.api
         PortalNavigationPath = 63,
         PortalUrl = 64,
         SIP_DEFAULT_THEME = 65,
-        SYS_LANGUAGE_ISO = 66,
         SAP_CLIENT = 1000,
         WD_SAPEVENTQUEUE_URL = 1001,
     }
