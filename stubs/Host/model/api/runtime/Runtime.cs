@@ -750,9 +750,9 @@ namespace com.sap.nw.nwbc.model.api.runtime
         Offline = 1,
         NOT_CONNECTED = Offline,
         Authenticating = 2,
-        Online = 3,
         /// <summary>A launchpad once its start URL is built (it starts Authenticating); the runtime then finds it as an online connection.</summary>
         LOGIN_AND_LOAD_SERVER_DATA = Online,
+        Online = 3,
         ONLINE = Online,
         Connected = Online,
         CONNECTED = Online,
