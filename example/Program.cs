@@ -63,17 +63,41 @@ namespace Example
         public void EvResolveStartupIntent(string intent) { Say("EvResolveStartupIntent", intent); }
         public void EvDemandLogOff(string logOffUrl) { Say("EvDemandLogOff", logOffUrl); }
         public Task<KeyValuePair<bool, Node>> FindClientNode(string uniqueId) { return Task.FromResult(new KeyValuePair<bool, Node>(false, null)); }
-        public Task<Node> FindNodeById(string id) { return Task.FromResult<Node>(null); }
-        public Node GetIndexPageNode() { return null; }
-        public Node GetEasyAccessPageNode() { return null; }
+        public async Task<Node> FindNodeById(string id)
+        {
+            foreach (Connection c in HttpRuntime.INSTANCE.Connections.Where(c => c.IsLoggedIn))
+                if (await c.FindNode(id) is Node n) return n;
+            return null;
+        }
+        // The host's own pages and its root over all connections (here: the online connections' trees).
+        public Node GetIndexPageNode() { return new MutableNode(null, "Index", "__INDEX_PAGE__", "about:index", CanvasAppType.UNKNOWN); }
+        public Node GetEasyAccessPageNode() { return new MutableNode(null, "Easy Access", "__EASY_ACCESS__", "about:easyaccess", CanvasAppType.UNKNOWN); }
         public string GetClientVersion() { return "7.70 example"; }
         public string GetPatchLevel() { return "Patch Level 1"; }
         public void EvShowModalDialog(int messageType, string title, string message, int buttons, ref int result) { Say("EvShowModalDialog", messageType, title, message); }
         public void EvRefreshSAPBrowserCanvas() { Say("EvRefreshSAPBrowserCanvas"); }
-        public Node GetFederatedVirtualRoot() { return null; }
-        public IRecent[] GetRecentsLru() { return new IRecent[0]; }
-        public IRecent[] GetRecentsMfu() { return new IRecent[0]; }
-        public Task<IFavorite[]> GetFavorites() { return Task.FromResult(new IFavorite[0]); }
+        public Node GetFederatedVirtualRoot()
+        {
+            var root = new MutableNode(null, "Root", "__FEDERATED_ROOT__", null, CanvasAppType.UNKNOWN);
+            foreach (Connection c in HttpRuntime.INSTANCE.Connections.Where(c => c.IsLoggedIn))
+                foreach (Node n in c.GetNavigationTree().GetAwaiter().GetResult()) root.AddChild(n);
+            return root;
+        }
+        // Recents: the nodes navigated to, last first (LRU) or most often first (MFU); favorites: the backends' favorites menus.
+        private IEnumerable<Link> Navigated { get { return Navigations.Where(c => c.Node != null).Select(c => new Link(c.Node)).Reverse(); } }
+        public IRecent[] GetRecentsLru() { return Navigated.GroupBy(l => l.NodeId).Select(g => g.First()).ToArray(); }
+        public IRecent[] GetRecentsMfu() { return Navigated.GroupBy(l => l.NodeId).OrderByDescending(g => g.Count()).Select(g => g.First()).ToArray(); }
+        public Task<IFavorite[]> GetFavorites()
+        {
+            return Task.FromResult(HttpRuntime.INSTANCE.Connections.OfType<HttpConnection>().Where(c => c.IsLoggedIn && c.Root != null)
+                .SelectMany(c => c.Root.GetFavoritesMenuChildren()).Select(n => (IFavorite)new Link(n)).ToArray());
+        }
+        public class Link : IRecent, IFavorite
+        {
+            public Link(Node n) { NodeId = n.Id; DisplayName = n.DisplayName; Url = n.Url; }
+            public string NodeId { get; } public string DisplayName { get; } public string Url { get; }
+            public string Name { get { return DisplayName; } }
+        }
 
         public void EvReceiveEvent(string nameSpace, string name, string parameter) { Say("EvReceiveEvent", nameSpace, name, parameter); }
         public void EvUnsubscribedReceiveEvent(string nameSpace, string name, string parameter) { Say("EvUnsubscribedReceiveEvent", nameSpace, name, parameter); }
@@ -209,6 +233,15 @@ namespace Example
                 case "js":
                     string json = line.Split(new[] { ' ' }, 5, StringSplitOptions.RemoveEmptyEntries).Skip(4).FirstOrDefault() ?? "[]";
                     _out.WriteLine("result " + Proxy.jsProxyHandler(args[0], args[1], args[2], json));
+                    break;
+                case "wait": // let the page callbacks and navigations still under way arrive
+                    await Task.Delay(int.Parse(args[0]));
+                    break;
+                case "intapi": // no JSON proxy reaches Intapi's methods: called as the COM path of the other browser does
+                    object intapi = External(Sessions[args[0]]).Intapi;
+                    var call = intapi.GetType().GetMethods().First(m => m.Name == args[1]);
+                    var given = (object[])new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries).Skip(3).FirstOrDefault() ?? "[]");
+                    _out.WriteLine("result " + call.Invoke(intapi, call.GetParameters().Select((p, i) => i >= given.Length ? p.DefaultValue : p.ParameterType.IsEnum ? Enum.ToObject(p.ParameterType, given[i]) : given[i]).ToArray()));
                     break;
                 case "sidepanel":
                     var main = (SapSession)Sessions[args[0]];

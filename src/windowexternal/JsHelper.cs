@@ -262,8 +262,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
         [ComVisible(false)]
         internal static Dictionary<String, Object> ParseJsObject(Object jsObject, String[] names)
         {
-            // Empty names return null, while a null or non-script jsObject returns an empty
-            // dictionary. A null names array throws.
+            // Empty names return null, while a null jsObject or one neither script object nor
+            // dictionary returns an empty dictionary. A null names array throws.
             if (names.Length == 0)
                 return null;
 
@@ -301,6 +301,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
                             Log.LogException(ex, "HttpRuntime -> ShellApi -> GetOptionalArgsFromJsObject -> try to invoke member with name: " + name);
                         }
                     }
+                }
+                // The JSON proxy (Chromium) hands the script object over as a dictionary.
+                else if (jsObject is IDictionary<String, Object> json)
+                {
+                    foreach (String name in names)
+                        members[name] = json.ContainsKey(name) ? json[name] : null;
                 }
             }
 

@@ -6,7 +6,8 @@
 // NavTargetResolvingRequest / OBNResolvingRequest / NavigationResolvingRequest:
 //   ~api/EPCM_DO_NAVIGATE?target=<NavigationTarget>[&parameters=<UnescapedParameters, escaped>]
 //       target: a menu entry's target attribute, its UNIQUE_ID (also as ls-navigation://ID or
-//       nwbc-navigation://ID) or TR:<tcode>; a "?query" on the target is treated as parameters.
+//       nwbc-navigation://ID), TR:<tcode> or an absolute http(s) URL (answered as itself); a "?query"
+//       on the target is treated as parameters.
 //   ~api/EPCM_DO_OBJECT_BASED_NAVIGATE?system_alias=<SystemAlias>&object_type=<ObjectName>
 //       &method=<MethodName>[&resolving_mode=<ResolvingMode>][&parameters=...]
 //   ~api/RESOLVE_NAVIGATION?append_query_parms_to_url=X&source=<url-encoded sap-nwbc URL>
@@ -257,6 +258,9 @@ namespace BackendStandIn
                     hit = new Entry { Leaf = new XElement("leaf", new XAttribute("id", "TR_" + A(tr, "code")), new XAttribute("type", "TR"),
                         new XAttribute("tcode", A(tr, "code")), new XAttribute("text", A(tr, "text"))), Level = 1, Sort = 10 };
             }
+            if (hit == null && target != null && Regex.IsMatch(target, "^https?://", RegexOptions.IgnoreCase)) // a URL target is its own answer
+                hit = new Entry { Leaf = new XElement("leaf", new XAttribute("id", "URL_" + target.GetHashCode().ToString("X")), new XAttribute("type", "URL"),
+                    new XAttribute("url", target), new XAttribute("text", target)), Level = 1, Sort = 10 };
             if (hit == null)
             {
                 string what = target ?? (obj != null ? alias + "." + obj + "." + method : null) ?? node ?? tcode ?? source ?? "(nothing)";

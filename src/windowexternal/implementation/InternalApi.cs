@@ -125,7 +125,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                           
             var nwbcNavMode = (EpcmNavMode)windowMode;
 
-            _lsapi.doNavigateEPCM(url, nwbcNavMode.ToLsapiNavMode(), null, null, null, title, null, null, null);
+            _lsapi.doNavigateEPCM(url, nwbcNavMode, null, null, null, title, null, null, null);
         }
 
         /// <summary>
@@ -188,11 +188,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
         /// <summary>
         /// Escapes the characters that could end the single-quoted literals in generated script; a
-        /// null input throws. Example: a&lt;b becomes a&amp;lt;b.
+        /// null input (a node without URL, description or icon) gives "". Example: a&lt;b becomes a&amp;lt;b.
         /// </summary>
         private static String EncodeJs(String s)
         {
-            int length = s.Length;
+            int length = s == null ? 0 : s.Length;
             System.Text.StringBuilder builder = new System.Text.StringBuilder(length);
             for (int n = 0; n < length; n++)
             {
@@ -379,7 +379,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
             var nwbcNavMode = (EpcmNavMode)windowMode;
 
-            _lsapi.doNavigateEPCM(url, nwbcNavMode.ToLsapiNavMode(), null, null, null, title, null, null, null);
+            _lsapi.doNavigateEPCM(url, nwbcNavMode, null, null, null, title, null, null, null);
         }
 
         public String canvasTitle

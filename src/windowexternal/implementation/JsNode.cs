@@ -115,9 +115,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                             {
                                 Node node = await HttpRuntime.INSTANCE.GetFoundationEvents().FindNodeById(_id);
 
-                                // PopulateChildren is async void and is not awaited, so the copy
-                                // below may see the list before its awaited children are added.
-                                PopulateChildren(this, node, _level, _scriptHandler, _scriptExecutor);
+                                await PopulateChildren(this, node, _level, _scriptHandler, _scriptExecutor);
                             }
 
                             // Copies into a plain array for conversion to JSON or a script array.
@@ -144,7 +142,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             return jsArray;
         }
 
-        internal static async void PopulateChildren(JsNode jsNode, Node node, int level, ScriptHandler scriptHandler, ScriptExecutor scriptExecutor)
+        internal static async System.Threading.Tasks.Task PopulateChildren(JsNode jsNode, Node node, int level, ScriptHandler scriptHandler, ScriptExecutor scriptExecutor)
         {
             // A missing node leaves ChildrenLoaded false, so the next request searches again.
             if (node == null)

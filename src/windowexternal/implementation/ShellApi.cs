@@ -300,7 +300,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             // The node is converted first and its children are filled in afterwards.
             // PopulateChildren needs the converted root.
             root = await JsNode.ConvertToJsNode(n, 0, null, null,_scriptHandler,_scriptExecutor);
-            JsNode.PopulateChildren(root, n, 0,_scriptHandler, _scriptExecutor);
+            await JsNode.PopulateChildren(root, n, 0,_scriptHandler, _scriptExecutor);
             JsObj retVal = root;
             if (toJson)
             {
@@ -471,6 +471,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     internal JsObj InternalGetFavorites(JsObj success, JsObj error)
     {
       JsObj jsArray = null; // result
+      // As for the recents, a string success callback gets JSON text.
+      var toJson = success is string;
       using (new Footprint())
       {
         UI.Thread.BeginRun(async (state, args) =>
@@ -479,9 +481,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           {
             // Favorites are awaited, so the callback runs only after they have been loaded.
             IFavorite[] favorites = await HttpRuntime.INSTANCE.GetFoundationEvents().GetFavorites();
-            // Favorites are always returned as a script array. Unlike the recents, no JSON variant
-            // exists here.
-            jsArray = createFavoritesJsArray(favorites);
+            jsArray = createFavoritesJsArray(favorites, toJson);
             AsyncHelper.InvokeCallback(success, new JsObj[] { jsArray },_scriptHandler,_scriptExecutor);
           }
           catch (Exception e)
@@ -818,13 +818,15 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     }
 
     [ComVisible(false)]
-    private JsObj createFavoritesJsArray(IEnumerable<IFavorite> favorites)
+    private JsObj createFavoritesJsArray(IEnumerable<IFavorite> favorites, bool toJson)
     {
       List<JsNode> list = new List<JsNode>();
       foreach (IFavorite fav in favorites)
       {
         list.Add(new JsNode(fav.NodeId, fav.Name, fav.Url, 0, _scriptHandler, _scriptExecutor));
       }
+      if (toJson)
+        return JsonConverter.ConvertObjectToJson(list);
       using (new Footprint(null, "[", list.Count, "]")) {
         JsObj[] l = new JsObj[list.Count];
         for (int i = 0; i < list.Count; i++) {

@@ -160,9 +160,11 @@ namespace com.sap.nw.nwbc.model.api.runtime
         /// <summary>The children that pass every given filter.</summary>
         public async Task<IList<Node>> FilterChildren(FilterFlags flags)
         {
-            return (await GetChildren()).Where(c => c != null
-                && ((flags & FilterFlags.URL) == 0 || !String.IsNullOrEmpty(c.Url))
-                && ((flags & FilterFlags.VISIBLE) == 0 || !c.IsHidden)).ToList();
+            var kept = new List<Node>();
+            foreach (Node c in await GetChildren())
+                if (c != null && ((flags & FilterFlags.URL) == 0 || !String.IsNullOrEmpty(c.Url) || await c.HasChildren())
+                    && ((flags & FilterFlags.VISIBLE) == 0 || !c.IsHidden)) kept.Add(c);
+            return kept;
         }
         public virtual async Task<bool> HasChildren() { return (await GetChildren()).Count > 0; }
         public virtual Task<IList<Link>> GetLinks() { return Task.FromResult<IList<Link>>(new List<Link>()); }
@@ -171,7 +173,7 @@ namespace com.sap.nw.nwbc.model.api.runtime
 
         public override string ToString() { return GetType().Name + "(" + Id + ")"; }
     }
-    /// <summary>Filters of Node.FilterChildren: URL keeps children with a URL, VISIBLE the ones not hidden.</summary>
+    /// <summary>Filters of Node.FilterChildren: URL keeps children with a URL or children of their own (drops dead leaves), VISIBLE the ones not hidden.</summary>
     [Flags]
     public enum FilterFlags
     {
