@@ -102,7 +102,8 @@ namespace Example
         public void EvReceiveEvent(string nameSpace, string name, string parameter) { Say("EvReceiveEvent", nameSpace, name, parameter); }
         public void EvUnsubscribedReceiveEvent(string nameSpace, string name, string parameter) { Say("EvUnsubscribedReceiveEvent", nameSpace, name, parameter); }
         public void EvEPCMSetPopupSize(object width, object height) { Say("EvEPCMSetPopupSize", width, height); }
-        public void EvGetOpenerWindowExternal(SessionId sessionId, ref IWindowExternal openerExternal) { }
+        public ExternalJsProxy Windows { get; set; }
+        public void EvGetOpenerWindowExternal(SessionId sessionId, ref IWindowExternal openerExternal) { openerExternal = Windows?.GetWindowExternal(sessionId.ToString()) ?? openerExternal; }
     }
 
     /// <summary>The host's user actions, one command per line.</summary>
@@ -119,7 +120,7 @@ namespace Example
         public Commands(string landscapeFile, TextWriter output)
         {
             _out = output;
-            Events = new HostEvents(output);
+            Events = new HostEvents(output) { Windows = Proxy };
             Landscape.FilePath = landscapeFile;
             HttpRuntime.INSTANCE.Init(Events, Events);
         }
@@ -228,6 +229,7 @@ namespace Example
                     break;
                 case "session":
                     var session = await NewSession(args.Length > 0 ? args[0] : null);
+                    if (args.Length > 1) session.RelatedSessions = new[] { Sessions[args[1]].Id }; // opened by that session's window
                     _out.WriteLine("session " + session.Id);
                     break;
                 case "js":
@@ -248,7 +250,8 @@ namespace Example
                     var mainEpcm = (MainEpcmApi)External(main).getPrivateEpcm();
                     var sideEpcm = new SidepanelEpcmApi(EpcmApi.Features.All, Print);
                     sideEpcm.SetMainEpcm(mainEpcm);
-                    var side = new SidePanelSession(await Find(args[1]), sideEpcm, new SidepanelLShapeApi());
+                    var app = (await main.Node.GetSidePanelApplications()).FirstOrDefault(n => n.Id == args[1]) ?? throw new ArgumentException("no side panel " + args[1] + " beside " + main.Node.Id);
+                    var side = new SidePanelSession(app, sideEpcm, new SidepanelLShapeApi());
                     side.ScriptExecutor = Print;
                     Proxy.AddWindowExternal((WindowExternalAbstract)side.WindowExternal);
                     Sessions[side.Id.ToString()] = side;

@@ -253,7 +253,8 @@ namespace com.sap.nw.nwbc.model.api.runtime
         /// <summary>The host browser's script call: function name and arguments go to the page.</summary>
         public ScriptExecutor ScriptExecutor { get; set; }
         public ScriptHandler ScriptHandler { get; set; }
-        public virtual IEnumerable<SessionId> RelatedSessions { get { return new SessionId[0]; } }
+        /// <summary>The sessions the host relates to this one (e.g. the window that opened it); the host sets them.</summary>
+        public virtual IEnumerable<SessionId> RelatedSessions { get; set; } = new SessionId[0];
         public virtual IDataContextInternal DataContextInternal { get; protected set; }
         public virtual bool IsDirty() { return false; }
         public virtual void SetDataContext(IDataContextInternal dataContextInternal, CallbackExecutor callbackExecutor) { DataContextInternal = dataContextInternal; }
