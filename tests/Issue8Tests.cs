@@ -1,0 +1,59 @@
+using System.IO;
+using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
+using Example;
+using Xunit;
+
+namespace HttpRuntime.Tests
+{
+    /// <summary>Issue 8: side panel sessions beside a main session.</summary>
+    [Collection("backend")]
+    public class Issue8Tests
+    {
+        private readonly BackendFixture _backend;
+        public Issue8Tests(BackendFixture backend) { _backend = backend; }
+
+        /// <summary>Main session on L_VA01 and its side panel L_FACTSHEET (F_SALES's side panel in the backend's menu).</summary>
+        private Commands MainAndSidePanel(out StringWriter output, out string main, out string side)
+        {
+            Commands host = _backend.Host(out output);
+            foreach (string command in new[] { "use ABAP Backend", "logon ALICE welcome1", "session L_VA01" })
+                host.Execute(command).GetAwaiter().GetResult();
+            main = output.ToString().Substring(output.ToString().LastIndexOf("session ") + 8).Trim();
+            host.Execute("sidepanel " + main + " L_FACTSHEET").GetAwaiter().GetResult();
+            side = output.ToString().Substring(output.ToString().LastIndexOf("sidepanel ") + 10).Trim();
+            return host;
+        }
+
+        private static void Js(Commands host, string id, string method, string json)
+        {
+            host.Proxy.jsProxyHandler(id, "JsProxyEpcm", method, json);
+        }
+
+        [Fact]
+        public void EventsGoFromTheSidePanelToTheMainPageAndBack()
+        {
+            Commands host = MainAndSidePanel(out StringWriter output, out string main, out string side);
+            Assert.IsType<SidePanelSession>(host.Sessions[side]);
+            Js(host, main, "subscribeEvent", "[\"urn:s\",\"order\",\"onMainOrder\",\"g\",null]");
+            Js(host, side, "subscribeEvent", "[\"urn:s\",\"customer\",\"onSideCustomer\",\"sp\",null]");
+            Js(host, side, "raiseEvent", "[\"urn:s\",\"order\",\"4711\",null,null,null]");
+            Js(host, main, "raiseEvent", "[\"urn:s\",\"customer\",\"C100\",null,null,null]");
+            Assert.Contains("[page] onMainOrder(g, EpcmEvent urn:s::order 4711)", output.ToString());
+            Assert.Contains("[page] onSideCustomer(sp, EpcmEvent urn:s::customer C100)", output.ToString());
+        }
+
+        [Fact]
+        public void DisposingASidePanelWithoutDataContext()
+        {
+            Commands host = MainAndSidePanel(out StringWriter output, out string main, out string side);
+            var panel = (SidePanelSession)host.Sessions[side];
+            Js(host, main, "subscribeEvent", "[\"urn:s\",\"order\",\"onMainOrder\",\"g\",null]");
+            Js(host, side, "subscribeEvent", "[\"urn:s\",\"order\",\"onSideOrder\",\"sp\",null]");
+            panel.SetDataContext(null, null); // the host removes the side panel: its window.external is disposed
+            Assert.Null(panel.WindowExternal);
+            Js(host, main, "raiseEvent", "[\"urn:s\",\"order\",\"4711\",null,null,null]");
+            Assert.Contains("[page] onMainOrder(g, EpcmEvent urn:s::order 4711)", output.ToString());
+            Assert.DoesNotContain("onSideOrder", output.ToString());
+        }
+    }
+}
