@@ -15,6 +15,7 @@ using com.sap.nw.nwbc.httpruntime.login.data;
 using com.sap.nw.nwbc.httpruntime.login.nwsso;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.navigation.portal;
+using com.sap.nw.nwbc.httpruntime.services;
 using com.sap.nw.nwbc.httpruntime.session;
 using com.sap.nw.nwbc.httpruntime.ticketissuer;
 using com.sap.nw.nwbc.httpruntime.util;
@@ -313,6 +314,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     if (showSystemMessages)
                         if (container != null)
                             PushChannel.ConnectToApc(container, this);
+                    // The backend's themes are loaded once its system information says it uses them.
+                    if (GetSysParamValue(SystemInfoParamT.UseThemes).IsSet())
+                        await WebServiceUtil.LoadBackendThemeCss(await ThemesService.GetThemes(this));
                 }
 
                 var loadingSuccessAndErrorDetails = await _root.TryToLoadAndParseNavigationTree(SystemInfo);
@@ -1735,9 +1739,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
             // nwbc context is added to the same suffix.
             String suffix = "TicketIssuer?required_abap_runtime_version=3.1.0&sap-client=" + client;
             URLTools.AddNwbcContext(ref suffix, this);
-            // uriBase ends with "/", so the suffix is joined directly as
-            // "…/sap/bc/nwbc/TicketIssuer?…".
-            Uri uriTicket = new Uri(uriBase + suffix);
+            // Joined with exactly one "/", also when the system's full base URL has no trailing
+            // "/": "…/sap/bc/nwbc/TicketIssuer?…".
+            Uri uriTicket = new Uri(uriBase.ToString().TrimEnd('/') + "/" + suffix);
 
             string sResponse;
             using (var responseData = await WebUtil.SendHttpRequestAsync(uriTicket.ToString(), this, "GET", false))
