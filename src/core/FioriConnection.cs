@@ -1,7 +1,6 @@
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.httpruntime.login.nwsso;
-using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.util;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.config.ServiceLandscape;
-using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;

@@ -1,7 +1,5 @@
 using System;
-using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.search

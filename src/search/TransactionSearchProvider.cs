@@ -5,7 +5,6 @@ using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.runtime.search;
 using com.sap.nw.nwbc.translation.api;
 using com.sap.nw.nwbc.uiutil.implementation;
-using com.sap.nw.nwbc.util;
 
 namespace com.sap.nw.nwbc.httpruntime.search
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.runtime.search;
 using System.Threading;
-using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.search
 {

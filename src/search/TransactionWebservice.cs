@@ -9,7 +9,6 @@ using System.Xml;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.sapgui_com.api;
 
 namespace com.sap.nw.nwbc.httpruntime.search
 {

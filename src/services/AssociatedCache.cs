@@ -1,10 +1,8 @@
 using com.sap.nw.nwbc.model.api.runtime;
 using System.Collections.Generic;
 
-using com.sap.nw.nwbc.httpruntime.services;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.util;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using com.sap.nw.nwbc.util.trace;
 using System.Xml;
-using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.httpruntime.util;
 
 namespace com.sap.nw.nwbc.httpruntime.simulator

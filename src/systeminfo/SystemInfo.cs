@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using com.sap.nw.nwbc.httpruntime.navigation.portal;
-using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.systeminfo {

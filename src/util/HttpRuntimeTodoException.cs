@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.info;
 using com.sap.nw.nwbc.util.trace;
 

@@ -1,7 +1,5 @@
 using com.sap.nw.nwbc.httpruntime.core;
-using com.sap.nw.nwbc.httpruntime.services;
 using com.sap.nw.nwbc.model.api;
-using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.translation.api;
 using com.sap.nw.nwbc.uiutil.api;
 using com.sap.nw.nwbc.uiutil.implementation;

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Messaging;
 using System.Text;
 using com.sap.nw.nwbc.uiutil.api;
-using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Text;
-using com.sap.nw.nwbc.csruntime.implementation.navigation;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.model.api.runtime;
 

@@ -1,5 +1,4 @@
 using com.sap.nw.nwbc.browser;
-using com.sap.nw.nwbc.model.api.runtime;
 using System.Runtime.InteropServices;
 
 namespace com.sap.nw.nwbc.httpruntime.login.api

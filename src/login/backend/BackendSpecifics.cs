@@ -1,7 +1,6 @@
 namespace com.sap.nw.nwbc.httpruntime.login.backend {
     using System;
     using model = com.sap.nw.nwbc.model.api.runtime;
-    using com.sap.nw.nwbc.util;
 
     public abstract class BackendSpecifics {
         public abstract BackendType Type { get; }

@@ -3,7 +3,6 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
     using com.sap.nw.nwbc.config;
     using com.sap.nw.nwbc.httpruntime.core;
     using com.sap.nw.nwbc.httpruntime.util;
-    using com.sap.nw.nwbc.model;
     using com.sap.nw.nwbc.model.api;
     using com.sap.nw.nwbc.model.api.runtime;
     using com.sap.nw.nwbc.sapgui_com.api;

@@ -1,7 +1,6 @@
 using System;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.httpruntime.util;
-using com.sap.nw.nwbc.util.trace;
 
 
 namespace com.sap.nw.nwbc.httpruntime.navigation.core

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.api
 {

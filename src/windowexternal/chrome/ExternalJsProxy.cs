@@ -1,9 +1,6 @@
-using com.sap.nw.nwbc.extension_api.datacontext;
 using com.sap.nw.nwbc.httpruntime.windowexternal.chrome.proxies;
-using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.windowexternal.chrome;
-using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 using Ambits = com.sap.nw.nwbc.httpruntime.util.Ambits;

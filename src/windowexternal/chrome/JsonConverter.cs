@@ -1,6 +1,5 @@
 using com.sap.nw.nwbc.extension_api.datacontext;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
-using com.sap.nw.nwbc.util;
 using System;
 using System.Web.Script.Serialization;
 using System.Web;

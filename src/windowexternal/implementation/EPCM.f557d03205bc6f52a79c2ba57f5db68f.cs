@@ -5,7 +5,6 @@ using com.sap.nw.nwbc.csruntime.implementation.navigation;
 using com.sap.nw.nwbc.httpruntime.services;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.httpruntime.windowexternal.api;
-using com.sap.nw.nwbc.httpruntime.windowexternal;
 using com.sap.nw.nwbc.httpruntime;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.util.trace;

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using com.sap.nw.nwbc.httpruntime.session;
 using com.sap.nw.nwbc.model.api.windowexternal;
-using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using com.sap.nw.nwbc.extension_api.datacontext;
-using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.extension_api.utils;
 using com.sap.nw.nwbc.httpruntime.session;
 using com.sap.nw.nwbc.httpruntime.util;

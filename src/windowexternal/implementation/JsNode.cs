@@ -1,7 +1,6 @@
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.windowexternal.chrome;
-using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.translation.api;

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using com.sap.nw.nwbc.model.api.windowexternal;
-using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 {

@@ -6,7 +6,6 @@ using com.sap.nw.nwbc.httpruntime;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.util.trace;
-using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.httpruntime.systeminfo;
 using com.sap.nw.nwbc.httpruntime.windowexternal.api;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
-using com.sap.nw.nwbc.httpruntime.navigation.portal;
 using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.httpruntime.navigation.portal.parser

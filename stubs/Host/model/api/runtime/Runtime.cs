@@ -10,7 +10,6 @@ using System.Net;
 using System.Security;
 using System.Threading.Tasks;
 using com.sap.nw.nwbc.config.ServiceLandscape;
-using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.util.cookiestore;
 
 namespace com.sap.nw.nwbc.model.api.runtime

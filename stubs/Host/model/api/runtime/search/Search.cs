@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using com.sap.nw.nwbc.model.api.runtime;
 
 namespace com.sap.nw.nwbc.model.api.runtime.search
 {

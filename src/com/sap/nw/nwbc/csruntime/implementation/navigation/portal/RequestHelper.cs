@@ -1,12 +1,10 @@
 using System;
 using System.Text;
-using com.sap.nw.nwbc.uiutil.api;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.navigation.portal;
-using com.sap.nw.nwbc.httpruntime;
 namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
 {
     public class RequestHelper
