@@ -232,8 +232,6 @@ namespace com.sap.nw.nwbc.model.api.runtime
         public void SetDisplayName(string displayName) { _displayName = displayName; }
         public void SetUrl(string url) { _url = url; }
         public void SetDescription(string description) { _description = description; }
-        public void SetCanvasAppType(CanvasAppType type) { _canvasAppType = type; }
-        public void SetParent(Node parent) { _parent = parent; }
         public void AddChild(Node child) { _children.Add(child); }
         public override Task<IList<Node>> GetChildren() { return Task.FromResult<IList<Node>>(new List<Node>(_children)); }
     }
