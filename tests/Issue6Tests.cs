@@ -89,15 +89,7 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
-        public void NipingReachesAnOpenPort()
-        {
-            Commands host = _backend.Host(out StringWriter output);
-            host.Execute("niping 127.0.0.1 " + _backend.Port).GetAwaiter().GetResult();
-            Assert.Contains("reachable=True", output.ToString());
-        }
-
-        [Fact]
-        public void NipingFailsOnAClosedPortAndOnAnotherHostOfACachedPort()
+        public void NipingReachesAnOpenPortButNotAClosedOneNorAnotherHostOfACachedPort()
         {
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();

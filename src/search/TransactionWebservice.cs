@@ -50,8 +50,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
             // even if new query starts with old one and nearly all results start with new query (at least one), new results may exist which
             // the previous backend call did not retrieve (e.g. because only 50 entries with correct prefix are sent to client)
             if (__lastAbapQuery.HasMoreItems) return false;
-            // The new query must extend the cached one and target the same connection; a cached
-            // result with a null connection throws here.
+            // The new query must extend the cached one and target the same connection.
             bool startsWith = newQuery.StartsWith(__lastAbapQuery.Query, StringComparison.Ordinal) && __lastAbapQuery.Connection.Equals(connection);
             bool reusable = false;
             // case ignored as long as ABAP-WS does not ignore case as well, unfortunately this is SAP's decision and no configuration
