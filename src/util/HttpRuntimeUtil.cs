@@ -56,20 +56,6 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     }
 
     /// <summary>
-    /// Sends a GET for a backend API (system info, navigation trees, system alias, object-based
-    /// navigation) and gives success and body. With the backend simulator on for that request,
-    /// the simulated answer comes back instead and nothing is sent.
-    /// </summary>
-    internal static async Task<KeyValuePair<bool, string>> SendBackendRequestAsync( string url, HttpConnection httpConnection, int timeout = 120000 ) {
-      string simulated;
-      if( BackendSimulator.Instance.HandleRequest( url, null, out simulated, false ) )
-        return new KeyValuePair<bool, string>( true, simulated );
-      using( var responseData = await WebUtil.SendHttpRequestAsync( url, httpConnection, "GET", true, null, false, timeout, true, false, true, true, null, true, false ) ) {
-        return new KeyValuePair<bool, string>( responseData.IsSuccessful, responseData.ContentString );
-      }
-    }
-
-    /// <summary>
     /// True for null, DBNull and a value whose text is empty (e.g. an empty string from a page).
     /// </summary>
     public static bool IsObjectNullOrEmpty(this object value) {
@@ -167,9 +153,13 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       String sResponse;
       bool isOk;
 
-      var answer = await SendBackendRequestAsync( url, httpConnection, 3000 );
-      isOk = answer.Key;
-      sResponse = answer.Value;
+      // With the backend simulator on for this request, its answer is taken and nothing is sent.
+      isOk = BackendSimulator.Instance.HandleRequest( url, null, out sResponse, false );
+      if( !isOk )
+      using( var responseData = await WebUtil.SendHttpRequestAsync( url, httpConnection, "GET", true, null, false, 3000, true, false, true, true, null, true, false ) ) {
+        isOk = responseData.IsSuccessful;
+        sResponse = responseData.ContentString;
+      }
 
       Log.Debug( " The ResolveSystemAlias information is loaded from SERVER with state=" + isOk );
       Log.Debug( " ResolveSystemAlias Response:" );

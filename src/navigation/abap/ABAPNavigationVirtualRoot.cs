@@ -65,11 +65,8 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
             if (response == null)
                return new KeyValuePair<string, SystemInfo>("HttpRuntime: no system information from " + url, null);
 
-            SystemInfo systemInfo = SystemInfo.Parse(response);
-            // Configuration and user data are read by the connection without further checks.
-            if (systemInfo.Configuration == null || systemInfo.UserInfo == null)
-               return new KeyValuePair<string, SystemInfo>("HttpRuntime: incomplete system information from " + url, null);
-            return new KeyValuePair<string, SystemInfo>(response, systemInfo);
+            // A section the answer lacks stays empty (SystemInfo's constructor): the logon goes on.
+            return new KeyValuePair<string, SystemInfo>(response, SystemInfo.Parse(response));
          } catch (Exception e) {
             Log.LogException(e, "HttpRuntime ABAP: loading the system information failed");
             return new KeyValuePair<string, SystemInfo>(e.Message, null);
