@@ -211,11 +211,9 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo {
                         config.UseThemes = pair.Value;
                         break;
                     case "GET_THEMES":
-                    case "ABAP_WS_GET_THEMES":
                         config.GetThemes = pair.Value;
                         break;
                     case "GET_QUERIED_APPLICATIONS":
-                    case "NWBC_SEARCH_SERVICE_PATH":
                         config.GetQueriedApplications = pair.Value;
                         break;
                     case "MAX_ALT_MODES":
