@@ -65,7 +65,7 @@ namespace com.sap.nw.nwbc.util
             request.Timeout = timeout;
             request.AllowAutoRedirect = followRedirects;
             // The cookies are taken now, as the request is made (Mono writes the headers later, when
-            // the caller may already have expired them); the answer's cookies go back to the store.
+            // the caller may already have expired them); the connection stores the answer's cookies.
             CookieContainer store = connection != null ? connection.GetCookieContainer(uri) : null;
             request.CookieContainer = new CookieContainer();
             if (store != null) foreach (Cookie c in store.GetCookies(uri)) request.CookieContainer.Add(uri, new Cookie(c.Name, c.Value));
@@ -99,8 +99,6 @@ namespace com.sap.nw.nwbc.util
                 }
                 using (response)
                 {
-                    if (store != null)
-                        store.Add(response.Cookies);
                     if (connection != null)
                         connection.UpdateCookieStoreFromResponse(uri, response);
                     return await ReadResponse(response, handleHtmlResponses);
