@@ -25,7 +25,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
    public class ABAPNavigationVirtualRoot : HttpNavigationVirtualRoot {
       private const string kEPCM_DO_NAVIGATE = "~api/EPCM_DO_NAVIGATE";
       private const string kEPCM_DO_OBJECT_BASED_NAVIGATE = "~api/EPCM_DO_OBJECT_BASED_NAVIGATE";
-      private const string kTRANSACTION = "~transaction=";
+      private const string kTRANSACTION = "~transaction";
       private const int kMENU_CACHE_MONTHS = 3;
 
       public ABAPNavigationVirtualRoot(HttpConnection connection, string id)
@@ -168,8 +168,8 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
                AddTransactionNode(node);
          }
          foreach (ABAPNavigationTreeNode treeNode in flat.Values) {
-            ABAPNavigationTreeNode parent = Find(flat, treeNode.Item.ParentId, treeNode.Item.ParentId);
-            if (parent == null || parent == treeNode)
+            ABAPNavigationTreeNode parent = ParentOf(flat, treeNode);
+            if (parent == null)
                continue;
             parent.AddChildrenNode(treeNode.Item);
             if (treeNode.Item.IsSidePanel && parent.Item.AppType != AppType.FL)
@@ -182,14 +182,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
       /// Keyed by the transaction code of the node's URL, else by the node id; the first wins.
       /// </summary>
       private void AddTransactionNode(NavigationNode node) {
-         string key = node.Id;
-         string url = node.Url;
-         int start = url != null ? url.IndexOf(kTRANSACTION, StringComparison.OrdinalIgnoreCase) : -1;
-         if (start >= 0) {
-            start += kTRANSACTION.Length;
-            int end = url.IndexOf('&', start);
-            key = end < 0 ? url.Substring(start) : url.Substring(start, end - start);
-         }
+         string key = RuntimeUtil.GetUrlParameterValue(node.Url, kTRANSACTION) ?? node.Id;
          lock (_transactionNodes) {
             if (!_transactionNodes.ContainsKey(key))
                _transactionNodes.Add(key, node);
@@ -209,6 +202,15 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
          if (objectId == null)
             return null;
          return flat.Values.FirstOrDefault(t => objectId.Equals(t.Item.ObjectId));
+      }
+
+      /// <summary>
+      /// The node's parent in its table (PARENT_ID names the parent's id or object id); null for
+      /// a top-level node or one naming itself.
+      /// </summary>
+      private static ABAPNavigationTreeNode ParentOf(Dictionary<string, ABAPNavigationTreeNode> flat, ABAPNavigationTreeNode treeNode) {
+         ABAPNavigationTreeNode parent = Find(flat, treeNode.Item.ParentId, treeNode.Item.ParentId);
+         return parent == treeNode ? null : parent;
       }
 
       private IEnumerable<Dictionary<string, ABAPNavigationTreeNode>> Trees(NavigationNodeType type) {
@@ -245,7 +247,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
          if (flat == null)
             return new List<NavigationNode>();
          return flat.Values
-             .Where(t => { var parent = Find(flat, t.Item.ParentId, t.Item.ParentId); return parent == null || parent == t; })
+             .Where(t => ParentOf(flat, t) == null)
              .Select(t => t.Item)
              .OrderBy(SortKey)
              .ToList();
