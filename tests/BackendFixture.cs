@@ -49,6 +49,15 @@ namespace HttpRuntime.Tests
             return new Commands(Landscape(), TextWriter.Synchronized(output));
         }
 
+        /// <summary>A fresh host logged on to the connection with "USER PASSWORD".</summary>
+        public Commands LoggedOn(out StringWriter output, string userAndPassword = "ALICE welcome1", string connection = "ABAP Backend")
+        {
+            Commands host = Host(out output);
+            host.Execute("use " + connection).GetAwaiter().GetResult();
+            host.Execute("logon " + userAndPassword).GetAwaiter().GetResult();
+            return host;
+        }
+
         public void Dispose()
         {
             try { _backend.Kill(); } catch (InvalidOperationException) { }

@@ -16,20 +16,12 @@ namespace HttpRuntime.Tests
         private readonly BackendFixture _backend;
         public Issue10Tests(BackendFixture backend) { _backend = backend; }
 
-        private Commands LoggedOn(out StringWriter output)
-        {
-            Commands host = _backend.Host(out output);
-            host.Execute("use Portal").GetAwaiter().GetResult();
-            host.Execute("logon ALICE welcome1").GetAwaiter().GetResult();
-            return host;
-        }
-
         private static Node Find(Commands host, string id) { return host.Current.FindNode("pcd:portal_content/roles/sales" + id).GetAwaiter().GetResult(); }
 
         [Fact]
         public void PortalLogonGivesItsTreeWithFolderLeafInvisibleNodeAndLinks()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output, "ALICE welcome1", "Portal");
             Assert.Equal(ConnectionState.Online, host.Current.Status.State);
             Assert.Equal(new[] { "Sales" }, host.Current.GetNavigationTree().GetAwaiter().GetResult().Select(n => n.DisplayName));
 
@@ -59,7 +51,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void ObjectBasedNavigationGoesToThePortalTarget()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output, "ALICE welcome1", "Portal");
             host.Execute("obn SAP_ERP SalesOrder display").GetAwaiter().GetResult();
             for (int i = 0; i < 100 && host.Events.Navigations.Count == 0; i++) Thread.Sleep(50); // the page's call resolves in the background
             NavigationContext navigation = host.Events.Navigations.Single();

@@ -27,18 +27,10 @@ namespace HttpRuntime.Tests
 
         private StringWriter _output;
 
-        private async Task<Commands> LoggedOn(string user, string password)
-        {
-            var host = _backend.Host(out _output);
-            await host.Execute("use ABAP Backend");
-            await host.Execute("logon " + user + " " + password);
-            return host;
-        }
-
         [Fact]
         public async Task LogonReadsTheSystemInformation()
         {
-            var host = await LoggedOn("BOB", "secret2");
+            var host = _backend.LoggedOn(out _output, "BOB secret2");
             Assert.Equal(ConnectionState.Online, host.Current.Status.State);
             Assert.Equal("NWA", host.Current.GetSysParamValue(SystemInfoParamT.SystemID));
             Assert.Equal("BOB", ((HttpConnection)host.Current).User);
@@ -49,7 +41,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public async Task TheTreeHasFoldersWithTheirLeavesAndTheMenusTheirEntries()
         {
-            var host = await LoggedOn("ALICE", "welcome1");
+            var host = _backend.LoggedOn(out _output, "ALICE welcome1");
             await host.Execute("tree");
             await host.Execute("menus");
             var tree = await host.Current.GetNavigationTree();
@@ -68,7 +60,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public async Task LogoffEndsTheBackendSession()
         {
-            var host = await LoggedOn("ALICE", "welcome1");
+            var host = _backend.LoggedOn(out _output, "ALICE welcome1");
             var url = new Uri(host.Current.Url + "~api/GetSystemInfo");
             var cookies = host.Current.CookieStore.GetPrefixCookiesForUrl(url, "SAP_SESSIONID_");
             Assert.NotEmpty(cookies);
@@ -88,7 +80,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public async Task AWrongPasswordFailsTheLogon()
         {
-            var host = await LoggedOn("ALICE", "wrong");
+            var host = _backend.LoggedOn(out _output, "ALICE wrong");
             Assert.Contains("error: LogonUnsuccessfulException", _output.ToString());
             Assert.NotEqual(ConnectionState.Online, host.Current.Status.State);
         }
@@ -102,7 +94,7 @@ namespace HttpRuntime.Tests
             BackendSimulator.Instance.UseBackendSimulator = true;
             try
             {
-                var connection = (HttpConnection)(await LoggedOn("ALICE", "welcome1")).Current;
+                var connection = (HttpConnection)_backend.LoggedOn(out _output, "ALICE welcome1").Current;
                 Assert.Equal(ConnectionState.Online, connection.Status.State);
                 Assert.Equal("SIM", connection.SystemInfo.Configuration.System.id);
                 Assert.Null(connection.SystemInfo.UserInfo.User);
@@ -115,7 +107,7 @@ namespace HttpRuntime.Tests
         {
             try
             {
-                var host = await LoggedOn("CAROL", "empty3");
+                var host = _backend.LoggedOn(out _output, "CAROL empty3");
                 Assert.True(((HttpConnection)host.Current).HasOnlySapMenu);
                 Assert.Equal(new[] { "S_LOGISTICS", "S_TOOLS" }, (await host.Current.GetNavigationTree()).Select(n => n.Id));
             }
@@ -125,7 +117,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public async Task BothParserFormsSkipAnEmptySidePanelList()
         {
-            var connection = (HttpConnection)(await LoggedOn("ALICE", "welcome1")).Current;
+            var connection = (HttpConnection)_backend.LoggedOn(out _output, "ALICE welcome1").Current;
             const string answer = "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><asx:values><USER_MENU>" +
                 "<item><UNIQUE_ID>A</UNIQUE_ID><REPORT_TYPE>FL</REPORT_TYPE><SIDE_PANELS/></item>" +
                 "<item><UNIQUE_ID>B</UNIQUE_ID><REPORT_TYPE>URL</REPORT_TYPE><PARENT_ID>A</PARENT_ID></item></USER_MENU></asx:values></asx:abap>";

@@ -12,18 +12,10 @@ namespace HttpRuntime.Tests
         private readonly BackendFixture _backend;
         public Issue4Tests(BackendFixture backend) { _backend = backend; }
 
-        private Commands LoggedOn(out StringWriter output)
-        {
-            Commands host = _backend.Host(out output);
-            host.Execute("use ABAP Backend").GetAwaiter().GetResult();
-            host.Execute("logon ALICE welcome1").GetAwaiter().GetResult();
-            return host;
-        }
-
         [Fact]
         public void TargetIsResolvedAtTheBackendAndTheHostToldWhereToGo()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("navigate SalesOrder.display").GetAwaiter().GetResult();
             var navigation = host.Events.Navigations.Single();
             Assert.Equal("L_VA03", navigation.Node.Id);
@@ -34,7 +26,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void UnresolvableTargetsEndInTheErrorDialog()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("navigate NO_SUCH_TARGET").GetAwaiter().GetResult();
             host.Execute("navigate ls-navigation://NO_SUCH_NODE").GetAwaiter().GetResult();
             Assert.Empty(host.Events.Navigations);
@@ -46,7 +38,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void ObnAnswerCarriesItsPostBodyToTheHost()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("obn SAP_ERP SalesOrder create").GetAwaiter().GetResult();
             var navigation = host.Events.Navigations.Single();
             Assert.Equal("L_VA01", navigation.Node.Id);
@@ -56,7 +48,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void LsNavigationTargetIsFoundInTheLoadedTreeWithoutARequest()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             // The backend resolves menu leaves only: a folder is found in the local tree or not at all.
             host.Execute("navigate ls-navigation://F_SALES").GetAwaiter().GetResult();
             Assert.Equal("F_SALES", host.Events.Navigations.Single().Node.Id);

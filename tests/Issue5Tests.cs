@@ -16,14 +16,6 @@ namespace HttpRuntime.Tests
         private readonly BackendFixture _backend;
         public Issue5Tests(BackendFixture backend) { _backend = backend; }
 
-        private Commands LoggedOn(out StringWriter output, string user = "ALICE welcome1")
-        {
-            Commands host = _backend.Host(out output);
-            host.Execute("use ABAP Backend").GetAwaiter().GetResult();
-            host.Execute("logon " + user).GetAwaiter().GetResult();
-            return host;
-        }
-
         private static string[] Found(Commands host, StringWriter output, string command)
         {
             output.GetStringBuilder().Clear();
@@ -34,7 +26,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void SearchFindsTransactionsAndApps()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("search order").GetAwaiter().GetResult();
             Assert.Contains("found TR:VA03 'Display Sales Order (VA03)'", output.ToString());
             Assert.Contains("found QL:OPEN_SALES_ORDERS 'Open Sales Orders (OPEN_SALES_ORDERS)'", output.ToString());
@@ -43,7 +35,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void SearchCategoryMenuGivesTheVisibleSearchProviders()
         {
-            Commands host = LoggedOn(out StringWriter output, "BOB secret2");
+            Commands host = _backend.LoggedOn(out StringWriter output, "BOB secret2");
             var providers = ((HttpConnection)host.Current).GetSearchProviders().GetAwaiter().GetResult();
             var provider = (UrlSearchProvider)providers.Single();
             Assert.Equal("Sales Order Search", provider.DisplayName);
@@ -53,7 +45,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void OneCharacterSendsNothingAndAnExtendedQueryIsAnsweredFromTheLastResult()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             Assert.Empty(Found(host, output, "search v"));
             Assert.Equal(new[] { "TR:VA01", "TR:VA02", "TR:VA03", "TR:VA05" }, Found(host, output, "search va0"));
             // The backend would send VA01 alone; the last result is given again for the host to narrow.
@@ -63,7 +55,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void MoreHitsThanSentAreNotReusedForAnExtendedQuery()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             Assert.Equal(5, Found(host, output, "search va").Length);
             Assert.True(TransactionWebservice.LastQuery.HasMoreItems);
             Assert.Equal(new[] { "TR:VA11" }, Found(host, output, "search va1"));
@@ -72,7 +64,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void AssociatedItemsComeFromTheServiceWithoutTheHiddenOnes()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("associated L_VA01").GetAwaiter().GetResult();
             host.Execute("associated L_VA02").GetAwaiter().GetResult();
             string[] lines = output.ToString().Split('\n').Where(l => l.StartsWith("L_")).Select(l => l.Split(' ')[0]).ToArray();
@@ -83,7 +75,7 @@ namespace HttpRuntime.Tests
         public void BackendThemeIsLoadedAfterLogon()
         {
             ThemeManager.CurrentInstance = new ThemeManager();
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("themes").GetAwaiter().GetResult();
             Assert.Contains("backend theme available=True css=/* shellDesktop.css, theme sap_belize (Belize) */", output.ToString());
         }

@@ -16,20 +16,12 @@ namespace HttpRuntime.Tests
         private readonly BackendFixture _backend;
         public Issue6Tests(BackendFixture backend) { _backend = backend; }
 
-        private Commands LoggedOn(out StringWriter output)
-        {
-            Commands host = _backend.Host(out output);
-            host.Execute("use ABAP Backend").GetAwaiter().GetResult();
-            host.Execute("logon ALICE welcome1").GetAwaiter().GetResult();
-            return host;
-        }
-
         private string GuiUrl { get { return _backend.Base + "/sap/bc/gui/sap/its/webgui?~transaction=VA01"; } }
 
         [Fact]
         public void WithoutTheCookieAReentranceTicketComesFromTheTicketIssuerAlsoForABaseUrlWithoutSlash()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             var http = (HttpConnection)host.Current;
             foreach (var cookie in http.GetCookies(GuiUrl, "MYSAPSSO2")) cookie.Expired = true;
             http.SystemInfo.Configuration.FullBaseUrl = _backend.Base + "/sap/bc/nwbc";
@@ -40,7 +32,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void ATicketWhenTheCookieIsThereIsTheCookieItself()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             var http = (HttpConnection)host.Current;
             var result = http.GetSapguiLogonTicket(new com.sap.nw.nwbc.sapgui_com.api.SapguiUrl(GuiUrl), "100", null).GetAwaiter().GetResult();
             Assert.Equal("MYSAPSSO2", result.Key.ToString());
@@ -50,7 +42,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void TagsOfAScreenComeFromTheBackend()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("tags SAPMV45A 0101").GetAwaiter().GetResult();
             Assert.Contains("<TAG_ID>SO_ORDER_TYPE</TAG_ID>", output.ToString());
             Assert.True(TaggingDataMatchingHelper.Match("SAPMV45A", "SAPMV*"));
@@ -75,7 +67,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void ASystemAliasResolvesToItsRfcDestination()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("alias SAP_ERP").GetAwaiter().GetResult();
             Assert.Contains("destination=ERPCLNT100 server=erp.example.com", output.ToString());
         }
@@ -83,7 +75,7 @@ namespace HttpRuntime.Tests
         [Fact]
         public void AnUnknownAliasGivesNoDestination()
         {
-            Commands host = LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("alias NOPE").GetAwaiter().GetResult();
             Assert.Contains("no destination", output.ToString());
         }

@@ -20,9 +20,7 @@ namespace HttpRuntime.Tests
         /// <summary>A host logged on as ALICE with session 1 open on L_VA01 (the command's output: "session N").</summary>
         private Commands Session(out StringWriter output, out string id)
         {
-            Commands host = _backend.Host(out output);
-            host.Execute("use ABAP Backend").GetAwaiter().GetResult();
-            host.Execute("logon ALICE welcome1").GetAwaiter().GetResult();
+            Commands host = _backend.LoggedOn(out output);
             host.Execute("session L_VA01").GetAwaiter().GetResult();
             id = host.Sessions.Keys.Last();
             return host;

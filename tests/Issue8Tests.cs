@@ -15,9 +15,8 @@ namespace HttpRuntime.Tests
         /// <summary>Main session on L_VA01 and its side panel L_FACTSHEET (F_SALES's side panel in the backend's menu).</summary>
         private Commands MainAndSidePanel(out StringWriter output, out string main, out string side)
         {
-            Commands host = _backend.Host(out output);
-            foreach (string command in new[] { "use ABAP Backend", "logon ALICE welcome1", "session L_VA01" })
-                host.Execute(command).GetAwaiter().GetResult();
+            Commands host = _backend.LoggedOn(out output);
+            host.Execute("session L_VA01").GetAwaiter().GetResult();
             main = output.ToString().Substring(output.ToString().LastIndexOf("session ") + 8).Trim();
             host.Execute("sidepanel " + main + " L_FACTSHEET").GetAwaiter().GetResult();
             side = output.ToString().Substring(output.ToString().LastIndexOf("sidepanel ") + 10).Trim();
