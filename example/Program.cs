@@ -245,8 +245,7 @@ namespace Example
                     _out.WriteLine("session " + session.Id);
                     break;
                 case "js":
-                    string json = line.Split(new[] { ' ' }, 5, StringSplitOptions.RemoveEmptyEntries).Skip(4).FirstOrDefault() ?? "[]";
-                    _out.WriteLine("result " + Proxy.jsProxyHandler(args[0], args[1], args[2], json));
+                    _out.WriteLine("result " + Proxy.jsProxyHandler(args[0], args[1], args[2], JsonArguments(line, 4)));
                     break;
                 case "wait": // let the page callbacks and navigations still under way arrive
                     await Task.Delay(int.Parse(args[0]));
@@ -254,7 +253,7 @@ namespace Example
                 case "intapi": // no JSON proxy reaches Intapi's methods: called as the COM path of the other browser does
                     object intapi = External(Sessions[args[0]]).Intapi;
                     var call = intapi.GetType().GetMethods().First(m => m.Name == args[1]);
-                    var given = (object[])new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries).Skip(3).FirstOrDefault() ?? "[]");
+                    var given = (object[])new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(JsonArguments(line, 3));
                     _out.WriteLine("result " + call.Invoke(intapi, call.GetParameters().Select((p, i) => i >= given.Length ? p.DefaultValue : p.ParameterType.IsEnum ? Enum.ToObject(p.ParameterType, given[i]) : given[i]).ToArray()));
                     break;
                 case "sidepanel":
@@ -301,6 +300,12 @@ namespace Example
                     _out.WriteLine("unknown command: " + command);
                     break;
             }
+        }
+
+        /// <summary>The JSON arguments: the rest of the line after the first <paramref name="words"/> words ("[]" when none).</summary>
+        private static string JsonArguments(string line, int words)
+        {
+            return line.Split(new[] { ' ' }, words + 1, StringSplitOptions.RemoveEmptyEntries).Skip(words).FirstOrDefault() ?? "[]";
         }
 
         /// <summary>The host's browser: prints what the page would be called with.</summary>
