@@ -27,7 +27,6 @@ namespace com.sap.nw.nwbc.model.api.runtime
     public abstract class Connection
     {
         private ConnectionStatus _status = ConnectionStatus.Default(ConnectionState.Unset);
-        private readonly CookieContainer _cookies = new CookieContainer();
 
         public virtual String Name { get { return LandscapeService != null ? LandscapeService.Name : null; } }
         public virtual ConnectionType Type { get; set; }
@@ -88,17 +87,10 @@ namespace com.sap.nw.nwbc.model.api.runtime
 
         /// <summary>The host's cookie store the connection's requests and answers use.</summary>
         public virtual CookieStore CookieStore { get { return CookieHandler.Instance.GetInternalCookieStore(); } }
-        public virtual CookieContainer GetCookieContainer(Uri url) { return _cookies; }
-        public virtual IEnumerable<Cookie> GetCookies(String url) { return _cookies.GetCookies(new Uri(url)).Cast<Cookie>().ToList(); }
-        public virtual IEnumerable<Cookie> GetCookies(String url, String cookieName)
-        {
-            return GetCookies(url).Where(c => c.Name == cookieName).ToList();
-        }
-        public virtual void UpdateCookieStoreFromResponse(Uri uri, HttpWebResponse response)
-        {
-            if (response != null && response.Cookies != null)
-                foreach (Cookie c in response.Cookies) _cookies.Add(c);
-        }
+        public abstract CookieContainer GetCookieContainer(Uri url);
+        public abstract IEnumerable<Cookie> GetCookies(String url);
+        public abstract IEnumerable<Cookie> GetCookies(String url, String cookieName);
+        public abstract void UpdateCookieStoreFromResponse(Uri uri, HttpWebResponse response);
     }
     /// <summary>A connection of a landscape entry: name, runtime, entry, logon window, SNC mode.</summary>
     public abstract class PrimaryConnection : Connection
