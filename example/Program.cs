@@ -191,6 +191,7 @@ namespace Example
                     break;
                 case "logoff":
                     Current.Shutdown();
+                    Current.ClearAll(); // the host drops the session's data, so the next logon starts afresh
                     _out.WriteLine("state=" + Current.Status.State);
                     break;
                 case "navigate":

@@ -75,6 +75,11 @@ namespace HttpRuntime.Tests
                 catch (WebException e) when (e.Response is HttpWebResponse r) { status = r.StatusCode; }
             }
             Assert.Equal(HttpStatusCode.Unauthorized, status);
+            // the next logon starts afresh: another user's own values and menus
+            await host.Execute("logon CAROL empty3");
+            Assert.Equal("CAROL", host.Current.GetSysParamValue(SystemInfoParamT.LogonUser));
+            Assert.Empty(await host.Current.GetMenuTree());
+            await host.Execute("logoff"); // restores the role-tree setting that CAROL's SAP menu overrode
         }
 
         [Fact]
