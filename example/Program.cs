@@ -124,6 +124,7 @@ namespace Example
             Events = new HostEvents(output) { Windows = Proxy };
             Landscape.FilePath = landscapeFile;
             ThemeManager.CurrentInstance.UseThemesMode = ThemeManager.UseThemes.Optional;
+            ThemeManager.CurrentInstance.Runtime = HttpRuntime.INSTANCE;
             HttpRuntime.INSTANCE.Init(Events, Events);
         }
 
@@ -221,9 +222,9 @@ namespace Example
                     foreach (Node n in await AssociatedWebservice.GetAssociated(query, default(System.Threading.CancellationToken))) PrintNode(n, 0);
                     break;
                 case "themes":
-                    string themes = Path.Combine(CacheManagerFactory.CacheFolder, CacheManagerType.Theme.ToString()); // the host's theme cache
-                    string themeCss = Directory.Exists(themes) ? Directory.GetFiles(themes, "*.cache").OrderBy(File.GetLastWriteTime).LastOrDefault() : null;
-                    _out.WriteLine("backend theme available=" + ThemeManager.CurrentInstance.IsCustomThemeAvailableAtBackend + " css=" + (themeCss == null ? "" : File.ReadLines(themeCss).First()));
+                    var themes = CacheManagerFactory.GetCacheManager(CacheManagerType.Theme, true); // the host's theme cache: the CSS of the user's theme, under its URL
+                    string themeCss = (string)themes.GetContent(themes.GetCacheEntry(Current.GetSysParamValue(SystemInfoParamT.CSSUrl)));
+                    _out.WriteLine("backend theme available=" + ThemeManager.CurrentInstance.IsCustomThemeAvailableAtBackend + " css=" + (themeCss == null ? "" : themeCss.Split('\n')[0].TrimEnd()));
                     break;
                 case "ticket":
                     var sapgui = new SapguiUrl(args[0]);

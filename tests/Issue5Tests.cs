@@ -72,12 +72,13 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
-        public void BackendThemeIsLoadedAfterLogon()
+        public void TheUsersBackendThemeIsLoadedAfterLogon()
         {
             ThemeManager.CurrentInstance = new ThemeManager();
-            Commands host = _backend.LoggedOn(out StringWriter output);
+            Commands host = _backend.LoggedOn(out StringWriter output, "BOB secret2");
             host.Execute("themes").GetAwaiter().GetResult();
-            Assert.Contains("backend theme available=True css=/* shellDesktop.css, theme sap_belize (Belize) */", output.ToString());
+            // BOB's own theme, not the first of the backend's list (Belize)
+            Assert.Contains("backend theme available=True css=/* shellDesktop.css, theme zcorp_dark (Corporate Dark) */", output.ToString());
         }
     }
 }

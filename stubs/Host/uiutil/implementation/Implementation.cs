@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using com.sap.nw.nwbc.model.api;
+using com.sap.nw.nwbc.model.api.runtime;
 
 namespace com.sap.nw.nwbc.uiutil.implementation
 {
@@ -48,8 +49,16 @@ namespace com.sap.nw.nwbc.uiutil.implementation
         private readonly List<BackendTheme> _customThemes = new List<BackendTheme>();
 
         public Theme CurrentTheme { get; set; } = new NwbcBuiltInTheme(null);
-        /// <summary>The theme id the system information names as default (upper case).</summary>
-        public string DeafultThemeIdFromSystemInfo { get; set; }
+        /// <summary>The runtime the host loaded: its logged-on connection names the default theme.</summary>
+        public Runtime Runtime { get; set; }
+        /// <summary>
+        /// The theme id that the logged-on connection's system information names as default (SysThemeId: a plain id
+        /// or "id@rootUrl"), in upper case; null when no connection is logged on.
+        /// </summary>
+        public string DeafultThemeIdFromSystemInfo
+        {
+            get { return Runtime?.ActivePrimaryConnection()?.GetSysParamValue(SystemInfoParamT.SysThemeId)?.Split('@')[0].ToUpperInvariant(); }
+        }
         public bool IsCustomThemeAvailable { get; set; }
         public bool IsCustomThemeAvailableAtBackend { get; set; }
         public UseThemes UseThemesMode { get; set; }
