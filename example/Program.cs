@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
@@ -156,6 +157,16 @@ namespace Example
             switch (command)
             {
                 case "connections": PrintConnections(); break;
+                case "add": // the host's connection editor: TYPE is fiori or an nwbc type (CLASSIC, PORTAL, ...)
+                    NwbcConfiguration.Instance.AddService(args[1].ToLowerInvariant() == "fiori" ? new LandscapeServiceFiori { Name = args[0], Url = args[2] }
+                        : (LandscapeService)new LandscapeServiceNwbc { Name = args[0], Url = args[2], Type = (NwbcConnectionTypeID)Enum.Parse(typeof(NwbcConnectionTypeID), args[1], true) });
+                    break;
+                case "rename":
+                    NwbcConfiguration.Instance.RenameService(Service(args[0]), args[1]);
+                    break;
+                case "delete":
+                    NwbcConfiguration.Instance.DeleteService(Service(args[0]));
+                    break;
                 case "use":
                     Current = HttpRuntime.INSTANCE.Connections.First(c => c.Name == line.Substring(4).Trim());
                     _out.WriteLine("using '" + Current.Name + "'");
@@ -190,9 +201,16 @@ namespace Example
                     foreach (Node n in await Current.GetHelpTree()) _out.WriteLine("help " + n.Id + " '" + n.DisplayName + "'");
                     foreach (Node n in await Current.GetPersonalizationTree()) _out.WriteLine("personalize " + n.Id + " '" + n.DisplayName + "'");
                     break;
+                case "sapmenu": // the host's setting: the SAP menu instead of the role menus
+                    HttpRuntime.UseSapMenuTreeInsteadOfRoleTree = args[0] == "on";
+                    break;
+                case "reload": // the host's refresh: the tree is loaded again in the background (the host prints EvContentChanged)
+                    Http.ReloadNavigationTree();
+                    break;
                 case "logoff":
                     Current.Shutdown();
                     Current.ClearAll(); // the host drops the session's data, so the next logon starts afresh
+                    await Task.Delay(500); // the backend's logoff answer, sent in the background, expires the session cookies: let it land before a next logon
                     _out.WriteLine("state=" + Current.Status.State);
                     break;
                 case "navigate":
@@ -217,6 +235,9 @@ namespace Example
                     foreach (SearchItem item in await service.GetSearchItems(provider, args.Length > 0 ? args[0] : "", new SortedMatches(), default(System.Threading.CancellationToken)))
                         _out.WriteLine("found " + ((SearchItemWithNode)item).Node.Id + " '" + ((SearchItemWithNode)item).Node.DisplayName + "'");
                     break;
+                case "providers":
+                    foreach (UrlSearchProvider p in await Http.GetSearchProviders()) _out.WriteLine("provider '" + p.DisplayName + "' " + p.UrlTemplate);
+                    break;
                 case "associated":
                     var query = new SearchParams { Service = Current.GetSysParamValue(SystemInfoParamT.AssociatedAppsService), NodeId = args[0], Expand = true, Connection = Current };
                     foreach (Node n in await AssociatedWebservice.GetAssociated(query, default(System.Threading.CancellationToken))) PrintNode(n, 0);
@@ -232,7 +253,8 @@ namespace Example
                     _out.WriteLine("ticket type=" + ticket.Key + " length=" + (ticket.Value != null ? ticket.Value.Length : 0));
                     break;
                 case "tags":
-                    _out.WriteLine(await Http.RequestTagInfo(args[0], args.Length > 1 ? args[1] : null) ?? "no tags");
+                    var tagged = (Current as FioriConnection)?.SubConnection ?? Http; // the GUI client runs against the backend behind a launchpad
+                    _out.WriteLine(await tagged.RequestTagInfo(args[0], args.Length > 1 ? args[1] : null) ?? "no tags");
                     break;
                 case "alias":
                     var rfc = await HttpRuntimeUtil.GetRfcDestinationDetails(Http, args[0]);
@@ -248,6 +270,15 @@ namespace Example
                     break;
                 case "js":
                     _out.WriteLine("result " + Proxy.jsProxyHandler(args[0], args[1], args[2], JsonArguments(line, 4)));
+                    break;
+                case "close": // the host closes the page's browser: its window.external is disposed
+                    Proxy.RemoveWindowExternal(null, args[0]);
+                    Sessions[args[0]].SetDataContext(null, null);
+                    Sessions.Remove(args[0]);
+                    break;
+                case "console": // window.external.console, reached as the page's script does; the text goes to the trace
+                    object console = External(Sessions[args[0]]).console;
+                    console.GetType().GetMethod(args[1]).Invoke(console, new object[] { line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries).Skip(3).FirstOrDefault() });
                     break;
                 case "wait": // let the page callbacks and navigations still under way arrive
                     await Task.Delay(int.Parse(args[0]));
@@ -336,6 +367,8 @@ namespace Example
             Sessions[session.Id.ToString()] = session;
             return session;
         }
+
+        private static LandscapeService Service(string name) { return HttpRuntime.INSTANCE.Connections.First(c => c.Name == name).LandscapeService; }
 
         private async Task<Node> Find(string id)
         {
