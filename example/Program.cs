@@ -162,13 +162,13 @@ namespace Example
                         : (LandscapeService)new LandscapeServiceNwbc { Name = args[0], Url = args[2], Type = (NwbcConnectionTypeID)Enum.Parse(typeof(NwbcConnectionTypeID), args[1], true) });
                     break;
                 case "rename":
-                    NwbcConfiguration.Instance.RenameService(Service(args[0]), args[1]);
+                    NwbcConfiguration.Instance.RenameService(Named(args[0]).LandscapeService, args[1]);
                     break;
                 case "delete":
-                    NwbcConfiguration.Instance.DeleteService(Service(args[0]));
+                    NwbcConfiguration.Instance.DeleteService(Named(args[0]).LandscapeService);
                     break;
                 case "use":
-                    Current = HttpRuntime.INSTANCE.Connections.First(c => c.Name == line.Substring(4).Trim());
+                    Current = Named(line.Substring(4).Trim());
                     _out.WriteLine("using '" + Current.Name + "'");
                     break;
                 case "logon":
@@ -278,7 +278,7 @@ namespace Example
                     break;
                 case "console": // window.external.console, reached as the page's script does; the text goes to the trace
                     object console = External(Sessions[args[0]]).console;
-                    console.GetType().GetMethod(args[1]).Invoke(console, new object[] { line.Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries).Skip(3).FirstOrDefault() });
+                    console.GetType().GetMethod(args[1]).Invoke(console, new object[] { RestOfLine(line, 3) });
                     break;
                 case "wait": // let the page callbacks and navigations still under way arrive
                     await Task.Delay(int.Parse(args[0]));
@@ -338,7 +338,13 @@ namespace Example
         /// <summary>The JSON arguments: the rest of the line after the first <paramref name="words"/> words ("[]" when none).</summary>
         private static string JsonArguments(string line, int words)
         {
-            return line.Split(new[] { ' ' }, words + 1, StringSplitOptions.RemoveEmptyEntries).Skip(words).FirstOrDefault() ?? "[]";
+            return RestOfLine(line, words) ?? "[]";
+        }
+
+        /// <summary>The rest of the line after the first <paramref name="words"/> words (null when none).</summary>
+        private static string RestOfLine(string line, int words)
+        {
+            return line.Split(new[] { ' ' }, words + 1, StringSplitOptions.RemoveEmptyEntries).Skip(words).FirstOrDefault();
         }
 
         /// <summary>The host's browser: prints what the page would be called with.</summary>
@@ -368,7 +374,7 @@ namespace Example
             return session;
         }
 
-        private static LandscapeService Service(string name) { return HttpRuntime.INSTANCE.Connections.First(c => c.Name == name).LandscapeService; }
+        private static Connection Named(string name) { return HttpRuntime.INSTANCE.Connections.First(c => c.Name == name); }
 
         private async Task<Node> Find(string id)
         {
