@@ -1,8 +1,12 @@
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
+using com.sap.nw.nwbc.csruntime.implementation.navigation.portal;
+using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.navigation.portal;
 using com.sap.nw.nwbc.httpruntime.navigation.portal.parser;
+using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api.runtime;
 using Example;
 using Xunit;
@@ -46,6 +50,25 @@ namespace HttpRuntime.Tests
             Assert.Equal("", PortalNavigationWSParser.ParseNavigationUrlPrefixResponse(string.Format(answer, "")));
             Assert.Equal("/irj/portal?NavigationTarget=", PortalNavigationWSParser.ParseNavigationUrlPrefixResponse(
                 string.Format(answer, "<navigationPrefixMode0>/irj/portal?NavigationTarget=</navigationPrefixMode0>")));
+        }
+
+        private static string Value(string soap, string name) { return XDocument.Parse(soap).Descendants().Last(e => e.Name.LocalName == name).Value; }
+
+        [Fact]
+        public void PortalRequestsCarryValuesWithMarkupParametersWithEqualsAndThePreviousTarget()
+        {
+            Commands host = _backend.LoggedOn(out StringWriter output, "ALICE welcome1", "Portal");
+            host.Execute("session pcd:portal_content/roles/sales/orders/create").GetAwaiter().GetResult();
+            var obn = HttpRuntimeUtil.CreateNavRequestData(null, "OBN://BOTechnicalName=Sales&Order/BOSystemAlias=SAP_ERP/Operation=display", null, EpcmNavMode.Inplace, null, null, null, null, null, host.Sessions.Values.Last());
+            string body = RequestHelper.GetSelectedPathTreeRequest(obn, "pcd:portal_content/roles/sales/orders/create", null, "750");
+            Assert.Equal("OBN://BOTechnicalName=Sales&Order/BOSystemAlias=SAP_ERP/Operation=display", Value(body, "targetNodeId"));
+            Assert.Equal("pcd:portal_content/roles/sales/orders/create", Value(body, "value")); // the previous navigation target
+            var target = new NavTargetResolvingRequest("pcd:portal_content/roles/sales/a&b?DOC=a=b", LsapiNavMode.DEFAULT, null, null, null, null, null, null, null, null, null, null, null);
+            body = RequestHelper.GetSelectedPathTreeRequest(target, null, target.TargetWithoutParameters, "750");
+            Assert.Equal("pcd:portal_content/roles/sales/a&b", Value(body, "targetNodeId"));
+            Assert.Equal("a=b", Value(body, "value"));
+            Assert.Equal("Sales&Order", Value(RequestHelper.GetDefaultTfoRequest("SAP_ERP", "Sales&Order", null, "display", "", "en"), "ObjectName"));
+            Assert.Equal("Sales&Order", Value(RequestHelper.GetDefaultTfoRequest("SAP_ERP", "Sales&Order", null, null, "", "en"), "ObjectName"));
         }
 
         [Fact]

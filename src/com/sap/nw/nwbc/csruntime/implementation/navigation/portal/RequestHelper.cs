@@ -160,14 +160,14 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
                 // adding targetNodeId not null
                 if (targetNodeId.IsSet())
                 { // targetNodeId provided
-                    sb.Append("<ns6:targetNodeId xmlns:ns6=\"urn:com.sap.portal.navigation.ws\">").Append(targetNodeId).Append("</ns6:targetNodeId>");
+                    sb.Append("<ns6:targetNodeId xmlns:ns6=\"urn:com.sap.portal.navigation.ws\">").Append(ConvertUtils.EncodeForXml(targetNodeId)).Append("</ns6:targetNodeId>");
                 }
                 else
                 { // then build targetNodeId
                     sb.Append("<ns6:targetNodeId xmlns:ns6=\"urn:com.sap.portal.navigation.ws\">OBN://BOTechnicalName="
-                        + obnResolvingRequest.ObjectName);
-                    sb.Append("/BOSystemAlias=").Append(obnResolvingRequest.SystemAlias);
-                    sb.Append("/Operation=").Append(obnResolvingRequest.MethodName);
+                        + ConvertUtils.EncodeForXml(obnResolvingRequest.ObjectName));
+                    sb.Append("/BOSystemAlias=").Append(ConvertUtils.EncodeForXml(obnResolvingRequest.SystemAlias));
+                    sb.Append("/Operation=").Append(ConvertUtils.EncodeForXml(obnResolvingRequest.MethodName));
                     sb.Append("</ns6:targetNodeId>");
                 }
                 #endregion
@@ -182,7 +182,7 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
 
                 sb.Append("</pns:environment>");
                 sb.Append("<ns4:nodeAdditionalParams xmlns:ns4=\"urn:com.sap.portal.navigation.ws\"><ns5:String xmlns:ns5=\"urn:java/lang\">ClientType</ns5:String></ns4:nodeAdditionalParams>");
-                sb.Append("<ns6:targetNodeId xmlns:ns6=\"urn:com.sap.portal.navigation.ws\">").Append(targetNodeId).Append("</ns6:targetNodeId>");
+                sb.Append("<ns6:targetNodeId xmlns:ns6=\"urn:com.sap.portal.navigation.ws\">").Append(ConvertUtils.EncodeForXml(targetNodeId)).Append("</ns6:targetNodeId>");
                 #endregion
             }
            
@@ -214,6 +214,10 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
             {
                 AddParamsAsNameValuePairs(sb, obnResolvingRequest, enviroment);
             }
+            else
+            {
+                enviroment.ToString(sb, "pns");
+            }
         }
 
         private static void AddParamsAsNameValuePairs(StringBuilder sb, NavigationResolvingRequest obnResolvingRequest, PortalKeyValueEntryOut enviroment)
@@ -228,7 +232,7 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
             {
                 foreach (String param in paramsArr)
                 {
-                    String[] paramArr = param.Split('=');
+                    String[] paramArr = param.Split(new[] { '=' }, 2);
                     if (paramArr.Length == 2)
                         enviroment.Add(paramArr[0], paramArr[1]);
                 }
@@ -260,9 +264,9 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
                     "<soapenv:Body>");
                 sb.Append("<getDefaultTFO>");
                 sb.Append("<ns1:getDefaultTFO_1_param6 xmlns:ns1=\"http://obnwebservice.portal.sap.com\">");
-                sb.Append("<ns2:Operation xmlns:ns2=\"http://obnwebservice.portal.sap.com\">").Append(methodName).Append("</ns2:Operation>");
-                sb.Append("<ns3:ObjectName xmlns:ns3=\"http://obnwebservice.portal.sap.com\">").Append(objectName).Append("</ns3:ObjectName>");
-                sb.Append("<ns4:SystemAlias xmlns:ns4=\"http://obnwebservice.portal.sap.com\">").Append(systemAlias).Append("</ns4:SystemAlias>");
+                sb.Append("<ns2:Operation xmlns:ns2=\"http://obnwebservice.portal.sap.com\">").Append(ConvertUtils.EncodeForXml(methodName)).Append("</ns2:Operation>");
+                sb.Append("<ns3:ObjectName xmlns:ns3=\"http://obnwebservice.portal.sap.com\">").Append(ConvertUtils.EncodeForXml(objectName)).Append("</ns3:ObjectName>");
+                sb.Append("<ns4:SystemAlias xmlns:ns4=\"http://obnwebservice.portal.sap.com\">").Append(ConvertUtils.EncodeForXml(systemAlias)).Append("</ns4:SystemAlias>");
                 sb.Append("<ns5:UserLocale xmlns:ns5=\"http://obnwebservice.portal.sap.com\">").Append(userLocale).Append("</ns5:UserLocale>");
                 sb.Append("</ns1:getDefaultTFO_1_param6>");
                 sb.Append("</getDefaultTFO>");
@@ -276,8 +280,8 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
                 sb.Append("    <soapenv:Body>");
                 sb.Append("          <getDefaultTarget>");
                 sb.Append("                <ns1:getDefaultTarget_1_param7 xmlns:ns1=\"http://obnwebservice.portal.sap.com\">" +
-                    "                     <ns3:ObjectName xmlns:ns3=\"http://obnwebservice.portal.sap.com\">").Append(objectName).Append("</ns3:ObjectName>" +
-                    "                     <ns4:SystemAlias xmlns:ns4=\"http://obnwebservice.portal.sap.com\">").Append(systemAlias).Append("</ns4:SystemAlias>" +
+                    "                     <ns3:ObjectName xmlns:ns3=\"http://obnwebservice.portal.sap.com\">").Append(ConvertUtils.EncodeForXml(objectName)).Append("</ns3:ObjectName>" +
+                    "                     <ns4:SystemAlias xmlns:ns4=\"http://obnwebservice.portal.sap.com\">").Append(ConvertUtils.EncodeForXml(systemAlias)).Append("</ns4:SystemAlias>" +
                     "                    <ns5:UserLocale xmlns:ns5=\"http://obnwebservice.portal.sap.com\">").Append(userLocale).Append("</ns5:UserLocale>");
                 sb.Append("                </ns1:getDefaultTarget_1_param7>");
                 sb.Append("          </getDefaultTarget>");
