@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using com.sap.nw.nwbc.csruntime.implementation.navigation.portal;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.navigation.portal;
+using com.sap.nw.nwbc.httpruntime.navigation.portal.configuration;
 using com.sap.nw.nwbc.httpruntime.navigation.portal.parser;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api.runtime;
@@ -50,6 +51,16 @@ namespace HttpRuntime.Tests
             Assert.Equal("", PortalNavigationWSParser.ParseNavigationUrlPrefixResponse(string.Format(answer, "")));
             Assert.Equal("/irj/portal?NavigationTarget=", PortalNavigationWSParser.ParseNavigationUrlPrefixResponse(
                 string.Format(answer, "<navigationPrefixMode0>/irj/portal?NavigationTarget=</navigationPrefixMode0>")));
+        }
+
+        [Fact]
+        public void SelfClosingRootNodesGiveAnEmptyTreeAndBrokenVersionDataNoConfiguration()
+        {
+            PortalNavigationTree tree = PortalNavigationWSParser.ParseNavigationTree("<Response><navigationTree><rootNodes/><cacheLifeTime>3600</cacheLifeTime></navigationTree></Response>");
+            Assert.Empty(tree.RootNodes);
+            Assert.Equal("3600", tree.CacheLifeTime);
+            Assert.Null(PortalConfigurationWSParser.Parse("<getInitialDataResponse><versionData><entries><EnvEntry><key>a</key><value>b</valu></EnvEntry></entries></versionData><lang>en</lang></getInitialDataResponse>"));
+            Assert.EndsWith("type = 1", new PortalNavigationLink { Id = "ext_help", ShowType = 1 }.ToString());
         }
 
         private static string Value(string soap, string name) { return XDocument.Parse(soap).Descendants().Last(e => e.Name.LocalName == name).Value; }

@@ -30,7 +30,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal
             sb.Append(Title);
             sb.Append("  ,  ");
             sb.Append("type = ");
-            // The text ends with "type = " and no value.
+            sb.Append(ShowType);
             return sb.ToString();
         }
     }

@@ -200,9 +200,11 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal.configuration
 			catch (XmlException exception)
 			{
 				Log.LogException(exception, "HttpRuntime: Portal -> ConfigurationWS -> VersionData: Invalid XML");
+				throw;
 			}
 
-			// Null comes back for malformed XML or input that ends before versionData closes.
+			// Null comes back for input that ends before versionData closes; an XmlException goes on
+			// to the caller.
 			return null;
 		}
 	}

@@ -134,7 +134,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal.parser
 								else if ("rootNodes".Equals(lastNodeName) && result != null)
 								{
 									// parse all nodes recursively without root node
-									result.RootNodes = ParsePortalNavigationNodes(reader, "rootNodes", reader.Depth, 1);
+									result.RootNodes = reader.IsEmptyElement ? new List<PortalNavigationNode>(0) : ParsePortalNavigationNodes(reader, "rootNodes", reader.Depth, 1);
 								}
 								break;
 							case XmlNodeType.Text:
