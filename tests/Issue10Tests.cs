@@ -54,12 +54,13 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
-        public void SelfClosingRootNodesGiveAnEmptyTreeAndBrokenVersionDataNoConfiguration()
+        public void SelfClosingRootNodesGiveAnEmptyTreeVersionDataIsReadFromItemsAndBrokenVersionDataGivesNoConfiguration()
         {
             PortalNavigationTree tree = PortalNavigationWSParser.ParseNavigationTree("<Response><navigationTree><rootNodes/><cacheLifeTime>3600</cacheLifeTime></navigationTree></Response>");
             Assert.Empty(tree.RootNodes);
             Assert.Equal("3600", tree.CacheLifeTime);
             Assert.Null(PortalConfigurationWSParser.Parse("<getInitialDataResponse><versionData><entries><EnvEntry><key>a</key><value>b</valu></EnvEntry></entries></versionData><lang>en</lang></getInitialDataResponse>"));
+            Assert.Equal("b", PortalConfigurationWSParser.Parse("<getInitialDataResponse><versionData><item><key>a</key><value>b</value></item></versionData><lang>en</lang></getInitialDataResponse>").versionData["a"]);
             Assert.EndsWith("type = 1", new PortalNavigationLink { Id = "ext_help", ShowType = 1 }.ToString());
         }
 

@@ -137,8 +137,8 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal.configuration
 		{
 			try
 			{
-				// Entries are pairs of key and value inside EnvEntry elements and are added when
-				// each EnvEntry closes.
+				// Entries are pairs of key and value inside EnvEntry (or item) elements and are added
+				// when each one closes.
 				var result = new Dictionary<string, string>();
 				string currentTag = null;
 				string name = null;
@@ -155,6 +155,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal.configuration
 								case "key":
 								case "value":
 									break;
+								case "item":
 								case "EnvEntry":
 									// Resetting here keeps one entry's key or value from carrying
 									// into the next.
@@ -170,6 +171,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal.configuration
 						case XmlNodeType.EndElement:
 							switch (reader.LocalName)
 							{
+								case "item":
 								case "EnvEntry":
 									// Dictionary.Add throws ArgumentException for a repeated key
 									// or a null name, and only XmlException is caught here.
