@@ -61,6 +61,7 @@ namespace HttpRuntime.Tests
             Assert.Equal("3600", tree.CacheLifeTime);
             Assert.Null(PortalConfigurationWSParser.Parse("<getInitialDataResponse><versionData><entries><EnvEntry><key>a</key><value>b</valu></EnvEntry></entries></versionData><lang>en</lang></getInitialDataResponse>"));
             Assert.Equal("b", PortalConfigurationWSParser.Parse("<getInitialDataResponse><versionData><item><key>a</key><value>b</value></item></versionData><lang>en</lang></getInitialDataResponse>").versionData["a"]);
+            Assert.Equal("en", PortalConfigurationWSParser.Parse("<getInitialDataResponse><versionData/><lang>en</lang></getInitialDataResponse>").language);
             Assert.EndsWith("type = 1", new PortalNavigationLink { Id = "ext_help", ShowType = 1 }.ToString());
         }
 

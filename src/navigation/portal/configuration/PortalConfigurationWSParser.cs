@@ -88,7 +88,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal.configuration
 										// ParseVersionData consumes the reader through the
 										// versionData end tag, so its key and value tags never
 										// reach the switch below.
-										result.versionData = ParseVersionData(reader);
+										result.versionData = reader.IsEmptyElement ? new Dictionary<string, string>() : ParseVersionData(reader);
 										break;
 								}
 
