@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using com.sap.nw.nwbc.httpruntime.simulator;
 using Example;
 using Xunit;
 
@@ -43,6 +44,27 @@ namespace HttpRuntime.Tests
             var navigation = host.Events.Navigations.Single();
             Assert.Equal("L_VA01", navigation.Node.Id);
             Assert.Equal("DOC_TYPE=OR", navigation.Postbody.ToString());
+        }
+
+        [Fact]
+        public void ObnAnswersWithEmptyElementsAreReadAndTruncatedOnesFail()
+        {
+            Commands host = _backend.LoggedOn(out StringWriter output);
+            const string head = "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><asx:values><RESOLVING_RESULT><POST_BODY/><NAVIGATION_ENTRY/>" +
+                "<TARGET_URL>http://127.0.0.1/app</TARGET_URL><REPORT_TYPE>URL</REPORT_TYPE>";
+            BackendSimulator.Instance.SimulationType = SimulationType.All;
+            BackendSimulator.Instance.UseBackendSimulator = true;
+            try
+            {
+                BackendSimulator.Instance.SetBackendResponseString(SimulationType.All, head + "</RESOLVING_RESULT></asx:values></asx:abap>");
+                host.Execute("obn SAP_ERP SalesOrder create").GetAwaiter().GetResult();
+                BackendSimulator.Instance.SetBackendResponseString(SimulationType.All, head + "<NAVIGATION_ENTRY><TEXT>App");
+                host.Execute("obn SAP_ERP SalesOrder create").GetAwaiter().GetResult();
+            }
+            finally { BackendSimulator.Instance.UseBackendSimulator = false; }
+            // the empty elements leave the target URL to be read; the truncated answer ends in the error dialog
+            Assert.Equal("http://127.0.0.1/app", host.Events.Navigations.Single().Node.Url);
+            Assert.Single(host.Events.Dialogs);
         }
 
         [Fact]

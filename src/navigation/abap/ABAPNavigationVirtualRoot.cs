@@ -375,7 +375,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
             if (response == null)
                return null;
             NavigationResolvingResult result = AbapNavigationResolvingResult.Parse(response, Connection);
-            if (result.Unresolved) {
+            if (result.Unresolved || result.ErrorText != null) {
                Log.Warn("HttpRuntime ABAP: target not resolved: " + url);
                return null;
             }

@@ -42,11 +42,12 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
                             case XmlNodeType.Element: // The node is an element.
                                 elementName = reader.Name;
                                 // POST_BODY is read to its end tag by ParsePostBody, so its NAME
-                                // and VALUE texts never reach the outer switch.
-                                if ("POST_BODY".Equals(elementName))
+                                // and VALUE texts never reach the outer switch. An empty element has
+                                // no end tag, so reading it would swallow the rest of the answer.
+                                if ("POST_BODY".Equals(elementName) && !reader.IsEmptyElement)
                                 {
                                     navigationResolveResult.Postbody = ParsePostBody(reader);
-                                } else if ("NAVIGATION_ENTRY".Equals(elementName))
+                                } else if ("NAVIGATION_ENTRY".Equals(elementName) && !reader.IsEmptyElement)
                                 {
                                     // This consumes the reader up to the end of NAVIGATION_ENTRY,
                                     // so the outer loop resumes after that entry. It also sets
@@ -105,6 +106,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
             } catch (XmlException ex)
             {
                 Log.LogException(ex, "HttpRuntime: Failed to parse NavigationResolvingResult XML");
+                return Error(ex.Message);
             }
 
             // When REPORT_TYPE is present, it overrides the type taken from the navigation entry.
@@ -214,7 +216,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 
         /// <summary>
         /// Collects element name to text pairs until NAVIGATION_ENTRY closes, then builds the node
-        /// from them. If the document ends first or the XML is broken, it returns null.
+        /// from them. If the document ends first, it returns null; broken XML is logged and passed on.
         /// </summary>
         private static NavigationNode ParseNavigationNode(XmlReader reader, Connection connection)
         {
@@ -249,6 +251,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
             catch (XmlException ex)
             {
                 Log.LogException(ex, "Failed to parse XML");
+                throw;
             }
 
             return null; // without valid response
@@ -311,6 +314,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
             catch (XmlException ex)
             {
                 Log.LogException(ex, "Failed to parse XML");
+                throw;
             }
 
             return postBody;
