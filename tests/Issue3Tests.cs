@@ -12,6 +12,7 @@ using com.sap.nw.nwbc.httpruntime.simulator;
 using com.sap.nw.nwbc.httpruntime.util;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.util.cache;
 using Example;
 using Xunit;
 using Runtime = com.sap.nw.nwbc.httpruntime.core.HttpRuntime;
@@ -136,6 +137,19 @@ namespace HttpRuntime.Tests
             Assert.Equal(new[] { "A", "B" }, fromReader.Select(n => n.Id));
             Assert.Equal(NavigationNodeType.UserMenuTree, textType);
             Assert.Equal(textType, readerType);
+        }
+
+        [Fact]
+        public void AnUnchangedAuthorizationCacheEntryStaysGlobal()
+        {
+            var root = ((HttpConnection)_backend.LoggedOn(out _output).Current).Root;
+            string key = "auth-" + Guid.NewGuid().ToString("N");
+            var cache = CacheManagerFactory.GetCacheManager(CacheManagerType.Authorization);
+            root.UpdateCache("token", key, "1", CacheManagerType.Authorization, 1);
+            root.UpdateCache("token", key, "1", CacheManagerType.Authorization, 1);
+            Assert.Equal(NWBCCacheType.GLOBAL, cache.GetCacheEntry(key).type);
+            root.UpdateCache(new MemoryStream(new byte[] { 1 }), key, "1", CacheManagerType.Authorization, 1);
+            Assert.Equal(NWBCCacheType.GLOBAL, cache.GetCacheEntry(key).type);
         }
     }
 }

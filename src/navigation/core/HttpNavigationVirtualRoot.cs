@@ -272,7 +272,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
                    content);
             }
          } else {
-            cacheEntry.type = type == CacheManagerType.Global ? NWBCCacheType.GLOBAL : NWBCCacheType.LOCAL;
+            cacheEntry.type = type == CacheManagerType.Authorization || type == CacheManagerType.Global ? NWBCCacheType.GLOBAL : NWBCCacheType.LOCAL;
             cacheEntry.expirationDate = expirationDate.ToString("yyyyMMddHHmmss");
             fileName = cacheEntry.fileName;
          }
@@ -317,7 +317,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
                 Connection.GetSysParamValue(SystemInfoParamT.SYSTEM) + "_" + Connection.GetSysParamValue(SystemInfoParamT.CLIENT) + "_",
                 stream);
          } else {
-            cacheEntry.type = type == CacheManagerType.Global ? NWBCCacheType.GLOBAL : NWBCCacheType.LOCAL;
+            cacheEntry.type = type == CacheManagerType.Authorization || type == CacheManagerType.Global ? NWBCCacheType.GLOBAL : NWBCCacheType.LOCAL;
             cacheEntry.expirationDate = expirationDate.ToString("yyyyMMddHHmmss");
             fileName = cacheEntry.fileName;
          }
