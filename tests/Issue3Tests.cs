@@ -151,5 +151,12 @@ namespace HttpRuntime.Tests
             root.UpdateCache(new MemoryStream(new byte[] { 1 }), key, "1", CacheManagerType.Authorization, 1);
             Assert.Equal(NWBCCacheType.GLOBAL, cache.GetCacheEntry(key).type);
         }
+
+        [Fact]
+        public async Task TheExtendedTooltipPutsEachFlagOnItsOwnLine()
+        {
+            var hidden = await _backend.LoggedOn(out _output).Current.FindNode("L_SU53");
+            Assert.Contains("HomePage = false" + Environment.NewLine + "Hidden = TRUE", await hidden.GetTechnicalInfo(TechnicalInfoMode.TOOLTIP_MORE));
+        }
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using com.sap.nw.nwbc.httpruntime.simulator;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using Example;
 using Xunit;
@@ -53,6 +55,27 @@ namespace HttpRuntime.Tests
             Js(host, main, "raiseEvent", "[\"urn:s\",\"order\",\"4711\",null,null,null]");
             Assert.Contains("[page] onMainOrder(g, EpcmEvent urn:s::order 4711)", output.ToString());
             Assert.DoesNotContain("onSideOrder", output.ToString());
+        }
+
+        [Fact]
+        public void ASidePanelFolderIsSearchedThroughItsHiddenChildren()
+        {
+            string tree = Path.Combine(Path.GetTempPath(), "sidepanel-tree-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(tree, "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><asx:values><USER_MENU>" +
+                "<item><UNIQUE_ID>F</UNIQUE_ID><REPORT_TYPE>FL</REPORT_TYPE></item>" +
+                "<item><UNIQUE_ID>P</UNIQUE_ID><PARENT_ID>F</PARENT_ID><REPORT_TYPE>FL</REPORT_TYPE><IS_SIDE_PANEL>X</IS_SIDE_PANEL></item>" +
+                "<item><UNIQUE_ID>P_HIDDEN</UNIQUE_ID><PARENT_ID>P</PARENT_ID><REPORT_TYPE>URL</REPORT_TYPE><URL>http://127.0.0.1/h</URL><IS_HIDDEN>X</IS_HIDDEN></item>" +
+                "<item><UNIQUE_ID>P_SHOWN</UNIQUE_ID><PARENT_ID>P</PARENT_ID><REPORT_TYPE>URL</REPORT_TYPE><URL>http://127.0.0.1/s</URL></item>" +
+                "</USER_MENU></asx:values></asx:abap>");
+            Commands host = _backend.Host(out StringWriter output);
+            try
+            {
+                foreach (string command in new[] { "use ABAP Backend", "simulate GetNavigationTrees " + tree, "logon ALICE welcome1", "find F" })
+                    host.Execute(command).GetAwaiter().GetResult();
+            }
+            finally { BackendSimulator.Instance.UseBackendSimulator = false; }
+            Assert.Contains("sidepanel P_HIDDEN", output.ToString());
+            Assert.DoesNotContain("sidepanel P_SHOWN", output.ToString());
         }
     }
 }

@@ -403,7 +403,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
                     builder.Append("__HomePageType = ").AppendLine(this.HomePage.CanvAppType.ToString());
                 }
                 else
-                    builder.Append("HomePage = false");
+                    builder.AppendLine("HomePage = false");
             }
 
             switch (renderingMode)
@@ -968,7 +968,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
             public static bool onlySidepanelFolderChildren(NavigationNode node)
             {
                 // Returns false for hidden and link collection nodes. All other nodes return true.
-                return node.IsHidden || node.IsLinkCollection;
+                return !(node.IsHidden || node.IsLinkCollection);
             }
 
             public static bool noHiddenAndHomepageAndSidePanel(NavigationNode node)
