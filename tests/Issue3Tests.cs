@@ -91,6 +91,19 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
+        public async Task ACcmsEntryThatIsNotOnlineFailsWithTheLogonException()
+        {
+            string landscape = _backend.Landscape();
+            File.WriteAllText(landscape, File.ReadAllText(landscape).Replace("</Landscape>",
+                "<Service kind=\"nwbc\" name=\"Ccms\" type=\"CCMS\" url=\"" + _backend.Base + "/sap/bc/nwbc/\"/></Landscape>"));
+            _output = new StringWriter();
+            var host = new Commands(landscape, _output);
+            await host.Execute("use Ccms");
+            await host.Execute("logon ALICE welcome1");
+            Assert.Contains("error: LogonUnsuccessfulException", _output.ToString());
+        }
+
+        [Fact]
         public async Task ASystemInfoAnswerWithoutUserInfoGivesEmptyUserValues()
         {
             BackendSimulator.Instance.SetBackendResponseString(SimulationType.GetSystemInfo,

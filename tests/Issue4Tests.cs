@@ -24,6 +24,16 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
+        public void TheClientIsTheFirstParameterOfAUrlWithoutQuery()
+        {
+            Commands host = _backend.Host(out StringWriter output);
+            host.Execute("use ABAP Backend").GetAwaiter().GetResult();
+            string url = _backend.Base + "/sap/bc/gui/sap/its/webgui";
+            host.Current.EnhanceUrl(true, ref url);
+            Assert.Equal(_backend.Base + "/sap/bc/gui/sap/its/webgui?sap-client=100", url);
+        }
+
+        [Fact]
         public void UnresolvableTargetsEndInTheErrorDialog()
         {
             Commands host = _backend.LoggedOn(out StringWriter output);

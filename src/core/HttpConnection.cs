@@ -473,9 +473,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
 
                     Shutdown();
 
-                    // iLoginScreen stays null for CCMS and CRM_CCA, and when GetLoginScreen is
-                    // null, so this line would throw a NullReferenceException in those cases.
-                    throw new LogonUnsuccessfulException(this, iLoginScreen.LogonState, errorDetails);
+                    // iLoginScreen stays null for CCMS and CRM_CCA, which then report a failed logon.
+                    throw new LogonUnsuccessfulException(this, iLoginScreen?.LogonState ?? LogonState.Error_Logon, errorDetails);
                 }
 
                 // Everything is set for going online
@@ -504,7 +503,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     Deactivate();
                     errorDetails = errorDetails.IsSet() ? errorDetails : Translation.Get(NwbcTextID.SH_LOGON_FAILED_SYSTEMINFO_SHUTDOWN, Name);
                     Log.Error("Failed to retrieve system info or navigation tree: ", errorDetails);
-                    throw new SystemInfoUnsuccessfulException(this, iLoginScreen.LogonState, errorDetails);
+                    throw new SystemInfoUnsuccessfulException(this, iLoginScreen?.LogonState ?? LogonState.Success, errorDetails);
                 }
 
                 // Successfull login
@@ -954,6 +953,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 bool userWasChanged = (value == true) && (_hasOnlySapMenu == false);
 
                 _hasOnlySapMenu = value;
+                if (!value)
+                    return;
 
                 // USER has SAP Menu ONLY - that means
                 // Note 1651314 - Role menu restricted to SAP Menu if no SAP Menu structures assigned to any role via PFCG
@@ -1232,13 +1233,13 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 // Append client
                 if (!url.Contains("?sap-client=") &&
                     !url.Contains("&sap-client=") && !String.IsNullOrEmpty(Client))
-                    url = url + "&sap-client=" + Client;
+                    url = url + ((url.IndexOf('?') >= 0) ? '&' : '?') + "sap-client=" + Client;
             }
 
             // Check if the fixed SAP loadbalancing cookie is needed.
             if (url.IsSet() && !url.Contains(HttpRuntimeUtil.SystemInfoPath) && UsesWebDispatcher &&
                 GetSysParamValueT<string>(SystemInfoParamT.System_InstanceName).IsSet())
-                url = url + "&saplb=" + GetSysParamValueT<string>(SystemInfoParamT.System_InstanceName);
+                url = url + ((url.IndexOf('?') >= 0) ? '&' : '?') + "saplb=" + GetSysParamValueT<string>(SystemInfoParamT.System_InstanceName);
         }
 
 
