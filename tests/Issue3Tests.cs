@@ -104,7 +104,7 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
-        public async Task ASystemInfoAnswerWithoutUserInfoGivesEmptyUserValues()
+        public async Task ASystemInfoAnswerWithoutUserInfoOrPatchLevelGivesTheDefaults()
         {
             BackendSimulator.Instance.SetBackendResponseString(SimulationType.GetSystemInfo,
                 "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><asx:values><SYSTEM_INFO><CONFIGURATION><SYSTEM_ID>SIM</SYSTEM_ID></CONFIGURATION></SYSTEM_INFO></asx:values></asx:abap>");
@@ -116,6 +116,7 @@ namespace HttpRuntime.Tests
                 Assert.Equal(ConnectionState.Online, connection.Status.State);
                 Assert.Equal("SIM", connection.SystemInfo.Configuration.System.id);
                 Assert.Null(connection.SystemInfo.UserInfo.User);
+                Assert.Equal(-1, connection.SystemInfo.Configuration.PatchLevel);
             }
             finally { BackendSimulator.Instance.UseBackendSimulator = false; }
         }

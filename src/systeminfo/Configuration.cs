@@ -93,6 +93,7 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo {
             // System is created up front so that the SYSTEM_* keys can set its fields and callers
             // can read System.id without a null check.
             System = new com.sap.nw.nwbc.httpruntime.systeminfo.System();
+            PatchLevel = -1;
         }
 
         /// <summary>
@@ -182,9 +183,9 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo {
                         config.System.theme_attributes = SplitToValuePairs(pair.Value);
                         break;                    
                     case "PATCH_LEVEL": 
-                        // An empty value gives 0, not the declared default of -1. Non-numeric text
-                        // makes Convert throw a FormatException.
-                        config.PatchLevel =  pair.Value.IsSet() ? Convert.ToInt32(pair.Value) : 0;
+                        // An empty value gives the declared default of -1. Non-numeric text makes
+                        // Convert throw a FormatException.
+                        config.PatchLevel =  pair.Value.IsSet() ? Convert.ToInt32(pair.Value) : -1;
                         break;                     
                     case "GET_ASSOCIATED_APPS":
                         config.AssociatedAppsService = pair.Value;
