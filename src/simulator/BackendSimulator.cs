@@ -225,7 +225,7 @@ namespace com.sap.nw.nwbc.httpruntime.simulator
 
                         string responsePath = _responsesAsPath.ContainsKey(SimulationType.GetNavigationTrees)
                             ? _responsesAsPath[SimulationType.GetNavigationTrees]
-                            : "C:\\perforce\\nwbc\\nwbc.win\\simulation\\getnavigationtreeOSS.xml";
+                            : "C:\\perforce\\nwbc\\nwbc.win\\simulation\\getnavigationtreesOSS.xml";
 
                         doc.Load(responsePath);
                         responseData = doc.OuterXml;
