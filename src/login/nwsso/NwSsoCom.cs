@@ -41,8 +41,8 @@ namespace com.sap.nw.nwbc.httpruntime.login.nwsso {
                         var psi = new ProcessStartInfo(ExePath, Arguments);
                         // Blocks the calling thread until the tool exits; failures are only
                         // logged.
-                        var proc = Process.Start(psi);
-                        proc.WaitForExit();
+                        using (var proc = Process.Start(psi))
+                            proc.WaitForExit();
                         Log.Verbose("NW SSO process is finished.");
                     }
                 }
