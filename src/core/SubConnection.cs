@@ -236,7 +236,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
 			{
 				try
 				{
-					System.Net.Http.HttpClient httpClient = new System.Net.Http.HttpClient();
+					using System.Net.Http.HttpClient httpClient = new System.Net.Http.HttpClient();
 
 					Uri currentDocumentUri = new Uri(this.Url);
 					string host = currentDocumentUri.Scheme.IsSet() ? currentDocumentUri.Scheme + "://" + currentDocumentUri.Host
