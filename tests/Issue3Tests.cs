@@ -92,7 +92,20 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
-        public async Task ASystemInfoAnswerWithoutUserInfoGivesEmptyUserValues()
+        public async Task ACcmsEntryThatIsNotOnlineFailsWithTheLogonException()
+        {
+            string landscape = _backend.Landscape();
+            File.WriteAllText(landscape, File.ReadAllText(landscape).Replace("</Landscape>",
+                "<Service kind=\"nwbc\" name=\"Ccms\" type=\"CCMS\" url=\"" + _backend.Base + "/sap/bc/nwbc/\"/></Landscape>"));
+            _output = new StringWriter();
+            var host = new Commands(landscape, _output);
+            await host.Execute("use Ccms");
+            await host.Execute("logon ALICE welcome1");
+            Assert.Contains("error: LogonUnsuccessfulException", _output.ToString());
+        }
+
+        [Fact]
+        public async Task ASystemInfoAnswerWithoutUserInfoOrPatchLevelGivesTheDefaults()
         {
             BackendSimulator.Instance.SetBackendResponseString(SimulationType.GetSystemInfo,
                 "<asx:abap xmlns:asx=\"http://www.sap.com/abapxml\"><asx:values><SYSTEM_INFO><CONFIGURATION><SYSTEM_ID>SIM</SYSTEM_ID></CONFIGURATION></SYSTEM_INFO></asx:values></asx:abap>");
@@ -104,6 +117,7 @@ namespace HttpRuntime.Tests
                 Assert.Equal(ConnectionState.Online, connection.Status.State);
                 Assert.Equal("SIM", connection.SystemInfo.Configuration.System.id);
                 Assert.Null(connection.SystemInfo.UserInfo.User);
+                Assert.Equal(-1, connection.SystemInfo.Configuration.PatchLevel);
             }
             finally { BackendSimulator.Instance.UseBackendSimulator = false; }
         }
