@@ -4,6 +4,7 @@ using System.Linq;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.simulator;
 using com.sap.nw.nwbc.httpruntime.tag;
+using com.sap.nw.nwbc.httpruntime.util;
 using Example;
 using Xunit;
 
@@ -78,6 +79,14 @@ namespace HttpRuntime.Tests
             Commands host = _backend.LoggedOn(out StringWriter output);
             host.Execute("alias NOPE").GetAwaiter().GetResult();
             Assert.Contains("no destination", output.ToString());
+        }
+
+        [Fact]
+        public void ACutOffAliasAnswerGivesNoDestination()
+        {
+            const string answer = "<SYSTEM_DATA><CLIENT>100</CLIENT><RFC_DEST><NAME>ERPCLNT100</NAME><SERVER_NAME>erp.exa";
+            Assert.Null(HttpRuntimeUtil.ParseRfcDestination(answer, null));
+            Assert.Null(HttpRuntimeUtil.ParseRfcDestination(answer.Substring(0, 8), null));
         }
 
         [Fact]

@@ -139,8 +139,10 @@ namespace com.sap.nw.nwbc.httpruntime.util {
 
       // A cache hit skips the server call. Entries are never removed, so a resolved destination
       // lasts for the rest of the process.
-      if( RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
-        return RfcDestinationDetails[rfcDestinationKey];
+      lock( RfcDestinationDetails ) {
+        if( RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
+          return RfcDestinationDetails[rfcDestinationKey];
+        }
       }
 
       // The server's own system URL is preferred over the connection URL. The alias service path
@@ -174,8 +176,8 @@ namespace com.sap.nw.nwbc.httpruntime.util {
           // Results fetched while the test simulator is on are returned but never cached, so later
           // calls don't reuse simulated data.
           if( false == TestContentSimulator.UseSimulator ) {
-            if( false == RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
-              lock( RfcDestinationDetails ) {
+            lock( RfcDestinationDetails ) {
+              if( false == RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
                 RfcDestinationDetails.Add( rfcDestinationKey, resolvingResult );
               }
             }
@@ -942,8 +944,8 @@ namespace com.sap.nw.nwbc.httpruntime.util {
         using (XmlTextReader reader = new XmlTextReader(new StringReader(xml))) {
           // DTDs are ignored instead of processed.
           reader.DtdProcessing = DtdProcessing.Ignore;
-          // The document is scanned until SYSTEM_DATA. The result object is always returned, even
-          // when nothing was found or parsing failed, so callers get empty details rather than
+          // The document is scanned until SYSTEM_DATA. The result object is returned even when
+          // nothing was found, so callers get empty details; a response that fails to parse gives
           // null.
           while (reader.Read()) {
             switch (reader.NodeType) {
@@ -960,9 +962,13 @@ namespace com.sap.nw.nwbc.httpruntime.util {
               break;
             }
           }
+          // The nested parsers log their parse error and leave the reader in its error state.
+          if (reader.ReadState == ReadState.Error)
+            return null;
         }
       } catch(XmlException e) {
         Log.LogException(e, "HttpRuntime: Failed to parse ResolveSystemAlias XML");
+        return null;
       }
 
       return result;
