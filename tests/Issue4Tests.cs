@@ -1,5 +1,8 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using com.sap.nw.nwbc.httpruntime.core;
+using com.sap.nw.nwbc.model.api.runtime;
 using Example;
 using Xunit;
 
@@ -52,6 +55,14 @@ namespace HttpRuntime.Tests
             // The backend resolves menu leaves only: a folder is found in the local tree or not at all.
             host.Execute("navigate ls-navigation://F_SALES").GetAwaiter().GetResult();
             Assert.Equal("F_SALES", host.Events.Navigations.Single().Node.Id);
+        }
+
+        [Fact]
+        public async Task ANodeWhoseQueryNamesAnLsNavigationTargetIsNoSpecialNode()
+        {
+            Commands host = _backend.LoggedOn(out StringWriter output);
+            var node = new MutableNode(null, "Orders", "Z_ORDERS", "/sap/x?target=ls-navigation://F_SALES", CanvasAppType.UNKNOWN);
+            Assert.Null(await ((HttpConnection)host.Current).Resolve(new NavigationContext(node)));
         }
     }
 }

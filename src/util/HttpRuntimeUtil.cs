@@ -351,7 +351,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       Boolean preventHistory = false;
 
       // search for specialNodes...
-      if( location == null || !location.Contains( LsNavRef + "://" ) ) {
+      if( location == null || !location.StartsWith( LsNavRef + "://" ) ) {
         return new KeyValuePair<bool, Node>( preventHistory, null );
       }
 
