@@ -137,5 +137,12 @@ namespace HttpRuntime.Tests
             Assert.Equal(NavigationNodeType.UserMenuTree, textType);
             Assert.Equal(textType, readerType);
         }
+
+        [Fact]
+        public void SplitStringKeepsAShortSectionWithItsWholeEndSeparator()
+        {
+            byte[] buffer = System.Text.Encoding.ASCII.GetBytes("<ROLE>Sales</ROLE>");
+            Assert.Equal("<ROLE>Sales</ROLE>", HttpRuntimeUtil.SplitString(buffer, "<ROLE>", "</ROLE>"));
+        }
     }
 }

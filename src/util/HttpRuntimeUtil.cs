@@ -669,13 +669,13 @@ namespace com.sap.nw.nwbc.httpruntime.util {
           }
         } else if (beginingFound) {
           string temp = untilSeparator.Substring(untilSeparator.Length - 1, 1);
-          if (asciiEncoding.GetString(bytes).Equals(temp)) {
+          if (asciiEncoding.GetString(bytes).Equals(temp) && i + 1 >= untilSeparator.Length) {
             int separatorLengthEnd = untilSeparator.Length;
             string endBoundarySponsor = asciiEncoding.GetString((mainBuffer.SubArray(i - separatorLengthEnd + 1, separatorLengthEnd))).Replace("\0", "");
             if (endBoundarySponsor.Equals(untilSeparator)) {
               // the absolute end of the string, no need to go on with the loop
               AddByteToSplittedBuffer(mainBuffer, ref firstPartOfSplittedBuffer, i, splittedCounter);
-              HttpRuntimeUtil.AddByteToSplittedBufferConsiderBufferSize(ref firstPartOfSplittedBuffer, splittedCounter);
+              HttpRuntimeUtil.AddByteToSplittedBufferConsiderBufferSize(ref firstPartOfSplittedBuffer, splittedCounter + 1);
               break;
             }
           }
@@ -686,10 +686,11 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       }
       mainBuffer = null;
       Console.Write( "\n Splitted string length is: "+ firstPartOfSplittedBuffer.Length);
+      int shownLength = Math.Min(50, firstPartOfSplittedBuffer.Length);
       Console.Write( "\n Splitted string starts with: "
-        + asciiEncoding.GetString(firstPartOfSplittedBuffer.SubArray(1, 50)));
+        + asciiEncoding.GetString(firstPartOfSplittedBuffer.SubArray(0, shownLength)));
       Console.Write( "\n Splitted string ends with: "
-        + asciiEncoding.GetString(firstPartOfSplittedBuffer.SubArray(firstPartOfSplittedBuffer.Length - 50, 50)));
+        + asciiEncoding.GetString(firstPartOfSplittedBuffer.SubArray(firstPartOfSplittedBuffer.Length - shownLength, shownLength)));
 
       return GetStringByChars(firstPartOfSplittedBuffer);
     }
