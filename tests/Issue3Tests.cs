@@ -138,6 +138,26 @@ namespace HttpRuntime.Tests
             Assert.Equal(textType, readerType);
         }
 
+        /// <summary>Gives its bytes five at a time, then fails as a dropped connection does.</summary>
+        private sealed class BrokenStream : MemoryStream
+        {
+            public BrokenStream() : base(new byte[20]) { }
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (Position >= 5) throw new IOException("connection reset");
+                return base.Read(buffer, offset, Math.Min(count, 5));
+            }
+        }
+
+        [Fact]
+        public void ReadToEndRestoresThePositionAndPassesOnAReadError()
+        {
+            var stream = new MemoryStream(new byte[] { 1, 2, 3, 4 }) { Position = 3 };
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, HttpRuntimeUtil.ReadToEnd(stream));
+            Assert.Equal(3, stream.Position);
+            Assert.Throws<IOException>(() => HttpRuntimeUtil.ReadToEnd(new BrokenStream()));
+        }
+
         [Fact]
         public void SplitStringKeepsAShortSectionWithItsWholeEndSeparator()
         {

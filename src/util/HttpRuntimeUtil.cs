@@ -815,8 +815,10 @@ namespace com.sap.nw.nwbc.httpruntime.util {
             }
           }
         }
-      } catch (IOException) {
-        // Eat up any IOException we get while processing this SAP-Rollen.
+      } finally {
+        // A read error goes on to the caller; the stream's position is restored either way.
+        if (stream.CanSeek)
+          stream.Position = originalPosition;
       }
 
       byte[] buffer = readBuffer;
