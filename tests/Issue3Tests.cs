@@ -138,6 +138,13 @@ namespace HttpRuntime.Tests
             Assert.Equal(textType, readerType);
         }
 
+        [Fact]
+        public void ANullUserMenuAnswerCountsAsNotEmpty()
+        {
+            bool invalid = false;
+            Assert.False(HttpRuntimeUtil.IsUserMenuEmpty((object)null, ref invalid));
+        }
+
         /// <summary>Gives its bytes five at a time, then fails as a dropped connection does.</summary>
         private sealed class BrokenStream : MemoryStream
         {

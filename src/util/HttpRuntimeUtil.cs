@@ -894,8 +894,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// </summary>
     public static bool IsUserMenuEmpty(Stream stream, ref bool xmlIsInvalid) {
       try {
-        if (stream != null)
-          SetStreamToBegin(stream);
+        if (stream == null)
+          return false;
+        SetStreamToBegin(stream);
 
         var doc = XElement.Load(stream);
         var typeElems = doc.Descendants("USER_MENU");
@@ -1261,7 +1262,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
 
     public static bool IsUserMenuEmpty(object responseUserMenuTree, ref bool isXmlInvalid) {
       // Anything that is not a string goes to the Stream overload, and a non-Stream object arrives
-      // there as null.
+      // there as null, which gives false as a null string does.
       if( responseUserMenuTree is string )
         return IsUserMenuEmpty( responseUserMenuTree as string, ref isXmlInvalid );
       else
