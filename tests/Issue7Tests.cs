@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using com.sap.nw.nwbc.httpruntime.session;
+using com.sap.nw.nwbc.httpruntime.util;
+using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.model.api.runtime;
 using Example;
 using Xunit;
@@ -172,6 +174,14 @@ namespace HttpRuntime.Tests
             Commands host = Session(out StringWriter output, out string id);
             Assert.Null(host.Proxy.jsProxyHandler(id, "JsProxyNoSuchThing", "getVersion", "[]"));
             Assert.Equal("1", Js(host, id, "JsProxyShellApi", "getVersion", "[]"));
+        }
+
+        [Fact]
+        public void AnUnfinishedEpcmMethodNamesThePageInItsErrorMessage()
+        {
+            Commands host = Session(out StringWriter output, out string id);
+            var epcm = (EpcmApi)((HttpRuntimeWindowExternal)((SapSession)host.Sessions[id]).WindowExternal).epcm;
+            Assert.Contains("~transaction=VA01", Assert.Throws<HttpRuntimeTodoException>(() => epcm.getLevel()).Message);
         }
     }
 }

@@ -31,7 +31,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public HttpRuntimeTodoException(string details)
+        public HttpRuntimeTodoException(string details) : base(details)
         {
             string scope = Scope.Current(1);
             details = "HttpRuntimeTodoException, " + details;
