@@ -172,5 +172,39 @@ namespace HttpRuntime.Tests
             var hidden = await _backend.LoggedOn(out _output).Current.FindNode("L_SU53");
             Assert.Contains("HomePage = false" + Environment.NewLine + "Hidden = TRUE", await hidden.GetTechnicalInfo(TechnicalInfoMode.TOOLTIP_MORE));
         }
+
+        [Fact]
+        public void ANullUserMenuAnswerCountsAsNotEmpty()
+        {
+            bool invalid = false;
+            Assert.False(HttpRuntimeUtil.IsUserMenuEmpty((object)null, ref invalid));
+        }
+
+        /// <summary>Gives its bytes five at a time, then fails as a dropped connection does.</summary>
+        private sealed class BrokenStream : MemoryStream
+        {
+            public BrokenStream() : base(new byte[20]) { }
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (Position >= 5) throw new IOException("connection reset");
+                return base.Read(buffer, offset, Math.Min(count, 5));
+            }
+        }
+
+        [Fact]
+        public void ReadToEndRestoresThePositionAndPassesOnAReadError()
+        {
+            var stream = new MemoryStream(new byte[] { 1, 2, 3, 4 }) { Position = 3 };
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, HttpRuntimeUtil.ReadToEnd(stream));
+            Assert.Equal(3, stream.Position);
+            Assert.Throws<IOException>(() => HttpRuntimeUtil.ReadToEnd(new BrokenStream()));
+        }
+
+        [Fact]
+        public void SplitStringKeepsAShortSectionWithItsWholeEndSeparator()
+        {
+            byte[] buffer = System.Text.Encoding.ASCII.GetBytes("<ROLE>Sales</ROLE>");
+            Assert.Equal("<ROLE>Sales</ROLE>", HttpRuntimeUtil.SplitString(buffer, "<ROLE>", "</ROLE>"));
+        }
     }
 }

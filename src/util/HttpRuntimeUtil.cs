@@ -139,8 +139,10 @@ namespace com.sap.nw.nwbc.httpruntime.util {
 
       // A cache hit skips the server call. Entries are never removed, so a resolved destination
       // lasts for the rest of the process.
-      if( RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
-        return RfcDestinationDetails[rfcDestinationKey];
+      lock( RfcDestinationDetails ) {
+        if( RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
+          return RfcDestinationDetails[rfcDestinationKey];
+        }
       }
 
       // The server's own system URL is preferred over the connection URL. The alias service path
@@ -174,8 +176,8 @@ namespace com.sap.nw.nwbc.httpruntime.util {
           // Results fetched while the test simulator is on are returned but never cached, so later
           // calls don't reuse simulated data.
           if( false == TestContentSimulator.UseSimulator ) {
-            if( false == RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
-              lock( RfcDestinationDetails ) {
+            lock( RfcDestinationDetails ) {
+              if( false == RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
                 RfcDestinationDetails.Add( rfcDestinationKey, resolvingResult );
               }
             }
@@ -349,7 +351,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       Boolean preventHistory = false;
 
       // search for specialNodes...
-      if( location == null || !location.Contains( LsNavRef + "://" ) ) {
+      if( location == null || !location.StartsWith( LsNavRef + "://" ) ) {
         return new KeyValuePair<bool, Node>( preventHistory, null );
       }
 
@@ -667,13 +669,13 @@ namespace com.sap.nw.nwbc.httpruntime.util {
           }
         } else if (beginingFound) {
           string temp = untilSeparator.Substring(untilSeparator.Length - 1, 1);
-          if (asciiEncoding.GetString(bytes).Equals(temp)) {
+          if (asciiEncoding.GetString(bytes).Equals(temp) && i + 1 >= untilSeparator.Length) {
             int separatorLengthEnd = untilSeparator.Length;
             string endBoundarySponsor = asciiEncoding.GetString((mainBuffer.SubArray(i - separatorLengthEnd + 1, separatorLengthEnd))).Replace("\0", "");
             if (endBoundarySponsor.Equals(untilSeparator)) {
               // the absolute end of the string, no need to go on with the loop
               AddByteToSplittedBuffer(mainBuffer, ref firstPartOfSplittedBuffer, i, splittedCounter);
-              HttpRuntimeUtil.AddByteToSplittedBufferConsiderBufferSize(ref firstPartOfSplittedBuffer, splittedCounter);
+              HttpRuntimeUtil.AddByteToSplittedBufferConsiderBufferSize(ref firstPartOfSplittedBuffer, splittedCounter + 1);
               break;
             }
           }
@@ -684,10 +686,11 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       }
       mainBuffer = null;
       Console.Write( "\n Splitted string length is: "+ firstPartOfSplittedBuffer.Length);
+      int shownLength = Math.Min(50, firstPartOfSplittedBuffer.Length);
       Console.Write( "\n Splitted string starts with: "
-        + asciiEncoding.GetString(firstPartOfSplittedBuffer.SubArray(1, 50)));
+        + asciiEncoding.GetString(firstPartOfSplittedBuffer.SubArray(0, shownLength)));
       Console.Write( "\n Splitted string ends with: "
-        + asciiEncoding.GetString(firstPartOfSplittedBuffer.SubArray(firstPartOfSplittedBuffer.Length - 50, 50)));
+        + asciiEncoding.GetString(firstPartOfSplittedBuffer.SubArray(firstPartOfSplittedBuffer.Length - shownLength, shownLength)));
 
       return GetStringByChars(firstPartOfSplittedBuffer);
     }
@@ -812,8 +815,10 @@ namespace com.sap.nw.nwbc.httpruntime.util {
             }
           }
         }
-      } catch (IOException) {
-        // Eat up any IOException we get while processing this SAP-Rollen.
+      } finally {
+        // A read error goes on to the caller; the stream's position is restored either way.
+        if (stream.CanSeek)
+          stream.Position = originalPosition;
       }
 
       byte[] buffer = readBuffer;
@@ -889,8 +894,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// </summary>
     public static bool IsUserMenuEmpty(Stream stream, ref bool xmlIsInvalid) {
       try {
-        if (stream != null)
-          SetStreamToBegin(stream);
+        if (stream == null)
+          return false;
+        SetStreamToBegin(stream);
 
         var doc = XElement.Load(stream);
         var typeElems = doc.Descendants("USER_MENU");
@@ -942,8 +948,8 @@ namespace com.sap.nw.nwbc.httpruntime.util {
         using (XmlTextReader reader = new XmlTextReader(new StringReader(xml))) {
           // DTDs are ignored instead of processed.
           reader.DtdProcessing = DtdProcessing.Ignore;
-          // The document is scanned until SYSTEM_DATA. The result object is always returned, even
-          // when nothing was found or parsing failed, so callers get empty details rather than
+          // The document is scanned until SYSTEM_DATA. The result object is returned even when
+          // nothing was found, so callers get empty details; a response that fails to parse gives
           // null.
           while (reader.Read()) {
             switch (reader.NodeType) {
@@ -960,9 +966,13 @@ namespace com.sap.nw.nwbc.httpruntime.util {
               break;
             }
           }
+          // The nested parsers log their parse error and leave the reader in its error state.
+          if (reader.ReadState == ReadState.Error)
+            return null;
         }
       } catch(XmlException e) {
         Log.LogException(e, "HttpRuntime: Failed to parse ResolveSystemAlias XML");
+        return null;
       }
 
       return result;
@@ -1252,7 +1262,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
 
     public static bool IsUserMenuEmpty(object responseUserMenuTree, ref bool isXmlInvalid) {
       // Anything that is not a string goes to the Stream overload, and a non-Stream object arrives
-      // there as null.
+      // there as null, which gives false as a null string does.
       if( responseUserMenuTree is string )
         return IsUserMenuEmpty( responseUserMenuTree as string, ref isXmlInvalid );
       else
