@@ -71,6 +71,25 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
+        public void AHandlerSubscribingWhileItsEventIsRaisedLetsTheLaterSubscribersHearIt()
+        {
+            Commands host = _backend.LoggedOn(out StringWriter output);
+            var page = (SapSession)host.Current.CreateSession(host.Current.FindNode("L_VA01").GetAwaiter().GetResult());
+            string id = page.Id.ToString(), heard = "";
+            page.ScriptExecutor = (function, guiId, args) =>
+            {
+                heard += function + " ";
+                if ("onFirst".Equals(function)) Js(host, id, "JsProxyEpcm", "subscribeEvent", "[\"urn:a\",\"evt\",\"onLate\",\"g\",null]");
+                return null;
+            };
+            host.Proxy.AddWindowExternal((WindowExternalAbstract)page.WindowExternal);
+            Js(host, id, "JsProxyEpcm", "subscribeEvent", "[\"urn:a\",\"evt\",\"onFirst\",\"g\",null]");
+            Js(host, id, "JsProxyEpcm", "subscribeEvent", "[\"urn:a\",\"evt\",\"onSecond\",\"g\",null]");
+            Js(host, id, "JsProxyEpcm", "raiseEvent", "[\"urn:a\",\"evt\",\"x\",null,null,null]");
+            Assert.Equal("onFirst onSecond ", heard);
+        }
+
+        [Fact]
         public void LShapeApiTitleDirtyAndRelativeNavigation()
         {
             Commands host = Session(out StringWriter output, out string id);

@@ -566,7 +566,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 {
                     // Every subscriber is invoked, but pReturnResult is overwritten each time, so
                     // the caller sees only the result of the last registration in the list.
-                    foreach (var registration in regList)
+                    // A copy is enumerated, as a handler may subscribe or unsubscribe while it runs.
+                    foreach (var registration in regList.ToArray())
                     {
                         // namespace::name is subscribed 
 
