@@ -104,6 +104,18 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
+        public void RelativeNavigationFollowsThePathNameByNameAndStopsAtTheTop()
+        {
+            Commands host = Session(out StringWriter output, out string id);
+            // below F_SALES: L_VA03, then its child with VA01 in its URL; there is none, so the server resolves it
+            Js(host, id, "JsProxyLsApi", "doRelativeNavigateEPCM", "[\"L_VA01\",1,\"VA03/VA01\",null,null,null,null,null,\"Path\",null,null]");
+            WaitFor(output, "?RelativeLevelsup=1&RelativePathlist=VA03%2FVA01");
+            // more levels up than L_VA01 has: the server resolves it too
+            Js(host, id, "JsProxyLsApi", "doRelativeNavigateEPCM", "[\"L_VA01\",9,null,null,null,null,null,null,\"Far\",null,null]");
+            WaitFor(output, "?RelativeLevelsup=9&");
+        }
+
+        [Fact]
         public void InternalApiSessionTabKeepsTheWindowModeAndTheMenuTreeHasFolders()
         {
             Commands host = Session(out StringWriter output, out string id);

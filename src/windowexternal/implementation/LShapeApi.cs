@@ -1188,12 +1188,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             
             model.api.runtime.Node theResult = currentNode;
             int i = 0;
-            for (; i < nLevelsUp; ++i)
+            for (; i < nLevelsUp && theResult.Parent != null; ++i)
             {
                 theResult = theResult.Parent;
             }           
-            // After the loop i always equals nLevelsUp, so this branch always runs and the lines
-            // after it are never reached.
+            // The walk stops at a node without parent, so a count above the node's depth ends
+            // below with null.
             if (i >= nLevelsUp)
             {
                 Log.Verbose("getAncestor: found ancestor node:" + theResult);
@@ -1205,9 +1205,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
 
         /// <summary>
-        /// Each path name searches the children of the same base node, not of the previous match,
-        /// so only the last non-empty name decides the result; "a/b" returns the child matching
-        /// "b", not a grandchild.
+        /// Each path name searches the children of the previous match, so "a/b" returns the
+        /// grandchild matching "b" below the child matching "a", and null when a name matches none.
         /// </summary>
         private async Task<model.api.runtime.Node> findDescendant(string pnamesListString, model.api.runtime.Node baseNode)
         {
@@ -1217,10 +1216,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             foreach (string pathName in pathNames)
             {
                 string pathNameTrimed = pathName.Trim();
-                if (pathNameTrimed.IsSet())
+                if (pathNameTrimed.IsSet() && baseNode != null)
                 {
                     // find node matching "path"
-                    descendant = await findChildByPath(baseNode, pathName);
+                    baseNode = descendant = await findChildByPath(baseNode, pathName);
                 }
             }
             return descendant;
