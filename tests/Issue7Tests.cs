@@ -2,8 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using com.sap.nw.nwbc.httpruntime.session;
+using com.sap.nw.nwbc.httpruntime.windowexternal.chrome;
+using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.model.api.runtime;
 using Example;
 using Xunit;
@@ -113,6 +116,15 @@ namespace HttpRuntime.Tests
             // more levels up than L_VA01 has: the server resolves it too
             Js(host, id, "JsProxyLsApi", "doRelativeNavigateEPCM", "[\"L_VA01\",9,null,null,null,null,null,null,\"Far\",null,null]");
             WaitFor(output, "?RelativeLevelsup=9&");
+        }
+
+        [Fact]
+        public void NodeJsonEscapesQuotesAndBackslashesOnce()
+        {
+            var node = new JsNode("N1", "Say \"hi\"", "http://h/a\\b", 0, null, null);
+            var json = (string)typeof(JsonConverter).GetMethod("ConvertObjectToJson", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { node });
+            Assert.Contains("\"_displayName\":\"Say \\\"hi\\\"\"", json);
+            Assert.Contains("\"_url\":\"http://h/a\\\\b\"", json);
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using com.sap.nw.nwbc.extension_api.datacontext;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using System;
 using System.Web.Script.Serialization;
-using System.Web;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -57,17 +56,17 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.chrome
             JsNode node = (JsNode)obj;
             IDictionary<string, object> result = new Dictionary<string, object>();
 
-            result["_id"] = node.getId() != null ? HttpUtility.JavaScriptStringEncode(node.getId()) : "";
-            result["_displayName"] = node.getDisplayName() != null ? HttpUtility.JavaScriptStringEncode(node.getDisplayName()) : "";
-            result["_description"] = node.getDescription() != null ? HttpUtility.JavaScriptStringEncode(node.getDescription()) : "";
+            result["_id"] = node.getId() != null ? node.getId() : "";
+            result["_displayName"] = node.getDisplayName() != null ? node.getDisplayName() : "";
+            result["_description"] = node.getDescription() != null ? node.getDescription() : "";
             result["_disabled"] = node.getIsDisabled();
             result["_emphasized"] = node.getIsEmphasized();
             result["_hidden"] = node.getIsHidden();
             result["_childrenLoaded"] = node.childrenLoaded();
             result["_hasChildren"] = node.hasChildren();
-            result["_iconUrl"] = node.IconUrl != null ? HttpUtility.JavaScriptStringEncode(node.IconUrl) : "";
-            result["_url"] = node.getUrl() != null ? HttpUtility.JavaScriptStringEncode(node.getUrl()) : "";
-            result["_homePageDisplayName"] = node.getHomePageDisplayName() != null ? HttpUtility.JavaScriptStringEncode(node.getHomePageDisplayName()) : "";
+            result["_iconUrl"] = node.IconUrl != null ? node.IconUrl : "";
+            result["_url"] = node.getUrl() != null ? node.getUrl() : "";
+            result["_homePageDisplayName"] = node.getHomePageDisplayName() != null ? node.getHomePageDisplayName() : "";
             result["_isServiceMap"] = node.getIsServiceMap();
             result["_level"] = node.getLevel();
             result["_children"] = node.Children;
