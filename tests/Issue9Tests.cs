@@ -48,5 +48,15 @@ namespace HttpRuntime.Tests
             Assert.Equal(new[] { _backend.Base + "/sap/bc/ui5_ui5/app", _backend.Base + "/app", _backend.Base + "/app?sap-user=SHORT" },
                 host.Events.Navigations.Select(n => n.Node.Url));
         }
+
+        [Fact]
+        public void LaunchpadNavigationWithTheCallingSessionMarkerAloneAndThroughTheShellApi()
+        {
+            Commands host = Launchpad(out StringWriter output, "logon", out string session);
+            host.Execute("js " + session + " JsProxyEpcm doNavigate [\"/sap/bc/ui5_ui5/app#sapNwbcCallingSession" + session + "\",null,null,null,null,null,null,null]").GetAwaiter().GetResult();
+            Assert.Equal(_backend.Base + "/sap/bc/ui5_ui5/app", host.Events.Navigations.Single().Node.Url);
+            // no primary connection is online beside the launchpad: the shell API's navigate still goes on
+            Assert.Equal("", host.Proxy.jsProxyHandler(session, "JsProxyShellApi", "navigate", "[\"/sap/bc/ui5_ui5/app\",null]"));
+        }
     }
 }

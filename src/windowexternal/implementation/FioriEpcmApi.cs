@@ -304,7 +304,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         string sapSystemDataArchivedAppState = "";
         EpcmNavMode eMode = EpcmNavMode.Inplace;
         // A target carrying the calling-session marker is split from the end: the text after the
-        // last marker is the session id, then the next trailing fragment is the encoded app state.
+        // last marker is the session id, then the next trailing fragment, if any, is the encoded app state.
         // For "u#state#sapNwbcCallingSession42" this gives session "42", app state "#state" and
         // target "u".
         if (target.Contains("#") && target.Contains("#sapNwbcCallingSession"))
@@ -312,8 +312,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           sapSystemDataArchivedAppState = target.Substring(target.LastIndexOf("#sapNwbcCallingSession") + "#sapNwbcCallingSession".Length);
           target = target.Replace("#sapNwbcCallingSession" + sapSystemDataArchivedAppState, "");
 
-          encodedAppState = target.Substring(target.LastIndexOf("#"));
-          target = target.Replace(encodedAppState, "");
+          encodedAppState = target.Contains("#") ? target.Substring(target.LastIndexOf("#")) : "";
+          if (encodedAppState.IsSet()) target = target.Replace(encodedAppState, "");
 
           // Only an explicit "inplace" mode keeps in-place navigation; any other or missing mode
           // opens a new window.

@@ -231,7 +231,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         HttpConnection primaryC = HttpRuntimeUtil.ActivePrimaryConnection;
         // The post body is prepared differently depending on whether the active primary connection
         // is plain HTTP.
-        Postbody pb = GetJsPostBodyForDoNavigate(jsPostbodyObject, primaryC.Type == ConnectionType.HTTP);
+        Postbody pb = GetJsPostBodyForDoNavigate(jsPostbodyObject, primaryC?.Type == ConnectionType.HTTP);
         LsapiNavMode navMode = windowMode.ToLsapiNavMode();
         // On the index page session, an external navigation is turned into one in the current
         // window.
