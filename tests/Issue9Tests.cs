@@ -1,6 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using com.sap.nw.nwbc.httpruntime.core;
+using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
+using com.sap.nw.nwbc.model.api.runtime;
 using Example;
 using Xunit;
 
@@ -57,6 +61,17 @@ namespace HttpRuntime.Tests
             Assert.Equal(_backend.Base + "/sap/bc/ui5_ui5/app", host.Events.Navigations.Single().Node.Url);
             // no primary connection is online beside the launchpad: the shell API's navigate still goes on
             Assert.Equal("", host.Proxy.jsProxyHandler(session, "JsProxyShellApi", "navigate", "[\"/sap/bc/ui5_ui5/app\",null]"));
+        }
+
+        [Fact]
+        public void ResolveIntentScriptTakesFlagsPaddedValuesAndADashOnlyInAValue()
+        {
+            var helper = typeof(FioriEpcmApi).Assembly.GetType("com.sap.nw.nwbc.httpruntime.windowexternal.implementation.FlpApiHelper");
+            Func<string, string> script = intent => (string)helper.GetMethod("GetResolveIntentScript", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { EpcmNavMode.New, intent, new FlpVersion("1.71"), new SessionId("1") });
+            Assert.Contains("\"params\": {\"flag\":\"\",\"data\":\"YQ==\"}", script("#Obj-act?flag&data=YQ%3D%3D&"));
+            Assert.Contains("\"params\": {\"data\":\"YQ==\"}", script("#Obj-act?data=YQ=="));
+            Assert.StartsWith("window.external.getPrivateEpcm().CannotResolveIbn(", script("#Obj?date=2020-01-01"));
         }
     }
 }

@@ -21,9 +21,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       // major check.
       if ((flpVersion.Major >= 1 && flpVersion.Minor >= 64) || flpVersion.Major >= 2)
       {
-        // An intent without a dash has no semantic object and action pair, so the page is told at
-        // once that it cannot be resolved.
-        if (!intent.Contains("-"))
+        // An intent without a dash before its query has no semantic object and action pair, so
+        // the page is told at once that it cannot be resolved.
+        if (!intent.Split('?')[0].Contains("-"))
         {
           return "window.external.getPrivateEpcm().CannotResolveIbn(\"" + jsIntent + "\");";
         }
@@ -42,14 +42,14 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
           string paramSubStr = intent.Substring(intent.IndexOf("?", System.StringComparison.InvariantCulture) + 1);
 
-          string[] paramArray = paramSubStr.Split('&');
+          string[] paramArray = paramSubStr.Split(new[] { '&' }, System.StringSplitOptions.RemoveEmptyEntries);
 
           foreach (string param in paramArray)
           {
-            string[] keyvalue = param.Split('=');
+            string[] keyvalue = param.Split(new[] { '=' }, 2);
             string key = keyvalue[0];
-            // Each parameter needs an '='; a parameter without one throws when index 1 is read.
-            string value = ConvertUtils.UrlDecode(keyvalue[1]);
+            // A parameter without an '=' is a flag with an empty value.
+            string value = keyvalue.Length > 1 ? ConvertUtils.UrlDecode(keyvalue[1]) : "";
             if (key.ToLower().Equals("sap-system-data"))
             {
               // The system-data value is passed as the "sap-system" key and parsed as JSON by the
@@ -62,7 +62,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             }
           }
           // Removes the trailing comma left by the loop.
-          params_part = params_part.Substring(0, params_part.Length - 1);
+          params_part = params_part.TrimEnd(',');
           params_part = paramArray.Length > 0 ? ",\"params\": {" + params_part + "}" : "";
         }
 
