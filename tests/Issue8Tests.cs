@@ -1,5 +1,8 @@
 using System.IO;
+using com.sap.nw.nwbc.extension_api.datacontext;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
+using com.sap.nw.nwbc.model.api.datacontext;
+using com.sap.nw.nwbc.model.api.runtime;
 using Example;
 using Xunit;
 
@@ -53,6 +56,22 @@ namespace HttpRuntime.Tests
             Js(host, main, "raiseEvent", "[\"urn:s\",\"order\",\"4711\",null,null,null]");
             Assert.Contains("[page] onMainOrder(g, EpcmEvent urn:s::order 4711)", output.ToString());
             Assert.DoesNotContain("onSideOrder", output.ToString());
+        }
+
+        [Fact]
+        public void ANewDataContextAfterTheSidePanelWasRemoved()
+        {
+            Commands host = MainAndSidePanel(out StringWriter output, out string main, out string side);
+            var panel = (SidePanelSession)host.Sessions[side];
+            panel.SetDataContext(null, null);
+            var context = new NoFacade();
+            panel.SetDataContext(context, null);
+            Assert.Same(context, panel.DataContextInternal);
+        }
+
+        private sealed class NoFacade : IDataContextInternal
+        {
+            public IDataContext GetComFacade(Author author, CallbackExecutor callbackExecutor) { return null; }
         }
     }
 }

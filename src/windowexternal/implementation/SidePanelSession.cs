@@ -44,7 +44,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                     _dataContextInternal = dataContextInternal;
                     
                     Author author = Author.ForSidepanel(Node);
-                    _windowExternal.SetDataContext(dataContextInternal.GetComFacade(author, callbackExecutor));
+                    _windowExternal?.SetDataContext(dataContextInternal.GetComFacade(author, callbackExecutor));
                 }
                 else if (null != _windowExternal)
                 {
