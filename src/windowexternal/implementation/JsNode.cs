@@ -41,6 +41,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         private readonly int _level;
         private readonly ScriptHandler _scriptHandler;
         private readonly ScriptExecutor _scriptExecutor;
+        private readonly System.Threading.SemaphoreSlim _childrenLoading = new System.Threading.SemaphoreSlim(1, 1);
 
         public JsNode(string id, string displayName, string url, int level, ScriptHandler scriptHandler, ScriptExecutor scriptExecutor)
         {
@@ -105,6 +106,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 // null when this method returns.
                 UI.Thread.BeginRun(async (TaskState taskState, object[] objs) =>
                 {
+                    // One request at a time, so a second request waits for the children the first loads.
+                    await _childrenLoading.WaitAsync();
                     try
                     {
                         using (new Footprint(null, _displayName, "Loaded=", _childrenLoaded, "[", _children.Count, "]"))
@@ -136,6 +139,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                         // the error callback.
                         AsyncHelper.ErrorHandler(e, error, _scriptHandler, _scriptExecutor);
                     }
+                    finally { _childrenLoading.Release(); }
                 });
             }
             return jsArray;
