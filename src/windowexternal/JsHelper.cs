@@ -101,7 +101,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
                                             sb.Append(Uri.EscapeDataString(jsItemValue.ToString()));
                                         }
 
-                                        if (i < count)
+                                        if (i < count - 1)
                                         {
                                             sb.Append('&');
                                         }
