@@ -2,9 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using com.sap.nw.nwbc.httpruntime.session;
 using com.sap.nw.nwbc.httpruntime.util;
+using com.sap.nw.nwbc.httpruntime.windowexternal.chrome;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.model.api.runtime;
 using Example;
@@ -73,6 +75,25 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
+        public void AHandlerSubscribingWhileItsEventIsRaisedLetsTheLaterSubscribersHearIt()
+        {
+            Commands host = _backend.LoggedOn(out StringWriter output);
+            var page = (SapSession)host.Current.CreateSession(host.Current.FindNode("L_VA01").GetAwaiter().GetResult());
+            string id = page.Id.ToString(), heard = "";
+            page.ScriptExecutor = (function, guiId, args) =>
+            {
+                heard += function + " ";
+                if ("onFirst".Equals(function)) Js(host, id, "JsProxyEpcm", "subscribeEvent", "[\"urn:a\",\"evt\",\"onLate\",\"g\",null]");
+                return null;
+            };
+            host.Proxy.AddWindowExternal((WindowExternalAbstract)page.WindowExternal);
+            Js(host, id, "JsProxyEpcm", "subscribeEvent", "[\"urn:a\",\"evt\",\"onFirst\",\"g\",null]");
+            Js(host, id, "JsProxyEpcm", "subscribeEvent", "[\"urn:a\",\"evt\",\"onSecond\",\"g\",null]");
+            Js(host, id, "JsProxyEpcm", "raiseEvent", "[\"urn:a\",\"evt\",\"x\",null,null,null]");
+            Assert.Equal("onFirst onSecond ", heard);
+        }
+
+        [Fact]
         public void LShapeApiTitleDirtyAndRelativeNavigation()
         {
             Commands host = Session(out StringWriter output, out string id);
@@ -84,6 +105,27 @@ namespace HttpRuntime.Tests
             // one level up from L_VA01 is F_SALES; its child whose URL contains VA03
             Js(host, id, "JsProxyLsApi", "doRelativeNavigateEPCM", "[\"L_VA01\",1,\"VA03\",null,null,null,null,null,\"Display\",null,null]");
             WaitFor(output, "title=Display mode=New postbody= node=L_VA03");
+        }
+
+        [Fact]
+        public void RelativeNavigationFollowsThePathNameByNameAndStopsAtTheTop()
+        {
+            Commands host = Session(out StringWriter output, out string id);
+            // below F_SALES: L_VA03, then its child with VA01 in its URL; there is none, so the server resolves it
+            Js(host, id, "JsProxyLsApi", "doRelativeNavigateEPCM", "[\"L_VA01\",1,\"VA03/VA01\",null,null,null,null,null,\"Path\",null,null]");
+            WaitFor(output, "?RelativeLevelsup=1&RelativePathlist=VA03%2FVA01");
+            // more levels up than L_VA01 has: the server resolves it too
+            Js(host, id, "JsProxyLsApi", "doRelativeNavigateEPCM", "[\"L_VA01\",9,null,null,null,null,null,null,\"Far\",null,null]");
+            WaitFor(output, "?RelativeLevelsup=9&");
+        }
+
+        [Fact]
+        public void NodeJsonEscapesQuotesAndBackslashesOnce()
+        {
+            var node = new JsNode("N1", "Say \"hi\"", "http://h/a\\b", 0, null, null);
+            var json = (string)typeof(JsonConverter).GetMethod("ConvertObjectToJson", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { node });
+            Assert.Contains("\"_displayName\":\"Say \\\"hi\\\"\"", json);
+            Assert.Contains("\"_url\":\"http://h/a\\\\b\"", json);
         }
 
         [Fact]

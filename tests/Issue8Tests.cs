@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using com.sap.nw.nwbc.extension_api.datacontext;
 using com.sap.nw.nwbc.httpruntime.simulator;
 using com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
+using com.sap.nw.nwbc.model.api.datacontext;
+using com.sap.nw.nwbc.model.api.runtime;
 using Example;
 using Xunit;
 
@@ -76,6 +79,22 @@ namespace HttpRuntime.Tests
             finally { BackendSimulator.Instance.UseBackendSimulator = false; }
             Assert.Contains("sidepanel P_HIDDEN", output.ToString());
             Assert.DoesNotContain("sidepanel P_SHOWN", output.ToString());
+        }
+
+        [Fact]
+        public void ANewDataContextAfterTheSidePanelWasRemoved()
+        {
+            Commands host = MainAndSidePanel(out StringWriter output, out string main, out string side);
+            var panel = (SidePanelSession)host.Sessions[side];
+            panel.SetDataContext(null, null);
+            var context = new NoFacade();
+            panel.SetDataContext(context, null);
+            Assert.Same(context, panel.DataContextInternal);
+        }
+
+        private sealed class NoFacade : IDataContextInternal
+        {
+            public IDataContext GetComFacade(Author author, CallbackExecutor callbackExecutor) { return null; }
         }
     }
 }
