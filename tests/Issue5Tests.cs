@@ -1,7 +1,10 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.search;
+using com.sap.nw.nwbc.httpruntime.services;
+using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime.search;
 using com.sap.nw.nwbc.uiutil.implementation;
 using Example;
@@ -69,6 +72,22 @@ namespace HttpRuntime.Tests
             host.Execute("associated L_VA02").GetAwaiter().GetResult();
             string[] lines = output.ToString().Split('\n').Where(l => l.StartsWith("L_")).Select(l => l.Split(' ')[0]).ToArray();
             Assert.Equal(new[] { "L_VA03", "L_ORDERS_WDA", "L_VA03" }, lines);
+        }
+
+        [Fact]
+        public void AssociatedItemsAreCachedPerQueryFieldAndConnection()
+        {
+            Commands host = _backend.LoggedOn(out StringWriter output);
+            host.Execute("associated L_VA03").GetAwaiter().GetResult();
+            Assert.Contains("L_VA01 'Create Sales Order'", output.ToString());
+            // The same value as a role is another query: a role alone matches no menu entry.
+            var byRole = new SearchParams { Service = host.Current.GetSysParamValue(SystemInfoParamT.AssociatedAppsService), Role = "L_VA03", Expand = true, Connection = host.Current };
+            Assert.Empty(AssociatedWebservice.GetAssociated(byRole, default(CancellationToken)).GetAwaiter().GetResult());
+            // The same node on another connection, whose user has no roles.
+            output.GetStringBuilder().Clear();
+            foreach (string command in new[] { "add Second CLASSIC " + _backend.Base + "/sap/bc/nwbc/", "use Second", "logon CAROL empty3", "associated L_VA03" })
+                host.Execute(command).GetAwaiter().GetResult();
+            Assert.DoesNotContain("L_VA01", output.ToString());
         }
 
         [Fact]

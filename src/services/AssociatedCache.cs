@@ -63,14 +63,17 @@ namespace com.sap.nw.nwbc.httpruntime.services
         /// <returns></returns>
         public string GenerateKey()
         {
-            // Empty parts are left out, so "S" with Role "R" and Wda "W" gives "S-R-W"; different
-            // fields with the same values can give the same key.
+            // Empty parts are left out and each part names its field, so "S" with Role "R" and Wda
+            // "W" starts "S-role=R-wda=W"; the expand flag and the GUID of the connection's
+            // landscape entry follow.
             string key = this.Service +  
-                (this.Role.IsSet() ? "-" + this.Role : "") +
-                (this.NodeId.IsSet() ? "-" + this.NodeId : "") +
-                (this.Wda.IsSet() ? "-" + this.Wda : "") +
-                (this.Transaction.IsSet() ? "-" + this.Transaction : "") +
-                (this.Url.IsSet() ? "-" + this.Url : "");
+                (this.Role.IsSet() ? "-role=" + this.Role : "") +
+                (this.NodeId.IsSet() ? "-nodeid=" + this.NodeId : "") +
+                (this.Wda.IsSet() ? "-wda=" + this.Wda : "") +
+                (this.Transaction.IsSet() ? "-tr=" + this.Transaction : "") +
+                (this.Url.IsSet() ? "-url=" + this.Url : "") +
+                (this.Expand ? "-expand" : "") +
+                "-" + this.Connection?.LandscapeService?.GUID;
 
             return key;
         }
@@ -91,8 +94,7 @@ namespace com.sap.nw.nwbc.httpruntime.services
         public static void AddToCache(SearchParams query, List<Node> nodes)
         {
             var queryKey = query.GenerateKey();
-            // Only adding takes the lock; reads and Clear do not, so they can overlap a write made
-            // from another thread.
+            // Adding, reading, checking and clearing all take the same lock.
             lock(_cache)
             {
                 if (!_cache.ContainsKey(queryKey))
@@ -111,7 +113,8 @@ namespace com.sap.nw.nwbc.httpruntime.services
         {
             List<Node> nodes;
             // Gives null when the key is not in the cache.
-            _cache.TryGetValue(query.GenerateKey(), out nodes);
+            lock(_cache)
+                _cache.TryGetValue(query.GenerateKey(), out nodes);
             return nodes;
         }
 
@@ -120,12 +123,14 @@ namespace com.sap.nw.nwbc.httpruntime.services
         /// </summary>
         public static void DeleteCache()
         {
-            _cache.Clear();
+            lock(_cache)
+                _cache.Clear();
         }
 
         public static bool IsQueryInCache(SearchParams query)
         {
-            return _cache.ContainsKey(query.GenerateKey());
+            lock(_cache)
+                return _cache.ContainsKey(query.GenerateKey());
         }
     }
 }
