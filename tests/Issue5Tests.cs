@@ -91,6 +91,18 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
+        public void AssociatedItemsOfAFailedRequestAreFetchedAgain()
+        {
+            Commands host = _backend.LoggedOn(out StringWriter output);
+            host.Current.Shutdown(); // the backend session ends, the system information stays
+            host.Execute("associated L_ORDERS_WDA").GetAwaiter().GetResult();
+            Assert.DoesNotContain("L_VA03", output.ToString());
+            host.Execute("logon").GetAwaiter().GetResult();
+            host.Execute("associated L_ORDERS_WDA").GetAwaiter().GetResult();
+            Assert.Contains("L_VA03 'Display Sales Order'", output.ToString());
+        }
+
+        [Fact]
         public void TheUsersBackendThemeIsLoadedAfterLogon()
         {
             ThemeManager.CurrentInstance = new ThemeManager();

@@ -41,7 +41,7 @@ namespace com.sap.nw.nwbc.httpruntime.services
 
         /// <summary>
         /// Returns null when the token is already cancelled. A cached list that is empty counts as
-        /// a miss, but no new request is sent if IsQueryInCache reports the query as known.
+        /// a miss and is fetched again; a query cached without a list (null) sends no new request.
         /// </summary>
         public static async Task<List<Node>> GetAssociated(SearchParams query,CancellationToken ct)
         {
@@ -52,7 +52,7 @@ namespace com.sap.nw.nwbc.httpruntime.services
 
                 if (foundNodes == null || foundNodes.Count == 0)
                 {
-                    if (!ct.IsCancellationRequested && !AssociatedCache.IsQueryInCache(query))
+                    if (!ct.IsCancellationRequested && (foundNodes != null || !AssociatedCache.IsQueryInCache(query)))
                     {
                         foundNodes = await FetchWsResults(query, ct);
                     }
