@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
 using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.httpruntime.simulator;
+using com.sap.nw.nwbc.httpruntime.util;
 using Example;
 using Xunit;
 
@@ -49,6 +52,21 @@ namespace HttpRuntime.Tests
             Run(_backend.Host(out StringWriter second), "identify " + url);
             Assert.Contains("identified system=NWA", first.ToString());
             Assert.Contains("identified system=NWA client=100 language=EN user=ALICE", second.ToString());
+        }
+
+        [Fact]
+        public void AnIdentificationSupersededWhileBusyGivesNoAnswer()
+        {
+            Commands host = _backend.Host(out StringWriter output);
+            Run(host, "use ABAP Backend", "logon ALICE welcome1");
+            string url = _backend.Base + "/sap/bc/gui/sap/its/webgui?sap-client=014";
+            var answers = new ConcurrentQueue<string>();
+            var second = new ManualResetEvent(false);
+            RemoteSystemInfoWorker.AsyncProvideSystemInfo(data => { answers.Enqueue("first"); return null; }, url, new Uri(url), host.Current);
+            RemoteSystemInfoWorker.AsyncProvideSystemInfo(data => { answers.Enqueue("second"); second.Set(); return null; }, url, new Uri(url), host.Current);
+            Assert.True(second.WaitOne(10000));
+            Thread.Sleep(200); // a first answer would have come by now
+            Assert.Equal(new[] { "second" }, answers);
         }
 
         private string LogonWithSecureLoginClient(string version)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.ComponentModel;
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.model.api.runtime;
@@ -55,7 +54,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
             /// callback is dropped.
             /// </summary>
             private static AsyncWorker _instance = null;
-            private static Dictionary<String, SystemInfoData> RemoteSystemInfoCache = new Dictionary<String, SystemInfoData>();
+            private static ConcurrentDictionary<String, SystemInfoData> RemoteSystemInfoCache = new ConcurrentDictionary<String, SystemInfoData>();
             /// <summary>
             /// One lock object per cache key, so different systems are looked up in parallel while
             /// duplicate lookups for the same key wait.
@@ -193,9 +192,9 @@ namespace com.sap.nw.nwbc.httpruntime.util
                                         newSystemInfoData.UserInfo.User,
                                         null);
 
-                                    // Add cannot hit a duplicate here, because the key was checked
+                                    // TryAdd cannot hit a duplicate here, because the key was checked
                                     // under the same lock.
-                                    RemoteSystemInfoCache.Add(cacheKey, systemInfoData);
+                                    RemoteSystemInfoCache.TryAdd(cacheKey, systemInfoData);
 
                                     if (cacheUpdate)
                                     {
@@ -216,6 +215,8 @@ namespace com.sap.nw.nwbc.httpruntime.util
                     {
                         e.Result = new AsyncResult(arguments.Callback, systemInfoData);
                     }
+                    // A worker superseded by a newer request completes as cancelled.
+                    e.Cancel = CancellationPending;
                 }
                 finally
                 {
@@ -228,8 +229,13 @@ namespace com.sap.nw.nwbc.httpruntime.util
 
             private void OnRunWorkerCompleted(Object sender, RunWorkerCompletedEventArgs e)
             {
-                // Reading e.Result on a faulted run throws the work exception again here.
-                if (!e.Cancelled)
+                // A faulted run has no result to read: its exception is logged and the callback is
+                // skipped.
+                if (e.Error != null)
+                {
+                    Log.LogException(e.Error, "RemoteSystemInfoData.AsyncProvideSystemInfo failed");
+                }
+                else if (!e.Cancelled)
                 {
                     AsyncResult result = (AsyncResult) e.Result;
                     if (result != null && result.Callback != null)
