@@ -181,10 +181,10 @@ namespace com.sap.nw.nwbc.httpruntime.search
 
                 // set query and Connection to the result so that it may be reused in case the next query only extends it
                 nodes.Query = query;
+                nodes.Connection = connection;
                 // Runs after success, failure and empty replies alike, so a failed search is also
                 // cached under its query.
                 __lastAbapQuery = nodes;
-                __lastAbapQuery.Connection = connection;
                 
                 return nodes;
             }
