@@ -180,7 +180,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
                         // never read.
                         if (output.Contains("connect to server o.k."))
                         {
-                            // not need task to wait for process exit, we need the result as reaction.
+                            // the result comes from the output; finally waits for the process to exit.
                             Log.Verbose("Ping was done successfully, output returns : " + output);
                             // Only successful checks are cached; a failed host is probed again on
                             // every call.
@@ -199,11 +199,12 @@ namespace com.sap.nw.nwbc.httpruntime.util
             }
             finally
             {
-                if(processStarted && !process.HasExited)
+                if(processStarted)
                 {
                     Log.Verbose("NiPing process is finished.");
-                    // The process is closed only when it is still running; one that has already
-                    // exited is left as it is.
+                    // Its output is read to the end, so it is waited for to exit; then its handle
+                    // is released.
+                    process.WaitForExit();
                     process.Close();
                 }
                 
