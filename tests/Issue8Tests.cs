@@ -47,7 +47,7 @@ namespace HttpRuntime.Tests
         }
 
         [Fact]
-        public void DisposingASidePanelWithoutDataContext()
+        public void DisposingASidePanelWithoutDataContextAndSettingANewOne()
         {
             Commands host = MainAndSidePanel(out StringWriter output, out string main, out string side);
             var panel = (SidePanelSession)host.Sessions[side];
@@ -58,6 +58,9 @@ namespace HttpRuntime.Tests
             Js(host, main, "raiseEvent", "[\"urn:s\",\"order\",\"4711\",null,null,null]");
             Assert.Contains("[page] onMainOrder(g, EpcmEvent urn:s::order 4711)", output.ToString());
             Assert.DoesNotContain("onSideOrder", output.ToString());
+            var context = new NoFacade(); // the host shows the side panel again
+            panel.SetDataContext(context, null);
+            Assert.Same(context, panel.DataContextInternal);
         }
 
         [Fact]
@@ -79,17 +82,6 @@ namespace HttpRuntime.Tests
             finally { BackendSimulator.Instance.UseBackendSimulator = false; }
             Assert.Contains("sidepanel P_HIDDEN", output.ToString());
             Assert.DoesNotContain("sidepanel P_SHOWN", output.ToString());
-        }
-
-        [Fact]
-        public void ANewDataContextAfterTheSidePanelWasRemoved()
-        {
-            Commands host = MainAndSidePanel(out StringWriter output, out string main, out string side);
-            var panel = (SidePanelSession)host.Sessions[side];
-            panel.SetDataContext(null, null);
-            var context = new NoFacade();
-            panel.SetDataContext(context, null);
-            Assert.Same(context, panel.DataContextInternal);
         }
 
         private sealed class NoFacade : IDataContextInternal
