@@ -1233,13 +1233,13 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 // Append client
                 if (!url.Contains("?sap-client=") &&
                     !url.Contains("&sap-client=") && !String.IsNullOrEmpty(Client))
-                    url = url + ((url.IndexOf('?') >= 0) ? '&' : '?') + "sap-client=" + Client;
+                    URLTools.AppendParameterStringToUrl("sap-client=" + Client, ref url);
             }
 
             // Check if the fixed SAP loadbalancing cookie is needed.
             if (url.IsSet() && !url.Contains(HttpRuntimeUtil.SystemInfoPath) && UsesWebDispatcher &&
                 GetSysParamValueT<string>(SystemInfoParamT.System_InstanceName).IsSet())
-                url = url + ((url.IndexOf('?') >= 0) ? '&' : '?') + "saplb=" + GetSysParamValueT<string>(SystemInfoParamT.System_InstanceName);
+                URLTools.AppendParameterStringToUrl("saplb=" + GetSysParamValueT<string>(SystemInfoParamT.System_InstanceName), ref url);
         }
 
 
