@@ -2,14 +2,10 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
     using System;
 
     using com.sap.nw.nwbc.config;
-    using config = config;
     using com.sap.nw.nwbc.httpruntime.core;
-    using vm = com.sap.nw.nwbc.httpruntime;
     using com.sap.nw.nwbc.model.api.runtime;
     using com.sap.nw.nwbc.util;
-    using util = util;
     using System.Threading;
-    using login = com.sap.nw.nwbc.httpruntime.login;
     using com.sap.nw.nwbc.httpruntime.login.api;
     
     /// <summary>
