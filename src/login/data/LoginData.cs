@@ -87,7 +87,7 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
         /// Connection based login data. The login URL of the connection is used as connection URL.
         /// </summary>
         internal LoginData(HttpConnection connection)
-            : this(connection.LoginUrl, ((Connection)connection).Name, connection.User, ((Connection)connection).Client, ((Connection)connection).Language) {
+            : this(connection.LoginUrl, connection.Name, connection.User, connection.Client, connection.Language) {
             // Connection is assigned only after the chained constructor has run, so that
             // constructor cannot read it.
             this.Connection = connection;
@@ -105,7 +105,7 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
         /// Used for opening a URL where the protocol is directly included in the given URL
         /// </summary>
         internal LoginData(HttpConnection connection, string connurl, string client, string systemName)
-            : this(connurl, systemName, connection.User, client, ((Connection)connection).Language) {
+            : this(connurl, systemName, connection.User, client, connection.Language) {
             // Unlike the connection-based constructor, this one leaves the connection type
             // unchanged even under automation.
             this.Connection = connection;
