@@ -250,11 +250,10 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
         string ILoginData.ToString() {
             // Multi-line text for tracing; the ticket is masked, the other fields are printed as
             // stored.
-            string info = "ConnectionName: " + this._connectionName + "\n\nConnection Url: " + this._connectionUrl + "\nLogon Url: " + this._logonUrl + "\nServer: " + this._server +
+            return "ConnectionName: " + this._connectionName + "\n\nConnection Url: " + this._connectionUrl + "\nLogon Url: " + this._logonUrl + "\nServer: " + this._server +
                             "\nUser: " + this._loginUser + "\nClient: " + this._client + "\nLogin Language: " + this._loginLanguage + "\nisBasicAuthentification: " + this._isBasicAuthentification +
                             "\nABAP Runtime Version: " + this._abapRuntimeVersion + "\nRedirected Login Url: " + this._redirectedLoginUrl + "\nAccissibility Mode: " + this._isAccessibilityMode +
                             "\nReentranceTicket: " + ConvertUtils.SecureCookieString(this._reenTicket);
-            return info;
         }
 
        #region Public Properties

@@ -68,8 +68,7 @@ namespace com.sap.nw.nwbc.httpruntime.login.data
 			int index = FindLoginData(connectionName);
 			if (index >= 0 && index < Count)
 			{
-				ILoginData ld = this[index];
-				return Remove(ld);
+				return Remove(this[index]);
 			}
 			else
 				return false;

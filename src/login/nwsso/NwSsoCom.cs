@@ -116,8 +116,7 @@ namespace com.sap.nw.nwbc.httpruntime.login.nwsso {
                 //check 32bit
                 if (!ver.IsSet()) ver = registry.GetString(@"SOFTWARE\Wow6432Node\SAP\SecureLogin", @"CurrentVersion");
 
-                int curVer = ConvertHklmVersionToInt32(ver);
-	            return curVer;
+                return ConvertHklmVersionToInt32(ver);
             }
         }
 
