@@ -23,11 +23,11 @@ namespace com.sap.nw.nwbc.httpruntime.login.backend {
         /// </summary>
         public virtual string GetFormField(string[] formfields, string fieldname, ref  bool rbUserSupplied) {
             foreach (string field in formfields) {
-                string[] fa = field.Split('=');
-                if (fa.Length == 2) {
-                    if (fieldname == fa[0]) {
+                string[] nameAndValue = field.Split('=');
+                if (nameAndValue.Length == 2) {
+                    if (fieldname == nameAndValue[0]) {
                         rbUserSupplied = true;
-                        return fa[1];
+                        return nameAndValue[1];
                     }
                 }
             }

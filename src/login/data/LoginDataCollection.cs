@@ -100,12 +100,12 @@ namespace com.sap.nw.nwbc.httpruntime.login.data
 		/// Uses ordinal string equality, so names differing in case count as different connections;
 		/// a null name matches only an entry whose name is null.
 		/// </summary>
-		private int FindLoginData(string connectioName)
+		private int FindLoginData(string connectionName)
 		{
 			int i = 0;
 			foreach (ILoginData loginData in this)
 			{
-				if (loginData.ConnectionName == connectioName)
+				if (loginData.ConnectionName == connectionName)
 					return i;
 				i++;
 			}

@@ -91,10 +91,10 @@ namespace com.sap.nw.nwbc.httpruntime.login.nwsso {
 
                 if (dir.IsSet()) {
 
-                    int length = dir.Length - 1;       
+                    int lastIndex = dir.Length - 1;       
                     // Adds "bin" with exactly one separator, whether or not the path already ends
                     // in a backslash.
-                    if (dir[length] == '\\') dir += Subpath;
+                    if (dir[lastIndex] == '\\') dir += Subpath;
                     else {
                         dir += @"\" + Subpath;
                     }
