@@ -118,55 +118,55 @@ namespace com.sap.nw.nwbc.httpruntime.tag
             /// </summary>
             private class MiddleFilter
             {
-                private String StartWidth { get; set; }
-                private String EndWidth { get; set; }
+                private String Prefix { get; set; }
+                private String Suffix { get; set; }
 
-                public MiddleFilter(String startWidth, String endWidth)
+                public MiddleFilter(String prefix, String suffix)
                 {
-                    StartWidth = startWidth;
-                    EndWidth = endWidth;
+                    Prefix = prefix;
+                    Suffix = suffix;
                 }
 
                 public bool Middle(String input, String matchingPattern)
                 {
                     // StartsWith and EndsWith with a string argument compare using the current
                     // culture.
-                    if(!input.StartsWith(StartWidth))
+                    if(!input.StartsWith(Prefix))
                     {
                         return false;
                     }
 
-                    return input.EndsWith(EndWidth);
+                    return input.EndsWith(Suffix);
                 }
             }
 
             private class StartsWithFilter
             {
-                private String StartWidth { get; set; }
+                private String Prefix { get; set; }
                 
-                public StartsWithFilter(String startWidth)
+                public StartsWithFilter(String prefix)
                 {
-                    StartWidth = startWidth;
+                    Prefix = prefix;
                 }
 
                 public bool StartsWith(String input, String matchingPattern)
                 {
-                    return input.StartsWith(StartWidth);                    
+                    return input.StartsWith(Prefix);                    
                 }
             }
 
             private class EndsWithFilter
             {
-                private String EndsWidth { get; set; }
+                private String Suffix { get; set; }
                 
-                public EndsWithFilter(String endWidth)
+                public EndsWithFilter(String suffix)
                 {
-                    EndsWidth = endWidth;
+                    Suffix = suffix;
                 }
 
                 public bool EndsWith(String input, String matchingPattern)
                 {
-                    return input.EndsWith(EndsWidth);
+                    return input.EndsWith(Suffix);
                 }
             }
 
