@@ -71,10 +71,10 @@ namespace com.sap.nw.nwbc.httpruntime.session
                 script += "  }\n";
                 script += "}";
                 ScriptExecutor.Invoke(null, null, script);
-                var type = ScriptHandler.Invoke();
+                var scriptObject = ScriptHandler.Invoke();
                 // Calls the script's isFlp through late binding; a missing function or a non-bool
                 // result ends in the catch and gives false.
-                var isFlp = type.GetType().InvokeMember("isFlp", System.Reflection.BindingFlags.InvokeMethod, null, type, new object[0]);
+                var isFlp = scriptObject.GetType().InvokeMember("isFlp", System.Reflection.BindingFlags.InvokeMethod, null, scriptObject, new object[0]);
 
                 return (bool)isFlp;
             }
