@@ -45,7 +45,7 @@ namespace com.sap.nw.nwbc.csruntime.implementation.simulator
             _contentAsString[simulationType] = responseAsString;
         }
         //Load
-        public string GetSimulationContentAsPath(NavigationSimulationType type)
+        public string GetSimulationContentAsString(NavigationSimulationType type)
         {
             // Returns the content stored by SetSimulationContentAsString, or null when none was
             // set for type.
