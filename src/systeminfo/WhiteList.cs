@@ -38,7 +38,7 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo
         public static List<WhiteList> Parse(XmlTextReader reader)
 		{
             List<WhiteList> result = new List<WhiteList>();
-			WhiteList wl = new WhiteList();
+			WhiteList entry = new WhiteList();
 			string key = null;
 
 			try
@@ -55,8 +55,8 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo
 						case XmlNodeType.EndElement:
 							if (kITEM.Equals(reader.Name))
 							{
-								result.Add(wl);
-								wl = new WhiteList();
+								result.Add(entry);
+								entry = new WhiteList();
 							}
 							else if (kWHITELIST.Equals(reader.Name))
 							{
@@ -64,7 +64,7 @@ namespace com.sap.nw.nwbc.httpruntime.systeminfo
 							}
 							break;
 						case XmlNodeType.Text:
-							wl.SetValue(key, reader.Value);
+							entry.SetValue(key, reader.Value);
 							break;
 						case XmlNodeType.Attribute:
 							break;
