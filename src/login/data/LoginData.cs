@@ -185,22 +185,22 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
         /// <summary>
         /// Builds the login URL according to the connection type
         /// </summary>
-        private string GetUrl(string Url) {
+        private string GetUrl(string url) {
             // The type comes from the command line, not from the connection, so both must agree
             // for the URL to fit.
             ConnectionType type = GetType(CommandLineOptions.Type);
             switch (type) {
                 case (ConnectionType.AbapSys):
                     // ABAP URLs are used unchanged.
-                    return Url;
+                    return url;
 
                 case (ConnectionType.PortalSys):
                     Uri uri = null;
                     try {
-                        uri = new Uri(Url);
+                        uri = new Uri(url);
                     } catch (UriFormatException e) {
                         // ignore, eg. if no initial http:// is given, as given in Cloud Control Center
-                        DebugUtil.IgnoreException(e, "No valid url: " + Url);
+                        DebugUtil.IgnoreException(e, "No valid url: " + url);
                     }
                     return (uri != null) ? uri.Scheme + "://" + uri.Authority + "/ticketissuer/" : null;
             }
