@@ -2,14 +2,10 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
     using System;
 
     using com.sap.nw.nwbc.config;
-    using config = config;
     using com.sap.nw.nwbc.httpruntime.core;
-    using vm = com.sap.nw.nwbc.httpruntime;
     using com.sap.nw.nwbc.model.api.runtime;
     using com.sap.nw.nwbc.util;
-    using util = util;
     using System.Threading;
-    using login = com.sap.nw.nwbc.httpruntime.login;
     using com.sap.nw.nwbc.httpruntime.login.api;
     
     /// <summary>
@@ -91,7 +87,7 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
         /// Connection based login data. The login URL of the connection is used as connection URL.
         /// </summary>
         internal LoginData(HttpConnection connection)
-            : this(connection.LoginUrl, ((Connection)connection).Name, connection.User, ((Connection)connection).Client, ((Connection)connection).Language) {
+            : this(connection.LoginUrl, connection.Name, connection.User, connection.Client, connection.Language) {
             // Connection is assigned only after the chained constructor has run, so that
             // constructor cannot read it.
             this.Connection = connection;
@@ -109,7 +105,7 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
         /// Used for opening a URL where the protocol is directly included in the given URL
         /// </summary>
         internal LoginData(HttpConnection connection, string connurl, string client, string systemName)
-            : this(connurl, systemName, connection.User, client, ((Connection)connection).Language) {
+            : this(connurl, systemName, connection.User, client, connection.Language) {
             // Unlike the connection-based constructor, this one leaves the connection type
             // unchanged even under automation.
             this.Connection = connection;
@@ -189,22 +185,22 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
         /// <summary>
         /// Builds the login URL according to the connection type
         /// </summary>
-        private string GetUrl(string Url) {
+        private string GetUrl(string url) {
             // The type comes from the command line, not from the connection, so both must agree
             // for the URL to fit.
             ConnectionType type = GetType(CommandLineOptions.Type);
             switch (type) {
                 case (ConnectionType.AbapSys):
                     // ABAP URLs are used unchanged.
-                    return Url;
+                    return url;
 
                 case (ConnectionType.PortalSys):
                     Uri uri = null;
                     try {
-                        uri = new Uri(Url);
+                        uri = new Uri(url);
                     } catch (UriFormatException e) {
                         // ignore, eg. if no initial http:// is given, as given in Cloud Control Center
-                        DebugUtil.IgnoreException(e, "No valid url: " + Url);
+                        DebugUtil.IgnoreException(e, "No valid url: " + url);
                     }
                     return (uri != null) ? uri.Scheme + "://" + uri.Authority + "/ticketissuer/" : null;
             }
@@ -254,11 +250,10 @@ namespace com.sap.nw.nwbc.httpruntime.login.data {
         string ILoginData.ToString() {
             // Multi-line text for tracing; the ticket is masked, the other fields are printed as
             // stored.
-            string info = "ConnectionName: " + this._connectionName + "\n\nConnection Url: " + this._connectionUrl + "\nLogon Url: " + this._logonUrl + "\nServer: " + this._server +
+            return "ConnectionName: " + this._connectionName + "\n\nConnection Url: " + this._connectionUrl + "\nLogon Url: " + this._logonUrl + "\nServer: " + this._server +
                             "\nUser: " + this._loginUser + "\nClient: " + this._client + "\nLogin Language: " + this._loginLanguage + "\nisBasicAuthentification: " + this._isBasicAuthentification +
                             "\nABAP Runtime Version: " + this._abapRuntimeVersion + "\nRedirected Login Url: " + this._redirectedLoginUrl + "\nAccissibility Mode: " + this._isAccessibilityMode +
                             "\nReentranceTicket: " + ConvertUtils.SecureCookieString(this._reenTicket);
-            return info;
         }
 
        #region Public Properties

@@ -68,8 +68,7 @@ namespace com.sap.nw.nwbc.httpruntime.login.data
 			int index = FindLoginData(connectionName);
 			if (index >= 0 && index < Count)
 			{
-				ILoginData ld = this[index];
-				return Remove(ld);
+				return Remove(this[index]);
 			}
 			else
 				return false;
@@ -101,12 +100,12 @@ namespace com.sap.nw.nwbc.httpruntime.login.data
 		/// Uses ordinal string equality, so names differing in case count as different connections;
 		/// a null name matches only an entry whose name is null.
 		/// </summary>
-		private int FindLoginData(string connectioName)
+		private int FindLoginData(string connectionName)
 		{
 			int i = 0;
 			foreach (ILoginData loginData in this)
 			{
-				if (loginData.ConnectionName == connectioName)
+				if (loginData.ConnectionName == connectionName)
 					return i;
 				i++;
 			}

@@ -91,10 +91,10 @@ namespace com.sap.nw.nwbc.httpruntime.login.nwsso {
 
                 if (dir.IsSet()) {
 
-                    int length = dir.Length - 1;       
+                    int lastIndex = dir.Length - 1;       
                     // Adds "bin" with exactly one separator, whether or not the path already ends
                     // in a backslash.
-                    if (dir[length] == '\\') dir += Subpath;
+                    if (dir[lastIndex] == '\\') dir += Subpath;
                     else {
                         dir += @"\" + Subpath;
                     }
@@ -116,8 +116,7 @@ namespace com.sap.nw.nwbc.httpruntime.login.nwsso {
                 //check 32bit
                 if (!ver.IsSet()) ver = registry.GetString(@"SOFTWARE\Wow6432Node\SAP\SecureLogin", @"CurrentVersion");
 
-                int curVer = ConvertHklmVersionToInt32(ver);
-	            return curVer;
+                return ConvertHklmVersionToInt32(ver);
             }
         }
 
