@@ -21,15 +21,15 @@ namespace com.sap.nw.nwbc.httpruntime.search
             // separate threads for one service and never share a suffix.
             lock (ServiceToThread)
             {
-                StaThread s;
-                if (!ServiceToThread.TryGetValue(service, out s))
+                StaThread thread;
+                if (!ServiceToThread.TryGetValue(service, out thread))
                 {
                     // The counter suffix keeps names distinct when providers share a display name,
                     // e.g. "X*0", "X*1".
-                    s = new StaThread(service.SearchProvider.DisplayName + "*" + _nextId++);
-                    ServiceToThread[service] = s;
+                    thread = new StaThread(service.SearchProvider.DisplayName + "*" + _nextId++);
+                    ServiceToThread[service] = thread;
                 }
-                return s;
+                return thread;
             }
         }
 

@@ -16,14 +16,14 @@ namespace com.sap.nw.nwbc.httpruntime.search
 
         public TransactionSearchProvider(Connection connection) : base(connection)
         {
-            String transActionSystem = Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
+            String displayName = Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
 
             _connection = connection;
             // The inner check always holds here. For a SubConnection, the name takes the system
             // and client suffix.
             if (connection is SubConnection)
-                transActionSystem = _connection is SubConnection ? Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS_IN) + TransactionSystem : Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
-            DisplayName = transActionSystem;
+                displayName = _connection is SubConnection ? Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS_IN) + TransactionSystem : Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
+            DisplayName = displayName;
 
             ThemedImageIconUrl = "ShellElements/Transaction.png";
             // add type ahead search service
@@ -47,9 +47,9 @@ namespace com.sap.nw.nwbc.httpruntime.search
 
         public string GetTransactionSystem()
         {
-            String transaction = TransactionSystem;
-            _displayName = _connection is SubConnection ? Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS_IN) + transaction : Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
-            return transaction;
+            String transactionSystem = TransactionSystem;
+            _displayName = _connection is SubConnection ? Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS_IN) + transactionSystem : Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
+            return transactionSystem;
         }
 
         public override String DisplayName

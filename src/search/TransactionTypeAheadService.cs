@@ -47,8 +47,8 @@ namespace com.sap.nw.nwbc.httpruntime.search
         /// <returns>A list of app transactions</returns>
         public override async Task<List<SearchItem>> GetSearchItems(SearchProvider searchProvider, String searchText, SortedMatches matchedResults, CancellationToken ct)
         {
-            Connection c = searchProvider.Connection;
-            var transactions = await TransactionWebservice.MatchAbapTransactions(searchText, c, ct);
+            Connection connection = searchProvider.Connection;
+            var transactions = await TransactionWebservice.MatchAbapTransactions(searchText, connection, ct);
 
             // Each transaction node is wrapped in a SearchItemWithNode. The ToList here
             // materialises the list once, so GetRange can be used on it.

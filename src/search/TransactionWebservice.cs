@@ -27,12 +27,12 @@ namespace com.sap.nw.nwbc.httpruntime.search
         /// <summary>
         /// Last ABAP query.
         /// </summary>
-        private static volatile AbapNodes __lastAbapQuery = new AbapNodes();
+        private static volatile AbapNodes _lastAbapQuery = new AbapNodes();
         /// <summary>
         /// Read without locking; a search running at the same time may replace the cached result
         /// after this is read.
         /// </summary>
-        public static AbapNodes LastQuery => __lastAbapQuery;
+        public static AbapNodes LastQuery => _lastAbapQuery;
 
         /// <summary>
         /// An existing <see cref="AbapNodes"/> instance <see cref="LastQuery"/> may be reused if <paramref name="newQuery"/> only adds new
@@ -49,12 +49,12 @@ namespace com.sap.nw.nwbc.httpruntime.search
 
             // even if new query starts with old one and nearly all results start with new query (at least one), new results may exist which
             // the previous backend call did not retrieve (e.g. because only 50 entries with correct prefix are sent to client)
-            if (__lastAbapQuery.HasMoreItems) return false;
+            if (_lastAbapQuery.HasMoreItems) return false;
             // The new query must extend the cached one and target the same connection.
-            bool startsWith = newQuery.StartsWith(__lastAbapQuery.Query, StringComparison.Ordinal) && __lastAbapQuery.Connection.Equals(connection);
+            bool startsWith = newQuery.StartsWith(_lastAbapQuery.Query, StringComparison.Ordinal) && _lastAbapQuery.Connection.Equals(connection);
             bool reusable = false;
             // case ignored as long as ABAP-WS does not ignore case as well, unfortunately this is SAP's decision and no configuration
-            foreach (Node node in __lastAbapQuery)
+            foreach (Node node in _lastAbapQuery)
             {
                 // One matching transaction code is enough, so the loop stops at the first hit.
                 if (reusable) break;
@@ -153,7 +153,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
                     if (isOk && response.IsSet())
                     {
                         XmlDocument xmlDocument = new XmlDocument();
-                        StringReader sb = new StringReader(response);
+                        StringReader stringReader = new StringReader(response);
                         XmlReaderSettings settings = new XmlReaderSettings
                         {
                             DtdProcessing = DtdProcessing.Ignore,
@@ -161,7 +161,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
                         };
                         // DTDs are ignored and no external resolver is set, so the reply cannot
                         // make the parser fetch external content.
-                        using (XmlReader reader = XmlReader.Create(sb, settings))
+                        using (XmlReader reader = XmlReader.Create(stringReader, settings))
                         {
                             xmlDocument.XmlResolver = null;
                             xmlDocument.Load(reader);
@@ -184,7 +184,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
                 nodes.Connection = connection;
                 // Runs after success, failure and empty replies alike, so a failed search is also
                 // cached under its query.
-                __lastAbapQuery = nodes;
+                _lastAbapQuery = nodes;
                 
                 return nodes;
             }
@@ -203,18 +203,18 @@ namespace com.sap.nw.nwbc.httpruntime.search
         {
             using (new Footprint())
             {
-                AbapNodes n = new AbapNodes();
+                AbapNodes matches = new AbapNodes();
 
                 // A disconnected connection yields an empty result even when the reply holds hits.
                 if (connection == null || connection.Status.State != ConnectionState.Connected)
                 {
                     Log.Debug("Not connected.");
-                    return n;
+                    return matches;
                 }
 
                 if (connection.Type != ConnectionType.ABAP_GUI)
                 {
-                    return n;
+                    return matches;
                 }
                 // Keeps only scheme, host and port; the URL templates in the reply carry the path.
                 string connectionUrl = new Uri(connection.Url).GetLeftPart(UriPartial.Authority);
@@ -227,7 +227,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
                 XmlNode possiblyMoreHits = xmlDocument.SelectSingleNode("descendant::POSSIBLY_MORE_HITS");
                 if (possiblyMoreHits != null)
                 {
-                    n.HasMoreItems = true;
+                    matches.HasMoreItems = true;
                 }
 
                 try
@@ -257,7 +257,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
                                 // The template's "@URL_TOKEN@" is replaced by the name, for
                                 // example a name of VA01 gives ".../VA01" after the host.
                                 AbapTransactionNode abapTransactionNode = AbapTransactionNode.Create(connection, linkDesc, linkTitle, connectionUrl + linkUrl.Replace("@URL_TOKEN@", linkTitle));
-                                n.Add(abapTransactionNode);
+                                matches.Add(abapTransactionNode);
                                 Log.Verbose("\t", linkDesc);
                             }
                             catch (Exception ex)
@@ -285,7 +285,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
                 //                        <URL_TOKEN>CRM_COMPARE_N_START</URL_TOKEN>
                 //                      </APPLICATION>
                 //
-                ParseWebdynProAppsOrFPMSearches(connection, n, connectionUrl, xmlDocument, WEB_DYNPRO_ABAPS);
+                ParseWebdynProAppsOrFPMSearches(connection, matches, connectionUrl, xmlDocument, WEB_DYNPRO_ABAPS);
 
                 // parse websynproApps and FPM Searches of ABAP systems hosting EPS
                 //                    <FPM_SAVED_SEARCHES>
@@ -299,16 +299,16 @@ namespace com.sap.nw.nwbc.httpruntime.search
                 //                        </APPLICATION>
                 //                      </APPLICATIONS>
                 //                    </FPM_SAVED_SEARCHES>
-                ParseWebdynProAppsOrFPMSearches(connection, n, connectionUrl, xmlDocument, FPM_SAVED_SEARCHES);
+                ParseWebdynProAppsOrFPMSearches(connection, matches, connectionUrl, xmlDocument, FPM_SAVED_SEARCHES);
 
                 // When the backend flags more hits, the last parsed entry is dropped; on an empty
                 // set RemoveAt(-1) throws.
-                if (n.HasMoreItems)
+                if (matches.HasMoreItems)
                 {
-                    n.RemoveAt(n.Count - 1);
+                    matches.RemoveAt(matches.Count - 1);
                 }
 
-                return n;
+                return matches;
             }
         }
 
@@ -316,11 +316,11 @@ namespace com.sap.nw.nwbc.httpruntime.search
         /// Shared by web application and saved search parsing; a failure in one category does not
         /// stop the other.
         /// </summary>
-        private static void ParseWebdynProAppsOrFPMSearches(Connection connection, AbapNodes tNodes, string connectionUrl, XmlDocument xmlDocument, string kategory)
+        private static void ParseWebdynProAppsOrFPMSearches(Connection connection, AbapNodes matches, string connectionUrl, XmlDocument xmlDocument, string category)
         {
             try
             {
-                XmlNode appsNode = xmlDocument.SelectSingleNode("descendant::" + kategory);
+                XmlNode appsNode = xmlDocument.SelectSingleNode("descendant::" + category);
                 if (appsNode != null)
                 {
                     XmlNode urlNode = appsNode.SelectSingleNode("URL");
@@ -346,15 +346,15 @@ namespace com.sap.nw.nwbc.httpruntime.search
                                         // Without a description the text starts with a space, for
                                         // example " (CRM_NOTES_COUNT)".
                                         string linkDesc = desc.IsSet() ? desc + (linkTitle != null ? " (" + linkTitle + ")" : "") : (linkTitle != null ? " (" + linkTitle + ")" : "");
-                                        XmlNode urltokenNode = node.SelectSingleNode("descendant::URL_TOKEN");
+                                        XmlNode urlTokenNode = node.SelectSingleNode("descendant::URL_TOKEN");
                                         // URL_TOKEN fills the template when present; otherwise the
                                         // name is used.
-                                        string URLtoken = urltokenNode != null ? urltokenNode.InnerText : linkTitle;
+                                        string urlToken = urlTokenNode != null ? urlTokenNode.InnerText : linkTitle;
                                         // The title always gets the "QL:" prefix once, so an
                                         // already prefixed name is kept as it is.
                                         linkTitle = linkTitle.StartsWith("QL:") ? linkTitle : "QL:" + linkTitle;
-                                        AbapWebDynproNode abapWebDynproNode = new AbapWebDynproNode(connection, linkDesc, linkTitle, connectionUrl + linkUrl.Replace("@URL_TOKEN@", URLtoken));
-                                        tNodes.Add(abapWebDynproNode);
+                                        AbapWebDynproNode abapWebDynproNode = new AbapWebDynproNode(connection, linkDesc, linkTitle, connectionUrl + linkUrl.Replace("@URL_TOKEN@", urlToken));
+                                        matches.Add(abapWebDynproNode);
                                         Log.Verbose("\t", linkDesc);
                                     }
                                 }
@@ -369,7 +369,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
             }
             catch (Exception ex)
             {
-                Log.LogException(ex, "Failed to parse " + kategory);
+                Log.LogException(ex, "Failed to parse " + category);
             }
         }
     }
