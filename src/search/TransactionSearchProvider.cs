@@ -27,8 +27,7 @@ namespace com.sap.nw.nwbc.httpruntime.search
 
             ThemedImageIconUrl = "ShellElements/Transaction.png";
             // add type ahead search service
-            TransactionTypeAheadService ttas = new TransactionTypeAheadService();
-            Services.Add(ttas);
+            Services.Add(new TransactionTypeAheadService());
         }
 
         public override string ImageUrl {
