@@ -56,8 +56,8 @@ namespace com.sap.nw.nwbc.httpruntime.search
             get
             {
                 // The name is rebuilt once, on first read after SystemInfo becomes available.
-                // After that, a value given through the setter is returned until... no further
-                // rebuild happens.
+                // After that, a value given through the setter is returned; no further rebuild
+                // happens.
                 if (!_fullSystemInfoSet && _connection is HttpConnection && (_connection as HttpConnection).SystemInfo != null)
                 {
                     // Called for its effect on _displayName; the return value is ignored.
