@@ -138,10 +138,10 @@ namespace com.sap.nw.nwbc.httpruntime.services
 
                 // Special context parameter for history in start menu
                 String defaultNWBCContext = null;
-                HttpConnection con = connection as HttpConnection;
-                if (con != null)
+                HttpConnection httpConnection = connection as HttpConnection;
+                if (httpConnection != null)
                 {
-                    defaultNWBCContext = con.GetSysParamValue(SystemInfoParamT.NWBC_CONTEXT);
+                    defaultNWBCContext = httpConnection.GetSysParamValue(SystemInfoParamT.NWBC_CONTEXT);
                 }
                 // The context string is appended with "&" even when no "?" has been added yet, for
                 // example when no query parameter was set.
@@ -254,7 +254,7 @@ namespace com.sap.nw.nwbc.httpruntime.services
 
                         // Get values
                         CanvasAppType canvasAppType = CanvasAppType.UNKNOWN;
-                        String id = null;
+                        String description = null;
                         String url = null;
                         String text = null;
                         String objId = null;
@@ -271,7 +271,7 @@ namespace com.sap.nw.nwbc.httpruntime.services
                                     canvasAppType = appType.ToCanvasAppType();
                                     break;
                                 case "DESCRIPTION":
-                                    id = child.InnerText;
+                                    description = child.InnerText;
                                     break;
                                 case "TEXT":
                                     text = child.InnerText;
@@ -296,8 +296,8 @@ namespace com.sap.nw.nwbc.httpruntime.services
                         if (!isHidden)
                         {
                             // Create node
-                            MutableNode n = new MutableNode(connection, text, objId, url, canvasAppType);
-                            nodes.Add(n);
+                            MutableNode appNode = new MutableNode(connection, text, objId, url, canvasAppType);
+                            nodes.Add(appNode);
                         }
                     }
                     catch (Exception e)
@@ -327,18 +327,18 @@ namespace com.sap.nw.nwbc.httpruntime.services
                     {
                         string nodeId = node.InnerText;
 
-                        Node n = await connection.FindNode(nodeId);
+                        Node foundNode = await connection.FindNode(nodeId);
 
                         // This fallback runs only for an HttpConnection: when FindNode finds no
                         // node, the ID is tried as a unique ID.
-                        if (n == null && connection is HttpConnection)
+                        if (foundNode == null && connection is HttpConnection)
                         {
                             // NWBC-7248 Check for uniqueId to find the right node
-                            n = (connection as HttpConnection).FindNodeByUniqueId(nodeId);
+                            foundNode = (connection as HttpConnection).FindNodeByUniqueId(nodeId);
                         }
 
-                        if (n != null && !n.IsHidden)
-                            nodes.Add(n);
+                        if (foundNode != null && !foundNode.IsHidden)
+                            nodes.Add(foundNode);
                     }
                     catch (Exception e)
                     {

@@ -32,14 +32,14 @@ namespace com.sap.nw.nwbc.httpruntime.services
                 }
 
                 // Get Service Path from backend
-                string servicepath = connection.GetSysParamValue(SystemInfoParamT.ABAP_WS_GET_THEMES);
-                if (!servicepath.IsSet())
+                string servicePath = connection.GetSysParamValue(SystemInfoParamT.ABAP_WS_GET_THEMES);
+                if (!servicePath.IsSet())
                 {
                     Log.Warn("Failed to query for themes: Get_Themes service is not availabel");
                     return null;
                 }
 
-                connectionUrl += servicepath;
+                connectionUrl += servicePath;
                 // Special context parameter for history in start menu
                 String defaultNWBCContext = connection.GetSysParamValue(SystemInfoParamT.NWBC_CONTEXT);
                 // Appended with "&" after a query the service path already has, else with "?".
@@ -126,11 +126,11 @@ namespace com.sap.nw.nwbc.httpruntime.services
 
         private static void ParseThemes(XmlDocument xmlDocument, HttpConnection connection, List<BackendTheme> themeList)
         {
-            var appNodes = xmlDocument.SelectSingleNode("descendant::THEMES"); // don't know why I can't access the root ("job"); is there a namespace attribute?
+            var themesNode = xmlDocument.SelectSingleNode("descendant::THEMES"); // don't know why I can't access the root ("job"); is there a namespace attribute?
 
-            if (appNodes != null)
+            if (themesNode != null)
             {
-                foreach (XmlNode node in appNodes.ChildNodes)
+                foreach (XmlNode node in themesNode.ChildNodes)
                 {
                     try
                     {
