@@ -82,11 +82,11 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// <param name="message">string - message</param>
     /// <param name="messageType">int - message type</param>
     public static void ShowErrorDialog(string popupTitle, string message, int messageType) {
-      var rEvents = HttpRuntime.INSTANCE.GetFoundationEvents();
+      var runtimeEvents = HttpRuntime.INSTANCE.GetFoundationEvents();
       UI.Thread.BeginRun( new com.sap.nw.nwbc.uiutil.api.Task((state, param) => {
         using(new Footprint("HttpRuntime -> LSApi.ResolveAndNavigate: Show Navigation error!")) {
           var data = 0;
-          rEvents.EvShowModalDialog(messageType, popupTitle, message, 1, ref data);
+          runtimeEvents.EvShowModalDialog(messageType, popupTitle, message, 1, ref data);
         }
       }));
 
@@ -106,10 +106,10 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// </summary>
     public static void RefreshSapBrowserCanvas() {
       var runtime = HttpRuntime.INSTANCE;
-      var rEvents = runtime.GetFoundationEvents();
+      var runtimeEvents = runtime.GetFoundationEvents();
       UI.Thread.BeginRun( new com.sap.nw.nwbc.uiutil.api.Task((state, param) => {
         using(new Footprint("HttpRuntime -> Refresh SAP Browser Canvas")) {
-          rEvents.EvRefreshSAPBrowserCanvas();
+          runtimeEvents.EvRefreshSAPBrowserCanvas();
         }
       }));
     }
@@ -152,26 +152,26 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       URLTools.AppendToUrl( "system_alias=", rfcDestinationSystemName, ref url );
       Log.Debug( " Resolving SystemAlias by SERVER: url=[\t" + url + "\t]" );
 
-      String sResponse;
+      String response;
       bool isOk;
 
       // With the backend simulator on for this request, its answer is taken and nothing is sent.
-      isOk = BackendSimulator.Instance.HandleRequest( url, null, out sResponse, false );
+      isOk = BackendSimulator.Instance.HandleRequest( url, null, out response, false );
       if( !isOk )
       using( var responseData = await WebUtil.SendHttpRequestAsync( url, httpConnection, "GET", true, null, false, 3000, true, false, true, true, null, true, false ) ) {
         isOk = responseData.IsSuccessful;
-        sResponse = responseData.ContentString;
+        response = responseData.ContentString;
       }
 
       Log.Debug( " The ResolveSystemAlias information is loaded from SERVER with state=" + isOk );
       Log.Debug( " ResolveSystemAlias Response:" );
-      Log.Debug( sResponse );
+      Log.Debug( response );
       Log.Debug( " Parse response ResolveSystemAlias XML " );
 
       // A failed request or an empty body gives null and is not cached, so the next call asks the
       // server again.
-      if( isOk && !String.IsNullOrEmpty( sResponse ) ) {
-        var resolvingResult = ParseRfcDestination( sResponse, httpConnection );
+      if( isOk && !String.IsNullOrEmpty( response ) ) {
+        var resolvingResult = ParseRfcDestination( response, httpConnection );
         if( resolvingResult != null ) {
           // Results fetched while the test simulator is on are returned but never cached, so later
           // calls don't reuse simulated data.
@@ -192,23 +192,23 @@ namespace com.sap.nw.nwbc.httpruntime.util {
 
     internal static void DoResumeLastSuspendedUrl(Connection currentConnection, SessionId sessionId) {
       using(new Footprint("HttpRuntime: Resume Last Suspended Url")) {
-        var rEvents = HttpRuntime.INSTANCE.GetFoundationEvents();
-        rEvents.EvResumeLastSuspendedURL(currentConnection, sessionId);
+        var runtimeEvents = HttpRuntime.INSTANCE.GetFoundationEvents();
+        runtimeEvents.EvResumeLastSuspendedURL(currentConnection, sessionId);
       }
     }
 
     internal static void DoResumeLastSuspendedUrl(Connection currentConnection, SessionId sessionId, string url, bool useSuspendedUrlForResume, Postbody postBody) {
       using (new Footprint("HttpRuntime: Resume Last Suspended Url"))
       {
-        var rEvents = HttpRuntime.INSTANCE.GetFoundationEvents();
-        rEvents.EvResumeSuspendedURL(currentConnection, sessionId, url, useSuspendedUrlForResume, postBody);
+        var runtimeEvents = HttpRuntime.INSTANCE.GetFoundationEvents();
+        runtimeEvents.EvResumeSuspendedURL(currentConnection, sessionId, url, useSuspendedUrlForResume, postBody);
       }
     }
 
     internal static bool SuspendedUrlExists(SessionId sessionId) {
       using (new Footprint("HttpRuntime: Does Suspended Url exist=")) {
-        var rEvents = HttpRuntime.INSTANCE.GetFoundationEvents();
-        return rEvents.SuspendedUrlExists(sessionId);
+        var runtimeEvents = HttpRuntime.INSTANCE.GetFoundationEvents();
+        return runtimeEvents.SuspendedUrlExists(sessionId);
       }
     }
     /// <summary>
@@ -228,9 +228,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// </summary>
     private static HttpConnection GetOnlineConnection(bool exceptFioriConnections = true)
     {
-      Runtime pRuntime = (Runtime)HttpRuntime.INSTANCE;
+      Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
 
-      foreach( Connection connection in pRuntime.Connections ) {
+      foreach( Connection connection in runtime.Connections ) {
         var httpConnection = connection as HttpConnection;
         if( httpConnection == null || httpConnection.Status.State != ConnectionState.ONLINE ) {
           continue;
@@ -270,8 +270,8 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       // online one.
       get
       {
-        Runtime pRuntime = (Runtime)HttpRuntime.INSTANCE;
-        foreach( Connection connection in pRuntime.Connections ) {
+        Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
+        foreach( Connection connection in runtime.Connections ) {
           var httpConnection = connection as HttpConnection;
           if( httpConnection != null && httpConnection.Status.State == ConnectionState.ONLINE )
             return httpConnection;
@@ -293,8 +293,8 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       // looked at.
       get
       {
-        Runtime pRuntime = (Runtime)HttpRuntime.INSTANCE;
-        foreach( Connection connection in pRuntime.Connections ) {
+        Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
+        foreach( Connection connection in runtime.Connections ) {
           var httpConnection = connection as HttpConnection;
           if( httpConnection != null && httpConnection.Status.State == ConnectionState.ONLINE ) {
             ConnectionType conType = httpConnection.Type;
@@ -314,10 +314,10 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     public static HttpConnection ActiveRemoteConnection
     {
       get {
-        Runtime pRuntime = (Runtime)HttpRuntime.INSTANCE;
+        Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
 
         // Only sub-connections are searched here, never the primary list.
-        foreach( Connection subConnection in pRuntime.SubConnections ) {
+        foreach( Connection subConnection in runtime.SubConnections ) {
           var httpConnection = subConnection as HttpConnection;
           if( httpConnection != null && httpConnection.Status.State == ConnectionState.ONLINE ) {
             return httpConnection;
@@ -334,9 +334,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// <param name="systemId">The system id.</param>
     /// <returns>HttpConnection.</returns>
     public static HttpConnection GetRemoteConnectionBySystemId( String systemId ) {
-      Runtime pRuntime = (Runtime)HttpRuntime.INSTANCE;
+      Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
 
-      foreach( Connection connection in pRuntime.SubConnections ) {
+      foreach( Connection connection in runtime.SubConnections ) {
         var httpConnection = connection as HttpConnection;
         // The match is exact and case-sensitive. Sub-connections without a system id are skipped.
         if( httpConnection != null && httpConnection.SystemId.IsSet() && httpConnection.SystemId.Equals( systemId ) ) {
@@ -356,7 +356,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       }
 
       // cut off the 'ls-navigation://'-prefix and also any url-parameters
-      Int32 indexQestMark = location.IndexOf('?');
+      Int32 indexQuestionMark = location.IndexOf('?');
       // length of prefix
       Int32 lenPrefix = LsNavRef.Length + + "://".Length;
       // wo query parameters
@@ -364,9 +364,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       // w/ query params
       var uniqueIdWithQstMark = uniqueId;
       // check if there are any querry params...
-      if( indexQestMark >= 0 ) {
+      if( indexQuestionMark >= 0 ) {
         // wo query parameters
-        uniqueId = location.Substring( lenPrefix, indexQestMark - lenPrefix );
+        uniqueId = location.Substring( lenPrefix, indexQuestionMark - lenPrefix );
       }
 
       // try searching for client first
@@ -492,10 +492,10 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       }
     }
 
-    private static void GetIconResourceKey(string iconName, ref string resourceKey, string param) {
+    private static void GetIconResourceKey(string iconName, ref string resourceKey, string iconSize) {
       try {
         // Any lookup error leaves the resource key empty, which the caller treats as "not found".
-        resourceKey = ThemeManager.CurrentInstance.GetIconResourceKey( iconName, param );
+        resourceKey = ThemeManager.CurrentInstance.GetIconResourceKey( iconName, iconSize );
       } catch( Exception ) {
         // eat exception
       }
@@ -590,11 +590,11 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       // The stream is rewound first but is left at its end after loading. Callers that read it
       // again must rewind it.
       XElement doc = XElement.Load(sapMenuAsStream);
-      IEnumerable<XElement> timestamp = doc.Descendants("SAP_MENU_INFO");
+      IEnumerable<XElement> sapMenuInfo = doc.Descendants("SAP_MENU_INFO");
       // Only an ANSWER_CACHABLE value of exactly "X" in the first match counts; everything else is
       // false.
-      if( timestamp.Any() ) {
-        IEnumerable<XElement> answerCacheable = timestamp.Elements("ANSWER_CACHABLE");
+      if( sapMenuInfo.Any() ) {
+        IEnumerable<XElement> answerCacheable = sapMenuInfo.Elements("ANSWER_CACHABLE");
         if( answerCacheable.Any() && answerCacheable.First().Value.Equals("X") ) {
           return true;
         }
@@ -612,9 +612,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       } else
         doc = XElement.Load( GenerateStreamFromString( sapMenuContent as string ) );
 
-      IEnumerable<XElement> timestamp = doc.Descendants( "SAP_MENU_INFO" );
-      if( timestamp.Any() ) {
-        IEnumerable<XElement> answerCacheable = timestamp.Elements( "ANSWER_CACHABLE" );
+      IEnumerable<XElement> sapMenuInfo = doc.Descendants( "SAP_MENU_INFO" );
+      if( sapMenuInfo.Any() ) {
+        IEnumerable<XElement> answerCacheable = sapMenuInfo.Elements( "ANSWER_CACHABLE" );
         if( answerCacheable.Any() && answerCacheable.First().Value.Equals( "X" ) ) {
           return true;
         }
@@ -668,11 +668,11 @@ namespace com.sap.nw.nwbc.httpruntime.util {
             splittedCounter++;
           }
         } else if (beginingFound) {
-          string temp = untilSeparator.Substring(untilSeparator.Length - 1, 1);
-          if (asciiEncoding.GetString(bytes).Equals(temp) && i + 1 >= untilSeparator.Length) {
+          string untilSeparatorLastChar = untilSeparator.Substring(untilSeparator.Length - 1, 1);
+          if (asciiEncoding.GetString(bytes).Equals(untilSeparatorLastChar) && i + 1 >= untilSeparator.Length) {
             int separatorLengthEnd = untilSeparator.Length;
-            string endBoundarySponsor = asciiEncoding.GetString((mainBuffer.SubArray(i - separatorLengthEnd + 1, separatorLengthEnd))).Replace("\0", "");
-            if (endBoundarySponsor.Equals(untilSeparator)) {
+            string endBoundary = asciiEncoding.GetString((mainBuffer.SubArray(i - separatorLengthEnd + 1, separatorLengthEnd))).Replace("\0", "");
+            if (endBoundary.Equals(untilSeparator)) {
               // the absolute end of the string, no need to go on with the loop
               AddByteToSplittedBuffer(mainBuffer, ref firstPartOfSplittedBuffer, i, splittedCounter);
               HttpRuntimeUtil.AddByteToSplittedBufferConsiderBufferSize(ref firstPartOfSplittedBuffer, splittedCounter + 1);
@@ -708,21 +708,21 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// </summary>
     /// <param name="bytes">The bytes.</param>
     /// <param name="splittedFirstPart">The splitted first part.</param>
-    /// <param name="x">The x.</param>
-    /// <param name="y">The y.</param>
-    public static void AddByteToSplittedBuffer(byte[] bytes, ref byte[] splittedFirstPart, int x, int y) {
+    /// <param name="sourceIndex">Index of the byte in bytes.</param>
+    /// <param name="targetIndex">Index at which the byte is written.</param>
+    public static void AddByteToSplittedBuffer(byte[] bytes, ref byte[] splittedFirstPart, int sourceIndex, int targetIndex) {
       ASCIIEncoding asciiEncoding = new ASCIIEncoding();
-      if (splittedFirstPart.Length > y)
-        splittedFirstPart[y] = bytes[x];
+      if (splittedFirstPart.Length > targetIndex)
+        splittedFirstPart[targetIndex] = bytes[sourceIndex];
       else {
         // When the index is past the end, the buffer doubles (4096 becomes 8192) and the old
         // contents are kept.
         byte[] tempBufferToResize = new byte[splittedFirstPart.Length * 2];
         Buffer.BlockCopy((Array)splittedFirstPart, 0, (Array)tempBufferToResize, 0, splittedFirstPart.Length);
         splittedFirstPart = tempBufferToResize;
-        splittedFirstPart[y] = bytes[x];
+        splittedFirstPart[targetIndex] = bytes[sourceIndex];
         Console.Write("\n last 10 chars in splitted buffer are : "
-          + asciiEncoding.GetString(splittedFirstPart.SubArray(y - 11, 10)));
+          + asciiEncoding.GetString(splittedFirstPart.SubArray(targetIndex - 11, 10)));
         tempBufferToResize = null;
       }
     }
@@ -861,12 +861,12 @@ namespace com.sap.nw.nwbc.httpruntime.util {
         }
         
         var doc = XElement.Load(GenerateStreamFromString(userMenuTree));
-        var typeElems = doc.Descendants("USER_MENU");
-        if (!typeElems.Any()) {
+        var userMenus = doc.Descendants("USER_MENU");
+        if (!userMenus.Any()) {
           return true;
         }
 
-        var userMenuInfos = typeElems.Elements("USER_MENU_INFO");
+        var userMenuInfos = userMenus.Elements("USER_MENU_INFO");
         if (!userMenuInfos.Any()) {
           return false;
         }
@@ -899,13 +899,13 @@ namespace com.sap.nw.nwbc.httpruntime.util {
         SetStreamToBegin(stream);
 
         var doc = XElement.Load(stream);
-        var typeElems = doc.Descendants("USER_MENU");
-        if (!typeElems.Any()) {
+        var userMenus = doc.Descendants("USER_MENU");
+        if (!userMenus.Any()) {
           SetStreamToBegin(stream);
           return true;
         }
 
-        var userMenuInfos = typeElems.Elements("USER_MENU_INFO");
+        var userMenuInfos = userMenus.Elements("USER_MENU_INFO");
         if (userMenuInfos.Any()) {
           var menuEmpty = userMenuInfos.Elements("MENU_EMPTY");
           if (menuEmpty.Any() && menuEmpty.First().Value.Equals("X")) {

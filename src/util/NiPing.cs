@@ -102,15 +102,15 @@ namespace com.sap.nw.nwbc.httpruntime.util
                     return TryToConnect(host, port);
                 }
                 // landscape support
-                var ms = Landscape.Instance.GetMessageServerByName(targetUrl.SystemId);
-                if (targetUrl.SystemId.IsSet() && ms != null)
+                var messageServer = Landscape.Instance.GetMessageServerByName(targetUrl.SystemId);
+                if (targetUrl.SystemId.IsSet() && messageServer != null)
                 {
                     // Only the configured message server with the same host and port counts.
-                    hostPortEquals = ms.Host.Equals(host) && ms.Port.Equals(port);
+                    hostPortEquals = messageServer.Host.Equals(host) && messageServer.Port.Equals(port);
                 }
 
                 // Try that connection exist for configured message server
-                if (hostPortEquals && TryToConnect(ms.Host, ms.Port))
+                if (hostPortEquals && TryToConnect(messageServer.Host, messageServer.Port))
                 {
                     return true;
                 }

@@ -16,7 +16,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
     /// </summary>
     public class RemoteSystemInfoWorker
     {
-        public delegate object AsyncDelegate(SystemInfoData msgSrvData);
+        public delegate object AsyncDelegate(SystemInfoData systemInfoData);
 
         private class AsyncArguments
         {
@@ -107,21 +107,21 @@ namespace com.sap.nw.nwbc.httpruntime.util
                 Footprint footprint = new Footprint("RemoteSystemInfoData.AsyncProvideSystemInfo started, current document url = ", url);
                 try
                 {
-                    String sap_client = "000";
+                    String sapClient = "000";
                     // The URL is lowercased so that "sap-client=" is found whatever its case.
-                    String _tempString = url.IsSet() ? url.ToLower() : url;
-                    if (_tempString.IsSet() && _tempString.Contains("sap-client="))
+                    String lowerCaseUrl = url.IsSet() ? url.ToLower() : url;
+                    if (lowerCaseUrl.IsSet() && lowerCaseUrl.Contains("sap-client="))
                     {
                         // The (at most three-digit) client after "sap-client="; without a client,
                         // "000" is used for the key.
-                        String clientPart = _tempString.Substring(_tempString.IndexOf("sap-client=", StringComparison.Ordinal) + "sap-client=".Length).Split('&', '#')[0];
-                        if (clientPart.Length > 0) sap_client = clientPart.Substring(0, Math.Min(3, clientPart.Length));
+                        String clientPart = lowerCaseUrl.Substring(lowerCaseUrl.IndexOf("sap-client=", StringComparison.Ordinal) + "sap-client=".Length).Split('&', '#')[0];
+                        if (clientPart.Length > 0) sapClient = clientPart.Substring(0, Math.Min(3, clientPart.Length));
                     }
 
                     Uri uri = arguments.CurrentDocumentUri;
 
                     String schemeHostPort = uri.Scheme + "://" + uri.Host + ":" + uri.Port;
-                    String cacheKey = schemeHostPort + "&" + sap_client;
+                    String cacheKey = schemeHostPort + "&" + sapClient;
 
                     SystemInfoData systemInfoData = null;
                     // GetOrAdd may create a throwaway object under a race, but every caller gets
@@ -137,13 +137,13 @@ namespace com.sap.nw.nwbc.httpruntime.util
                         {
                             // The persistent cache is checked before the network so that a known
                             // system needs no request.
-                            String server_response = GetCachedSystemInfo(cacheKey);
+                            String serverResponse = GetCachedSystemInfo(cacheKey);
                             bool cacheUpdate = false;
 
                             Connection activeConnection = arguments.ActiveConnection;
                             // The server is contacted only on a cache miss and only when there is
                             // a connection to send through.
-                            if (!server_response.IsSet() && activeConnection != null)
+                            if (!serverResponse.IsSet() && activeConnection != null)
                             {
                                 String serverURL = schemeHostPort + "/nwbc/~api/getSystemInfo";
                                 
@@ -163,11 +163,11 @@ namespace com.sap.nw.nwbc.httpruntime.util
                                 if (urlExist)
                                 {
                                     Log.Verbose(" Try to get system info with url: " + serverURL);
-                                    using (WebUtil.ResponseData responseDataIWFND5OR6Default = WebUtil.SendHttpRequest(serverURL, activeConnection.Runtime, "GET", false, null, false, 3000, true))
+                                    using (WebUtil.ResponseData responseData = WebUtil.SendHttpRequest(serverURL, activeConnection.Runtime, "GET", false, null, false, 3000, true))
                                     {
-                                        if (responseDataIWFND5OR6Default.IsSuccessful)
+                                        if (responseData.IsSuccessful)
                                         {
-                                            server_response = responseDataIWFND5OR6Default.ContentString;
+                                            serverResponse = responseData.ContentString;
                                             // Only a freshly fetched response is written back to
                                             // the persistent cache.
                                             cacheUpdate = true;
@@ -176,10 +176,10 @@ namespace com.sap.nw.nwbc.httpruntime.util
                                 }
                             }
 
-                            if (server_response.IsSet())
+                            if (serverResponse.IsSet())
                             {
                                 com.sap.nw.nwbc.httpruntime.systeminfo.SystemInfo newSystemInfoData =
-                                    com.sap.nw.nwbc.httpruntime.systeminfo.SystemInfo.Parse(server_response);
+                                    com.sap.nw.nwbc.httpruntime.systeminfo.SystemInfo.Parse(serverResponse);
                                 com.sap.nw.nwbc.httpruntime.systeminfo.Configuration cfg = newSystemInfoData.Configuration;
 
                                 //  Parsing correct
@@ -198,7 +198,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
 
                                     if (cacheUpdate)
                                     {
-                                        CfgUtil.UpdateCache(server_response, cacheKey, null, CacheManagerType.AUTHENTICATION_TOKEN, 1);
+                                        CfgUtil.UpdateCache(serverResponse, cacheKey, null, CacheManagerType.AUTHENTICATION_TOKEN, 1);
                                     }
                                 }
                             }
