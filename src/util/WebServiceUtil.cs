@@ -22,7 +22,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
         /// and joins the rest with "; ". For example "a=1; sap-contextid=x; b=2" becomes "a=1;
         /// b=2", because split entries keep their leading space.
         /// </summary>
-        private static string HackToDoFilterSapConetxtId(string cookieString)
+        private static string FilterSapContextIdCookie(string cookieString)
         {
             if (cookieString != null)
             {
@@ -75,7 +75,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
             string defaultThemeRootUrlOrSapTheme = connection.GetSysParamValue(SystemInfoParamT.SysThemeId);
             string defaultThemeId = ThemeManager.CurrentInstance.DeafultThemeIdFromSystemInfo;
 
-            BackendTheme loadedDefaulTheme=null;
+            BackendTheme loadedDefaultTheme=null;
 
             if (defaultThemeRootUrlOrSapTheme.IsSet())  //if nothing defined, no theme exist at all -nothing to load
             {
@@ -93,7 +93,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
                         if(theme.ThemeId.ToUpperInvariant().Equals(defaultThemeId))  // By the way use this iteration to find the default theme directly, since we have the theme id here in general likely better match
                         {
                             defaultTheme = theme;
-                            loadedDefaulTheme = defaultTheme;
+                            loadedDefaultTheme = defaultTheme;
                         }
                         tId = null;
                     } 
@@ -107,7 +107,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
                     defaultTheme = new BackendTheme(themeId, Translation.Get(NwbcTextID.SH_CUSTOM_THEME_NAME), defaultThemeRootUrlOrSapTheme);
                     defaultTheme.CssUrl = cssUrl;
                     ThemeManager.CurrentInstance.AddCustomTheme(defaultTheme); //make it visible at the icf settings dalog, in all other cases (availbleThemes list) this was already done before 
-                    loadedDefaulTheme = defaultTheme;
+                    loadedDefaultTheme = defaultTheme;
                 }
 
                 if (ThemeManager.CurrentInstance.UseThemesMode == ThemeManager.UseThemes.Optional && defaultTheme == null) // Means it the default theme was not found in the list, than just load the first one in tis case
@@ -115,7 +115,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
                     // Reached only after a non-empty list gave no match, because the other branch
                     // always sets a default theme.
                     defaultTheme = allThemes.First();
-                    loadedDefaulTheme = defaultTheme;
+                    loadedDefaultTheme = defaultTheme;
                 }
                 
                 if (defaultTheme != null) // double check that something was found, load css
@@ -124,13 +124,13 @@ namespace com.sap.nw.nwbc.httpruntime.util
                         ThemeManager.CurrentInstance.IsCustomThemeAvailable = true;
                         ThemeManager.CurrentInstance.IsCustomThemeAvailableAtBackend = ThemeManager.CurrentInstance.IsCustomThemeAvailable;
                     }));
-                    return new KeyValuePair<BackendTheme, string>(loadedDefaulTheme, await LoadThemeCss(defaultTheme.CssUrl, false));
+                    return new KeyValuePair<BackendTheme, string>(loadedDefaultTheme, await LoadThemeCss(defaultTheme.CssUrl, false));
                 }
             }
 
             // The key is null when no theme parameter is set; the value is null whenever no CSS
             // was loaded.
-            return new KeyValuePair<BackendTheme, string>(loadedDefaulTheme, null);
+            return new KeyValuePair<BackendTheme, string>(loadedDefaultTheme, null);
         }
 
         internal static async Task<string> LoadThemeCss(string themeUrl, bool useOnlyCache)
@@ -221,7 +221,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
 		/// <param name="themeCssUrl"></param>
 		/// <param name="themeId"></param>
 		/// <returns></returns>
-		public static string GetThemeRoorUrl(string themeCssUrl, string themeId)
+		public static string GetThemeRootUrl(string themeCssUrl, string themeId)
         {
             themeCssUrl = themeCssUrl.Replace("/NWBC/baseLib/" + themeId + "/shellDesktop.css", "");
             themeCssUrl = themeId + "@" + themeCssUrl;
