@@ -228,7 +228,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// </summary>
     private static HttpConnection GetOnlineConnection(bool exceptFioriConnections = true)
     {
-      Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
+      Runtime runtime = HttpRuntime.INSTANCE;
 
       foreach( Connection connection in runtime.Connections ) {
         var httpConnection = connection as HttpConnection;
@@ -270,7 +270,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       // online one.
       get
       {
-        Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
+        Runtime runtime = HttpRuntime.INSTANCE;
         foreach( Connection connection in runtime.Connections ) {
           var httpConnection = connection as HttpConnection;
           if( httpConnection != null && httpConnection.Status.State == ConnectionState.ONLINE )
@@ -293,7 +293,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       // looked at.
       get
       {
-        Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
+        Runtime runtime = HttpRuntime.INSTANCE;
         foreach( Connection connection in runtime.Connections ) {
           var httpConnection = connection as HttpConnection;
           if( httpConnection != null && httpConnection.Status.State == ConnectionState.ONLINE ) {
@@ -314,7 +314,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     public static HttpConnection ActiveRemoteConnection
     {
       get {
-        Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
+        Runtime runtime = HttpRuntime.INSTANCE;
 
         // Only sub-connections are searched here, never the primary list.
         foreach( Connection subConnection in runtime.SubConnections ) {
@@ -334,7 +334,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// <param name="systemId">The system id.</param>
     /// <returns>HttpConnection.</returns>
     public static HttpConnection GetRemoteConnectionBySystemId( String systemId ) {
-      Runtime runtime = (Runtime)HttpRuntime.INSTANCE;
+      Runtime runtime = HttpRuntime.INSTANCE;
 
       foreach( Connection connection in runtime.SubConnections ) {
         var httpConnection = connection as HttpConnection;
@@ -699,7 +699,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       // Keeps only the first N bytes; the caller's reference is swapped for the shorter array.
       byte[] smallerSplittedBuffer = new byte[counterOfFilledFieldsInBuffer];
 
-      Buffer.BlockCopy((Array)splittedBuffer, 0, (Array)smallerSplittedBuffer, 0, counterOfFilledFieldsInBuffer);
+      Buffer.BlockCopy(splittedBuffer, 0, smallerSplittedBuffer, 0, counterOfFilledFieldsInBuffer);
       splittedBuffer = smallerSplittedBuffer;
     }
 
@@ -718,7 +718,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
         // When the index is past the end, the buffer doubles (4096 becomes 8192) and the old
         // contents are kept.
         byte[] tempBufferToResize = new byte[splittedFirstPart.Length * 2];
-        Buffer.BlockCopy((Array)splittedFirstPart, 0, (Array)tempBufferToResize, 0, splittedFirstPart.Length);
+        Buffer.BlockCopy(splittedFirstPart, 0, tempBufferToResize, 0, splittedFirstPart.Length);
         splittedFirstPart = tempBufferToResize;
         splittedFirstPart[targetIndex] = bytes[sourceIndex];
         Console.Write("\n last 10 chars in splitted buffer are : "
