@@ -297,8 +297,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
         foreach( Connection connection in runtime.Connections ) {
           var httpConnection = connection as HttpConnection;
           if( httpConnection != null && httpConnection.Status.State == ConnectionState.ONLINE ) {
-            ConnectionType conType = httpConnection.Type;
-            return conType.Equals( ConnectionType.TYPE_UI5 );
+            return httpConnection.Type.Equals( ConnectionType.TYPE_UI5 );
           }
         }
         return false;
@@ -420,8 +419,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       if( navigationTarget == null ) return "";
 
       int idxColon = navigationTarget.IndexOf( ':' );
-      String prefix = idxColon >= 0 ? navigationTarget.Substring( 0, idxColon ).ToLowerInvariant().Trim() : null;
-      return prefix;
+      return idxColon >= 0 ? navigationTarget.Substring( 0, idxColon ).ToLowerInvariant().Trim() : null;
     }
 
     /// <summary>
@@ -510,8 +508,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       try {
         // The string is parsed with the current culture. Any parse failure returns January 1 of
         // year 999 as a sentinel.
-        DateTime longDateTime = DateTime.Parse(date);
-        return longDateTime;
+        return DateTime.Parse(date);
       } catch( Exception ) {
         return new DateTime(999, 1, 1); // minimal DateTime
       }
@@ -1223,8 +1220,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
               components[i] = index > 0 ? components[i].Substring(index + 1) : "";
             }
           }
-          string queryData = query == null ? null : query;
-          navRequestData = new OBNResolvingRequest (components[3], components[2], queryData, components[4], postBodyObj, data, LsapiNavMode.DEFAULT, session);
+          navRequestData = new OBNResolvingRequest (components[3], components[2], query, components[4], postBodyObj, data, LsapiNavMode.DEFAULT, session);
         }
       }
       else {

@@ -176,8 +176,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
                         {
                             // Saves the response under the key without the query and returns the
                             // name of the cached file.
-                            var fileName = connection.Root.UpdateCache(response, cacheKey, "", CacheManagerType.Theme, 1);
-                            return fileName;
+                            return connection.Root.UpdateCache(response, cacheKey, "", CacheManagerType.Theme, 1);
                         }
                     }
                     catch (Exception e)
@@ -235,16 +234,15 @@ namespace com.sap.nw.nwbc.httpruntime.util
         /// <returns></returns>
         public static string GetThemeRoot(string themeRootUrl)
         {
-            string value = themeRootUrl;
-            if (string.IsNullOrEmpty(value) || !value.Contains("@")) return null;
+            if (string.IsNullOrEmpty(themeRootUrl) || !themeRootUrl.Contains("@")) return null;
 
-            int index = value.IndexOf('@');
-            var themeId = value.Substring(0, index);
-            var url = value.Substring(index + 1);
+            int index = themeRootUrl.IndexOf('@');
+            var themeId = themeRootUrl.Substring(0, index);
+            var url = themeRootUrl.Substring(index + 1);
             string root = url + "/NWBC/baseLib/" + themeId + "/";            
             if (!System.Uri.IsWellFormedUriString(root, UriKind.Absolute))
             {
-                Log.Warn("System Configuration: the theme URL is not well formed: " + value);
+                Log.Warn("System Configuration: the theme URL is not well formed: " + themeRootUrl);
                 return null;
             }
             return root ;
