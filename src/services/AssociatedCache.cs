@@ -66,7 +66,7 @@ namespace com.sap.nw.nwbc.httpruntime.services
             // Empty parts are left out and each part names its field, so "S" with Role "R" and Wda
             // "W" starts "S-role=R-wda=W"; the expand flag and the GUID of the connection's
             // landscape entry follow.
-            string key = this.Service +  
+            return this.Service +  
                 (this.Role.IsSet() ? "-role=" + this.Role : "") +
                 (this.NodeId.IsSet() ? "-nodeid=" + this.NodeId : "") +
                 (this.Wda.IsSet() ? "-wda=" + this.Wda : "") +
@@ -74,8 +74,6 @@ namespace com.sap.nw.nwbc.httpruntime.services
                 (this.Url.IsSet() ? "-url=" + this.Url : "") +
                 (this.Expand ? "-expand" : "") +
                 "-" + this.Connection?.LandscapeService?.GUID;
-
-            return key;
         }
     }
 
