@@ -357,7 +357,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       // cut off the 'ls-navigation://'-prefix and also any url-parameters
       Int32 indexQuestionMark = location.IndexOf('?');
       // length of prefix
-      Int32 lenPrefix = LsNavRef.Length + + "://".Length;
+      Int32 lenPrefix = LsNavRef.Length + "://".Length;
       // wo query parameters
       var uniqueId = location.Substring( lenPrefix );
       // w/ query params

@@ -157,7 +157,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
                                     serverURL = schemeHostPort + "/sap/bc/nwbc/~api/getSystemInfo";
                                     Log.Verbose(" Try to locate system info at url: " + serverURL);
 
-                                    urlExist = urlExist = WebUtil.IsWebResourceAvailable(serverURL, activeConnection.Runtime, false, 2000);
+                                    urlExist = WebUtil.IsWebResourceAvailable(serverURL, activeConnection.Runtime, false, 2000);
                                 }
 
                                 if (urlExist)
