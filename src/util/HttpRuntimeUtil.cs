@@ -730,7 +730,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// Gets the bytes.
     /// </summary>
     /// <param name="str">The string.</param>
-    /// <returns>sate</returns>
+    /// <returns>The string's UTF-16 bytes.</returns>
     public static byte[] GetBytes(string str) {
       // each char takes 2 bytes (UTF-16)
       int bytesCount = str.Length * 2;
@@ -744,7 +744,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// Gets the string.
     /// </summary>
     /// <param name="bytes">The bytes.</param>
-    /// <returns>sate</returns>
+    /// <returns>The string the UTF-16 bytes make.</returns>
     public static string GetString(byte[] bytes) {
       char[] chars = new char[bytes.Length / 2];
       Buffer.BlockCopy(bytes, 0, chars, 0, bytes.Length);
@@ -755,7 +755,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// Gets the string by chars.
     /// </summary>
     /// <param name="bytes">The bytes.</param>
-    /// <returns>sate</returns>
+    /// <returns>The string, one char per byte.</returns>
     public static string GetStringByChars(byte[] bytes) {
       // Each byte is decoded on its own. ASCIIEncoding maps bytes above 127 to '?', so the result
       // has exactly one char per byte.
@@ -829,7 +829,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// <summary>
     /// String to stream
     /// </summary>
-    /// <param name="s">sked by</param>
+    /// <param name="s">The string.</param>
     /// <returns></returns>
     public static Stream GenerateStreamFromString(string s) {
       // The writer is not disposed so the stream stays open. StreamWriter writes UTF-8 here, and
@@ -936,7 +936,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// </summary>
     /// <param name="xml">The XML.</param>
     /// <param name="connection">The connection.</param>
-    /// <returns>state</returns>
+    /// <returns>The destination details, or null when the XML cannot be parsed.</returns>
     public static RfcDestinationDetails ParseRfcDestination(string xml, Connection connection) {
       Log.Debug( "Parsing of ResolveSystemAlias response is started ...");
       RfcDestinationDetails result = new RfcDestinationDetails();
