@@ -42,7 +42,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     //
     public const String RolesRef = "roles";
 
-    private static Dictionary<string, RfcDestinationDetails> RfcDestinationDetails = new Dictionary<string, RfcDestinationDetails>();
+    private static Dictionary<string, RfcDestinationDetails> RfcDestinationDetailsCache = new Dictionary<string, RfcDestinationDetails>();
 
     /// <summary>
     /// Gets the system information path.
@@ -139,9 +139,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
 
       // A cache hit skips the server call. Entries are never removed, so a resolved destination
       // lasts for the rest of the process.
-      lock( RfcDestinationDetails ) {
-        if( RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
-          return RfcDestinationDetails[rfcDestinationKey];
+      lock( RfcDestinationDetailsCache ) {
+        if( RfcDestinationDetailsCache.ContainsKey( rfcDestinationKey ) ) {
+          return RfcDestinationDetailsCache[rfcDestinationKey];
         }
       }
 
@@ -176,9 +176,9 @@ namespace com.sap.nw.nwbc.httpruntime.util {
           // Results fetched while the test simulator is on are returned but never cached, so later
           // calls don't reuse simulated data.
           if( false == TestContentSimulator.UseSimulator ) {
-            lock( RfcDestinationDetails ) {
-              if( false == RfcDestinationDetails.ContainsKey( rfcDestinationKey ) ) {
-                RfcDestinationDetails.Add( rfcDestinationKey, resolvingResult );
+            lock( RfcDestinationDetailsCache ) {
+              if( false == RfcDestinationDetailsCache.ContainsKey( rfcDestinationKey ) ) {
+                RfcDestinationDetailsCache.Add( rfcDestinationKey, resolvingResult );
               }
             }
           }
