@@ -672,7 +672,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
             if (endBoundary.Equals(untilSeparator)) {
               // the absolute end of the string, no need to go on with the loop
               AddByteToSplittedBuffer(mainBuffer, ref firstPartOfSplittedBuffer, i, splittedCounter);
-              HttpRuntimeUtil.AddByteToSplittedBufferConsiderBufferSize(ref firstPartOfSplittedBuffer, splittedCounter + 1);
+              HttpRuntimeUtil.TrimSplittedBufferToSize(ref firstPartOfSplittedBuffer, splittedCounter + 1);
               break;
             }
           }
@@ -692,7 +692,7 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       return GetStringByChars(firstPartOfSplittedBuffer);
     }
 
-    public static void AddByteToSplittedBufferConsiderBufferSize(ref byte[] splittedBuffer, int counterOfFilledFieldsInBuffer) {
+    public static void TrimSplittedBufferToSize(ref byte[] splittedBuffer, int counterOfFilledFieldsInBuffer) {
       // Keeps only the first N bytes; the caller's reference is swapped for the shorter array.
       byte[] smallerSplittedBuffer = new byte[counterOfFilledFieldsInBuffer];
 
