@@ -60,7 +60,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
                 // Stays false unless the landscape knows the system ID, so the configured message
                 // server is only tried when it matches the URL.
                 var hostPortEquals = false;                
-                com.sap.nw.nwbc.sapgui_com.api.SapguiUrl targetUrl = new com.sap.nw.nwbc.sapgui_com.api.SapguiUrl(target);
+                SapguiUrl targetUrl = new SapguiUrl(target);
                 var targetHost = RuntimeUtil.GetUrlParameterValue(target, "sap-rfc-host");
                 
                 Log.Verbose("Target is : " + target);
