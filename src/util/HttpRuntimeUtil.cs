@@ -85,8 +85,8 @@ namespace com.sap.nw.nwbc.httpruntime.util {
       var runtimeEvents = HttpRuntime.INSTANCE.GetFoundationEvents();
       UI.Thread.BeginRun( new com.sap.nw.nwbc.uiutil.api.Task((state, param) => {
         using(new Footprint("HttpRuntime -> LSApi.ResolveAndNavigate: Show Navigation error!")) {
-          var data = 0;
-          runtimeEvents.EvShowModalDialog(messageType, popupTitle, message, 1, ref data);
+          var dialogResult = 0;
+          runtimeEvents.EvShowModalDialog(messageType, popupTitle, message, 1, ref dialogResult);
         }
       }));
 

@@ -178,18 +178,18 @@ namespace com.sap.nw.nwbc.httpruntime.util
 
                             if (serverResponse.IsSet())
                             {
-                                com.sap.nw.nwbc.httpruntime.systeminfo.SystemInfo newSystemInfoData =
+                                com.sap.nw.nwbc.httpruntime.systeminfo.SystemInfo parsedSystemInfo =
                                     com.sap.nw.nwbc.httpruntime.systeminfo.SystemInfo.Parse(serverResponse);
-                                com.sap.nw.nwbc.httpruntime.systeminfo.Configuration cfg = newSystemInfoData.Configuration;
+                                com.sap.nw.nwbc.httpruntime.systeminfo.Configuration cfg = parsedSystemInfo.Configuration;
 
                                 //  Parsing correct
                                 if (cfg.System.id != null)
                                 {
                                     systemInfoData = new SystemInfoData(
-                                        newSystemInfoData.UserInfo.Client, 
+                                        parsedSystemInfo.UserInfo.Client, 
                                         cfg.System.id,
-                                        newSystemInfoData.UserInfo.Language,
-                                        newSystemInfoData.UserInfo.User,
+                                        parsedSystemInfo.UserInfo.Language,
+                                        parsedSystemInfo.UserInfo.User,
                                         null);
 
                                     // TryAdd cannot hit a duplicate here, because the key was checked
