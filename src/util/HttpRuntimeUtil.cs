@@ -25,21 +25,13 @@ namespace com.sap.nw.nwbc.httpruntime.util {
   /// Class HttpRuntimeUtil
   /// </summary>
   public static class HttpRuntimeUtil {
-    //
     public const String LpdRef = "sap-lpd";
-    //
     public const String LsObnRef = "ls-obn";
-    //
     public const String LsIbnRef = "ls-ibn";
-    //
     public const String LsTrRef = "ls-tr";
-    //
     public const String LsNavRef = "ls-navigation";
-    //
     public const String ObnRef = "obn";
-    //
     public const String PcdRef = "pcd";
-    //
     public const String RolesRef = "roles";
 
     private static Dictionary<string, RfcDestinationDetails> RfcDestinationDetailsCache = new Dictionary<string, RfcDestinationDetails>();
