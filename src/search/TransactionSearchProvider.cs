@@ -16,19 +16,18 @@ namespace com.sap.nw.nwbc.httpruntime.search
 
         public TransactionSearchProvider(Connection connection) : base(connection)
         {
-            String transActionSystem = Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
+            String displayName = Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
 
             _connection = connection;
             // The inner check always holds here. For a SubConnection, the name takes the system
             // and client suffix.
             if (connection is SubConnection)
-                transActionSystem = _connection is SubConnection ? Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS_IN) + TransactionSystem : Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
-            DisplayName = transActionSystem;
+                displayName = _connection is SubConnection ? Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS_IN) + TransactionSystem : Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
+            DisplayName = displayName;
 
             ThemedImageIconUrl = "ShellElements/Transaction.png";
             // add type ahead search service
-            TransactionTypeAheadService ttas = new TransactionTypeAheadService();
-            Services.Add(ttas);
+            Services.Add(new TransactionTypeAheadService());
         }
 
         public override string ImageUrl {
@@ -47,9 +46,9 @@ namespace com.sap.nw.nwbc.httpruntime.search
 
         public string GetTransactionSystem()
         {
-            String transaction = TransactionSystem;
-            _displayName = _connection is SubConnection ? Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS_IN) + transaction : Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
-            return transaction;
+            String transactionSystem = TransactionSystem;
+            _displayName = _connection is SubConnection ? Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS_IN) + transactionSystem : Translation.Get(NwbcTextID.SH_TRANSACTIONS_APPLICATIONS);
+            return transactionSystem;
         }
 
         public override String DisplayName
@@ -57,8 +56,8 @@ namespace com.sap.nw.nwbc.httpruntime.search
             get
             {
                 // The name is rebuilt once, on first read after SystemInfo becomes available.
-                // After that, a value given through the setter is returned until... no further
-                // rebuild happens.
+                // After that, a value given through the setter is returned; no further rebuild
+                // happens.
                 if (!_fullSystemInfoSet && _connection is HttpConnection && (_connection as HttpConnection).SystemInfo != null)
                 {
                     // Called for its effect on _displayName; the return value is ignored.

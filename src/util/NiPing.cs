@@ -60,7 +60,7 @@ namespace com.sap.nw.nwbc.httpruntime.util
                 // Stays false unless the landscape knows the system ID, so the configured message
                 // server is only tried when it matches the URL.
                 var hostPortEquals = false;                
-                com.sap.nw.nwbc.sapgui_com.api.SapguiUrl targetUrl = new com.sap.nw.nwbc.sapgui_com.api.SapguiUrl(target);
+                SapguiUrl targetUrl = new SapguiUrl(target);
                 var targetHost = RuntimeUtil.GetUrlParameterValue(target, "sap-rfc-host");
                 
                 Log.Verbose("Target is : " + target);
@@ -102,15 +102,15 @@ namespace com.sap.nw.nwbc.httpruntime.util
                     return TryToConnect(host, port);
                 }
                 // landscape support
-                var ms = Landscape.Instance.GetMessageServerByName(targetUrl.SystemId);
-                if (targetUrl.SystemId.IsSet() && ms != null)
+                var messageServer = Landscape.Instance.GetMessageServerByName(targetUrl.SystemId);
+                if (targetUrl.SystemId.IsSet() && messageServer != null)
                 {
                     // Only the configured message server with the same host and port counts.
-                    hostPortEquals = ms.Host.Equals(host) && ms.Port.Equals(port);
+                    hostPortEquals = messageServer.Host.Equals(host) && messageServer.Port.Equals(port);
                 }
 
                 // Try that connection exist for configured message server
-                if (hostPortEquals && TryToConnect(ms.Host, ms.Port))
+                if (hostPortEquals && TryToConnect(messageServer.Host, messageServer.Port))
                 {
                     return true;
                 }
