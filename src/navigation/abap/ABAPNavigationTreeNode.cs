@@ -61,11 +61,11 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
         }
 
         /// <summary>
-        /// Returns null when no item is set. The cast compares through Node's equality.
+        /// Returns null when no item is set.
         /// </summary>
         public String GetItemId()
         {
-            return (Node)Item != (Node)null ? Item.Id : null;
+            return Item != null ? Item.Id : null;
         }
     }
 }

@@ -124,7 +124,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
             Log.Debug("Parsing was enden and target node is getting created");
             navigationResolveResult.TargetNode = CreateTargetNode(navigationResolveResult, connection, targetUrl);
             // The destination name is applied only when the target node was created.
-            if (BasicExtensionMethods.IsSet(resolvedRfcDealName) && (navigationResolveResult.TargetNode != (Node)null))
+            if (BasicExtensionMethods.IsSet(resolvedRfcDealName) && (navigationResolveResult.TargetNode != null))
                 navigationResolveResult.TargetNode.RfcDestinationSystemName = resolvedRfcDealName;
 
             return navigationResolveResult;
@@ -149,7 +149,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
         {
             NavigationNode navNode = ParseNavigationNode(reader, connection);
             result.TargetNode = navNode;
-            if ((Node)navNode != (Node)null)
+            if (navNode != null)
                 result.AppType = navNode.AppType;
         }
 
@@ -186,7 +186,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 
             Node targetNode = navigationResolveResult.TargetNode;
             ObnNode target;
-            if (targetNode == (Node)null)
+            if (targetNode == null)
             {
                 Log.Debug("Creating new temp ObnNode");
                 // no target node defined, create new temporary ObnNode
@@ -199,13 +199,13 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
                 target = new ObnNode(targetNode);
 
                 // copy epcm navigation mode
-                target.Change.NavigationMode = navigationResolveResult.NavigationMode.Equals(LsapiNavMode.BACK) ? ((Node)target).NavigationMode : navigationResolveResult.NavigationMode;
+                target.Change.NavigationMode = navigationResolveResult.NavigationMode.Equals(LsapiNavMode.BACK) ? target.NavigationMode : navigationResolveResult.NavigationMode;
             }
 
             // This always overwrites the node URL, with null when no TARGET_URL was sent.
             target.Change.Url = obnTargetUrl;
             target.Change.CanvAppType = Enums.ToCanvasAppType(navigationResolveResult.AppType);
-            Log.Debug("Target Node : " + target + "; with URL: " + ((Node)target).Url);
+            Log.Debug("Target Node : " + target + "; with URL: " + target.Url);
             return target;
         }
 
@@ -300,7 +300,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
                                 {
                                     String parameter = name + "=" + ConvertUtils.UrlEncode(val);
                                     if (postBody == null) postBody = new Postbody(parameter);
-                                    else ((UrlQueryString)postBody).Append(parameter);
+                                    else postBody.Append(parameter);
                                 }
                             }
                             break;

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.navigation.portal;
@@ -89,7 +88,7 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
                 sb.Append("					<navns:KeyValueEntry><navns:name>filterViewIdList</navns:name><navns:value>;" + connection.PortalFilterId + ";</navns:value></navns:KeyValueEntry>");
             sb.Append("					<navns:KeyValueEntry><navns:name>com.sap.portal.navigation.ws.getInvisible</navns:name><navns:value>true</navns:value></navns:KeyValueEntry>");
 
-            String locale = ((Connection)connection).Language;
+            String locale = connection.Language;
             if (locale.IsSet())
             {
                 sb.Append("					<navns:KeyValueEntry><navns:name>com.sap.portal.navigation.ws.locale</navns:name><navns:value>");
