@@ -24,7 +24,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
             // CreateTargetNode then keeps the node's own mode.
             navigationResolveResult.NavigationMode = LsapiNavMode.BACK;
             String targetUrl = null;
-            String resolvedRfcDealName = null;
+            String resolvedRfcDestinationName = null;
             try
             {
                 using (var reader = new XmlTextReader(new StringReader(xml)))
@@ -94,7 +94,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
                                     // Both spellings of the destination tag are accepted, and
                                     // whichever comes last wins.
                                     case "SM59_RFC_DESTINATION_NAME":
-                                        resolvedRfcDealName = reader.Value;
+                                        resolvedRfcDestinationName = reader.Value;
                                         break;
                                     default:
                                         break;
@@ -124,8 +124,8 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
             Log.Debug("Parsing was enden and target node is getting created");
             navigationResolveResult.TargetNode = CreateTargetNode(navigationResolveResult, connection, targetUrl);
             // The destination name is applied only when the target node was created.
-            if (BasicExtensionMethods.IsSet(resolvedRfcDealName) && (navigationResolveResult.TargetNode != null))
-                navigationResolveResult.TargetNode.RfcDestinationSystemName = resolvedRfcDealName;
+            if (BasicExtensionMethods.IsSet(resolvedRfcDestinationName) && (navigationResolveResult.TargetNode != null))
+                navigationResolveResult.TargetNode.RfcDestinationSystemName = resolvedRfcDestinationName;
 
             return navigationResolveResult;
         }

@@ -232,18 +232,18 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
                 foreach (string uniqueId in this._listOfSidePanelIds)
                 {
                     Node node = ((HttpConnection)this.Connection).FindNodeByUniqueId(uniqueId);
-                    NavigationNode nodeN = node as NavigationNode;
-                    if (nodeN != null)
+                    NavigationNode navigationNode = node as NavigationNode;
+                    if (navigationNode != null)
                     {
                         // FL entries from the runtime definition are expanded into the
                         // applications below them. Other entries are taken only when they have a
                         // URL and do not refer to another object.
-                        if (nodeN.AppType == AppType.FL)
+                        if (navigationNode.AppType == AppType.FL)
                         {
-                            CollectSidePanelAppsRecursive(nodeN, this._cachedSidePanels);
+                            CollectSidePanelAppsRecursive(navigationNode, this._cachedSidePanels);
                         }
-                        else if (nodeN.Url.IsSet() && !(nodeN.RefId.IsSet()))
-                            this._cachedSidePanels.Add(nodeN);
+                        else if (navigationNode.Url.IsSet() && !(navigationNode.RefId.IsSet()))
+                            this._cachedSidePanels.Add(navigationNode);
                     }
                 }
             }

@@ -219,10 +219,10 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
             }
         }
 
-        private static void AddParamsAsNameValuePairs(StringBuilder sb, NavigationResolvingRequest obnResolvingRequest, PortalKeyValueEntryOut enviroment)
+        private static void AddParamsAsNameValuePairs(StringBuilder sb, NavigationResolvingRequest requestData, PortalKeyValueEntryOut enviroment)
         {
             String parameters;
-            if (!obnResolvingRequest.ContainsParameters(out parameters))
+            if (!requestData.ContainsParameters(out parameters))
                 return;
 
 
