@@ -434,9 +434,9 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
             get { return this._description; }
         }
 
-        internal void SetDescription(string name)
+        internal void SetDescription(string description)
         {
-            this._description = name;
+            this._description = description;
         }
 
         internal void SetDisplayName(string name)
@@ -558,9 +558,9 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
             set;
         }
 
-        internal void SetUrl(string name)
+        internal void SetUrl(string url)
         {
-            this._url = name;
+            this._url = url;
         }
 
         //@Override
@@ -657,9 +657,9 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
             get { return this._roleName; }
         }
 
-        internal void SetObjectId(string name)
+        internal void SetObjectId(string objectId)
         {
-            this._objectId = name;
+            this._objectId = objectId;
         }
 
         public string ObjectId
@@ -667,9 +667,9 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
             get { return this._objectId; }
         }
 
-        internal void SetParentId(string name)
+        internal void SetParentId(string parentId)
         {
-            this._parentId = name;
+            this._parentId = parentId;
         }
 
         /// Get the unique parent node ID.
@@ -680,10 +680,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         }
 
         /// Set the unique origin node ID
-        /// @param name the unique origin node ID
-        internal void SetOriginId(string name)
+        /// @param originId the unique origin node ID
+        internal void SetOriginId(string originId)
         {
-            this._originId = name;
+            this._originId = originId;
         }
 
         /// Get the unique origin node ID.
@@ -694,10 +694,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         }
 
         /// Set the menu level of the node
-        /// @param name
-        internal void SetMenuLevel(string name)
+        /// @param menuLevel
+        internal void SetMenuLevel(string menuLevel)
         {
-            this._menuLevel = name;
+            this._menuLevel = menuLevel;
         }
 
         /// Get the menu level value.
@@ -708,10 +708,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         }
 
         /// Set the sort order of the node
-        /// @param name
-        internal void SetSortOrder(string name)
+        /// @param sortOrder
+        internal void SetSortOrder(string sortOrder)
         {
-            this._sortOrder = name;
+            this._sortOrder = sortOrder;
         }
 
         /// Get the sort order value.
@@ -722,10 +722,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         }
 
         /// Set the target system of the node
-        /// @param name
-        internal void SetTargetSystem(string name)
+        /// @param targetSystem
+        internal void SetTargetSystem(string targetSystem)
         {
-            this._targetSystem = name;
+            this._targetSystem = targetSystem;
         }
 
         /// Get the target system value.
@@ -736,10 +736,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         }
 
         /// Set the object id of a node this node is referring to
-        /// @param name
-        internal void SetRefId(string name)
+        /// @param refId
+        internal void SetRefId(string refId)
         {
-            this._refId = name;
+            this._refId = refId;
         }
 
         /// Get the object id to the referred object.
@@ -798,13 +798,13 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
 
 
         /// Sets the Url to the mobile-enabled relative Url
-        /// @param name The provided service map icon Url.
-        internal void SetServiceMapIconURL(string name)
+        /// @param url The provided service map icon Url.
+        internal void SetServiceMapIconURL(string url)
         {
-            this._serviceMapIconURL = name;
+            this._serviceMapIconURL = url;
             // The service map icon also becomes the server-defined icon, unless one was already
             // set.
-            this.SetServerDefinedIconURL(name);
+            this.SetServerDefinedIconURL(url);
         }
 
         /// Gets the Service Map Icon Url.
