@@ -194,9 +194,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
                    LsapiNavMode.InNewGUIFrame : targetNode.NavigationMode;
             }
 
-            var runtime = HttpRuntime.INSTANCE;
-            var runtimeEvents = runtime.GetFoundationEvents();
-            runtimeEvents.OnNavigate(context);
+            HttpRuntime.INSTANCE.GetFoundationEvents().OnNavigate(context);
          }
 
          // Returns true even when no target node was found, because only a missing resolution
@@ -342,15 +340,13 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
          bool preventHistory = result.Key;
          Node specialNode = result.Value;
          if (specialNode != null) {
-            Node targetNode = specialNode;
             if (preventHistory) {
                requestData.History = HistoryMode.DontTrack;
             }
-            return targetNode;
+            return specialNode;
          }
 
-         var targetNode2 = ResolveLsMinusNavigation(requestData, ref getParams);
-         return targetNode2;
+         return ResolveLsMinusNavigation(requestData, ref getParams);
       }
 
       /// <summary>

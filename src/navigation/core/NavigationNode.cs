@@ -231,8 +231,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
             {
                 foreach (string uniqueId in this._listOfSidePanelIds)
                 {
-                    Node node = ((HttpConnection)this.Connection).FindNodeByUniqueId(uniqueId);
-                    NavigationNode navigationNode = node as NavigationNode;
+                    NavigationNode navigationNode = ((HttpConnection)this.Connection).FindNodeByUniqueId(uniqueId) as NavigationNode;
                     if (navigationNode != null)
                     {
                         // FL entries from the runtime definition are expanded into the
@@ -613,9 +612,8 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
             // The address is the configured service map path plus this node's object id and the
             // client parameter. With path "/x", id "42" and client "c=1" it is
             // "/x?sap-nwbc-node=42&c=1".
-            string url = serviceMapUrl + "?sap-nwbc-node=" + _objectId +
+            return serviceMapUrl + "?sap-nwbc-node=" + _objectId +
                     "&" + connection.GetSysParamValue(SystemInfoParams.SAP_CLIENT);
-            return url;
         }
 
         /// <summary>

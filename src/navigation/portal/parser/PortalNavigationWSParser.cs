@@ -582,8 +582,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal.parser
 							{
 								// The collection is built only at its end tag, because title, type
 								// and links may arrive in any order.
-								var portalCollection = new PortalNavigationCollection(type, title, links);
-								return portalCollection;
+								return new PortalNavigationCollection(type, title, links);
 							}
 
 							break;
