@@ -825,12 +825,12 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 								break;
 							default:
 								Log.Error(" HttpRuntime: NavigationNode: Unknown Window Mode: [" + entry.Value + "]");
-								mode = 0;
+								mode = LsapiNavMode.DEFAULT;
 								break;
 						}
-						// Unknown modes map to 0 and are not applied, so the node keeps its
+						// Unknown modes map to DEFAULT and are not applied, so the node keeps its
 						// default navigation mode.
-						if ((int)mode != 0)
+						if (mode != LsapiNavMode.DEFAULT)
 						{
 							result.SetNavigationMode(mode);
 						}

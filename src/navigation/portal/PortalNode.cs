@@ -35,7 +35,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal
             _parent = parent;
             _url = url;
             _title = link.Title;
-            IsExternal = link.ShowType == 1;
+            IsExternal = link.ShowType == (int)PortalNavigationNode.ShowType.ShowExternal;
         }
 
         /// <summary>
