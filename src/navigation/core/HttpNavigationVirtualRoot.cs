@@ -341,7 +341,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
          Node specialNode = result.Value;
          if (specialNode != null) {
             if (preventHistory) {
-               requestData.History = HistoryMode.DontTrack;
+               requestData.History = NavTargetResolvingRequest.HistoryMode.DontTrack;
             }
             return specialNode;
          }

@@ -97,11 +97,4 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         }
 
     }
-
-    public class HistoryMode
-    {
-        public const int Track = 0;
-        public const int TrackNoDuplicates = 1;
-        public const int DontTrack = 2;
-    }
 }
