@@ -630,10 +630,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 
 
 		/// <summary>
-		/// Gets Dictionary with some paramters from ABAP server and create NavigationMode and store all parameters
+		/// Gets Dictionary with some paramters from ABAP server and create NavigationNode and store all parameters
 		/// </summary>
 		/// <param name="inParams">Dictionary with the values</param>
-		/// <returns>New NavigationMode with stored values</returns>
+		/// <returns>New NavigationNode with stored values</returns>
 		public static NavigationNode ParseNode(System.Collections.Generic.Dictionary<string, string> inParams, Connection connection)
 		{
 			return ParseNode(inParams, connection, NavigationNodeType.Unknown);
@@ -641,10 +641,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 
 
 		/// <summary>
-		/// Gets Dictionary with some paramters from ABAP server and create NavigationMode and store all parameters
+		/// Gets Dictionary with some paramters from ABAP server and create NavigationNode and store all parameters
 		/// </summary>
 		/// <param name="inParams">Dictionary with the values</param>
-		/// <returns>New NavigationMode with stored values</returns>
+		/// <returns>New NavigationNode with stored values</returns>
 		private static NavigationNode ParseNode(System.Collections.Generic.IDictionary<string, string> inParams, Connection connection, NavigationNodeType type)
 		{
 			NavigationNode result;

@@ -1,7 +1,7 @@
 namespace com.sap.nw.nwbc.httpruntime.navigation.portal
 {
     /// <summary>
-    /// Holds one navigation prefix. The shown code gives it no default, so it starts null.
+    /// Holds one navigation prefix; it starts null.
     /// </summary>
     public class NavigationURLPrefix
     {

@@ -8,7 +8,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.portal
     public class PortalNavigationTree
     {
         /// <summary>
-        /// The version is kept privately and not read by the shown code.
+        /// The version is kept privately; nothing reads it.
         /// </summary>
         public PortalNavigationTree(string version)
         {
