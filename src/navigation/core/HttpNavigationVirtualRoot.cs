@@ -361,10 +361,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
             if (HttpConnection.Status.State == ConnectionState.LoggedIn &&
                 cookieStore != null) {
                string url = HttpConnection.GetSysParamValue(SystemInfoParamT.URL) + "/sap/public/bc/icf/logoff";
-               var uriHost = new Uri(url);
+               var logoffUri = new Uri(url);
                // Only session cookies with the SAP_SESSIONID_ prefix matter. Without them there is
                // no server session to end, so no request is sent.
-               var cookies = cookieStore.GetPrefixCookiesForUrl(uriHost, "SAP_SESSIONID_");
+               var cookies = cookieStore.GetPrefixCookiesForUrl(logoffUri, "SAP_SESSIONID_");
 
                if (cookies != null && cookies.Count > 0) {
                   try {

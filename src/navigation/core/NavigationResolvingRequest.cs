@@ -35,11 +35,11 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
         /// Null or empty inputs, as judged by IsObjectNullOrEmpty, are stored as null. Other values
         /// are kept as their ToString text.
         /// </summary>
-        public NavigationResolvingRequest(NavigationRequestType type, Object postBody, Object obnParms, Session session, LsapiNavMode navMode)
+        public NavigationResolvingRequest(NavigationRequestType type, Object postBody, Object parameters, Session session, LsapiNavMode navMode)
         {
             this._requestType = type;
             this.PostBody = (HttpRuntimeUtil.IsObjectNullOrEmpty(postBody) ? null : new Postbody(postBody.ToString()));
-            this.UnescapedParameters = (HttpRuntimeUtil.IsObjectNullOrEmpty(obnParms) ? null : obnParms.ToString());
+            this.UnescapedParameters = (HttpRuntimeUtil.IsObjectNullOrEmpty(parameters) ? null : parameters.ToString());
             this.Session = session;
 
             this.Mode = navMode;
