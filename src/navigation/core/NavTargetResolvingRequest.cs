@@ -51,7 +51,6 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core
             // False when missing. Convert.ToBoolean takes booleans, numbers (nonzero is true) and
             // "true"/"false" in any case, but a string such as "1" throws.
             this.WorkProtect = !HttpRuntimeUtil.IsObjectNullOrEmpty(workProtect) && System.Convert.ToBoolean(workProtect);
-            this.WinName = (HttpRuntimeUtil.IsObjectNullOrEmpty(winName) ? null : winName.ToString());
             this.LevelsUp = (HttpRuntimeUtil.IsObjectNullOrEmpty(levelsUp) ? 0 : System.Convert.ToInt32(levelsUp));
             this.PathNamesList = (HttpRuntimeUtil.IsObjectNullOrEmpty(pathNamesList) ? null : pathNamesList.ToString());
         }
