@@ -36,7 +36,8 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 		public const string kABAPXML_UNIQUE_ID = "UNIQUE_ID";
 
 		/// <summary>
-		/// Part of the iterface AParserStrategy
+		/// Reads the items of one tree (user menu, SAP menu or favorites) into treeNodes up to the
+		/// tree's end tag; treeType names that tree, or Unknown when no tree ended.
 		/// </summary>
 		/// <param name="reader"></param>
 		/// <param name="treeNodes"></param>
