@@ -36,7 +36,8 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 		public const string kABAPXML_UNIQUE_ID = "UNIQUE_ID";
 
 		/// <summary>
-		/// Part of the iterface AParserStrategy
+		/// Reads the items of one tree (user menu, SAP menu or favorites) into treeNodes up to the
+		/// tree's end tag; treeType names that tree, or Unknown when no tree ended.
 		/// </summary>
 		/// <param name="reader"></param>
 		/// <param name="treeNodes"></param>
@@ -630,10 +631,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 
 
 		/// <summary>
-		/// Gets Dictionary with some paramters from ABAP server and create NavigationMode and store all parameters
+		/// Gets Dictionary with some paramters from ABAP server and create NavigationNode and store all parameters
 		/// </summary>
 		/// <param name="inParams">Dictionary with the values</param>
-		/// <returns>New NavigationMode with stored values</returns>
+		/// <returns>New NavigationNode with stored values</returns>
 		public static NavigationNode ParseNode(System.Collections.Generic.Dictionary<string, string> inParams, Connection connection)
 		{
 			return ParseNode(inParams, connection, NavigationNodeType.Unknown);
@@ -641,10 +642,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 
 
 		/// <summary>
-		/// Gets Dictionary with some paramters from ABAP server and create NavigationMode and store all parameters
+		/// Gets Dictionary with some paramters from ABAP server and create NavigationNode and store all parameters
 		/// </summary>
 		/// <param name="inParams">Dictionary with the values</param>
-		/// <returns>New NavigationMode with stored values</returns>
+		/// <returns>New NavigationNode with stored values</returns>
 		private static NavigationNode ParseNode(System.Collections.Generic.IDictionary<string, string> inParams, Connection connection, NavigationNodeType type)
 		{
 			NavigationNode result;
@@ -825,12 +826,12 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.abap
 								break;
 							default:
 								Log.Error(" HttpRuntime: NavigationNode: Unknown Window Mode: [" + entry.Value + "]");
-								mode = 0;
+								mode = LsapiNavMode.DEFAULT;
 								break;
 						}
-						// Unknown modes map to 0 and are not applied, so the node keeps its
+						// Unknown modes map to DEFAULT and are not applied, so the node keeps its
 						// default navigation mode.
-						if ((int)mode != 0)
+						if (mode != LsapiNavMode.DEFAULT)
 						{
 							result.SetNavigationMode(mode);
 						}

@@ -194,9 +194,7 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
                    LsapiNavMode.InNewGUIFrame : targetNode.NavigationMode;
             }
 
-            var runtime = HttpRuntime.INSTANCE;
-            var runtimeEvents = runtime.GetFoundationEvents();
-            runtimeEvents.OnNavigate(context);
+            HttpRuntime.INSTANCE.GetFoundationEvents().OnNavigate(context);
          }
 
          // Returns true even when no target node was found, because only a missing resolution
@@ -342,15 +340,13 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
          bool preventHistory = result.Key;
          Node specialNode = result.Value;
          if (specialNode != null) {
-            Node targetNode = specialNode;
             if (preventHistory) {
-               requestData.History = HistoryMode.DontTrack;
+               requestData.History = NavTargetResolvingRequest.HistoryMode.DontTrack;
             }
-            return targetNode;
+            return specialNode;
          }
 
-         var targetNode2 = ResolveLsMinusNavigation(requestData, ref getParams);
-         return targetNode2;
+         return ResolveLsMinusNavigation(requestData, ref getParams);
       }
 
       /// <summary>
@@ -365,10 +361,10 @@ namespace com.sap.nw.nwbc.httpruntime.navigation.core {
             if (HttpConnection.Status.State == ConnectionState.LoggedIn &&
                 cookieStore != null) {
                string url = HttpConnection.GetSysParamValue(SystemInfoParamT.URL) + "/sap/public/bc/icf/logoff";
-               var uriHost = new Uri(url);
+               var logoffUri = new Uri(url);
                // Only session cookies with the SAP_SESSIONID_ prefix matter. Without them there is
                // no server session to end, so no request is sent.
-               var cookies = cookieStore.GetPrefixCookiesForUrl(uriHost, "SAP_SESSIONID_");
+               var cookies = cookieStore.GetPrefixCookiesForUrl(logoffUri, "SAP_SESSIONID_");
 
                if (cookies != null && cookies.Count > 0) {
                   try {

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.httpruntime.navigation.core;
 using com.sap.nw.nwbc.httpruntime.navigation.portal;
@@ -89,7 +88,7 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
                 sb.Append("					<navns:KeyValueEntry><navns:name>filterViewIdList</navns:name><navns:value>;" + connection.PortalFilterId + ";</navns:value></navns:KeyValueEntry>");
             sb.Append("					<navns:KeyValueEntry><navns:name>com.sap.portal.navigation.ws.getInvisible</navns:name><navns:value>true</navns:value></navns:KeyValueEntry>");
 
-            String locale = ((Connection)connection).Language;
+            String locale = connection.Language;
             if (locale.IsSet())
             {
                 sb.Append("					<navns:KeyValueEntry><navns:name>com.sap.portal.navigation.ws.locale</navns:name><navns:value>");
@@ -220,10 +219,10 @@ namespace com.sap.nw.nwbc.csruntime.implementation.navigation.portal
             }
         }
 
-        private static void AddParamsAsNameValuePairs(StringBuilder sb, NavigationResolvingRequest obnResolvingRequest, PortalKeyValueEntryOut enviroment)
+        private static void AddParamsAsNameValuePairs(StringBuilder sb, NavigationResolvingRequest requestData, PortalKeyValueEntryOut enviroment)
         {
             String parameters;
-            if (!obnResolvingRequest.ContainsParameters(out parameters))
+            if (!requestData.ContainsParameters(out parameters))
                 return;
 
 
