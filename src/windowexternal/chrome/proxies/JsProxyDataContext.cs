@@ -25,8 +25,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.chrome.proxies
 
             if (_dataContext != null)
             {
-                var dataContext = _dataContext.GetType();
-                result = dataContext.InvokeMember(functionName,
+                var dataContextType = _dataContext.GetType();
+                result = dataContextType.InvokeMember(functionName,
                                     BindingFlags.InvokeMethod | BindingFlags.GetProperty,
                                     null,
                                     _dataContext,

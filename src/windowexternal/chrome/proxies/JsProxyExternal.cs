@@ -19,8 +19,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.chrome.proxies
             Object[] methodParams = JsonConverter.ParseParamsFromJson(parameters);
             if (_windowExternal != null)
             {
-                var epcmType = _windowExternal.GetType();
-                result = epcmType.InvokeMember(functionName,
+                var windowExternalType = _windowExternal.GetType();
+                result = windowExternalType.InvokeMember(functionName,
                                     BindingFlags.InvokeMethod | BindingFlags.GetProperty,
                                     null,
                                     _windowExternal,

@@ -25,8 +25,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.chrome.proxies
             if (_shellApi != null)
             {
                 Object localizationInfoObject = _shellApi.getLocalizationInfo();
-                var configurationType = localizationInfoObject.GetType();
-                result = configurationType.InvokeMember(functionName,
+                var localizationInfoType = localizationInfoObject.GetType();
+                result = localizationInfoType.InvokeMember(functionName,
                                     BindingFlags.InvokeMethod | BindingFlags.GetProperty,
                                     null,
                                     localizationInfoObject,

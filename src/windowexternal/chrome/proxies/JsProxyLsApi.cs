@@ -24,8 +24,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.chrome.proxies
             Object[] methodParams = JsonConverter.ParseParamsFromJson(parameters);
             if (_lsApi != null)
             {
-                var epcmType = _lsApi.GetType();
-                result = epcmType.InvokeMember(functionName,
+                var lsApiType = _lsApi.GetType();
+                result = lsApiType.InvokeMember(functionName,
                                     BindingFlags.InvokeMethod | BindingFlags.GetProperty,
                                     null,
                                     _lsApi,

@@ -25,8 +25,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.chrome.proxies
             if (_shellApi != null)
             {
                 Object userInfoObject = _shellApi.getObjectFromId("UserInfo");
-                var configurationType = userInfoObject.GetType();
-                result = configurationType.InvokeMember(functionName,
+                var userInfoType = userInfoObject.GetType();
+                result = userInfoType.InvokeMember(functionName,
                                     BindingFlags.InvokeMethod,
                                     null,
                                     userInfoObject,
