@@ -146,10 +146,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 lock(_data)
                 {
-                    string eventId = CalcEventKey(nameSpace, name);
+                    string eventKey = CalcEventKey(nameSpace, name);
                     SingleEventRegistrations regList;
-                    if (_data.TryGetValue(eventId, out regList))
-                        if (regList != null) _data.Remove(eventId);
+                    if (_data.TryGetValue(eventKey, out regList))
+                        if (regList != null) _data.Remove(eventKey);
                 }
             }
 
@@ -234,12 +234,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 return nameSpace + "$$" + name;
             }
 
-            private string NewId(string eventId)
+            private string NewId(string eventKey)
             {
                 // Ids are the event key plus a per-instance counter, for example "urn:a$$evt#0",
                 // then "urn:a$$evt#1". The counter never resets, so ids stay unique within one
                 // EventRegistrations instance, even across different events and after removals.
-                return eventId + "#" + _idCounter++;
+                return eventKey + "#" + _idCounter++;
             }
 
         }
@@ -257,7 +257,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [ComVisible(false)]
         private ScriptExecutor _scriptExecutor;
         [ComVisible(false)]
-        private EventRegistrations _subscibedEvents = new EventRegistrations();
+        private EventRegistrations _subscribedEvents = new EventRegistrations();
         [ComVisible(false)]
         private IDSM _dsm = null;
         /// <summary>Other EPCM instances (side panels) that also receive the events raised here.</summary>
@@ -339,13 +339,13 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [ComVisible(false)]
         public virtual void Dispose()
         {
-            // After Dispose, the eventing calls that check _subscibedEvents return null or do
+            // After Dispose, the eventing calls that check _subscribedEvents return null or do
             // nothing instead of throwing. receiveEvent and receiveOriginalOpenerEvent do not
             // check, so they require an undisposed instance.
             WindowExternal = null;
             _helper = null;
             _scriptExecutor = null;
-            _subscibedEvents = null;
+            _subscribedEvents = null;
             _dsm = null;
         }
 
@@ -468,7 +468,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 CheckEventingAllowed();
                 // The id goes back to script so the page can later pass it to unsubscribeEvent as
                 // eventListenerId.
-                return _subscibedEvents == null ? null : _subscibedEvents.Add(nameSpace, name, parA, parB, parC, out   bool _);
+                return _subscribedEvents == null ? null : _subscribedEvents.Add(nameSpace, name, parA, parB, parC, out   bool _);
             }
         }
 
@@ -502,12 +502,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 ShellApiLog.Instance.LogMethodCall(Scope, CurrentUrl);
                 CheckEventingAllowed();
-                if (_subscibedEvents == null)
+                if (_subscribedEvents == null)
                 {
                     return null;
                 }
 
-                var retVal = _subscibedEvents.Add(nameSpace, name, parA, parB, parC, out bool newReg);
+                var retVal = _subscribedEvents.Add(nameSpace, name, parA, parB, parC, out bool newReg);
 
                 // The last matching event is replayed after registering, so a late subscriber
                 // still gets the most recent state. The replay happens even when the subscription
@@ -524,7 +524,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 ShellApiLog.Instance.LogMethodCall(Scope, CurrentUrl);
                 CheckEventingAllowed();
-                if (_subscibedEvents == null)
+                if (_subscribedEvents == null)
                 {
                     return;
                 }
@@ -533,15 +533,15 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 // removed.
                 if (eventListenerId != null)
                 {
-                    _subscibedEvents.RemoveId(eventListenerId as string);
+                    _subscribedEvents.RemoveId(eventListenerId as string);
                 }
                 else if (name != null)
                 {
-                    _subscibedEvents.RemoveEvent(nameSpace, name);
+                    _subscribedEvents.RemoveEvent(nameSpace, name);
                 }
                 else
                 {
-                    _subscibedEvents.RemoveNamespace(nameSpace);
+                    _subscribedEvents.RemoveNamespace(nameSpace);
                 }
             }
         }
@@ -555,12 +555,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 ShellApiLog.Instance.LogMethodCall(Scope, CurrentUrl);
                 CheckEventingAllowed();
-                if (_subscibedEvents == null)
+                if (_subscribedEvents == null)
                 {
                     return;
                 }
 
-                var regList = _subscibedEvents.Find(nameSpace, name);
+                var regList = _subscribedEvents.Find(nameSpace, name);
 
                 if (regList != null && regList.Count > 0)
                 {
@@ -597,7 +597,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 string strParameter = parameters as string;
                 // This only forwards the event to the session-context events when someone here has
                 // subscribed. The subscribers are not invoked directly from this method.
-                var regList = _subscibedEvents.Find(nameSpace, name);
+                var regList = _subscribedEvents.Find(nameSpace, name);
                 if (regList != null && regList.Count > 0)
                 {
                     Log.Verbose("receiveEvent (SessionId " + WindowExternal.Session.Id + ") positively matched to subscriber " + nameSpace + "::" + name);
@@ -626,7 +626,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             using (new Footprint(null, "receiveOriginalOpenerEvent", nameSpace, "::", name, "(", parameters is string ? (parameters as string).Substring(0, Math.Min((parameters as string).Length, 20)) : null, ",", sourceId, ")"))
             {
                 string strParameter = parameters as string;
-                var regList = _subscibedEvents.Find(nameSpace, name);
+                var regList = _subscribedEvents.Find(nameSpace, name);
                 if (regList != null && regList.Count > 0)
                 {
                     Log.Verbose("SessionId " + WindowExternal.Session.Id + " positively matched to subscriber " + nameSpace + "::" + name);
@@ -733,15 +733,15 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 // This starts as false, so if nobody answers, or the answer is neither a bool nor
                 // an array, the result is "not dirty".
-                Object cummulatedResult = false;
-                raiseEvent("urn:com.sapportals.portal:workprotect", "inquiryProtection", null, null, true, ref cummulatedResult);
-                if (cummulatedResult is Boolean)
+                Object cumulatedResult = false;
+                raiseEvent("urn:com.sapportals.portal:workprotect", "inquiryProtection", null, null, true, ref cumulatedResult);
+                if (cumulatedResult is Boolean)
                 {
-                    dirtyState = (Boolean)cummulatedResult;
+                    dirtyState = (Boolean)cumulatedResult;
                 }
-                else if (cummulatedResult is Array)
+                else if (cumulatedResult is Array)
                 {
-                    Array data = (Array)cummulatedResult;
+                    Array data = (Array)cumulatedResult;
                     for (int i = 0; i < data.Length; i++)
                     {
                         // Every array element is cast directly to bool, so an element of any other
@@ -772,15 +772,15 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             bool dirtyState = getDirty();
             if (!dirtyState)
             {
-                Object cummulatedResult = false;
-                raiseEvent("urn:com.sapportals.portal:workprotect", "inquiryProtection", null, null, true, ref cummulatedResult);
-                if (cummulatedResult is Boolean)
+                Object cumulatedResult = false;
+                raiseEvent("urn:com.sapportals.portal:workprotect", "inquiryProtection", null, null, true, ref cumulatedResult);
+                if (cumulatedResult is Boolean)
                 {
-                    dirtyState = (Boolean)cummulatedResult;
+                    dirtyState = (Boolean)cumulatedResult;
                 }
-                else if (cummulatedResult is Array)
+                else if (cumulatedResult is Array)
                 {
-                    Array data = (Array)cummulatedResult;
+                    Array data = (Array)cumulatedResult;
                     for (int i = 0; i < data.Length; i++)
                     {
                         bool currState = (bool)data.GetValue(i);
@@ -832,10 +832,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                         }
                     }
 
-                    HttpConnection _HttpConnection = URLTools.CurrentConnection;
+                    HttpConnection httpConnection = URLTools.CurrentConnection;
                     // SMP backend connections build the post body differently, so the connection
                     // type must be known before the request is created.
-                    Postbody jsPostBodyForDoNavigate = JsHelper.GetJsPostBodyForDoNavigate(postBodyObj, _HttpConnection.Type == ConnectionType.SMP_BACKEND);
+                    Postbody jsPostBodyForDoNavigate = JsHelper.GetJsPostBodyForDoNavigate(postBodyObj, httpConnection.Type == ConnectionType.SMP_BACKEND);
 
                     // EpcmApi doNavigates have effect on the browser only, but not on the LPD_CI infrastructure!
                     // There is an additional JS API call available, that navigates the complete LPD_CI infrastructure.
@@ -853,7 +853,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                     }
 
                     NavTargetResolvingRequest req = new NavTargetResolvingRequest(target, navMode.ToLsapiNavMode(), context, history, jsPostBodyForDoNavigate, null, WindowExternal.Session, targetTitle, winFeatures, winName, false, null, null);
-                    _HttpConnection.ResolveAndNavigate(req);
+                    httpConnection.ResolveAndNavigate(req);
 
                     // The result is true as soon as the request has been handed on, not when
                     // navigation finishes.
@@ -1097,12 +1097,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [ComVisible(false)]
         public bool IsSubscribed(string nameSpace, string name)
         {
-            if (_subscibedEvents == null)
+            if (_subscribedEvents == null)
             {
                 return false;
             }
 
-            var regList = _subscibedEvents.Find(nameSpace, name);
+            var regList = _subscribedEvents.Find(nameSpace, name);
 
             // An event whose registrations were all removed one by one still has an empty list in
             // the table, which is why Count is checked.
