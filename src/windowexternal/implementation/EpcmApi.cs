@@ -795,7 +795,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
 
         /// <see cref="IEpcmApi.doNavigate"/>
-        public virtual bool doNavigate(string target, object mode0 = null, object winFeatures = null, object winName = null, object history = null, object targetTitle = null, object context = null, object postBodyObj = null)
+        public virtual bool doNavigate(string target, object mode = null, object winFeatures = null, object winName = null, object history = null, object targetTitle = null, object context = null, object postBodyObj = null)
         {
             using (new Footprint())
             {
@@ -811,7 +811,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                     ShellApiLog.Instance.LogMethodCall(Scope, CurrentUrl);
                     CheckNavigationAllowed();
 
-                    EpcmNavMode navMode = EnumExtensionMethods.Parse(EpcmNavMode.SAME_WINDOW, mode0);
+                    EpcmNavMode navMode = EnumExtensionMethods.Parse(EpcmNavMode.SAME_WINDOW, mode);
                     // Any mode other than SAME_WINDOW without window features becomes NEW_WINDOW.
                     if (navMode != EpcmNavMode.SAME_WINDOW)
                     {

@@ -288,7 +288,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       }
     }
 
-    public override bool doNavigate(string target, object mode0 = null, object winFeatures = null, object winName = null, object history = null, object targetTitle = null, object context = null, object postBodyObj = null)
+    public override bool doNavigate(string target, object mode = null, object winFeatures = null, object winName = null, object history = null, object targetTitle = null, object context = null, object postBodyObj = null)
     {
       using (new Footprint())
       {
@@ -302,7 +302,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
         String encodedAppState = "";
         string sapSystemDataArchivedAppState = "";
-        EpcmNavMode eMode = EpcmNavMode.Inplace;
+        EpcmNavMode navMode = EpcmNavMode.Inplace;
         // A target carrying the calling-session marker is split from the end: the text after the
         // last marker is the session id, then the next trailing fragment, if any, is the encoded app state.
         // For "u#state#sapNwbcCallingSession42" this gives session "42", app state "#state" and
@@ -317,22 +317,22 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
           // Only an explicit "inplace" mode keeps in-place navigation; any other or missing mode
           // opens a new window.
-          if (mode0 != null && mode0.ToString().ToLowerInvariant().Equals("inplace"))
-            eMode = EpcmNavMode.Inplace;
+          if (mode != null && mode.ToString().ToLowerInvariant().Equals("inplace"))
+            navMode = EpcmNavMode.Inplace;
           else
-            eMode = EpcmNavMode.New;
+            navMode = EpcmNavMode.New;
         }else 
         {
-          eMode = EnumExtensionMethods.Parse(EpcmNavMode.Inplace, mode0);
+          navMode = EnumExtensionMethods.Parse(EpcmNavMode.Inplace, mode);
           // Without a marker the current session is used as the calling session, and in-place
           // requests are turned into new-window navigation.
           sapSystemDataArchivedAppState = WindowExternal.Session.Id.ToString();
-          if(eMode == EpcmNavMode.Inplace)
-            eMode = EpcmNavMode.New;
+          if(navMode == EpcmNavMode.Inplace)
+            navMode = EpcmNavMode.New;
         }
         
-        if (eMode != EpcmNavMode.Inplace && winFeatures == null)
-          eMode = EpcmNavMode.New;
+        if (navMode != EpcmNavMode.Inplace && winFeatures == null)
+          navMode = EpcmNavMode.New;
 
         Connection connection = WindowExternal.Session.Connection;
 
@@ -405,7 +405,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             if (sapSystemDataArchivedAppState.IsSet())
               navCtx.CallingSessionId = sapSystemDataArchivedAppState.FetchSessionId();
 
-            navCtx.NavigationMode = eMode.ToLsapiNavMode();
+            navCtx.NavigationMode = navMode.ToLsapiNavMode();
             events.OnNavigate(navCtx);
           }
         }

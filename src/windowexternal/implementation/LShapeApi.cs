@@ -471,12 +471,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
 
         [DispId(50)]
-        public void navigate([In]string location, [In] object title = null, [In] object mode0 = null,
+        public void navigate([In]string location, [In] object title = null, [In] object mode = null,
                              [In] object windowAttributes = null, [In] object windowId = null,
                              [In] object workProtect = null, [In] object toHistory = null,
                              [In] object getParamsObj = null, [In] object postBodyObj = null)
         {
-            using (new Footprint(null, "(location='", location, "',title=[", title, "],mode=", mode0,
+            using (new Footprint(null, "(location='", location, "',title=[", title, "],mode=", mode,
                                      ", windowID=", windowId, ", getParams=", getParamsObj,
                           ", postBody=", postBodyObj, ")"))
             {
@@ -484,14 +484,14 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 {
                     // The mode is parsed before the navigation check; any failure here or later is
                     // logged and swallowed, so the page never sees the error.
-                    LsapiNavMode mode = EnumExtensionMethods.Parse(LsapiNavMode.New, mode0);
+                    LsapiNavMode navMode = EnumExtensionMethods.Parse(LsapiNavMode.New, mode);
 
                     CheckNavigationAllowed();
 
                     // A released window gives a null session instead of throwing.
                     Session session = WindowExternal == null ? null : WindowExternal.Session;
 
-                    NavTargetResolvingRequest data = new NavTargetResolvingRequest(location, mode, null, toHistory, postBodyObj,
+                    NavTargetResolvingRequest data = new NavTargetResolvingRequest(location, navMode, null, toHistory, postBodyObj,
                                                      getParamsObj, session, title, windowAttributes, windowId, workProtect, null, null);
 
                     HttpRuntimeUtil.ActivePrimaryConnection.ResolveAndNavigate(data);
