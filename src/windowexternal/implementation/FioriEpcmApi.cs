@@ -22,14 +22,14 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
   [ClassInterface(ClassInterfaceType.AutoDual)]
   public class FioriEpcmApi : MainEpcmApi
   {
-    private ScriptExecutor _flpScriptExecuter;
+    private ScriptExecutor _flpScriptExecutor;
 
     public void NotifyUserActive()
     {
       using (new Footprint())
       {
-        if (_flpScriptExecuter != null)
-          _flpScriptExecuter.Invoke(__flpInterface, "notifyUserActivity");
+        if (_flpScriptExecutor != null)
+          _flpScriptExecutor.Invoke(_flpInterface, "notifyUserActivity");
       }
     }
 
@@ -42,9 +42,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       // Asks the page only while no timeout has been read yet; once a value converts, later calls
       // return the cached minutes without calling into script again.
-      if (_flpScriptExecuter != null && __flpInterface != null && !_isFlpSessionTimeoutSet)
+      if (_flpScriptExecutor != null && _flpInterface != null && !_isFlpSessionTimeoutSet)
       {
-        object result = _flpScriptExecuter.Invoke(__flpInterface, "getSessionTimeoutMinutes");
+        object result = _flpScriptExecutor.Invoke(_flpInterface, "getSessionTimeoutMinutes");
         // With no answer from the page the current value is returned (5 minutes unless an earlier
         // call set it) and the flag stays false, so the next call asks again.
         if (result is null)
@@ -85,7 +85,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     #endregion
     public FioriEpcmApi(LShapeApi helper, Features features, ScriptExecutor scriptExecutor) : base(helper, features, scriptExecutor)
     {
-      _flpScriptExecuter = scriptExecutor;
+      _flpScriptExecutor = scriptExecutor;
     }
 
     public override string ToString()
@@ -207,13 +207,13 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       }
     }
 
-    private object __flpInterface;
+    private object _flpInterface;
 
     public void doEventFlpReady2(object pInterface)
     {
       // The interface object is stored outside the lock and before the flag is set, so
       // GetSessionTimeOut can use it as soon as readiness is visible.
-      __flpInterface = pInterface;
+      _flpInterface = pInterface;
 
       lock (this)
       {
@@ -301,7 +301,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           return false;
 
         String encodedAppState = "";
-        string sapSystemDataArchivedAppState = "";
+        string callingSessionId = "";
         EpcmNavMode navMode = EpcmNavMode.Inplace;
         // A target carrying the calling-session marker is split from the end: the text after the
         // last marker is the session id, then the next trailing fragment, if any, is the encoded app state.
@@ -309,8 +309,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         // target "u".
         if (target.Contains("#") && target.Contains("#sapNwbcCallingSession"))
         {
-          sapSystemDataArchivedAppState = target.Substring(target.LastIndexOf("#sapNwbcCallingSession") + "#sapNwbcCallingSession".Length);
-          target = target.Replace("#sapNwbcCallingSession" + sapSystemDataArchivedAppState, "");
+          callingSessionId = target.Substring(target.LastIndexOf("#sapNwbcCallingSession") + "#sapNwbcCallingSession".Length);
+          target = target.Replace("#sapNwbcCallingSession" + callingSessionId, "");
 
           encodedAppState = target.Contains("#") ? target.Substring(target.LastIndexOf("#")) : "";
           if (encodedAppState.IsSet()) target = target.Replace(encodedAppState, "");
@@ -326,7 +326,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           navMode = EnumExtensionMethods.Parse(EpcmNavMode.Inplace, mode);
           // Without a marker the current session is used as the calling session, and in-place
           // requests are turned into new-window navigation.
-          sapSystemDataArchivedAppState = WindowExternal.Session.Id.ToString();
+          callingSessionId = WindowExternal.Session.Id.ToString();
           if(navMode == EpcmNavMode.Inplace)
             navMode = EpcmNavMode.New;
         }
@@ -382,7 +382,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             Log.Verbose("No need to check connectivity using NiPing, target is : " + target + ", and the gui type is " + guiType);
           }
 
-          String target_mod = "QL:" + new SapguiUrl(target).Transaction;
+          String nodeId = "QL:" + new SapguiUrl(target).Transaction;
 
 
           MutableNode node;
@@ -390,10 +390,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           // with that state; every other target becomes a GUI node.
           if (encodedAppState.IsSet() && sapguiUrl.Service == null && !sapguiUrl.Transaction.IsSet())
             node = new MutableNode(connection, targetTitle as string ?? "Home",
-              target_mod, url + encodedAppState, CanvasAppType.Category);
+              nodeId, url + encodedAppState, CanvasAppType.Category);
           else
             node = new MutableNode(connection, targetTitle as string ?? "SAP GUI",
-              target_mod, target, CanvasAppType.FLP_SapGui);
+              nodeId, target, CanvasAppType.FLP_SapGui);
           
           HttpRuntime runtime = HttpRuntime.INSTANCE;
           IRuntimeEvents events = runtime.GetFoundationEvents();
@@ -402,8 +402,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             RuntimeUtil.ResolvePortalSapGuiTarget(node, connection, events, true);
           else {
             NavigationContext navCtx = new NavigationContext(node);
-            if (sapSystemDataArchivedAppState.IsSet())
-              navCtx.CallingSessionId = sapSystemDataArchivedAppState.FetchSessionId();
+            if (callingSessionId.IsSet())
+              navCtx.CallingSessionId = callingSessionId.FetchSessionId();
 
             navCtx.NavigationMode = navMode.ToLsapiNavMode();
             events.OnNavigate(navCtx);
