@@ -146,33 +146,33 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         ", windowMode=", windowMode))
       {
         IsEnabled();
-        HttpConnection c = _sapSession.Connection as HttpConnection;
+        HttpConnection connection = _sapSession.Connection as HttpConnection;
         // Splits on the first '?' or space into at most two parts, so the rest stays whole. For
-        // example "SE38?p=1 x" gives tc "SE38" and opts "p=1 x". An empty tcode gives no parts,
-        // and tc then falls back to tcode itself.
-        string[] w = tcode.Split(new char[] { '?', ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
-        string tc = w.Length > 0 ? w[0] : tcode;
-        string opts = w.Length > 1 ? w[1] : "";
+        // example "SE38?p=1 x" gives transaction "SE38" and parameters "p=1 x". An empty tcode gives
+        // no parts, and transaction then falls back to tcode itself.
+        string[] tokens = tcode.Split(new char[] { '?', ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+        string transaction = tokens.Length > 0 ? tokens[0] : tcode;
+        string transactionParameters = tokens.Length > 1 ? tokens[1] : "";
         string url;
         // A server takes precedence over a client. serviceNo and systemId are used only on the
         // remote path, and a client alone builds a local URL for that client.
         if (!string.IsNullOrEmpty(server))
         {
-          url = URLTools.CreateNewRemoteUrl(c, server, serviceNo, systemId, client, tc, opts).Url;
+          url = URLTools.CreateNewRemoteUrl(connection, server, serviceNo, systemId, client, transaction, transactionParameters).Url;
         }
         else if (!string.IsNullOrEmpty(client))
-          url = URLTools.CreateNewUrl(c, client, tc, opts).Url;
+          url = URLTools.CreateNewUrl(connection, client, transaction, transactionParameters).Url;
         else
-          url = URLTools.CreateNewUrl(c, tc, opts).Url;
+          url = URLTools.CreateNewUrl(connection, transaction, transactionParameters).Url;
         LsapiNavMode navMode = LsapiNavMode.EXTERNAL;
         // The current page is replaced only for a normal open on a session that is not dirty. A
         // dirty session, or any other window mode, always opens externally.
         if (windowMode == EpcmNavMode.NORMALOPEN && !_sapSession.IsDirty())
           navMode = LsapiNavMode.REPLACE;
-        if (c != null)
+        if (connection != null)
         {
-          NavTargetResolvingRequest r = new NavTargetResolvingRequest(url, navMode, null, null, null, null, _sapSession, null, null, null, null, null, null);
-          c.ResolveAndNavigate(r);
+          NavTargetResolvingRequest request = new NavTargetResolvingRequest(url, navMode, null, null, null, null, _sapSession, null, null, null, null, null, null);
+          connection.ResolveAndNavigate(request);
         }
       }
     }
@@ -228,21 +228,21 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
           targetWindow = "WID" + targetWindow + DateTime.UtcNow.Ticks;
         }
-        HttpConnection primaryC = HttpRuntimeUtil.ActivePrimaryConnection;
+        HttpConnection primaryConnection = HttpRuntimeUtil.ActivePrimaryConnection;
         // The post body is prepared differently depending on whether the active primary connection
         // is plain HTTP.
-        Postbody pb = GetJsPostBodyForDoNavigate(jsPostbodyObject, primaryC?.Type == ConnectionType.HTTP);
+        Postbody postBody = GetJsPostBodyForDoNavigate(jsPostbodyObject, primaryConnection?.Type == ConnectionType.HTTP);
         LsapiNavMode navMode = windowMode.ToLsapiNavMode();
         // On the index page session, an external navigation is turned into one in the current
         // window.
         if (_sapSession.Node.Id == "__INDEX_PAGE__" && navMode == LsapiNavMode.EXTERNAL)
           navMode = LsapiNavMode.CURRENT;
-        HttpConnection c = _sapSession.Connection as HttpConnection;
-        if (c != null)
+        HttpConnection connection = _sapSession.Connection as HttpConnection;
+        if (connection != null)
         {
-          NavTargetResolvingRequest r = new NavTargetResolvingRequest(target, navMode, null, saveToHistory, pb.AsStringQuery, "", _sapSession,
+          NavTargetResolvingRequest request = new NavTargetResolvingRequest(target, navMode, null, saveToHistory, postBody.AsStringQuery, "", _sapSession,
             windowTitle, windowFeatures, targetWindow, false, null, null);
-          c.ResolveAndNavigate(r);
+          connection.ResolveAndNavigate(request);
         }
       }
     }
@@ -296,11 +296,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
           try
           {
-            Node n = HttpRuntime.INSTANCE.GetFoundationEvents().GetFederatedVirtualRoot();
+            Node virtualRoot = HttpRuntime.INSTANCE.GetFoundationEvents().GetFederatedVirtualRoot();
             // The node is converted first and its children are filled in afterwards.
             // PopulateChildren needs the converted root.
-            root = await JsNode.ConvertToJsNode(n, 0, null, null,_scriptHandler,_scriptExecutor);
-            await JsNode.PopulateChildren(root, n, 0,_scriptHandler, _scriptExecutor);
+            root = await JsNode.ConvertToJsNode(virtualRoot, 0, null, null,_scriptHandler,_scriptExecutor);
+            await JsNode.PopulateChildren(root, virtualRoot, 0,_scriptHandler, _scriptExecutor);
             JsObj retVal = root;
             if (toJson)
             {
@@ -583,12 +583,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       // here as an AggregateException.
       Task<JsNode> result = System.Threading.Tasks.Task.Run(async () =>
       {
-        Node n = await HttpRuntime.INSTANCE.GetFoundationEvents().FindNodeById(id);
-        if (n == null)
+        Node node = await HttpRuntime.INSTANCE.GetFoundationEvents().FindNodeById(id);
+        if (node == null)
           return null;
 
         // The node display name is passed through so the converted node keeps it.
-        JsNode jsNode = await JsNode.ConvertToJsNode(n, 0, null, n.DisplayName,_scriptHandler, _scriptExecutor);
+        JsNode jsNode = await JsNode.ConvertToJsNode(node, 0, null, node.DisplayName,_scriptHandler, _scriptExecutor);
         return jsNode;
       } );
       result.Wait();
@@ -772,9 +772,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       get
       {
         // No active primary connection means there is no URL, and null is logged instead.
-        HttpConnection c = HttpRuntimeUtil.ActivePrimaryConnection;
-        if (c != null)
-          return c.Url;
+        HttpConnection connection = HttpRuntimeUtil.ActivePrimaryConnection;
+        if (connection != null)
+          return connection.Url;
         else
           return null;
       }
@@ -806,12 +806,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         using (new Footprint(null, "[", list.Count, "]"))
         {
           // The script array is built from a plain object array copied from the node list.
-          JsObj[] l = new JsObj[list.Count];
+          JsObj[] items = new JsObj[list.Count];
           for (int i = 0; i < list.Count; i++)
           {
-            l[i] = list[i];
+            items[i] = list[i];
           }
-          JsObj jsArray = JsHelper.CreateJsArray(l,_scriptHandler);
+          JsObj jsArray = JsHelper.CreateJsArray(items,_scriptHandler);
           return jsArray;
         }
       }
@@ -828,11 +828,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       if (toJson)
         return JsonConverter.ConvertObjectToJson(list);
       using (new Footprint(null, "[", list.Count, "]")) {
-        JsObj[] l = new JsObj[list.Count];
+        JsObj[] items = new JsObj[list.Count];
         for (int i = 0; i < list.Count; i++) {
-          l[i] = list[i];
+          items[i] = list[i];
         }
-        JsObj jsArray = JsHelper.CreateJsArray(l,_scriptHandler);
+        JsObj jsArray = JsHelper.CreateJsArray(items,_scriptHandler);
         return jsArray;
       }
     }
