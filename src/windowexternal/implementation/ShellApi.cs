@@ -103,7 +103,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     public int getVersion()
     {
       ShellApiLog.Instance.LogMethodCall(GetScope(), CurrentUrl);
-      IsEnabled();
+      CheckEnabled();
       return 1;
     }
 
@@ -122,7 +122,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       // Measurement starts before logging and the enabled check, so the measured time covers the
       // whole call, including a rejected one.
-      StartPerformanceMeasurment(PerformanceMeasurement.MeasurementScenario.InitialStartTransactionTimeout, "start transaction via shellApi => " + tcode);
+      StartPerformanceMeasurement(PerformanceMeasurement.MeasurementScenario.InitialStartTransactionTimeout, "start transaction via shellApi => " + tcode);
       ShellApiLog.Instance.LogMethodCall(GetScope(), CurrentUrl);
       EpcmNavMode windowMode = EpcmNavMode.NORMALOPEN;
       string client = string.Empty;
@@ -145,7 +145,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       using (new Footprint(null, "tcode=", tcode, "server=", server, "serviceNo=", serviceNo, "systemId=", systemId, "client=", client,
         ", windowMode=", windowMode))
       {
-        IsEnabled();
+        CheckEnabled();
         HttpConnection connection = _sapSession.Connection as HttpConnection;
         // Splits on the first '?' or space into at most two parts, so the rest stays whole. For
         // example "SE38?p=1 x" gives transaction "SE38" and parameters "p=1 x". An empty tcode gives
@@ -220,7 +220,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       }
       using (new Footprint())
       {
-        IsEnabled();
+        CheckEnabled();
         // An empty or "DefaultExternal" window name gets a unique name by appending the current
         // UTC ticks. For example, ticks 123 gives "WIDDefaultExternal123", so each such navigation
         // gets its own window.
@@ -739,7 +739,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     /// is thrown.
     /// </summary>
     [ComVisible(false)]
-    private static void IsEnabled()
+    private static void CheckEnabled()
     {
       // Public methods call this before doing work, so script sees an UnauthorizedAccessException
       // when access is turned off.
@@ -839,7 +839,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
     #region performance measurement
 
-    private void StartPerformanceMeasurment(PerformanceMeasurement.MeasurementScenario scenario, params object[] args)
+    private void StartPerformanceMeasurement(PerformanceMeasurement.MeasurementScenario scenario, params object[] args)
     {
       var kpiBits = new PerformanceKpiBits();
       // The KPI bits select end-to-end response time and CPU/memory changes before the measurement
