@@ -590,7 +590,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             // unbox.
             bool bToHistory = toHistory != null ? (bool)toHistory : false;
             Postbody postbody = new Postbody(ObjectToString(encodedPostBody, null));
-            IRuntimeEvents rEvents = runtime.GetFoundationEvents();
+            IRuntimeEvents events = runtime.GetFoundationEvents();
             SessionId currentSessionId = (WindowExternal != null) ? WindowExternal.Session.Id : null;
             // The session id and post body are captured now, so the resume uses the values from
             // the call even if the window is released before the task runs.
@@ -598,7 +598,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 using (new Footprint("HttpRuntime -> LSApi.resumeURL: Resume suspended application i.e. navigate to url!"))
                 {
-                    rEvents.EvResumeSuspendedURL(HttpRuntimeUtil.ActivePrimaryConnection, currentSessionId, url, bToHistory, postbody);
+                    events.EvResumeSuspendedURL(HttpRuntimeUtil.ActivePrimaryConnection, currentSessionId, url, bToHistory, postbody);
                 }
             });
 
@@ -900,21 +900,21 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
         private void CreateNavRequestData(object winName, string target, object postBodyObj, EpcmNavMode epcmNavMode, object context, object history, object targetTitle, object winFeatures, ref NavigationResolvingRequest navRequestData)
         {
-            bool IsDynamicParamNavigation = IsDynamicParameterNavigation(postBodyObj);
+            bool isDynamicParamNavigation = IsDynamicParameterNavigation(postBodyObj);
 
-            if (target.StartsWith("OBN://") && !IsDynamicParamNavigation)
+            if (target.StartsWith("OBN://") && !isDynamicParamNavigation)
             {
                 string[] parts;
-                string ctnts = null;
+                string query = null;
                 string pars = null;
 
                 // Only the first '?' splits path from parameters; text after a second '?' is
                 // dropped by Split indexing.
                 if (target.Contains("?"))
                 {
-                    String[] ar = target.Split(new[] { '?' });
-                    parts = ar[0].Split(new[] { '/' });
-                    ctnts = ar[1];
+                    String[] pathAndQuery = target.Split(new[] { '?' });
+                    parts = pathAndQuery[0].Split(new[] { '/' });
+                    query = pathAndQuery[1];
                 }
                 else
                     parts = target.Split(new[] { '/' });
@@ -936,7 +936,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                         parts[i] = pos > 0 ? parts[i].Substring(pos + 1) : "";
                     }
 
-                    pars = ctnts == null ? null : ctnts;
+                    pars = query == null ? null : query;
                         
                     // Part 3 is the system alias, part 2 the object name and part 4 the method, in
                     // the order OBNResolvingRequest takes them.
@@ -969,8 +969,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                     postBodyObj);
 
                 var body = !postBodyObj.IsObjectNullOrEmpty() ? postBodyObj.ToString() : null;
-                var ddPostData = body?.ToLower().Contains("dynamicparameter");
-                return ddPostData ?? false;
+                var containsDynamicParameter = body?.ToLower().Contains("dynamicparameter");
+                return containsDynamicParameter ?? false;
             }
             catch (Exception ex)
             {
@@ -1037,8 +1037,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 theNode = CreateNavigationNodeWithoutResolving(navRequestData);
             }
 
-            bool _history = false;
-            if (history != null) bool.TryParse(history.ToString(), out _history);
+            bool putToHistory = false;
+            if (history != null) bool.TryParse(history.ToString(), out putToHistory);
 
             Postbody postBodyParams = JsHelper.GetJsPostBodyForDoNavigate(postBody, HttpRuntimeUtil.ActivePrimaryConnection.Type == ConnectionType.Remote);
 
@@ -1096,7 +1096,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                                                                      NavigationMode = epcmNavMode.ToLsapiNavMode(),
                                                                      WindowAttributes = model.api.runtime.WindowOpenAttributes.Parse(ObjectToString(winFeat, "")),
                                                                      ProtectedWork = false,
-                                                                     PutToHistory = _history,
+                                                                     PutToHistory = putToHistory,
                                                                      Postbody = postBodyParams,
 
                                                                      SuspendCurrentSession = false,
@@ -1215,8 +1215,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             model.api.runtime.Node descendant = null;
             foreach (string pathName in pathNames)
             {
-                string pathNameTrimed = pathName.Trim();
-                if (pathNameTrimed.IsSet() && baseNode != null)
+                string pathNameTrimmed = pathName.Trim();
+                if (pathNameTrimmed.IsSet() && baseNode != null)
                 {
                     // find node matching "path"
                     baseNode = descendant = await findChildByPath(baseNode, pathName);
@@ -1319,19 +1319,19 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         /// For "a/b c" the result is the URL-encoded form of "{;a;b;c}"; input with no names gives
         /// null.
         /// </summary>
-        private string ConvertPathnamesList(string pnameslist0)
+        private string ConvertPathnamesList(string pathNamesList)
         {
             // pnameslist may contain several keywords separated by line separator
-            string[] pathnames = pnameslist0.Split(new[] { '\n', '\r', ' ', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] pathnames = pathNamesList.Split(new[] { '\n', '\r', ' ', '/' }, StringSplitOptions.RemoveEmptyEntries);
 
             // create list of target paths for e.g. automatic node expansion
             string pnameslist = pathnames.Length > 0 ? "{" : null;
             foreach (string pathname in pathnames)
             {
-                string pathnameTrimed = pathname.Trim();
-                if (pathnameTrimed.IsSet())
+                string pathnameTrimmed = pathname.Trim();
+                if (pathnameTrimmed.IsSet())
                 {
-                    pnameslist = pnameslist + ";" + pathnameTrimed;
+                    pnameslist = pnameslist + ";" + pathnameTrimmed;
                 }
             }
             pnameslist = pnameslist == null ? null : ConvertUtils.UrlEncode(pnameslist + "}");
@@ -1382,10 +1382,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
 
         [ComVisible(false)]
-        private static string ObjectToString(object x, string defaultValue)
+        private static string ObjectToString(object value, string defaultValue)
         {
             // Null maps to the given default; other values use their own ToString.
-            return x != null ? x.ToString() : defaultValue;
+            return value != null ? value.ToString() : defaultValue;
         }
     }
 }
