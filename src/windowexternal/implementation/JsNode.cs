@@ -193,8 +193,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             jsNode.IconUrl = node.IconUris.ToResIcons().BestValidIconUrl48X48;
             jsNode.HasChildren = await node.HasChildren();
             jsNode.ChildrenLoaded = false;
-            jsNode.IsServieMap = node.IsServiceMap;
-            jsNode.HomePageDescription = navFolder != null ? navFolder.HomePageDisplayName : null;
+            jsNode.IsServiceMap = node.IsServiceMap;
+            jsNode.HomePageDisplayName = navFolder != null ? navFolder.HomePageDisplayName : null;
             // A top-level node without any icon falls back to the generic 48x48 work-center image.
             if (node.Parent == null && !jsNode.IconUrl.IsSet())
             {
@@ -234,9 +234,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [ComVisible(false)]
         internal string IconUrl { get { return _iconUrl; } set { _iconUrl = value; } }
         [ComVisible(false)]
-        internal string HomePageDescription { set { _homePageDisplayName = value; } }
+        internal string HomePageDisplayName { set { _homePageDisplayName = value; } }
         [ComVisible(false)]
-        internal bool IsServieMap { set { _isServiceMap = value; } }
+        internal bool IsServiceMap { set { _isServiceMap = value; } }
         [ComVisible(false)]
         internal List<IJsNode> Children { get => _children; }
         #endregion
