@@ -24,9 +24,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
         {
             // Retrieve the delegate. 
             AsyncResult result = (AsyncResult)ar;
-            AsyncDelegate dlgt = (AsyncDelegate)result.AsyncDelegate;
+            AsyncDelegate asyncDelegate = (AsyncDelegate)result.AsyncDelegate;
 
-            dlgt.EndInvoke(ar);
+            asyncDelegate.EndInvoke(ar);
         }
                 
         internal static object InvokeCallback(object callback, object[] args, ScriptHandler scriptHandler, ScriptExecutor executor)

@@ -10,7 +10,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       string modeIntent = EnrichIntent(mode, intent);
 
-      string params_part = string.Empty;
+      string paramsPart = string.Empty;
 
       string resolveIntentScript = "";
 
@@ -28,17 +28,17 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           return "window.external.getPrivateEpcm().CannotResolveIbn(\"" + jsIntent + "\");";
         }
 
-        int dasIdx = intent.IndexOf("-", System.StringComparison.InvariantCulture);
+        int dashIndex = intent.IndexOf("-", System.StringComparison.InvariantCulture);
 
         // Skips the first character, so "#Obj-act?x=1" gives semantic object "Obj" and action
         // "act".
-        string semObj = intent.Substring(1, dasIdx - 1);
+        string semObj = intent.Substring(1, dashIndex - 1);
 
-        int qstIdx = intent.IndexOf("?", System.StringComparison.InvariantCulture);
+        int queryIndex = intent.IndexOf("?", System.StringComparison.InvariantCulture);
 
-        string ibnAction = qstIdx >= 0 ? intent.Substring(dasIdx + 1, intent.IndexOf("?", System.StringComparison.InvariantCulture) - dasIdx - 1) : intent.Substring(dasIdx + 1);
+        string ibnAction = queryIndex >= 0 ? intent.Substring(dashIndex + 1, intent.IndexOf("?", System.StringComparison.InvariantCulture) - dashIndex - 1) : intent.Substring(dashIndex + 1);
 
-        if (qstIdx >= 0)
+        if (queryIndex >= 0)
         {
           string paramSubStr = intent.Substring(intent.IndexOf("?", System.StringComparison.InvariantCulture) + 1);
 
@@ -54,21 +54,21 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
               // The system-data value is passed as the "sap-system" key and parsed as JSON by the
               // page rather than used as a string.
-              params_part += "\"sap-system\":JSON.parse(\"" + HttpUtility.JavaScriptStringEncode(value) + "\"),";
+              paramsPart += "\"sap-system\":JSON.parse(\"" + HttpUtility.JavaScriptStringEncode(value) + "\"),";
             }
             else
             {
-              params_part += "\"" + HttpUtility.JavaScriptStringEncode(key) + "\":\"" + HttpUtility.JavaScriptStringEncode(value) + "\",";
+              paramsPart += "\"" + HttpUtility.JavaScriptStringEncode(key) + "\":\"" + HttpUtility.JavaScriptStringEncode(value) + "\",";
             }
           }
           // Removes the trailing comma left by the loop.
-          params_part = params_part.TrimEnd(',');
-          params_part = paramArray.Length > 0 ? ",\"params\": {" + params_part + "}" : "";
+          paramsPart = paramsPart.TrimEnd(',');
+          paramsPart = paramArray.Length > 0 ? ",\"params\": {" + paramsPart + "}" : "";
         }
 
         resolveIntentScript =
           "sap.ushell.Container.getService(\"NavTargetResolution\")" +
-          ".resolveTarget( {\"target\": {\"semanticObject\": \"" + HttpUtility.JavaScriptStringEncode(semObj) + "\",\"action\": \"" + HttpUtility.JavaScriptStringEncode(ibnAction) + "\"}" + params_part + "})" +
+          ".resolveTarget( {\"target\": {\"semanticObject\": \"" + HttpUtility.JavaScriptStringEncode(semObj) + "\",\"action\": \"" + HttpUtility.JavaScriptStringEncode(ibnAction) + "\"}" + paramsPart + "})" +
           ".done(function (oResult){" +
           "window.external.getPrivateEpcm().doNavigate(oResult.url+\"" + jsIntent + "#sapNwbcCallingSession" + id + "\",oResult.externalNavigationMode,null,null,null,oResult.text);" +
           "}).fail(function(){window.external.getPrivateEpcm().CannotResolveIbn(\"" + jsIntent + "\");})";

@@ -350,8 +350,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             // which the state can change.
             CheckNavigationAllowed();
 
-            NavTargetResolvingRequest t = new NavTargetResolvingRequest(url, targetNavMode, null, null, null, null, _sapSession, null, null, null, null, null, null);
-            connection.ResolveAndNavigate(t);
+            NavTargetResolvingRequest request = new NavTargetResolvingRequest(url, targetNavMode, null, null, null, null, _sapSession, null, null, null, null, null, null);
+            connection.ResolveAndNavigate(request);
         }
 
         public String getServiceMap(string sessionId)
