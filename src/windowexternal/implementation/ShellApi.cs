@@ -48,7 +48,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     private SapSession _sapSession;
 
     [ComVisible(false)]
-    private static bool __enabled;
+    private static bool _enabled;
 
     [ComVisible(false)]
     private readonly ScriptHandler _scriptHandler;
@@ -56,7 +56,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     private readonly ScriptExecutor _scriptExecutor;
 
     [ComVisible(false)]
-    private static int __instanceCounter;
+    private static int _instanceCounter;
     [ComVisible(false)]
     private readonly int _instanceNumber;
 
@@ -75,13 +75,13 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       _sapSession = sapSession;
       // Every constructor sets the shared static flag back to true, so setting Enabled to false
       // lasts only until the next ShellApi is created, and it affects all instances at once.
-      __enabled = true;
+      _enabled = true;
       _scriptHandler = sapSession.ScriptHandler;
       _scriptExecutor = sapSession.ScriptExecutor;
 
       // Interlocked keeps instance numbers distinct when instances are created concurrently.
       // ToString uses the number, and Clone copies it unchanged.
-      _instanceNumber = Interlocked.Increment(ref __instanceCounter);
+      _instanceNumber = Interlocked.Increment(ref _instanceCounter);
     }
 
     /// <summary>
@@ -717,11 +717,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       get
       {
         // This flag is static, so it gates every ShellApi instance together.
-        return __enabled;
+        return _enabled;
       }
       set
       {
-        __enabled = value;
+        _enabled = value;
       }
     }
 
@@ -743,7 +743,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       // Public methods call this before doing work, so script sees an UnauthorizedAccessException
       // when access is turned off.
-      if (__enabled)
+      if (_enabled)
       {
         return;
       }

@@ -30,14 +30,14 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         private IJsConsole _console;
 
         [ComVisible(false)]
-        private static int __instanceCounter = 0;
+        private static int _instanceCounter = 0;
 
         [ComVisible(false)]
         private readonly int _instanceNumber;
 
         internal SidePanelWindowExternal( Session correspondingSession, IEpcmApi epcm, ILShapeApi lsapi )
         {
-            _instanceNumber = Interlocked.Increment( ref __instanceCounter );
+            _instanceNumber = Interlocked.Increment( ref _instanceCounter );
             Enabled = true;
 
             _epcm    = epcm;
