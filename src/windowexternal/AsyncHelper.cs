@@ -38,8 +38,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
                     //invoke js file callback function
                     String jsCallback = "'" + EscapeJsString(Convert.ToString(args[0])) + "'";
                     String exp = "window.external.invokeCallBack('" + EscapeJsString((String)callback) + "', " + jsCallback + ")";
-                    object ret = executor.Invoke(null, null, exp);
-                    return ret;
+                    return executor.Invoke(null, null, exp);
                 }
                 else
                 {

@@ -240,10 +240,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
 
 
                 /*create a JS Array from the VBArray with the 'toArray' method */
-                Object jsArray = vbArray.GetType().InvokeMember("toArray",
+                return vbArray.GetType().InvokeMember("toArray",
                                     BindingFlags.InvokeMethod, null, vbArray, new Object[] { });
-
-                return jsArray;
             }
             catch (Exception ex)
             {

@@ -33,8 +33,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.chrome
             JavaScriptSerializer jsonConvert = new JavaScriptSerializer();
             jsonConvert.RegisterConverters(new JavaScriptConverter[] { new JsNodeJavaScriptConverter() });
             jsonConvert.RegisterConverters(new JavaScriptConverter[] { new ImmutableArrayJavaScriptConverter() });
-            string jsonResult = jsonConvert.Serialize(jsObject);
-            return jsonResult;
+            return jsonConvert.Serialize(jsObject);
         }
     }
 

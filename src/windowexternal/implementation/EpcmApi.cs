@@ -379,8 +379,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
         public virtual string getNwbcFeatureBits()
         {
-            FeatureBits feat = new FeatureBits();
-            return feat.ToString();
+            return new FeatureBits().ToString();
         }
 
         public int getVersion()

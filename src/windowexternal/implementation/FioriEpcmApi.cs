@@ -57,8 +57,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           IJavascriptResponse resp = (IJavascriptResponse)result;
           try
           {
-            object res = resp.Result;
-            _flpSessionTimeoutMinutes = Convert.ToInt32(res);
+            _flpSessionTimeoutMinutes = Convert.ToInt32(resp.Result);
             _isFlpSessionTimeoutSet = true;
           }
           catch (Exception e)
@@ -90,16 +89,14 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
     public override string ToString()
     {
-      var str = "FioriEpcmApi#" + _instanceNumber;
-      return str;
+      return "FioriEpcmApi#" + _instanceNumber;
     }
 
     public void CannotResolveIbn(string intent)
     {
       using (new Footprint())
       {
-        HttpRuntime runtime = HttpRuntime.INSTANCE;
-        IRuntimeEvents events = runtime.GetFoundationEvents();
+        IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
         events.OnCannotResolveIntent(intent);
       }
     }
@@ -110,8 +107,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       {
         using (new Footprint())
         {
-          HttpRuntime runtime = HttpRuntime.INSTANCE;
-          IRuntimeEvents events = runtime.GetFoundationEvents();
+          IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
           events.EvGetFlpVersion(versionString);
         }
       }
@@ -186,8 +182,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           {
             using (new Footprint())
             {
-              HttpRuntime runtime = HttpRuntime.INSTANCE;
-              IRuntimeEvents events = runtime.GetFoundationEvents();
+              IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
               // The event is raised and the connection marked ready before the startup intent is
               // resolved, so navigation happens against a ready launchpad.
               events.EvFlpReadyToUse(true, this.TabId);
@@ -225,8 +220,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
           using (new Footprint())
           {
-            HttpRuntime runtime = HttpRuntime.INSTANCE;
-            IRuntimeEvents events = runtime.GetFoundationEvents();
+            IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
             events.EvFlpReadyToUse(true, this.TabId);
             ((FioriConnection)activeConn).FlpReadyToUse = true;
 
@@ -247,8 +241,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       using (new Footprint())
       {
-        HttpRuntime runtime = HttpRuntime.INSTANCE;
-        IRuntimeEvents events = runtime.GetFoundationEvents();
+        IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
         events.EvFlpThemeChanged();
       }
     }
@@ -282,8 +275,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       using (new Footprint())
       {
-        HttpRuntime runtime = HttpRuntime.INSTANCE;
-        IRuntimeEvents events = runtime.GetFoundationEvents();
+        IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
         events.EvDemandLogOff(logOffUrl);
       }
     }
@@ -395,8 +387,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             node = new MutableNode(connection, targetTitle as string ?? "SAP GUI",
               nodeId, target, CanvasAppType.FLP_SapGui);
           
-          HttpRuntime runtime = HttpRuntime.INSTANCE;
-          IRuntimeEvents events = runtime.GetFoundationEvents();
+          IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
 
           if (target.Contains(RuntimeUtil.EpFlpTransactionViewPrefix))
             RuntimeUtil.ResolvePortalSapGuiTarget(node, connection, events, true);
@@ -438,8 +429,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         if (!CommandLineOptions.SapNwbcUrl.CompleteUrl.IsSet())
           return;
 
-        HttpRuntime runtime = HttpRuntime.INSTANCE;
-        IRuntimeEvents events = runtime.GetFoundationEvents();
+        IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
         events.EvResolveStartupIntent(CommandLineOptions.SapNwbcUrl.Intent);
         // The intent is cleared after it is resolved so a later ready callback does not navigate
         // to it again.

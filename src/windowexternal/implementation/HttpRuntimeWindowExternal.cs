@@ -262,8 +262,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
             get
             {
-                Session result = _correspondingSession;
-                return result;
+                return _correspondingSession;
             }
         }
 

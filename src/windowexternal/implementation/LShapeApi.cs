@@ -249,9 +249,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [DispId(20)]
         public void setCanvasTitle(string title)
         {
-            var runtime = HttpRuntime.INSTANCE;
-
-            var events = runtime.GetFoundationEvents();
+            var events = HttpRuntime.INSTANCE.GetFoundationEvents();
             // Event sending is skipped once the window is released, but the call is still logged.
             if (WindowExternal != null) events.EvTitleChanged(WindowExternal.Session.Id, title);
 
@@ -271,9 +269,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [DispId(22)]
         public void refreshLShape()
         {
-            var runtime = HttpRuntime.INSTANCE;
-
-            var events = runtime.GetFoundationEvents();
+            var events = HttpRuntime.INSTANCE.GetFoundationEvents();
             if (WindowExternal != null) events.EvRefreshLShape(WindowExternal.Session.Id);
 
             ShellApiLog.Instance.LogMethodCall(GetScope(), CurrentUrl);
@@ -585,12 +581,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
             CheckNavigationAllowed();
 
-            HttpRuntime runtime = HttpRuntime.INSTANCE;
             // A non-null toHistory that is not a boxed bool throws InvalidCastException on the
             // unbox.
             bool bToHistory = toHistory != null ? (bool)toHistory : false;
             Postbody postbody = new Postbody(ObjectToString(encodedPostBody, null));
-            IRuntimeEvents events = runtime.GetFoundationEvents();
+            IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
             SessionId currentSessionId = (WindowExternal != null) ? WindowExternal.Session.Id : null;
             // The session id and post body are captured now, so the resume uses the values from
             // the call even if the window is released before the task runs.
@@ -906,7 +901,6 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 string[] parts;
                 string query = null;
-                string pars = null;
 
                 // Only the first '?' splits path from parameters; text after a second '?' is
                 // dropped by Split indexing.
@@ -936,12 +930,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                         parts[i] = pos > 0 ? parts[i].Substring(pos + 1) : "";
                     }
 
-                    pars = query == null ? null : query;
-                        
                     // Part 3 is the system alias, part 2 the object name and part 4 the method, in
                     // the order OBNResolvingRequest takes them.
                     navRequestData = new OBNResolvingRequest(parts[3], parts[2],
-                                                             pars, parts[4], postBodyObj,
+                                                             query, parts[4], postBodyObj,
                                                              null, LsapiNavMode.New,
                                                              WindowExternal.Session);
                 }

@@ -236,8 +236,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         #endregion
         public override String ToString()
         {
-            String ret = "MainEpcmApi#" + _instanceNumber;
-            return ret; 
+            return "MainEpcmApi#" + _instanceNumber;
         }
     }
 }

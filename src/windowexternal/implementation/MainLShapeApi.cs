@@ -16,8 +16,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         /// </summary>
         public override String ToString()
         {
-            String ret = "MainLShapeApi#" + _instanceNumber;
-            return ret; 
+            return "MainLShapeApi#" + _instanceNumber;
         }
     }
 }

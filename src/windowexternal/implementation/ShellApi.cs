@@ -304,8 +304,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             JsObj retVal = root;
             if (toJson)
             {
-              var r = JsonConverter.ConvertObjectToJson(root);
-              retVal = r;
+              retVal = JsonConverter.ConvertObjectToJson(root);
             }
             AsyncHelper.InvokeCallback(success, new JsObj[] { retVal },_scriptHandler,_scriptExecutor); // give to js
           }
@@ -588,8 +587,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           return null;
 
         // The node display name is passed through so the converted node keeps it.
-        JsNode jsNode = await JsNode.ConvertToJsNode(node, 0, null, node.DisplayName,_scriptHandler, _scriptExecutor);
-        return jsNode;
+        return await JsNode.ConvertToJsNode(node, 0, null, node.DisplayName,_scriptHandler, _scriptExecutor);
       } );
       result.Wait();
       return result.Result;
@@ -624,8 +622,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
               // requested.
               if (jsNode!=null)
               {
-                var r = JsonConverter.ConvertObjectToJson(jsNode);
-                retVal = r;
+                retVal = JsonConverter.ConvertObjectToJson(jsNode);
               }
             }
             AsyncHelper.InvokeCallback(success, new JsObj[] { retVal },_scriptHandler, _scriptExecutor);
@@ -664,13 +661,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       // Only the two known ids are answered. Any other id, including null, gives null.
       if (id == _USERINFO_)
       {
-        JsSystemInfo info = new JsSystemInfo();
-        return info.getUserInfo();
+        return new JsSystemInfo().getUserInfo();
       }
       else if (id == _CONFIGURATION_)
       {
-        JsSystemInfo info = new JsSystemInfo();
-        return info.getConfiguration();
+        return new JsSystemInfo().getConfiguration();
       }
       else
         return null;
@@ -798,8 +793,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       // For JSON the list is serialized directly, so no script array is created.
       if (toJson)
       {
-        var v = JsonConverter.ConvertObjectToJson(list);
-        return v;
+        return JsonConverter.ConvertObjectToJson(list);
       }
       else
       {
@@ -811,8 +805,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           {
             items[i] = list[i];
           }
-          JsObj jsArray = JsHelper.CreateJsArray(items,_scriptHandler);
-          return jsArray;
+          return JsHelper.CreateJsArray(items,_scriptHandler);
         }
       }
     }
@@ -832,8 +825,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         for (int i = 0; i < list.Count; i++) {
           items[i] = list[i];
         }
-        JsObj jsArray = JsHelper.CreateJsArray(items,_scriptHandler);
-        return jsArray;
+        return JsHelper.CreateJsArray(items,_scriptHandler);
       }
     }
 

@@ -173,8 +173,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
             // For example, "SidepanelEpcmApi#3=>" followed by the main's ToString, or nothing
             // after the arrow when no main is attached.
-            String toString = "SidepanelEpcmApi#" + _instanceNumber + "=>" + _mainEpcm;
-            return toString;
+            return "SidepanelEpcmApi#" + _instanceNumber + "=>" + _mainEpcm;
         }
 
     }

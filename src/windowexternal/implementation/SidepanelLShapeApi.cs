@@ -11,8 +11,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
         public override string ToString()
         {
-            var instance = "SidepanelLShapeApi#" + _instanceNumber;
-            return instance;
+            return "SidepanelLShapeApi#" + _instanceNumber;
         }
     }
 }
