@@ -100,7 +100,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         private void CheckReadingAllowed()
         {
             WindowExternalAbstract.IF_UNUSABLE_THROW_EXCEPTION();
-            if ((_features & Features.Reading) == 0)
+            if ((_features & Features.Reading) == Features.None)
                 throw new UnauthorizedAccessException("Eventing is not supported by this instance");
         }
 
@@ -108,7 +108,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         private void CheckNavigationAllowed()
         {
             WindowExternalAbstract.IF_UNUSABLE_THROW_EXCEPTION();
-            if ((_features & Features.Navigation) == 0)
+            if ((_features & Features.Navigation) == Features.None)
                 throw new UnauthorizedAccessException("Navigation is not supported by this instance");
         }
 

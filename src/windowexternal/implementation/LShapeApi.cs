@@ -102,7 +102,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
             WindowExternalAbstract.IF_UNUSABLE_THROW_EXCEPTION();
 
-            if ((_features & Features.Eventing) == 0)
+            if ((_features & Features.Eventing) == Features.None)
             {
                 throw new UnauthorizedAccessException("Eventing is not supported by this instance");
             }
@@ -113,7 +113,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
             WindowExternalAbstract.IF_UNUSABLE_THROW_EXCEPTION();
 
-            if ((_features & Features.Navigation) == 0)
+            if ((_features & Features.Navigation) == Features.None)
             {
                 throw new UnauthorizedAccessException("Navigation is not supported by this instance");
             }
