@@ -255,7 +255,6 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
         #endregion
 
         #region Method ParseJsObject
-        #region Method ParseJsObject
         [ComVisible(false)]
         internal static Dictionary<String, Object> ParseJsObject(Object jsObject, String[] names)
         {
@@ -310,9 +309,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
             return members;
         }
         #endregion
-        #endregion
 
-        #region Method public Object CreateJsErrorObject()
+        #region Method CreateJsErrorObject
         [ComVisible(false)]
         internal static Object CreateJsErrorObject(Exception exception, ScriptHandler scriptHandler)
         {

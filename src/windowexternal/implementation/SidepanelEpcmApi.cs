@@ -119,9 +119,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [System.Runtime.InteropServices.ComVisible(false)]
         public void RaiseEventInSidepanel(String nameSpace, String name, Object parameters, ref Object pReturnResult)
         {
-            // This is raised only in this panel, with no sourceId and with both the forced and
-            // injectWebguiPath flags off.
-            InternalRaiseEvent(nameSpace, name, parameters, null, ref pReturnResult, false /* forced*/, false /*injectWebguiPath*/);
+            // This is raised only in this panel, with no sourceId and with both the outer-target
+            // dispatch and the child-to-parents namespace check off.
+            InternalRaiseEvent(nameSpace, name, parameters, null, ref pReturnResult, false /* dispatchToOuterEventTargets*/, false /*bChildToParentsNamespaceCheck*/);
         }
 
         #endregion
@@ -136,7 +136,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             RaiseEventInSidepanel(nameSpace, name, parameters, ref pReturnResult);
             if (_mainEpcm != null)
             {
-                _mainEpcm.InternalRaiseEvent(nameSpace, name, parameters, null/* sourceId*/, ref pReturnResult, false /* forced*/, false /*injectWebguiPath*/);
+                _mainEpcm.InternalRaiseEvent(nameSpace, name, parameters, null/* sourceId*/, ref pReturnResult, false /* dispatchToOuterEventTargets*/, false /*bChildToParentsNamespaceCheck*/);
             }
         }
 
