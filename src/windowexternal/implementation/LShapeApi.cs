@@ -463,7 +463,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             ShellApiLog.Instance.LogMethodCall(GetScope(), CurrentUrl);
             // Dirty state lives only in this instance and is not reported to the host by setDirty
             // or clearDirty.
-            return _dirtyState ? true : false;
+            return _dirtyState;
         }
 
         [DispId(50)]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
 
-using sapextensions = com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
 using com.sap.nw.nwbc.httpruntime.core;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.util.trace;
@@ -13,7 +12,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     [ClassInterface(ClassInterfaceType.AutoDual)]
     public class MainEpcmApi : EpcmApi
     {
-        public MainEpcmApi(sapextensions::LShapeApi helper, Features features, ScriptExecutor scriptExecutor)
+        public MainEpcmApi(LShapeApi helper, Features features, ScriptExecutor scriptExecutor)
             : base(helper, features, scriptExecutor)
         {
         }

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using sapextensions = com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
-
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 {
     /// <summary>

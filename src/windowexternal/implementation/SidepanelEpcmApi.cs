@@ -22,7 +22,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         #region VARIABLES
 
         [System.Runtime.InteropServices.ComVisible(false)]
-        private com.sap.nw.nwbc.httpruntime.windowexternal.implementation.MainEpcmApi _mainEpcm;
+        private MainEpcmApi _mainEpcm;
 
         #endregion //VARIABLES
 
@@ -46,7 +46,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
 
         [System.Runtime.InteropServices.ComVisible(false)]
-        public void SetMainEpcm(com.sap.nw.nwbc.httpruntime.windowexternal.implementation.MainEpcmApi outer)
+        public void SetMainEpcm(MainEpcmApi outer)
         {
             // The panel unregisters from the previous main before switching, so the old main no
             // longer targets this panel. Passing null just detaches.
