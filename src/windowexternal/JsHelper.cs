@@ -218,10 +218,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
 
         #region Method CreateJsArray
         [ComVisible(false)]
-        internal static Object CreateJsArray(Object[] ar, ScriptHandler scriptHandler)
+        internal static Object CreateJsArray(Object[] items, ScriptHandler scriptHandler)
         {
             // Null or empty input returns null without invoking the script handler.
-            if (ar == null || ar.Length == 0)
+            if (items == null || items.Length == 0)
             {
                 return null;
             }
@@ -235,7 +235,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
             {
                 /*create a VBArray Object*/
                 Object vbArray = winType.InvokeMember("VBArray",
-                                    BindingFlags.CreateInstance | BindingFlags.InvokeMethod, null, win, new Object[] { ar });
+                                    BindingFlags.CreateInstance | BindingFlags.InvokeMethod, null, win, new Object[] { items });
 
 
 

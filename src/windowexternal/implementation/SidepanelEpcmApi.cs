@@ -46,7 +46,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
 
         [System.Runtime.InteropServices.ComVisible(false)]
-        public void SetMainEpcm(MainEpcmApi outer)
+        public void SetMainEpcm(MainEpcmApi mainEpcm)
         {
             // The panel unregisters from the previous main before switching, so the old main no
             // longer targets this panel. Passing null just detaches.
@@ -54,7 +54,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 _mainEpcm.UnregisterEventTarget(this);
             }
-            _mainEpcm = outer;
+            _mainEpcm = mainEpcm;
             if (_mainEpcm != null)
             {
                 _mainEpcm.RegisterEventTarget(this);
