@@ -24,9 +24,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
         {
             // Retrieve the delegate. 
             AsyncResult result = (AsyncResult)ar;
-            AsyncDelegate dlgt = (AsyncDelegate)result.AsyncDelegate;
+            AsyncDelegate asyncDelegate = (AsyncDelegate)result.AsyncDelegate;
 
-            dlgt.EndInvoke(ar);
+            asyncDelegate.EndInvoke(ar);
         }
                 
         internal static object InvokeCallback(object callback, object[] args, ScriptHandler scriptHandler, ScriptExecutor executor)
@@ -38,8 +38,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
                     //invoke js file callback function
                     String jsCallback = "'" + EscapeJsString(Convert.ToString(args[0])) + "'";
                     String exp = "window.external.invokeCallBack('" + EscapeJsString((String)callback) + "', " + jsCallback + ")";
-                    object ret = executor.Invoke(null, null, exp);
-                    return ret;
+                    return executor.Invoke(null, null, exp);
                 }
                 else
                 {

@@ -218,10 +218,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
 
         #region Method CreateJsArray
         [ComVisible(false)]
-        internal static Object CreateJsArray(Object[] ar, ScriptHandler scriptHandler)
+        internal static Object CreateJsArray(Object[] items, ScriptHandler scriptHandler)
         {
             // Null or empty input returns null without invoking the script handler.
-            if (ar == null || ar.Length == 0)
+            if (items == null || items.Length == 0)
             {
                 return null;
             }
@@ -235,15 +235,13 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
             {
                 /*create a VBArray Object*/
                 Object vbArray = winType.InvokeMember("VBArray",
-                                    BindingFlags.CreateInstance | BindingFlags.InvokeMethod, null, win, new Object[] { ar });
+                                    BindingFlags.CreateInstance | BindingFlags.InvokeMethod, null, win, new Object[] { items });
 
 
 
                 /*create a JS Array from the VBArray with the 'toArray' method */
-                Object jsArray = vbArray.GetType().InvokeMember("toArray",
+                return vbArray.GetType().InvokeMember("toArray",
                                     BindingFlags.InvokeMethod, null, vbArray, new Object[] { });
-
-                return jsArray;
             }
             catch (Exception ex)
             {
@@ -256,7 +254,6 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
         }
         #endregion
 
-        #region Method ParseJsObject
         #region Method ParseJsObject
         [ComVisible(false)]
         internal static Dictionary<String, Object> ParseJsObject(Object jsObject, String[] names)
@@ -312,9 +309,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal
             return members;
         }
         #endregion
-        #endregion
 
-        #region Method public Object CreateJsErrorObject()
+        #region Method CreateJsErrorObject
         [ComVisible(false)]
         internal static Object CreateJsErrorObject(Exception exception, ScriptHandler scriptHandler)
         {

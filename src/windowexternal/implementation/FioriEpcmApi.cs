@@ -22,14 +22,14 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
   [ClassInterface(ClassInterfaceType.AutoDual)]
   public class FioriEpcmApi : MainEpcmApi
   {
-    private ScriptExecutor _flpScriptExecuter;
+    private ScriptExecutor _flpScriptExecutor;
 
     public void NotifyUserActive()
     {
       using (new Footprint())
       {
-        if (_flpScriptExecuter != null)
-          _flpScriptExecuter.Invoke(__flpInterface, "notifyUserActivity");
+        if (_flpScriptExecutor != null)
+          _flpScriptExecutor.Invoke(_flpInterface, "notifyUserActivity");
       }
     }
 
@@ -42,9 +42,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       // Asks the page only while no timeout has been read yet; once a value converts, later calls
       // return the cached minutes without calling into script again.
-      if (_flpScriptExecuter != null && __flpInterface != null && !_isFlpSessionTimeoutSet)
+      if (_flpScriptExecutor != null && _flpInterface != null && !_isFlpSessionTimeoutSet)
       {
-        object result = _flpScriptExecuter.Invoke(__flpInterface, "getSessionTimeoutMinutes");
+        object result = _flpScriptExecutor.Invoke(_flpInterface, "getSessionTimeoutMinutes");
         // With no answer from the page the current value is returned (5 minutes unless an earlier
         // call set it) and the flag stays false, so the next call asks again.
         if (result is null)
@@ -57,8 +57,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           IJavascriptResponse resp = (IJavascriptResponse)result;
           try
           {
-            object res = resp.Result;
-            _flpSessionTimeoutMinutes = Convert.ToInt32(res);
+            _flpSessionTimeoutMinutes = Convert.ToInt32(resp.Result);
             _isFlpSessionTimeoutSet = true;
           }
           catch (Exception e)
@@ -85,21 +84,19 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     #endregion
     public FioriEpcmApi(LShapeApi helper, Features features, ScriptExecutor scriptExecutor) : base(helper, features, scriptExecutor)
     {
-      _flpScriptExecuter = scriptExecutor;
+      _flpScriptExecutor = scriptExecutor;
     }
 
     public override string ToString()
     {
-      var str = "FioriEpcmApi#" + _instanceNumber;
-      return str;
+      return "FioriEpcmApi#" + _instanceNumber;
     }
 
     public void CannotResolveIbn(string intent)
     {
       using (new Footprint())
       {
-        HttpRuntime runtime = HttpRuntime.INSTANCE;
-        IRuntimeEvents events = runtime.GetFoundationEvents();
+        IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
         events.OnCannotResolveIntent(intent);
       }
     }
@@ -110,8 +107,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       {
         using (new Footprint())
         {
-          HttpRuntime runtime = HttpRuntime.INSTANCE;
-          IRuntimeEvents events = runtime.GetFoundationEvents();
+          IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
           events.EvGetFlpVersion(versionString);
         }
       }
@@ -186,8 +182,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           {
             using (new Footprint())
             {
-              HttpRuntime runtime = HttpRuntime.INSTANCE;
-              IRuntimeEvents events = runtime.GetFoundationEvents();
+              IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
               // The event is raised and the connection marked ready before the startup intent is
               // resolved, so navigation happens against a ready launchpad.
               events.EvFlpReadyToUse(true, this.TabId);
@@ -207,13 +202,13 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       }
     }
 
-    private object __flpInterface;
+    private object _flpInterface;
 
     public void doEventFlpReady2(object pInterface)
     {
       // The interface object is stored outside the lock and before the flag is set, so
       // GetSessionTimeOut can use it as soon as readiness is visible.
-      __flpInterface = pInterface;
+      _flpInterface = pInterface;
 
       lock (this)
       {
@@ -225,8 +220,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
           using (new Footprint())
           {
-            HttpRuntime runtime = HttpRuntime.INSTANCE;
-            IRuntimeEvents events = runtime.GetFoundationEvents();
+            IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
             events.EvFlpReadyToUse(true, this.TabId);
             ((FioriConnection)activeConn).FlpReadyToUse = true;
 
@@ -247,8 +241,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       using (new Footprint())
       {
-        HttpRuntime runtime = HttpRuntime.INSTANCE;
-        IRuntimeEvents events = runtime.GetFoundationEvents();
+        IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
         events.EvFlpThemeChanged();
       }
     }
@@ -282,13 +275,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       using (new Footprint())
       {
-        HttpRuntime runtime = HttpRuntime.INSTANCE;
-        IRuntimeEvents events = runtime.GetFoundationEvents();
+        IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
         events.EvDemandLogOff(logOffUrl);
       }
     }
 
-    public override bool doNavigate(string target, object mode0 = null, object winFeatures = null, object winName = null, object history = null, object targetTitle = null, object context = null, object postBodyObj = null)
+    public override bool doNavigate(string target, object mode = null, object winFeatures = null, object winName = null, object history = null, object targetTitle = null, object context = null, object postBodyObj = null)
     {
       using (new Footprint())
       {
@@ -301,38 +293,38 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           return false;
 
         String encodedAppState = "";
-        string sapSystemDataArchivedAppState = "";
-        EpcmNavMode eMode = EpcmNavMode.Inplace;
+        string callingSessionId = "";
+        EpcmNavMode navMode = EpcmNavMode.Inplace;
         // A target carrying the calling-session marker is split from the end: the text after the
         // last marker is the session id, then the next trailing fragment, if any, is the encoded app state.
         // For "u#state#sapNwbcCallingSession42" this gives session "42", app state "#state" and
         // target "u".
         if (target.Contains("#") && target.Contains("#sapNwbcCallingSession"))
         {
-          sapSystemDataArchivedAppState = target.Substring(target.LastIndexOf("#sapNwbcCallingSession") + "#sapNwbcCallingSession".Length);
-          target = target.Replace("#sapNwbcCallingSession" + sapSystemDataArchivedAppState, "");
+          callingSessionId = target.Substring(target.LastIndexOf("#sapNwbcCallingSession") + "#sapNwbcCallingSession".Length);
+          target = target.Replace("#sapNwbcCallingSession" + callingSessionId, "");
 
           encodedAppState = target.Contains("#") ? target.Substring(target.LastIndexOf("#")) : "";
           if (encodedAppState.IsSet()) target = target.Replace(encodedAppState, "");
 
           // Only an explicit "inplace" mode keeps in-place navigation; any other or missing mode
           // opens a new window.
-          if (mode0 != null && mode0.ToString().ToLowerInvariant().Equals("inplace"))
-            eMode = EpcmNavMode.Inplace;
+          if (mode != null && mode.ToString().ToLowerInvariant().Equals("inplace"))
+            navMode = EpcmNavMode.Inplace;
           else
-            eMode = EpcmNavMode.New;
+            navMode = EpcmNavMode.New;
         }else 
         {
-          eMode = EnumExtensionMethods.Parse(EpcmNavMode.Inplace, mode0);
+          navMode = EnumExtensionMethods.Parse(EpcmNavMode.Inplace, mode);
           // Without a marker the current session is used as the calling session, and in-place
           // requests are turned into new-window navigation.
-          sapSystemDataArchivedAppState = WindowExternal.Session.Id.ToString();
-          if(eMode == EpcmNavMode.Inplace)
-            eMode = EpcmNavMode.New;
+          callingSessionId = WindowExternal.Session.Id.ToString();
+          if(navMode == EpcmNavMode.Inplace)
+            navMode = EpcmNavMode.New;
         }
         
-        if (eMode != EpcmNavMode.Inplace && winFeatures == null)
-          eMode = EpcmNavMode.New;
+        if (navMode != EpcmNavMode.Inplace && winFeatures == null)
+          navMode = EpcmNavMode.New;
 
         Connection connection = WindowExternal.Session.Connection;
 
@@ -382,7 +374,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             Log.Verbose("No need to check connectivity using NiPing, target is : " + target + ", and the gui type is " + guiType);
           }
 
-          String target_mod = "QL:" + new SapguiUrl(target).Transaction;
+          String nodeId = "QL:" + new SapguiUrl(target).Transaction;
 
 
           MutableNode node;
@@ -390,22 +382,21 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
           // with that state; every other target becomes a GUI node.
           if (encodedAppState.IsSet() && sapguiUrl.Service == null && !sapguiUrl.Transaction.IsSet())
             node = new MutableNode(connection, targetTitle as string ?? "Home",
-              target_mod, url + encodedAppState, CanvasAppType.Category);
+              nodeId, url + encodedAppState, CanvasAppType.Category);
           else
             node = new MutableNode(connection, targetTitle as string ?? "SAP GUI",
-              target_mod, target, CanvasAppType.FLP_SapGui);
+              nodeId, target, CanvasAppType.FLP_SapGui);
           
-          HttpRuntime runtime = HttpRuntime.INSTANCE;
-          IRuntimeEvents events = runtime.GetFoundationEvents();
+          IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
 
           if (target.Contains(RuntimeUtil.EpFlpTransactionViewPrefix))
             RuntimeUtil.ResolvePortalSapGuiTarget(node, connection, events, true);
           else {
             NavigationContext navCtx = new NavigationContext(node);
-            if (sapSystemDataArchivedAppState.IsSet())
-              navCtx.CallingSessionId = sapSystemDataArchivedAppState.FetchSessionId();
+            if (callingSessionId.IsSet())
+              navCtx.CallingSessionId = callingSessionId.FetchSessionId();
 
-            navCtx.NavigationMode = eMode.ToLsapiNavMode();
+            navCtx.NavigationMode = navMode.ToLsapiNavMode();
             events.OnNavigate(navCtx);
           }
         }
@@ -438,8 +429,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         if (!CommandLineOptions.SapNwbcUrl.CompleteUrl.IsSet())
           return;
 
-        HttpRuntime runtime = HttpRuntime.INSTANCE;
-        IRuntimeEvents events = runtime.GetFoundationEvents();
+        IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
         events.EvResolveStartupIntent(CommandLineOptions.SapNwbcUrl.Intent);
         // The intent is cleared after it is resolved so a later ready callback does not navigate
         // to it again.

@@ -102,7 +102,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
             WindowExternalAbstract.IF_UNUSABLE_THROW_EXCEPTION();
 
-            if ((_features & Features.Eventing) == 0)
+            if ((_features & Features.Eventing) == Features.None)
             {
                 throw new UnauthorizedAccessException("Eventing is not supported by this instance");
             }
@@ -113,7 +113,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
             WindowExternalAbstract.IF_UNUSABLE_THROW_EXCEPTION();
 
-            if ((_features & Features.Navigation) == 0)
+            if ((_features & Features.Navigation) == Features.None)
             {
                 throw new UnauthorizedAccessException("Navigation is not supported by this instance");
             }
@@ -249,9 +249,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [DispId(20)]
         public void setCanvasTitle(string title)
         {
-            var runtime = HttpRuntime.INSTANCE;
-
-            var events = runtime.GetFoundationEvents();
+            var events = HttpRuntime.INSTANCE.GetFoundationEvents();
             // Event sending is skipped once the window is released, but the call is still logged.
             if (WindowExternal != null) events.EvTitleChanged(WindowExternal.Session.Id, title);
 
@@ -271,9 +269,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [DispId(22)]
         public void refreshLShape()
         {
-            var runtime = HttpRuntime.INSTANCE;
-
-            var events = runtime.GetFoundationEvents();
+            var events = HttpRuntime.INSTANCE.GetFoundationEvents();
             if (WindowExternal != null) events.EvRefreshLShape(WindowExternal.Session.Id);
 
             ShellApiLog.Instance.LogMethodCall(GetScope(), CurrentUrl);
@@ -467,16 +463,16 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             ShellApiLog.Instance.LogMethodCall(GetScope(), CurrentUrl);
             // Dirty state lives only in this instance and is not reported to the host by setDirty
             // or clearDirty.
-            return _dirtyState ? true : false;
+            return _dirtyState;
         }
 
         [DispId(50)]
-        public void navigate([In]string location, [In] object title = null, [In] object mode0 = null,
+        public void navigate([In]string location, [In] object title = null, [In] object mode = null,
                              [In] object windowAttributes = null, [In] object windowId = null,
                              [In] object workProtect = null, [In] object toHistory = null,
                              [In] object getParamsObj = null, [In] object postBodyObj = null)
         {
-            using (new Footprint(null, "(location='", location, "',title=[", title, "],mode=", mode0,
+            using (new Footprint(null, "(location='", location, "',title=[", title, "],mode=", mode,
                                      ", windowID=", windowId, ", getParams=", getParamsObj,
                           ", postBody=", postBodyObj, ")"))
             {
@@ -484,14 +480,14 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 {
                     // The mode is parsed before the navigation check; any failure here or later is
                     // logged and swallowed, so the page never sees the error.
-                    LsapiNavMode mode = EnumExtensionMethods.Parse(LsapiNavMode.New, mode0);
+                    LsapiNavMode navMode = EnumExtensionMethods.Parse(LsapiNavMode.New, mode);
 
                     CheckNavigationAllowed();
 
                     // A released window gives a null session instead of throwing.
                     Session session = WindowExternal == null ? null : WindowExternal.Session;
 
-                    NavTargetResolvingRequest data = new NavTargetResolvingRequest(location, mode, null, toHistory, postBodyObj,
+                    NavTargetResolvingRequest data = new NavTargetResolvingRequest(location, navMode, null, toHistory, postBodyObj,
                                                      getParamsObj, session, title, windowAttributes, windowId, workProtect, null, null);
 
                     HttpRuntimeUtil.ActivePrimaryConnection.ResolveAndNavigate(data);
@@ -585,12 +581,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
             CheckNavigationAllowed();
 
-            HttpRuntime runtime = HttpRuntime.INSTANCE;
             // A non-null toHistory that is not a boxed bool throws InvalidCastException on the
             // unbox.
             bool bToHistory = toHistory != null ? (bool)toHistory : false;
             Postbody postbody = new Postbody(ObjectToString(encodedPostBody, null));
-            IRuntimeEvents rEvents = runtime.GetFoundationEvents();
+            IRuntimeEvents events = HttpRuntime.INSTANCE.GetFoundationEvents();
             SessionId currentSessionId = (WindowExternal != null) ? WindowExternal.Session.Id : null;
             // The session id and post body are captured now, so the resume uses the values from
             // the call even if the window is released before the task runs.
@@ -598,7 +593,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 using (new Footprint("HttpRuntime -> LSApi.resumeURL: Resume suspended application i.e. navigate to url!"))
                 {
-                    rEvents.EvResumeSuspendedURL(HttpRuntimeUtil.ActivePrimaryConnection, currentSessionId, url, bToHistory, postbody);
+                    events.EvResumeSuspendedURL(HttpRuntimeUtil.ActivePrimaryConnection, currentSessionId, url, bToHistory, postbody);
                 }
             });
 
@@ -900,21 +895,20 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 
         private void CreateNavRequestData(object winName, string target, object postBodyObj, EpcmNavMode epcmNavMode, object context, object history, object targetTitle, object winFeatures, ref NavigationResolvingRequest navRequestData)
         {
-            bool IsDynamicParamNavigation = IsDynamicParameterNavigation(postBodyObj);
+            bool isDynamicParamNavigation = IsDynamicParameterNavigation(postBodyObj);
 
-            if (target.StartsWith("OBN://") && !IsDynamicParamNavigation)
+            if (target.StartsWith("OBN://") && !isDynamicParamNavigation)
             {
                 string[] parts;
-                string ctnts = null;
-                string pars = null;
+                string query = null;
 
                 // Only the first '?' splits path from parameters; text after a second '?' is
                 // dropped by Split indexing.
                 if (target.Contains("?"))
                 {
-                    String[] ar = target.Split(new[] { '?' });
-                    parts = ar[0].Split(new[] { '/' });
-                    ctnts = ar[1];
+                    String[] pathAndQuery = target.Split(new[] { '?' });
+                    parts = pathAndQuery[0].Split(new[] { '/' });
+                    query = pathAndQuery[1];
                 }
                 else
                     parts = target.Split(new[] { '/' });
@@ -936,12 +930,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                         parts[i] = pos > 0 ? parts[i].Substring(pos + 1) : "";
                     }
 
-                    pars = ctnts == null ? null : ctnts;
-                        
                     // Part 3 is the system alias, part 2 the object name and part 4 the method, in
                     // the order OBNResolvingRequest takes them.
                     navRequestData = new OBNResolvingRequest(parts[3], parts[2],
-                                                             pars, parts[4], postBodyObj,
+                                                             query, parts[4], postBodyObj,
                                                              null, LsapiNavMode.New,
                                                              WindowExternal.Session);
                 }
@@ -969,8 +961,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                     postBodyObj);
 
                 var body = !postBodyObj.IsObjectNullOrEmpty() ? postBodyObj.ToString() : null;
-                var ddPostData = body?.ToLower().Contains("dynamicparameter");
-                return ddPostData ?? false;
+                var containsDynamicParameter = body?.ToLower().Contains("dynamicparameter");
+                return containsDynamicParameter ?? false;
             }
             catch (Exception ex)
             {
@@ -1037,8 +1029,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                 theNode = CreateNavigationNodeWithoutResolving(navRequestData);
             }
 
-            bool _history = false;
-            if (history != null) bool.TryParse(history.ToString(), out _history);
+            bool putToHistory = false;
+            if (history != null) bool.TryParse(history.ToString(), out putToHistory);
 
             Postbody postBodyParams = JsHelper.GetJsPostBodyForDoNavigate(postBody, HttpRuntimeUtil.ActivePrimaryConnection.Type == ConnectionType.Remote);
 
@@ -1096,7 +1088,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
                                                                      NavigationMode = epcmNavMode.ToLsapiNavMode(),
                                                                      WindowAttributes = model.api.runtime.WindowOpenAttributes.Parse(ObjectToString(winFeat, "")),
                                                                      ProtectedWork = false,
-                                                                     PutToHistory = _history,
+                                                                     PutToHistory = putToHistory,
                                                                      Postbody = postBodyParams,
 
                                                                      SuspendCurrentSession = false,
@@ -1215,8 +1207,8 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             model.api.runtime.Node descendant = null;
             foreach (string pathName in pathNames)
             {
-                string pathNameTrimed = pathName.Trim();
-                if (pathNameTrimed.IsSet() && baseNode != null)
+                string pathNameTrimmed = pathName.Trim();
+                if (pathNameTrimmed.IsSet() && baseNode != null)
                 {
                     // find node matching "path"
                     baseNode = descendant = await findChildByPath(baseNode, pathName);
@@ -1319,19 +1311,19 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         /// For "a/b c" the result is the URL-encoded form of "{;a;b;c}"; input with no names gives
         /// null.
         /// </summary>
-        private string ConvertPathnamesList(string pnameslist0)
+        private string ConvertPathnamesList(string pathNamesList)
         {
             // pnameslist may contain several keywords separated by line separator
-            string[] pathnames = pnameslist0.Split(new[] { '\n', '\r', ' ', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] pathnames = pathNamesList.Split(new[] { '\n', '\r', ' ', '/' }, StringSplitOptions.RemoveEmptyEntries);
 
             // create list of target paths for e.g. automatic node expansion
             string pnameslist = pathnames.Length > 0 ? "{" : null;
             foreach (string pathname in pathnames)
             {
-                string pathnameTrimed = pathname.Trim();
-                if (pathnameTrimed.IsSet())
+                string pathnameTrimmed = pathname.Trim();
+                if (pathnameTrimmed.IsSet())
                 {
-                    pnameslist = pnameslist + ";" + pathnameTrimed;
+                    pnameslist = pnameslist + ";" + pathnameTrimmed;
                 }
             }
             pnameslist = pnameslist == null ? null : ConvertUtils.UrlEncode(pnameslist + "}");
@@ -1382,10 +1374,10 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
 
         [ComVisible(false)]
-        private static string ObjectToString(object x, string defaultValue)
+        private static string ObjectToString(object value, string defaultValue)
         {
             // Null maps to the given default; other values use their own ToString.
-            return x != null ? x.ToString() : defaultValue;
+            return value != null ? value.ToString() : defaultValue;
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using sapextensions = com.sap.nw.nwbc.httpruntime.windowexternal.implementation;
-
 namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
 {
     /// <summary>
@@ -16,8 +14,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         /// </summary>
         public override String ToString()
         {
-            String ret = "MainLShapeApi#" + _instanceNumber;
-            return ret; 
+            return "MainLShapeApi#" + _instanceNumber;
         }
     }
 }

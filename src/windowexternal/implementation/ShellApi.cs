@@ -48,7 +48,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     private SapSession _sapSession;
 
     [ComVisible(false)]
-    private static bool __enabled;
+    private static bool _enabled;
 
     [ComVisible(false)]
     private readonly ScriptHandler _scriptHandler;
@@ -56,7 +56,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     private readonly ScriptExecutor _scriptExecutor;
 
     [ComVisible(false)]
-    private static int __instanceCounter;
+    private static int _instanceCounter;
     [ComVisible(false)]
     private readonly int _instanceNumber;
 
@@ -75,13 +75,13 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       _sapSession = sapSession;
       // Every constructor sets the shared static flag back to true, so setting Enabled to false
       // lasts only until the next ShellApi is created, and it affects all instances at once.
-      __enabled = true;
+      _enabled = true;
       _scriptHandler = sapSession.ScriptHandler;
       _scriptExecutor = sapSession.ScriptExecutor;
 
       // Interlocked keeps instance numbers distinct when instances are created concurrently.
       // ToString uses the number, and Clone copies it unchanged.
-      _instanceNumber = Interlocked.Increment(ref __instanceCounter);
+      _instanceNumber = Interlocked.Increment(ref _instanceCounter);
     }
 
     /// <summary>
@@ -103,7 +103,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     public int getVersion()
     {
       ShellApiLog.Instance.LogMethodCall(GetScope(), CurrentUrl);
-      IsEnabled();
+      CheckEnabled();
       return 1;
     }
 
@@ -122,7 +122,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     {
       // Measurement starts before logging and the enabled check, so the measured time covers the
       // whole call, including a rejected one.
-      StartPerformanceMeasurment(PerformanceMeasurement.MeasurementScenario.InitialStartTransactionTimeout, "start transaction via shellApi => " + tcode);
+      StartPerformanceMeasurement(PerformanceMeasurement.MeasurementScenario.InitialStartTransactionTimeout, "start transaction via shellApi => " + tcode);
       ShellApiLog.Instance.LogMethodCall(GetScope(), CurrentUrl);
       EpcmNavMode windowMode = EpcmNavMode.NORMALOPEN;
       string client = string.Empty;
@@ -145,34 +145,34 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       using (new Footprint(null, "tcode=", tcode, "server=", server, "serviceNo=", serviceNo, "systemId=", systemId, "client=", client,
         ", windowMode=", windowMode))
       {
-        IsEnabled();
-        HttpConnection c = _sapSession.Connection as HttpConnection;
+        CheckEnabled();
+        HttpConnection connection = _sapSession.Connection as HttpConnection;
         // Splits on the first '?' or space into at most two parts, so the rest stays whole. For
-        // example "SE38?p=1 x" gives tc "SE38" and opts "p=1 x". An empty tcode gives no parts,
-        // and tc then falls back to tcode itself.
-        string[] w = tcode.Split(new char[] { '?', ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
-        string tc = w.Length > 0 ? w[0] : tcode;
-        string opts = w.Length > 1 ? w[1] : "";
+        // example "SE38?p=1 x" gives transaction "SE38" and parameters "p=1 x". An empty tcode gives
+        // no parts, and transaction then falls back to tcode itself.
+        string[] tokens = tcode.Split(new char[] { '?', ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+        string transaction = tokens.Length > 0 ? tokens[0] : tcode;
+        string transactionParameters = tokens.Length > 1 ? tokens[1] : "";
         string url;
         // A server takes precedence over a client. serviceNo and systemId are used only on the
         // remote path, and a client alone builds a local URL for that client.
         if (!string.IsNullOrEmpty(server))
         {
-          url = URLTools.CreateNewRemoteUrl(c, server, serviceNo, systemId, client, tc, opts).Url;
+          url = URLTools.CreateNewRemoteUrl(connection, server, serviceNo, systemId, client, transaction, transactionParameters).Url;
         }
         else if (!string.IsNullOrEmpty(client))
-          url = URLTools.CreateNewUrl(c, client, tc, opts).Url;
+          url = URLTools.CreateNewUrl(connection, client, transaction, transactionParameters).Url;
         else
-          url = URLTools.CreateNewUrl(c, tc, opts).Url;
+          url = URLTools.CreateNewUrl(connection, transaction, transactionParameters).Url;
         LsapiNavMode navMode = LsapiNavMode.EXTERNAL;
         // The current page is replaced only for a normal open on a session that is not dirty. A
         // dirty session, or any other window mode, always opens externally.
         if (windowMode == EpcmNavMode.NORMALOPEN && !_sapSession.IsDirty())
           navMode = LsapiNavMode.REPLACE;
-        if (c != null)
+        if (connection != null)
         {
-          NavTargetResolvingRequest r = new NavTargetResolvingRequest(url, navMode, null, null, null, null, _sapSession, null, null, null, null, null, null);
-          c.ResolveAndNavigate(r);
+          NavTargetResolvingRequest request = new NavTargetResolvingRequest(url, navMode, null, null, null, null, _sapSession, null, null, null, null, null, null);
+          connection.ResolveAndNavigate(request);
         }
       }
     }
@@ -220,7 +220,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       }
       using (new Footprint())
       {
-        IsEnabled();
+        CheckEnabled();
         // An empty or "DefaultExternal" window name gets a unique name by appending the current
         // UTC ticks. For example, ticks 123 gives "WIDDefaultExternal123", so each such navigation
         // gets its own window.
@@ -228,21 +228,21 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
           targetWindow = "WID" + targetWindow + DateTime.UtcNow.Ticks;
         }
-        HttpConnection primaryC = HttpRuntimeUtil.ActivePrimaryConnection;
+        HttpConnection primaryConnection = HttpRuntimeUtil.ActivePrimaryConnection;
         // The post body is prepared differently depending on whether the active primary connection
         // is plain HTTP.
-        Postbody pb = GetJsPostBodyForDoNavigate(jsPostbodyObject, primaryC?.Type == ConnectionType.HTTP);
+        Postbody postBody = GetJsPostBodyForDoNavigate(jsPostbodyObject, primaryConnection?.Type == ConnectionType.HTTP);
         LsapiNavMode navMode = windowMode.ToLsapiNavMode();
         // On the index page session, an external navigation is turned into one in the current
         // window.
         if (_sapSession.Node.Id == "__INDEX_PAGE__" && navMode == LsapiNavMode.EXTERNAL)
           navMode = LsapiNavMode.CURRENT;
-        HttpConnection c = _sapSession.Connection as HttpConnection;
-        if (c != null)
+        HttpConnection connection = _sapSession.Connection as HttpConnection;
+        if (connection != null)
         {
-          NavTargetResolvingRequest r = new NavTargetResolvingRequest(target, navMode, null, saveToHistory, pb.AsStringQuery, "", _sapSession,
+          NavTargetResolvingRequest request = new NavTargetResolvingRequest(target, navMode, null, saveToHistory, postBody.AsStringQuery, "", _sapSession,
             windowTitle, windowFeatures, targetWindow, false, null, null);
-          c.ResolveAndNavigate(r);
+          connection.ResolveAndNavigate(request);
         }
       }
     }
@@ -296,16 +296,15 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
           try
           {
-            Node n = HttpRuntime.INSTANCE.GetFoundationEvents().GetFederatedVirtualRoot();
+            Node virtualRoot = HttpRuntime.INSTANCE.GetFoundationEvents().GetFederatedVirtualRoot();
             // The node is converted first and its children are filled in afterwards.
             // PopulateChildren needs the converted root.
-            root = await JsNode.ConvertToJsNode(n, 0, null, null,_scriptHandler,_scriptExecutor);
-            await JsNode.PopulateChildren(root, n, 0,_scriptHandler, _scriptExecutor);
+            root = await JsNode.ConvertToJsNode(virtualRoot, 0, null, null,_scriptHandler,_scriptExecutor);
+            await JsNode.PopulateChildren(root, virtualRoot, 0,_scriptHandler, _scriptExecutor);
             JsObj retVal = root;
             if (toJson)
             {
-              var r = JsonConverter.ConvertObjectToJson(root);
-              retVal = r;
+              retVal = JsonConverter.ConvertObjectToJson(root);
             }
             AsyncHelper.InvokeCallback(success, new JsObj[] { retVal },_scriptHandler,_scriptExecutor); // give to js
           }
@@ -583,13 +582,12 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       // here as an AggregateException.
       Task<JsNode> result = System.Threading.Tasks.Task.Run(async () =>
       {
-        Node n = await HttpRuntime.INSTANCE.GetFoundationEvents().FindNodeById(id);
-        if (n == null)
+        Node node = await HttpRuntime.INSTANCE.GetFoundationEvents().FindNodeById(id);
+        if (node == null)
           return null;
 
         // The node display name is passed through so the converted node keeps it.
-        JsNode jsNode = await JsNode.ConvertToJsNode(n, 0, null, n.DisplayName,_scriptHandler, _scriptExecutor);
-        return jsNode;
+        return await JsNode.ConvertToJsNode(node, 0, null, node.DisplayName,_scriptHandler, _scriptExecutor);
       } );
       result.Wait();
       return result.Result;
@@ -624,8 +622,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
               // requested.
               if (jsNode!=null)
               {
-                var r = JsonConverter.ConvertObjectToJson(jsNode);
-                retVal = r;
+                retVal = JsonConverter.ConvertObjectToJson(jsNode);
               }
             }
             AsyncHelper.InvokeCallback(success, new JsObj[] { retVal },_scriptHandler, _scriptExecutor);
@@ -664,13 +661,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       // Only the two known ids are answered. Any other id, including null, gives null.
       if (id == _USERINFO_)
       {
-        JsSystemInfo info = new JsSystemInfo();
-        return info.getUserInfo();
+        return new JsSystemInfo().getUserInfo();
       }
       else if (id == _CONFIGURATION_)
       {
-        JsSystemInfo info = new JsSystemInfo();
-        return info.getConfiguration();
+        return new JsSystemInfo().getConfiguration();
       }
       else
         return null;
@@ -717,11 +712,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       get
       {
         // This flag is static, so it gates every ShellApi instance together.
-        return __enabled;
+        return _enabled;
       }
       set
       {
-        __enabled = value;
+        _enabled = value;
       }
     }
 
@@ -739,11 +734,11 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
     /// is thrown.
     /// </summary>
     [ComVisible(false)]
-    private static void IsEnabled()
+    private static void CheckEnabled()
     {
       // Public methods call this before doing work, so script sees an UnauthorizedAccessException
       // when access is turned off.
-      if (__enabled)
+      if (_enabled)
       {
         return;
       }
@@ -772,9 +767,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       get
       {
         // No active primary connection means there is no URL, and null is logged instead.
-        HttpConnection c = HttpRuntimeUtil.ActivePrimaryConnection;
-        if (c != null)
-          return c.Url;
+        HttpConnection connection = HttpRuntimeUtil.ActivePrimaryConnection;
+        if (connection != null)
+          return connection.Url;
         else
           return null;
       }
@@ -798,21 +793,19 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       // For JSON the list is serialized directly, so no script array is created.
       if (toJson)
       {
-        var v = JsonConverter.ConvertObjectToJson(list);
-        return v;
+        return JsonConverter.ConvertObjectToJson(list);
       }
       else
       {
         using (new Footprint(null, "[", list.Count, "]"))
         {
           // The script array is built from a plain object array copied from the node list.
-          JsObj[] l = new JsObj[list.Count];
+          JsObj[] items = new JsObj[list.Count];
           for (int i = 0; i < list.Count; i++)
           {
-            l[i] = list[i];
+            items[i] = list[i];
           }
-          JsObj jsArray = JsHelper.CreateJsArray(l,_scriptHandler);
-          return jsArray;
+          return JsHelper.CreateJsArray(items,_scriptHandler);
         }
       }
     }
@@ -828,18 +821,17 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
       if (toJson)
         return JsonConverter.ConvertObjectToJson(list);
       using (new Footprint(null, "[", list.Count, "]")) {
-        JsObj[] l = new JsObj[list.Count];
+        JsObj[] items = new JsObj[list.Count];
         for (int i = 0; i < list.Count; i++) {
-          l[i] = list[i];
+          items[i] = list[i];
         }
-        JsObj jsArray = JsHelper.CreateJsArray(l,_scriptHandler);
-        return jsArray;
+        return JsHelper.CreateJsArray(items,_scriptHandler);
       }
     }
 
     #region performance measurement
 
-    private void StartPerformanceMeasurment(PerformanceMeasurement.MeasurementScenario scenario, params object[] args)
+    private void StartPerformanceMeasurement(PerformanceMeasurement.MeasurementScenario scenario, params object[] args)
     {
       var kpiBits = new PerformanceKpiBits();
       // The KPI bits select end-to-end response time and CPU/memory changes before the measurement

@@ -22,7 +22,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         #region VARIABLES
 
         [System.Runtime.InteropServices.ComVisible(false)]
-        private com.sap.nw.nwbc.httpruntime.windowexternal.implementation.MainEpcmApi _mainEpcm;
+        private MainEpcmApi _mainEpcm;
 
         #endregion //VARIABLES
 
@@ -46,7 +46,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         }
 
         [System.Runtime.InteropServices.ComVisible(false)]
-        public void SetMainEpcm(com.sap.nw.nwbc.httpruntime.windowexternal.implementation.MainEpcmApi outer)
+        public void SetMainEpcm(MainEpcmApi mainEpcm)
         {
             // The panel unregisters from the previous main before switching, so the old main no
             // longer targets this panel. Passing null just detaches.
@@ -54,7 +54,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             {
                 _mainEpcm.UnregisterEventTarget(this);
             }
-            _mainEpcm = outer;
+            _mainEpcm = mainEpcm;
             if (_mainEpcm != null)
             {
                 _mainEpcm.RegisterEventTarget(this);
@@ -119,9 +119,9 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         [System.Runtime.InteropServices.ComVisible(false)]
         public void RaiseEventInSidepanel(String nameSpace, String name, Object parameters, ref Object pReturnResult)
         {
-            // This is raised only in this panel, with no sourceId and with both the forced and
-            // injectWebguiPath flags off.
-            InternalRaiseEvent(nameSpace, name, parameters, null, ref pReturnResult, false /* forced*/, false /*injectWebguiPath*/);
+            // This is raised only in this panel, with no sourceId and with both the outer-target
+            // dispatch and the child-to-parents namespace check off.
+            InternalRaiseEvent(nameSpace, name, parameters, null, ref pReturnResult, false /* dispatchToOuterEventTargets*/, false /*bChildToParentsNamespaceCheck*/);
         }
 
         #endregion
@@ -136,7 +136,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
             RaiseEventInSidepanel(nameSpace, name, parameters, ref pReturnResult);
             if (_mainEpcm != null)
             {
-                _mainEpcm.InternalRaiseEvent(nameSpace, name, parameters, null/* sourceId*/, ref pReturnResult, false /* forced*/, false /*injectWebguiPath*/);
+                _mainEpcm.InternalRaiseEvent(nameSpace, name, parameters, null/* sourceId*/, ref pReturnResult, false /* dispatchToOuterEventTargets*/, false /*bChildToParentsNamespaceCheck*/);
             }
         }
 
@@ -173,8 +173,7 @@ namespace com.sap.nw.nwbc.httpruntime.windowexternal.implementation
         {
             // For example, "SidepanelEpcmApi#3=>" followed by the main's ToString, or nothing
             // after the arrow when no main is attached.
-            String toString = "SidepanelEpcmApi#" + _instanceNumber + "=>" + _mainEpcm;
-            return toString;
+            return "SidepanelEpcmApi#" + _instanceNumber + "=>" + _mainEpcm;
         }
 
     }
