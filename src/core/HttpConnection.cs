@@ -420,28 +420,28 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 if (!Type.Equals(ConnectionType.CCMS) && !Type.Equals(ConnectionType.CRM_CCA))
                 {
                     // Start empty and wait for events to come in
-                    UI.Thread.BeginRun(delegate(TaskState e, Object[] n)
+                    UI.Thread.BeginRun(delegate(TaskState state, Object[] args)
                     {
                         if (GetLoginScreen != null)
                         {
                             // Retrieve login screen from backend
                             iLoginScreen = GetLoginScreen(this);
-                            iLoginScreen.OnLoginEnded += delegate(object s, LoginEventArgs x)
+                            iLoginScreen.OnLoginEnded += delegate(object sender, LoginEventArgs e)
                             {
                                 loginScreen_OnLoginEnded(iLoginScreen, loginScreenClosed);
                             };
-                            iLoginScreen.Closed += delegate(object y, EventArgs ar)
+                            iLoginScreen.Closed += delegate(object sender, EventArgs e)
                             {
                                 loginScreen_Closed(loginScreenClosed);
                             };
 
                             ILoginControl loginControl = iLoginScreen.GetLoginControl();
 
-                            loginControl.OnLoggedIn += delegate(object @as, EventArgs at)
+                            loginControl.OnLoggedIn += delegate(object sender, EventArgs e)
                             {
                                 loginScreen_OnLoggedIn(iLoginScreen);
                             };
-                            loginControl.OnLoginReadyToUse += delegate(object by, EventArgs ct)
+                            loginControl.OnLoginReadyToUse += delegate(object sender, EventArgs e)
                             {
                                 loginScreen_OnLoginReadToUse(iLoginScreen);
                             };
@@ -636,11 +636,11 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 {
                     ILoginUi loginScreen = GetLoginScreen(this);
                     ILoginControl loginControl = loginScreen.GetLoginControl();
-                    loginControl.OnLoggedIn += delegate(object s, EventArgs x)
+                    loginControl.OnLoggedIn += delegate(object sender, EventArgs e)
                     {
                         loginScreen2nd_OnLoggedIn(loginScreen);
                     };
-                    loginControl.OnLoginReadyToUse += delegate(object s, EventArgs x)
+                    loginControl.OnLoginReadyToUse += delegate(object sender, EventArgs e)
                     {
                         loginScreen2nd_OnLoginReadToUse(loginScreen, uriBase, client, system);
                     };
