@@ -443,7 +443,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                             };
                             loginControl.OnLoginReadyToUse += delegate(object sender, EventArgs e)
                             {
-                                loginScreen_OnLoginReadToUse(iLoginScreen);
+                                loginScreen_OnLoginReadyToUse(iLoginScreen);
                             };
 
                             iLoginScreen.CreateBrowser();
@@ -572,7 +572,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
         }
 
         // Starts the logon once the login control is ready to use
-        private void loginScreen_OnLoginReadToUse(ILoginUi loginScreen)
+        private void loginScreen_OnLoginReadyToUse(ILoginUi loginScreen)
         {
             using (new Footprint("LoginControl.OnLoginReadyToUse"))
             {
@@ -642,7 +642,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     };
                     loginControl.OnLoginReadyToUse += delegate(object sender, EventArgs e)
                     {
-                        loginScreen2nd_OnLoginReadToUse(loginScreen, uriBase, client, system);
+                        loginScreen2nd_OnLoginReadyToUse(loginScreen, uriBase, client, system);
                     };
 
                     loginScreen.CreateBrowser();
@@ -656,7 +656,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
             }
         }
 
-        private void loginScreen2nd_OnLoginReadToUse(ILoginUi loginScreen, Uri uriBase, string client, string system)
+        private void loginScreen2nd_OnLoginReadyToUse(ILoginUi loginScreen, Uri uriBase, string client, string system)
         {
             using (new Footprint())
             {
