@@ -287,7 +287,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
             // The Uri constructor throws for a relative or malformed URL, and that happens before
             // anything is registered.
             Uri uri = new Uri(url);
-            LandscapeService ls = FindOrCreateTempLandscapeService(uri, user, language, abapClient, type, systemId);
+            LandscapeService ls = CreateTempLandscapeService(uri, user, language, abapClient, type, systemId);
             SubConnection newSubConnection = new SubConnection(this, ls);
             // The sub-connection is registered in two places: this runtime's list and
             // RuntimeUtil.SubConnections.
@@ -348,7 +348,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
             // _connectionsFromConfig is not null when the add below uses it; it runs before the
             // service joins the landscape, else the load would list it a second time.
             Connections.GetHashCode();
-            LandscapeService ls = FindOrCreateTempLandscapeService(uri, user, language, abapClient, type);
+            LandscapeService ls = CreateTempLandscapeService(uri, user, language, abapClient, type);
             // The temporary service is added to the local landscape and saved there, not only kept
             // in memory.
             LandscapeLocal.Instance.AddService(ls);
@@ -385,10 +385,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 _connectionsFromConfig.Add(connection);
         }
 
-        /// <summary>
-        /// Despite the name, this never looks anything up. Each call builds a new service object.
-        /// </summary>
-        private static LandscapeService FindOrCreateTempLandscapeService(Uri uri, String user,
+        private static LandscapeService CreateTempLandscapeService(Uri uri, String user,
                 String language, String abapClient, ConnectionType type, String systemId = null)
         {
             // Authority includes the port when it is not the default, for example "host:8443". It
