@@ -516,9 +516,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 // disabled.
                 if (SaveLogonUserInConfig(ref logonUser))
                 {
-                    var invariantLandscapeService = LandscapeService as LandscapeServiceNwbc;
-                    if (invariantLandscapeService != null)
-                        invariantLandscapeService.User = logonUser;
+                    var nwbcService = LandscapeService as LandscapeServiceNwbc;
+                    if (nwbcService != null)
+                        nwbcService.User = logonUser;
 
                     if (LandscapeService != null && LandscapeService.GUID.IsSet())
                     {
@@ -547,9 +547,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
         {
             string currentLogonUser = null;
 
-            LandscapeServiceNwbc invariantLandscapeService = LandscapeService as LandscapeServiceNwbc;
-            if (invariantLandscapeService != null)
-                currentLogonUser = Settings.INSTANCE.Fetch(invariantLandscapeService.GUID, "", Settings.ConnectionUsers);
+            LandscapeServiceNwbc nwbcService = LandscapeService as LandscapeServiceNwbc;
+            if (nwbcService != null)
+                currentLogonUser = Settings.INSTANCE.Fetch(nwbcService.GUID, "", Settings.ConnectionUsers);
 
             // Memorizing the user is allowed only when the reset-user-and-password option is
             // false. A missing configuration also disallows it.
@@ -710,14 +710,14 @@ namespace com.sap.nw.nwbc.httpruntime.core
                         // new URL always has a host.
                         url += !string.IsNullOrEmpty(redirectURI.Authority) ? redirectURI.Authority : redirectURI.DnsSafeHost + ":" + redirectURI.Port;
 
-                        foreach (string str in redirectURI.Segments)
+                        foreach (string segment in redirectURI.Segments)
                         {
-                            if (str == "TicketIssuer")
+                            if (segment == "TicketIssuer")
                             {
                                 break;
                             }
 
-                            url += str;
+                            url += segment;
                         }
                         Log.Verbose("Setting a new Connection URL to '" + url + "'");
                         Url = url;
@@ -1149,9 +1149,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
 
                     bool matchingSection = false;
 
-                    foreach (var lineTmp in lines)
+                    foreach (var rawLine in lines)
                     {
-                        var line = lineTmp.Trim();
+                        var line = rawLine.Trim();
 
                         if (line.StartsWith("["))
                         {
@@ -2062,8 +2062,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
                             break;
                         }
 
-                        var uriTmp = new Uri(host);
-                        value = uriTmp.Port + "";
+                        var uriForPort = new Uri(host);
+                        value = uriForPort.Port + "";
                         break;
                     case SystemInfoParamT.Scheme:
                         if (!host.IsSet())
@@ -2071,8 +2071,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
                             break;
                         }
 
-                        var uriTmp2 = new Uri(host);
-                        value = uriTmp2.Scheme + "";
+                        var uriForScheme = new Uri(host);
+                        value = uriForScheme.Scheme + "";
                         break;
                     case SystemInfoParamT.LastModified:
                         value = SystemInfo?.Configuration?.SystemAliasLastModified;
