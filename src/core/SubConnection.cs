@@ -60,11 +60,11 @@ namespace com.sap.nw.nwbc.httpruntime.core
                if (_lastScheduledTasksAfterSystemInfoIsLoaded == null)
                {
                         _lastScheduledTasksAfterSystemInfoIsLoaded =
-                            _executeAfterSystemInfoIsLoaded.ContinueWith((previuosTask) => action());
+                            _executeAfterSystemInfoIsLoaded.ContinueWith((previousTask) => action());
                }
                else
                {
-                        _lastScheduledTasksAfterSystemInfoIsLoaded = _lastScheduledTasksAfterSystemInfoIsLoaded.ContinueWith((previuosTask) => action());
+                        _lastScheduledTasksAfterSystemInfoIsLoaded = _lastScheduledTasksAfterSystemInfoIsLoaded.ContinueWith((previousTask) => action());
                }
             }
         }
@@ -212,8 +212,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 string remoteBaseUrl = SystemInfo.Configuration.FullBaseUrl;
                 // Makes sure exactly one slash joins the base URL and the API path.
                 if (!remoteBaseUrl.EndsWith("/")) remoteBaseUrl += "/";
-                string remoteClient = "~api/get_gui_tags4screen?sap-client=" + SystemInfo.UserInfo.Client;
-				string serviceUrl = remoteBaseUrl + remoteClient;
+                string servicePath = "~api/get_gui_tags4screen?sap-client=" + SystemInfo.UserInfo.Client;
+				string serviceUrl = remoteBaseUrl + servicePath;
                 URLTools.AddNwbcContext(ref serviceUrl, null);
                 response = await WebUtil.RequestTagInfo(programName, null, serviceUrl, this);
 			}
