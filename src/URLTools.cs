@@ -105,9 +105,9 @@ public class URLTools
 
         if (values != null)
         {
-            foreach (string s in values)
+            foreach (string value in values)
             {
-                var itemToReplace = paramName + "=" + s;
+                var itemToReplace = paramName + "=" + value;
 
                 var indexItemToReplace = url.IndexOf(itemToReplace, StringComparison.CurrentCultureIgnoreCase);
 
@@ -123,13 +123,13 @@ public class URLTools
                     int urlSubStringIndex = hashIndex > 0 ? hashIndex : url.Length;
 
                     // Comparing indexItemToReplace length with url length after skipping url part.
-                    bool isHashExist = indexItemToReplace + itemToReplace.Length == url.Length - (url.Length - urlSubStringIndex);
+                    bool isLastParam = indexItemToReplace + itemToReplace.Length == url.Length - (url.Length - urlSubStringIndex);
 
                     var preceedingCharBeforeParam = url[indexItemToReplace - 1];
 
                     // The first parameter after "?" is removed together with its trailing "&" so
                     // "?" stays; otherwise its leading separator ("&" or "?") is removed with it.
-                    if (preceedingCharBeforeParam == '?' && !isHashExist)
+                    if (preceedingCharBeforeParam == '?' && !isLastParam)
                         url = Regex.Replace(url, Regex.Escape(itemToReplace + "&"), string.Empty, RegexOptions.IgnoreCase);
                     else
                         url = Regex.Replace(url, Regex.Escape(preceedingCharBeforeParam + itemToReplace), string.Empty, RegexOptions.IgnoreCase);
@@ -438,9 +438,9 @@ public class URLTools
         var toModify = url.Substring(start + 1, end - start - 1);
         var toModifyDecoded = ConvertUtils.Base64Decode(toModify);
 
-        var e = GenerateESID();
+        var esid = GenerateESID();
 
-        toModifyDecoded = UpdateManglingParam(toModifyDecoded, "e", e);
+        toModifyDecoded = UpdateManglingParam(toModifyDecoded, "e", esid);
         // A null theme keeps the existing "t" value; only the ESID is always replaced.
         if (theme != null)
             toModifyDecoded = UpdateManglingParam(toModifyDecoded, "t", theme);
@@ -502,8 +502,8 @@ public class URLTools
 
         AddManglingParam(ref toInsert, "c", connection.Client);
         AddManglingParam(ref toInsert, "l", connection.Language);
-        var e = GenerateESID();
-        AddManglingParam(ref toInsert, "e", e);
+        var esid = GenerateESID();
+        AddManglingParam(ref toInsert, "e", esid);
         AddManglingParam(ref toInsert, "w", "nwbc");
 
         var base64ToInsert = ConvertUtils.Base64Encode(toInsert);
@@ -549,14 +549,14 @@ public class URLTools
     internal static void AppendEpVersion(ref string url)
     {
         bool hadTrailingHash = url.EndsWith("#");
-        var e = GenerateESID();
-        Log.Debug("Created new ESID: ", e);
+        var esid = GenerateESID();
+        Log.Debug("Created new ESID: ", esid);
 
         // An ESID already in the URL is kept so the session stays the same; only its timestamps
         // are refreshed.
         if (url.IndexOf(EP_ESID_PARAMETER + "=") < 0)
         {
-            string append = ";" + EP_ESID_PARAMETER + "=" + e;
+            string append = ";" + EP_ESID_PARAMETER + "=" + esid;
             var stamp = GetTimestamp();
             append += "?" + EpTimestampParameter + "=" + stamp + "&" + WdTimestampParameter + "=" + stamp;
             // The ESID is inserted as a matrix parameter before the query, so an existing query is
