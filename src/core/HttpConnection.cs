@@ -1053,7 +1053,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
         /// Links are cached by id. Later calls with the same id return the first Link and ignore
         /// the new arguments.
         /// </summary>
-        public Link GetLinkCollection(String id, String displayName, String url,
+        public Link GetOrAddLink(String id, String displayName, String url,
                                        CanvasAppType canvAppType, NavigationNode child, String parentId)
         {
             // Return the balue if it's already existing
