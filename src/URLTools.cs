@@ -39,7 +39,7 @@ public class URLTools
         // Local time formatted as yyyyMMddHHmmssfff, 17 digits. Example: 2:05:09.007 PM on 3 Jan
         // 2000 gives "20000103140509007".
         var now = DateTime.Now;
-        var timestamp = String.Format(
+        return String.Format(
             "{0}{1}{2}{3}{4}{5}{6}",
             now.Year.ToString("D4"),
             now.Month.ToString("D2"),
@@ -49,8 +49,6 @@ public class URLTools
             now.Second.ToString("D2"),
             now.Millisecond.ToString("D3")
         );
-
-        return timestamp;
     }
 
     private static void UpdateURLParameter(ref string url, string param, string value)
@@ -160,11 +158,9 @@ public class URLTools
         var settings = SapguiEnvironment.CurrentAccSettings();
         var theme = SapguiUrl.ThemeFromString(settings.Theme);
 
-        var rc = new SapguiUrl(protocol, host, httpPort, webGuiPath,
+        return new SapguiUrl(protocol, host, httpPort, webGuiPath,
             client, language, "", systemId, serviceNo, 
             transaction, decodedParams, theme);
-
-        return rc;
     }
 
     public static SapguiUrl CreateNewRemoteUrl(HttpConnection conn, string host, string serviceNo, string systemId,
@@ -616,8 +612,7 @@ public class URLTools
         // connection ESID, then a dash, then 23 characters of a fresh Guid, so every call yields a
         // new value sharing the connection prefix.
         var seed = connESID.Substring(0, 24) + "-" + Guid.NewGuid().ToString();
-        var esid = seed.Substring(0, 48);
-        return esid;
+        return seed.Substring(0, 48);
     }
 
     public static void UpdateTimestamps(ref string url)

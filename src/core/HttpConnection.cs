@@ -377,8 +377,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
             using (new Footprint("Connect, sncssoMode=", sncssoMode))
             {
                 SncSsoMode = sncssoMode;
-                var task = Connect(windowId);
-                return task;
+                return Connect(windowId);
             }
         }
 
@@ -1543,9 +1542,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 if (!await ResolvingNeeded(requestData, context.Node.CanvAppType))
                     return null;
 
-                NavigationContext result = await Root.Resolve(context, requestData);
-
-                return result;
+                return await Root.Resolve(context, requestData);
             }
         }
 
