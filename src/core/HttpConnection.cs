@@ -2069,7 +2069,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                         }
 
                         var uriForScheme = new Uri(host);
-                        value = uriForScheme.Scheme + "";
+                        value = uriForScheme.Scheme;
                         break;
                     case SystemInfoParamT.LastModified:
                         value = SystemInfo?.Configuration?.SystemAliasLastModified;
