@@ -39,12 +39,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
     [ClassInterface(ClassInterfaceType.None)]
     public class HttpConnection : PrimaryConnection, ISapGuiSso2
     {
-        /// <summary>
-        ///
-        /// CONSTRUCTORS
-        ///
-        /// </summary>
-
         #region CONSTRUCTORS
 
         private String _url;
@@ -125,8 +119,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
             get
             {
                 string saplogonDescr = (LandscapeService is LandscapeServiceNwbc) ? ((LandscapeServiceNwbc)LandscapeService).SaplogonDescr : null;
-                // IsSet is called on a value that may be null, so it is assumed to be an extension
-                // method that accepts null.
                 if (saplogonDescr.IsSet())
                 {
                     SapLogonSystemDescription description = new SapLogonSystemDescription(saplogonDescr, "");
@@ -464,7 +456,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     String errorDetails = Status.Details;
 
                     // The state after the dialog decides success: OnLoggedIn runs BaseConnect,
-                    // which is expected to set the status to Online.
+                    // which sets the status to Online.
                     if (!errorDetails.IsSet())
                         errorDetails = errorDetails.IsSet() ? errorDetails : Translation.Get(NwbcTextID.SH_LOGON_FAILED_REASON_UNKNOWN);
 
