@@ -344,10 +344,10 @@ namespace com.sap.nw.nwbc.httpruntime.core
 
         public Connection CreateTemporaryConnection(Uri uri, String user, String language, String abapClient, ConnectionType type)
         {
-            // Reading Connections runs the lazy load and the post-reset reload, so
-            // _connectionsFromConfig is not null when the add below uses it; it runs before the
-            // service joins the landscape, else the load would list it a second time.
-            Connections.GetHashCode();
+            // The lazy load and the post-reset reload run first, so _connectionsFromConfig is not
+            // null when the add below uses it; they run before the service joins the landscape,
+            // else the load would list it a second time.
+            InitializeConnectionsFromConfig();
             LandscapeService ls = CreateTempLandscapeService(uri, user, language, abapClient, type);
             // The temporary service is added to the local landscape and saved there, not only kept
             // in memory.
