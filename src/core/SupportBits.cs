@@ -110,15 +110,15 @@ namespace com.sap.nw.nwbc.httpruntime.core
 
 		/// <summary>
 		/// This is a convenience method.
-		/// A different way to call is: sb1.Join(sb2)
+		/// A different way to call is: supportBits.Join(joinBits)
 		/// Method joins this instance of SupportBits with the value passed in
 		/// </summary>
-		/// <param name="sb1">instance of supportbits</param>
-		/// <param name="sb2">new supportBits</param>
+		/// <param name="supportBits">instance of supportbits</param>
+		/// <param name="joinBits">new supportBits</param>
 		/// <returns>new instance of SupportBits</returns>
-		public static SupportBits Join(SupportBits sb1, SupportBits sb2)
+		public static SupportBits Join(SupportBits supportBits, SupportBits joinBits)
 		{
-			return sb1.Join(sb2);
+			return supportBits.Join(joinBits);
 		}
 
 		public void And(SupportBits sb)
@@ -133,12 +133,12 @@ namespace com.sap.nw.nwbc.httpruntime.core
         /// </summary>
         public SupportBits Join(SupportBits joinBits)
         {
-            SupportBits sb = new SupportBits();
+            SupportBits joined = new SupportBits();
 
-            sb._supportBits = (System.Collections.BitArray) _supportBits.Clone();
-            sb.And(joinBits);
+            joined._supportBits = (System.Collections.BitArray) _supportBits.Clone();
+            joined.And(joinBits);
 
-            return sb;
+            return joined;
         }
 
         public override string ToString()
