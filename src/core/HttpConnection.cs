@@ -584,7 +584,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 // BaseConnect must finish before the dialog closes, because Connect checks the
                 // online state as soon as it resumes.
                 await BaseConnect();
-                var loginControl = loginScreen.GetLoginControl();
                 HttpRuntime.INSTANCE.GetFoundationEvents().LoadRecents();
                 loginScreen.Close();
             }
