@@ -118,9 +118,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 // that list is null.
                 Connection lastused = HttpRuntimeUtil.GetLastUsedActiveConnection(_connectionsFromConfig);
                 String guid = (lastused != null && lastused.LandscapeService != null) ? lastused.LandscapeService.GUID : null;
-                // A missing connection or missing status gives state 0. Every other connection
-                // also starts at 0.
-                ConnectionState state = (lastused != null && lastused.Status != null) ? lastused.Status.State : 0;
+                // A missing connection or missing status gives state Unset. Every other connection
+                // also starts Unset.
+                ConnectionState state = (lastused != null && lastused.Status != null) ? lastused.Status.State : ConnectionState.Unset;
 
                 List<Connection> connections = new List<Connection>();
 
@@ -133,8 +133,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
 
                     // Only the entry whose GUID matches the last used one keeps its state. With no
                     // last used connection the GUID is null, Equals returns false, and all entries
-                    // start at 0.
-                    ConnectionState initState = loadedSystem.GUID.Equals(guid) ? state : 0;
+                    // start Unset.
+                    ConnectionState initState = loadedSystem.GUID.Equals(guid) ? state : ConnectionState.Unset;
                     HttpConnection c = new HttpConnection(this,
                         initState, loadedSystem.Type.ToConnectionType(), loadedSystem);
                     connections.Add(c);
@@ -147,7 +147,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 {
                     if (!loadedSystem.Name.IsSet()) continue;
 
-                    ConnectionState initState = loadedSystem.GUID.Equals(guid) ? state : 0;
+                    ConnectionState initState = loadedSystem.GUID.Equals(guid) ? state : ConnectionState.Unset;
                     FioriConnection c = new FioriConnection(this,
                         initState, ConnectionType.FIORI, loadedSystem);
                     connections.Add(c);
@@ -224,7 +224,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 {
                     if (service is LandscapeServiceFiori)
                     {
-                        connection = new FioriConnection(this, 0, ConnectionType.FIORI, service);
+                        connection = new FioriConnection(this, ConnectionState.Unset, ConnectionType.FIORI, service);
                     }
                     else
                     {
@@ -232,7 +232,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                         // property becomes WD.
                         CfgProperty property = service.GetPropertyById(CfgEnums.CONNECTION_TYPE);
 
-                        connection = new HttpConnection(this, 0,
+                        connection = new HttpConnection(this, ConnectionState.Unset,
                             NwbcConnectionTypeID.CLASSIC.Equals(property.ValueId) ?
                                 ConnectionType.ABAP : ConnectionType.WD, service);
                     }
@@ -265,8 +265,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     // produces a FioriConnection even when the service is an NWBC entry.
                     ConnectionType type = typeId.ToConnectionType();
                     HttpConnection connection = (type == ConnectionType.FIORI) ?
-                        new FioriConnection(this, 0, type, service)
-                        : new HttpConnection(this, 0, type, service);
+                        new FioriConnection(this, ConnectionState.Unset, type, service)
+                        : new HttpConnection(this, ConnectionState.Unset, type, service);
                     _connectionsFromConfig.Add(connection);
                 }
                 else // areas that have cached the entry must now update to display the new name
