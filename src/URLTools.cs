@@ -39,7 +39,7 @@ public class URLTools
         // Local time formatted as yyyyMMddHHmmssfff, 17 digits. Example: 2:05:09.007 PM on 3 Jan
         // 2000 gives "20000103140509007".
         var now = DateTime.Now;
-        var timestamp = String.Format(
+        return String.Format(
             "{0}{1}{2}{3}{4}{5}{6}",
             now.Year.ToString("D4"),
             now.Month.ToString("D2"),
@@ -49,8 +49,6 @@ public class URLTools
             now.Second.ToString("D2"),
             now.Millisecond.ToString("D3")
         );
-
-        return timestamp;
     }
 
     private static void UpdateURLParameter(ref string url, string param, string value)
@@ -105,9 +103,9 @@ public class URLTools
 
         if (values != null)
         {
-            foreach (string s in values)
+            foreach (string value in values)
             {
-                var itemToReplace = paramName + "=" + s;
+                var itemToReplace = paramName + "=" + value;
 
                 var indexItemToReplace = url.IndexOf(itemToReplace, StringComparison.CurrentCultureIgnoreCase);
 
@@ -123,13 +121,13 @@ public class URLTools
                     int urlSubStringIndex = hashIndex > 0 ? hashIndex : url.Length;
 
                     // Comparing indexItemToReplace length with url length after skipping url part.
-                    bool isHashExist = indexItemToReplace + itemToReplace.Length == url.Length - (url.Length - urlSubStringIndex);
+                    bool isLastParam = indexItemToReplace + itemToReplace.Length == url.Length - (url.Length - urlSubStringIndex);
 
                     var preceedingCharBeforeParam = url[indexItemToReplace - 1];
 
                     // The first parameter after "?" is removed together with its trailing "&" so
                     // "?" stays; otherwise its leading separator ("&" or "?") is removed with it.
-                    if (preceedingCharBeforeParam == '?' && !isHashExist)
+                    if (preceedingCharBeforeParam == '?' && !isLastParam)
                         url = Regex.Replace(url, Regex.Escape(itemToReplace + "&"), string.Empty, RegexOptions.IgnoreCase);
                     else
                         url = Regex.Replace(url, Regex.Escape(preceedingCharBeforeParam + itemToReplace), string.Empty, RegexOptions.IgnoreCase);
@@ -160,11 +158,9 @@ public class URLTools
         var settings = SapguiEnvironment.CurrentAccSettings();
         var theme = SapguiUrl.ThemeFromString(settings.Theme);
 
-        var rc = new SapguiUrl(protocol, host, httpPort, webGuiPath,
+        return new SapguiUrl(protocol, host, httpPort, webGuiPath,
             client, language, "", systemId, serviceNo, 
             transaction, decodedParams, theme);
-
-        return rc;
     }
 
     public static SapguiUrl CreateNewRemoteUrl(HttpConnection conn, string host, string serviceNo, string systemId,
@@ -438,9 +434,9 @@ public class URLTools
         var toModify = url.Substring(start + 1, end - start - 1);
         var toModifyDecoded = ConvertUtils.Base64Decode(toModify);
 
-        var e = GenerateESID();
+        var esid = GenerateESID();
 
-        toModifyDecoded = UpdateManglingParam(toModifyDecoded, "e", e);
+        toModifyDecoded = UpdateManglingParam(toModifyDecoded, "e", esid);
         // A null theme keeps the existing "t" value; only the ESID is always replaced.
         if (theme != null)
             toModifyDecoded = UpdateManglingParam(toModifyDecoded, "t", theme);
@@ -502,8 +498,8 @@ public class URLTools
 
         AddManglingParam(ref toInsert, "c", connection.Client);
         AddManglingParam(ref toInsert, "l", connection.Language);
-        var e = GenerateESID();
-        AddManglingParam(ref toInsert, "e", e);
+        var esid = GenerateESID();
+        AddManglingParam(ref toInsert, "e", esid);
         AddManglingParam(ref toInsert, "w", "nwbc");
 
         var base64ToInsert = ConvertUtils.Base64Encode(toInsert);
@@ -549,14 +545,14 @@ public class URLTools
     internal static void AppendEpVersion(ref string url)
     {
         bool hadTrailingHash = url.EndsWith("#");
-        var e = GenerateESID();
-        Log.Debug("Created new ESID: ", e);
+        var esid = GenerateESID();
+        Log.Debug("Created new ESID: ", esid);
 
         // An ESID already in the URL is kept so the session stays the same; only its timestamps
         // are refreshed.
         if (url.IndexOf(EP_ESID_PARAMETER + "=") < 0)
         {
-            string append = ";" + EP_ESID_PARAMETER + "=" + e;
+            string append = ";" + EP_ESID_PARAMETER + "=" + esid;
             var stamp = GetTimestamp();
             append += "?" + EpTimestampParameter + "=" + stamp + "&" + WdTimestampParameter + "=" + stamp;
             // The ESID is inserted as a matrix parameter before the query, so an existing query is
@@ -616,8 +612,7 @@ public class URLTools
         // connection ESID, then a dash, then 23 characters of a fresh Guid, so every call yields a
         // new value sharing the connection prefix.
         var seed = connESID.Substring(0, 24) + "-" + Guid.NewGuid().ToString();
-        var esid = seed.Substring(0, 48);
-        return esid;
+        return seed.Substring(0, 48);
     }
 
     public static void UpdateTimestamps(ref string url)

@@ -39,12 +39,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
     [ClassInterface(ClassInterfaceType.None)]
     public class HttpConnection : PrimaryConnection, ISapGuiSso2
     {
-        /// <summary>
-        ///
-        /// CONSTRUCTORS
-        ///
-        /// </summary>
-
         #region CONSTRUCTORS
 
         private String _url;
@@ -125,8 +119,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
             get
             {
                 string saplogonDescr = (LandscapeService is LandscapeServiceNwbc) ? ((LandscapeServiceNwbc)LandscapeService).SaplogonDescr : null;
-                // IsSet is called on a value that may be null, so it is assumed to be an extension
-                // method that accepts null.
                 if (saplogonDescr.IsSet())
                 {
                     SapLogonSystemDescription description = new SapLogonSystemDescription(saplogonDescr, "");
@@ -377,8 +369,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
             using (new Footprint("Connect, sncssoMode=", sncssoMode))
             {
                 SncSsoMode = sncssoMode;
-                var task = Connect(windowId);
-                return task;
+                return Connect(windowId);
             }
         }
 
@@ -420,30 +411,30 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 if (!Type.Equals(ConnectionType.CCMS) && !Type.Equals(ConnectionType.CRM_CCA))
                 {
                     // Start empty and wait for events to come in
-                    UI.Thread.BeginRun(delegate(TaskState e, Object[] n)
+                    UI.Thread.BeginRun(delegate(TaskState state, Object[] args)
                     {
                         if (GetLoginScreen != null)
                         {
                             // Retrieve login screen from backend
                             iLoginScreen = GetLoginScreen(this);
-                            iLoginScreen.OnLoginEnded += delegate(object s, LoginEventArgs x)
+                            iLoginScreen.OnLoginEnded += delegate(object sender, LoginEventArgs e)
                             {
                                 loginScreen_OnLoginEnded(iLoginScreen, loginScreenClosed);
                             };
-                            iLoginScreen.Closed += delegate(object y, EventArgs ar)
+                            iLoginScreen.Closed += delegate(object sender, EventArgs e)
                             {
                                 loginScreen_Closed(loginScreenClosed);
                             };
 
                             ILoginControl loginControl = iLoginScreen.GetLoginControl();
 
-                            loginControl.OnLoggedIn += delegate(object @as, EventArgs at)
+                            loginControl.OnLoggedIn += delegate(object sender, EventArgs e)
                             {
                                 loginScreen_OnLoggedIn(iLoginScreen);
                             };
-                            loginControl.OnLoginReadyToUse += delegate(object by, EventArgs ct)
+                            loginControl.OnLoginReadyToUse += delegate(object sender, EventArgs e)
                             {
-                                loginScreen_OnLoginReadToUse(iLoginScreen);
+                                loginScreen_OnLoginReadyToUse(iLoginScreen);
                             };
 
                             iLoginScreen.CreateBrowser();
@@ -465,7 +456,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     String errorDetails = Status.Details;
 
                     // The state after the dialog decides success: OnLoggedIn runs BaseConnect,
-                    // which is expected to set the status to Online.
+                    // which sets the status to Online.
                     if (!errorDetails.IsSet())
                         errorDetails = errorDetails.IsSet() ? errorDetails : Translation.Get(NwbcTextID.SH_LOGON_FAILED_REASON_UNKNOWN);
 
@@ -516,9 +507,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 // disabled.
                 if (SaveLogonUserInConfig(ref logonUser))
                 {
-                    var invariantLandscapeService = LandscapeService as LandscapeServiceNwbc;
-                    if (invariantLandscapeService != null)
-                        invariantLandscapeService.User = logonUser;
+                    var nwbcService = LandscapeService as LandscapeServiceNwbc;
+                    if (nwbcService != null)
+                        nwbcService.User = logonUser;
 
                     if (LandscapeService != null && LandscapeService.GUID.IsSet())
                     {
@@ -547,9 +538,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
         {
             string currentLogonUser = null;
 
-            LandscapeServiceNwbc invariantLandscapeService = LandscapeService as LandscapeServiceNwbc;
-            if (invariantLandscapeService != null)
-                currentLogonUser = Settings.INSTANCE.Fetch(invariantLandscapeService.GUID, "", Settings.ConnectionUsers);
+            LandscapeServiceNwbc nwbcService = LandscapeService as LandscapeServiceNwbc;
+            if (nwbcService != null)
+                currentLogonUser = Settings.INSTANCE.Fetch(nwbcService.GUID, "", Settings.ConnectionUsers);
 
             // Memorizing the user is allowed only when the reset-user-and-password option is
             // false. A missing configuration also disallows it.
@@ -572,7 +563,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
         }
 
         // Starts the logon once the login control is ready to use
-        private void loginScreen_OnLoginReadToUse(ILoginUi loginScreen)
+        private void loginScreen_OnLoginReadyToUse(ILoginUi loginScreen)
         {
             using (new Footprint("LoginControl.OnLoginReadyToUse"))
             {
@@ -593,7 +584,6 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 // BaseConnect must finish before the dialog closes, because Connect checks the
                 // online state as soon as it resumes.
                 await BaseConnect();
-                var loginControl = loginScreen.GetLoginControl();
                 HttpRuntime.INSTANCE.GetFoundationEvents().LoadRecents();
                 loginScreen.Close();
             }
@@ -636,13 +626,13 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 {
                     ILoginUi loginScreen = GetLoginScreen(this);
                     ILoginControl loginControl = loginScreen.GetLoginControl();
-                    loginControl.OnLoggedIn += delegate(object s, EventArgs x)
+                    loginControl.OnLoggedIn += delegate(object sender, EventArgs e)
                     {
                         loginScreen2nd_OnLoggedIn(loginScreen);
                     };
-                    loginControl.OnLoginReadyToUse += delegate(object s, EventArgs x)
+                    loginControl.OnLoginReadyToUse += delegate(object sender, EventArgs e)
                     {
-                        loginScreen2nd_OnLoginReadToUse(loginScreen, uriBase, client, system);
+                        loginScreen2nd_OnLoginReadyToUse(loginScreen, uriBase, client, system);
                     };
 
                     loginScreen.CreateBrowser();
@@ -656,7 +646,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
             }
         }
 
-        private void loginScreen2nd_OnLoginReadToUse(ILoginUi loginScreen, Uri uriBase, string client, string system)
+        private void loginScreen2nd_OnLoginReadyToUse(ILoginUi loginScreen, Uri uriBase, string client, string system)
         {
             using (new Footprint())
             {
@@ -710,14 +700,14 @@ namespace com.sap.nw.nwbc.httpruntime.core
                         // new URL always has a host.
                         url += !string.IsNullOrEmpty(redirectURI.Authority) ? redirectURI.Authority : redirectURI.DnsSafeHost + ":" + redirectURI.Port;
 
-                        foreach (string str in redirectURI.Segments)
+                        foreach (string segment in redirectURI.Segments)
                         {
-                            if (str == "TicketIssuer")
+                            if (segment == "TicketIssuer")
                             {
                                 break;
                             }
 
-                            url += str;
+                            url += segment;
                         }
                         Log.Verbose("Setting a new Connection URL to '" + url + "'");
                         Url = url;
@@ -1053,7 +1043,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
         /// Links are cached by id. Later calls with the same id return the first Link and ignore
         /// the new arguments.
         /// </summary>
-        public Link GetLinkCollection(String id, String displayName, String url,
+        public Link GetOrAddLink(String id, String displayName, String url,
                                        CanvasAppType canvAppType, NavigationNode child, String parentId)
         {
             // Return the balue if it's already existing
@@ -1149,9 +1139,9 @@ namespace com.sap.nw.nwbc.httpruntime.core
 
                     bool matchingSection = false;
 
-                    foreach (var lineTmp in lines)
+                    foreach (var rawLine in lines)
                     {
-                        var line = lineTmp.Trim();
+                        var line = rawLine.Trim();
 
                         if (line.StartsWith("["))
                         {
@@ -1543,9 +1533,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                 if (!await ResolvingNeeded(requestData, context.Node.CanvAppType))
                     return null;
 
-                NavigationContext result = await Root.Resolve(context, requestData);
-
-                return result;
+                return await Root.Resolve(context, requestData);
             }
         }
 
@@ -2062,8 +2050,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
                             break;
                         }
 
-                        var uriTmp = new Uri(host);
-                        value = uriTmp.Port + "";
+                        var uriForPort = new Uri(host);
+                        value = uriForPort.Port + "";
                         break;
                     case SystemInfoParamT.Scheme:
                         if (!host.IsSet())
@@ -2071,8 +2059,8 @@ namespace com.sap.nw.nwbc.httpruntime.core
                             break;
                         }
 
-                        var uriTmp2 = new Uri(host);
-                        value = uriTmp2.Scheme + "";
+                        var uriForScheme = new Uri(host);
+                        value = uriForScheme.Scheme;
                         break;
                     case SystemInfoParamT.LastModified:
                         value = SystemInfo?.Configuration?.SystemAliasLastModified;
