@@ -95,6 +95,7 @@ namespace HttpRuntime.Tests
         {
             Commands host = _backend.LoggedOn(out StringWriter output);
             host.Current.Shutdown(); // the backend session ends, the system information stays
+            host.Execute("wait 500").GetAwaiter().GetResult(); // the logoff answer, sent in the background, expires the session cookies: let it land before the next logon
             host.Execute("associated L_ORDERS_WDA").GetAwaiter().GetResult();
             Assert.DoesNotContain("L_VA03", output.ToString());
             host.Execute("logon").GetAwaiter().GetResult();
