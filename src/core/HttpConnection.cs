@@ -458,7 +458,7 @@ namespace com.sap.nw.nwbc.httpruntime.core
                     // The state after the dialog decides success: OnLoggedIn runs BaseConnect,
                     // which sets the status to Online.
                     if (!errorDetails.IsSet())
-                        errorDetails = errorDetails.IsSet() ? errorDetails : Translation.Get(NwbcTextID.SH_LOGON_FAILED_REASON_UNKNOWN);
+                        errorDetails = Translation.Get(NwbcTextID.SH_LOGON_FAILED_REASON_UNKNOWN);
 
                     Log.Error("Login not performed: ", errorDetails);
 

@@ -394,7 +394,6 @@ namespace com.sap.nw.nwbc.httpruntime.util {
 
     internal static async Task<string> GetPrefix(NavTargetResolvingRequest requestData) {
       var result = await CheckForSpecialNodes(requestData.NavigationTarget);
-      var history = result.Key;
       var specialNode = result.Value;
 
       if( specialNode != null ) {
@@ -725,7 +724,6 @@ namespace com.sap.nw.nwbc.httpruntime.util {
     /// <returns>The string's UTF-16 bytes.</returns>
     public static byte[] GetBytes(string str) {
       // each char takes 2 bytes (UTF-16)
-      int bytesCount = str.Length * 2;
       byte[] bytes = new byte[str.Length * 2];
 
       Buffer.BlockCopy(str.ToCharArray(), 0, bytes, 0, bytes.Length);
